@@ -1,0 +1,8 @@
+namespace EInvoice.Core.Domain
+{
+    public enum CouponType
+    {
+        Nomal=0,
+        Rereceipts=1
+    }
+}

@@ -1,0 +1,5 @@
+namespace EInvoice.Core.Domain
+{
+   public enum Payment { Unpaid=0,Paid=1}
+ 
+}

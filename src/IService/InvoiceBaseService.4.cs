@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Dynamic;
+using EInvoice.Core.Domain;
+using FX.Utils;
+using FX.Data.Debug;
+using log4net;
+namespace EInvoice.Core.IService
+{
+    public abstract partial class InvoiceBaseService<I> : FX.Data.BaseService<I, int>, EInvoice.Core.IService.IInvoiceService
+        where I : EInvoice.Core.Domain.IInvoice
+    {
+        #region IInvoiceService// Members
+
+
+        public virtual IList<IInvoice> SearchPublish(int ComId, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, InvoiceStatus Status, string CusName, string Buyer,
+            string CusCode, string TaxCode, int pageIndex, int pageSize, out int totalRecords)
+        {
+            var inv_qry = from inv in Query
+                          where ((IInvoice)inv).ComID == ComId
+                          && ((IInvoice)inv).Pattern == Pattern
+                          && ((IInvoice)inv).Status != InvoiceStatus.Canceled
+                          && ((IInvoice)inv).Status != InvoiceStatus.Adjusted
+                          && ((IInvoice)inv).Status != InvoiceStatus.Replaced
+                          select new InvSearch
+                          {
+                              id = ((IInvoice)inv).id,
+                              InvCateID = ((IInvoice)inv).InvCateID,
+                              Pattern = ((IInvoice)inv).Pattern,
+                              Serial = ((IInvoice)inv).Serial,
+                              CreateDate = ((IInvoice)inv).CreateDate,
+                              ComID = ((IInvoice)inv).ComID,
+                              Status = ((IInvoice)inv).Status,
+                              Type = ((IInvoice)inv).Type,
+                              CusName = ((IInvoice)inv).CusName,
+                              CusCode = ((IInvoice)inv).CusCode,
+                              CusTaxCode = ((IInvoice)inv).CusTaxCode,
+                              Fkey = ((IInvoice)inv).Fkey,
+                              No = ((IInvoice)inv).No,
+                              PublishDate = ((IInvoice)inv).PublishDate,
+                              PaymentMethod = ((IInvoice)inv).PaymentMethod,
+                              PaymentStatus = ((IInvoice)inv).PaymentStatus,
+                              Converted = ((IInvoice)inv).Converted,
+                              CusSignStatus = ((IInvoice)inv).CusSignStatus,
+                              CreateBy = ((IInvoice)inv).CreateBy,
+                              PublishBy = ((IInvoice)inv).PublishBy,
+                              Buyer = ((IInvoice)inv).Buyer
+                          };
+            if (!string.IsNullOrWhiteSpace(Serial))
+            {
+                inv_qry = from inv in inv_qry
+                          where inv.Serial == Serial
+                          select inv;
+            }
+            if (FromDate.HasValue)
+                inv_qry = from inv in inv_qry
+                          where inv.PublishDate >= FromDate.Value
+                          select inv;
+            if (ToDate.HasValue)
+                inv_qry = from inv in inv_qry
+                          where inv.PublishDate <= ToDate.Value.AddDays(1)
+                          select inv;
+            if (Status >= 0)
+                inv_qry = from inv in inv_qry
+                          where inv.Status == Status
+                          select inv;
+            if (!string.IsNullOrWhiteSpace(CusName))
+                inv_qry = from inv in inv_qry
+                          where inv.CusName.ToUpper().Contains(CusName.ToUpper())
+                          select inv;
+            if (!string.IsNullOrWhiteSpace(CusCode))
+                inv_qry = from inv in inv_qry
+                          where inv.CusCode.Equals(CusCode)
+                          select inv;
+            if (!string.IsNullOrWhiteSpace(TaxCode))
+                inv_qry = from inv in inv_qry
+                          where inv.CusTaxCode.Equals(TaxCode)
+                          select inv;
+            if (!string.IsNullOrWhiteSpace(Buyer))
+                inv_qry = from inv in inv_qry
+                          where inv.Buyer.ToUpper().Contains(Buyer.ToUpper())
+                          select inv;
+            inv_qry = from inv in inv_qry
+                      orderby inv.No descending
+                      select inv;
+            IQueryable<IInvoice> _inv_qry = inv_qry;
+            if (pageSize > 0)
+            {
+                int mult = pageIndex <= 1 ? (4 - pageIndex) : 2;
+                var lstPage = _inv_qry.Skip(pageIndex * pageSize).Take(pageSize * mult + 1).ToList<IInvoice>();
+                totalRecords = pageIndex * pageSize + lstPage.Count;
+                return lstPage.Take(pageSize).ToList<IInvoice>();
+            }
+            else
+            {
+                var lst = _inv_qry.ToList<IInvoice>();
+                totalRecords = lst.Count;
+                return lst;
+            }
+        }
+
+        #endregion
+    }
+}

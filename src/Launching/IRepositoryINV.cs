@@ -1,0 +1,14 @@
+using EInvoice.Core.Domain;
+using EInvoice.Core.Local;
+using FX.Context;
+using log4net;
+using System;
+
+namespace EInvoice.Core.Launching
+{
+    public interface IRepositoryINV
+    {
+        String Store(byte[] INVData, IInvoice inv);
+        byte[] GetData(IInvoice inv);
+    }
+}

@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FX.Data;
+using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
+using FX.Core;
+using Utils;
+using Dapper;
+using System.Data;
+using System.Configuration;
+using EInvoice.Core.Sign_Service;
+using System.Net.NetworkInformation;
+using FX.Services;
+using FX.Utils.EmailService;
+using EInvoice.Core.Common;
+using System.Security.Authentication;
+using IdentityManagement.IService;
+using IdentityManagement.Domain;
+using log4net;
+using EInvoice.Core.Convert;
+
+namespace EInvoice.Core.ServiceImp
+{
+    public class AdjustInvService : BaseService<AdjustInv, int>, IAdjustInvService
+    {
+        public AdjustInvService(string sessionFactoryConfigPath)
+            : base(sessionFactoryConfigPath)
+        {
+
+        }
+
+        public IList<AdjustInv> SeachAdjust(string pattern, int ComId)
+        {
+            var invService = InvServiceFactory.GetService(pattern, ComId);
+            IList<AdjustInv> lstResult;
+            try
+            {
+               var query= Query.Join(invService.GetQuery<IInvoice>(),
+                                    ad => ad.InvId,
+                                    inv => inv.id,
+                                    (ad, inv) => new { ad, inv }
+                       ).Where(a => a.inv.Pattern == pattern
+                                                && a.inv.ComID == ComId)
+                        .Select (aa=>aa.ad);
+                lstResult = query.ToList<AdjustInv>();
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+            return lstResult;
+        }
+
+        public IList<IInvoice> Search_InvId(string pattern, int Comid)
+        {
+            try
+            {
+                var invService = InvServiceFactory.GetService(pattern, Comid);
+                var dulieu = invService.GetQuery<IInvoice>().Join(this.Query,
+                            p => p.id,
+                            q => q.InvId,
+                            (p, q) => new { p, q }).Where(h => h.p.ComID == Comid && h.p.Pattern == pattern)
+                            .Select(h => h.p)
+                            .ToList();
+                return dulieu;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public IList<IInvoice> Search_AdjustInvId(string pattern, int Comid)
+        {
+            try
+            {
+                var invService = InvServiceFactory.GetService(pattern, Comid);
+                var dulieu = invService.GetQuery<IInvoice>().Join(this.Query,
+                            p => p.id,
+                            q => q.AdjustInvId,
+                            (q, a) => new { q, a }).Where(h => h.q.ComID == Comid && h.q.Pattern == pattern)
+                            .Select(h => h.q)
+                            .ToList();
+                return dulieu;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public int GetAdjustInvId(string pattern, int InvId)
+        {
+            try
+            {
+                return this.Query.Where(ad => ad.InvId==InvId).Select(ad => ad.AdjustInvId).FirstOrDefault();
+               
+            }
+            catch (Exception ex)
+            {
+                log.Info("GetAdjustInvId: " + ex.ToString()); 
+                return 0;
+            }
+        }
+
+        public IList<AdjustInv> GetAdjustInv(int ComId, string Pattern, string Serial, DateTime? FromDate,
+                                            DateTime? ToDate, decimal InvNo, 
+                                            ProcessingStatus Status, string CusName,string CusCode, string CusTaxCode)
+        {
+           
+            
+            try
+            {
+                var invService = InvServiceFactory.GetService(Pattern, ComId);
+                var q = Query.Where(a => a.Status == Status && a.ComID == ComId && a.Pattern == Pattern);
+               
+                if (FromDate != null)
+                    q = q.Where(inv => inv.ProcessDate >= FromDate.Value);
+                if (ToDate != null)
+                    q = q.Where(inv => inv.ProcessDate < ToDate.Value.AddDays(1));
+                if (InvNo == 0)
+                {
+                 
+                    q = q.Join(invService.GetQuery<IInvoice>(),
+                            a => a.InvId,
+                            i => i.id,
+                            (a, i) => new { a, i }
+                        ).Where(a => (string.IsNullOrEmpty(Serial) || a.i.Serial == Serial)&&                                      
+                                     (string.IsNullOrEmpty(CusCode) || a.i.CusCode.ToUpper().Contains(CusCode.ToUpper())) &&
+                                     (string.IsNullOrEmpty(CusTaxCode) || a.i.CusTaxCode == CusTaxCode) &&
+                                     (string.IsNullOrEmpty(CusName) || a.i.CusName.ToUpper().Contains(CusName.ToUpper())))
+                            .Select(a => a.a);
+                }
+                else
+                {
+                   
+                    q = q.Join(invService.GetQuery<IInvoice>(),
+                            a => a.InvId,
+                            i => i.id,
+                            (a, i) => new { a, i }
+                        ).Where(a => a.i.No == InvNo)
+                            .Select(a => a.a);
+                }
+               
+                return q.ToList<AdjustInv>();
+            }
+            catch (Exception ex)
+            {
+                log.Info("GetAdjustInv: " + ex.ToString()); 
+                return null;
+            }
+        }
+        private bool ProcessingSendmail(IInvoice oInv, IInvoice newInv, int processingType, string pattern)
+        {
+            try
+            {
+                var cus = IoC.Resolve<ICustomerService>().SearchCusCode(oInv.CusCode, oInv.ComID);
+                var company = ((EInvoiceContext)FXContext.Current).CurrentCompany;
+                var _EmailService = IoC.Resolve<IEmailService>();
+                Dictionary<string, string> sendData = new Dictionary<string, string>(1);
+
+                sendData.Add("subject", "");
+
+                Dictionary<string, string> sendField = new Dictionary<string, string>(9);
+                sendField.Add("$CompanyName", company.Name);
+                sendField.Add("$pattern", oInv.Pattern);
+                sendField.Add("$serial", oInv.Serial);
+                sendField.Add("$invNumber", oInv.No.ToString("0000000"));
+                sendField.Add("$Newpattern", newInv.Pattern);
+                sendField.Add("$NewSerial", newInv.Serial);
+                sendField.Add("$NewInvMumber", newInv.No.ToString("0000000"));
+                sendField.Add("$AdjustType", Utils.GetNameInvoiceType(newInv.Type));
+                IdentityManagement.Domain.user u = FXContext.Current.CurrentUser;
+                string PortalUrl = company.Config.Keys.Contains("LinkEmail") ? company.Config["LinkEmail"] : ConfigurationManager.AppSettings["Portal"];
+                string Link = Utils.recordsDownloadLink(PortalUrl, oInv.id.ToString(), newInv.id.ToString(), pattern, company.id.ToString(), u.username);
+                sendField.Add("$RecordUrl", Link);
+                if (processingType == 0)
+                    _EmailService.ProcessEmail("invoice-sender@mailer.example", cus.Email, "MessagerAdjust", sendData, sendField);
+                else if (processingType == 1)
+                    _EmailService.ProcessEmail("invoice-sender@mailer.example", cus.Email, "MessagerReplace", sendData, sendField);
+                return true;
+
+            }
+            catch (Exception ex)
+
+            {
+                log.Error(ex.Message);
+                return false;
+            }
+
+        }
+        private static readonly ILog log = log4net.LogManager.GetLogger("IAdjustInvService");
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using FX.Data;
+using FX.Utils;
+using NHibernate;
+using NHibernate.Criterion;
+using System.Collections;
+using System.Linq.Expressions;
+using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
+using IdentityManagement.WebProviders;
+using IdentityManagement.Domain;
+using FX.Core;
+using System.Web.Security;
+using System.Data.SqlClient;
+using System.Data;
+
+namespace EInvoice.Core.ServiceImp
+{
+    public class CompanyService : BaseService<Company, int>, ICompanyService
+    {
+
+
+        public CompanyService(string sessionFactoryConfigPath) : base(sessionFactoryConfigPath) { }
+
+        public IList<Company> SearhByName(string ComName, int pageIndex, int pageSize, out int totalRecords)
+        {
+            IQueryable<Company> task;
+            if (ComName != null && ComName.Trim() != string.Empty)
+            {
+                task = Query.Where(c => c.Name.ToUpper().Contains(ComName.ToUpper()));
+            }
+            else
+            {
+                task = from c in Query
+                       select c;
+            }
+            task = task.OrderByDescending(com => com.id);
+            totalRecords = task.Count();
+            if (pageIndex >= 0)
+            {
+                return task.Skip(pageIndex * pageSize).Take(pageSize).ToList();
+            }
+
+            return task.ToList();
+        }
+
+        public Company SearhByTaxcode(string ComTaxCode)
+        {
+            IQueryable<Company> task;
+            if (!string.IsNullOrEmpty(ComTaxCode) && ComTaxCode.Trim() != string.Empty)
+            {
+                task = Query.Where(c => c.TaxCode.Equals(ComTaxCode));
+            }
+            else
+            {
+                return null;
+            }
+            return task.FirstOrDefault(); ;
+        }
+        public Company GetByDomain(string sitedomain)
+        {
+            string sdomain = "(" + sitedomain.Replace("http://", "").Replace("https://", "") + ")"; ;
+            return Query.Where(p => p.Domain.Contains(sdomain) && p.Approved).FirstOrDefault();
+        }
+        public bool DeleteCom(int id, out string ErrorMessage)
+        {
+            ErrorMessage = "";
+            ICompanyService cnp = IoC.Resolve<ICompanyService>();
+            try
+            {
+                IRBACMembershipProvider acp = IoC.Resolve<IRBACMembershipProvider>();
+                Company com = cnp.Getbykey(id);
+                if (com.IsUsed)
+                {
+                    ErrorMessage = "Đơn vị đang phát hành hóa đơn, không được phép xóa";
+                    return false;
+                }
+                cnp.Delete(com);
+
+                cnp.CommitChanges();
+
+                if (!string.IsNullOrEmpty(com.AccountName))
+                {
+                    if (!acp.DeleteUser(com.AccountName, true)) ErrorMessage = "Không xóa thành công tài khoản!";
+                }
+                //Delete config
+                IMenusService nop = FX.Core.IoC.Resolve<IMenusService>();
+                IConfigService config = IoC.Resolve<IConfigService>();
+                config.Delete(id);
+                if (!nop.Delete(id)) ErrorMessage = "Chưa xóa được menu của công ty!";
+                
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = "Lỗi hệ thống:" + ex.Message;
+                return false;
+            }
+        }
+        public bool CreateAccCom(user NUser, string[] AssignRoles, int ComId, out string ErrorMessage)
+        {
+            ErrorMessage = "";
+            IRBACMembershipProvider acp = IoC.Resolve<IRBACMembershipProvider>();
+            IRBACRoleProvider acr = IoC.Resolve<IRBACRoleProvider>();
+            try
+            {
+                #region valid user
+                if (AssignRoles == null || !AssignRoles.Contains("Admin"))
+                {
+                    ErrorMessage = "Phải chọn role Admin khi tạo tài khoản cho công ty";
+                    return false;
+                }
+                #endregion
+
+                string RetMsg = "";
+                acp.CreateUser(NUser.username, NUser.password, NUser.email, NUser.PasswordQuestion, NUser.PasswordAnswer, NUser.IsApproved, (object)NUser.userid, ComId.ToString(), out RetMsg);
+                if (RetMsg != "Success")
+                {
+                    ErrorMessage = RetMsg;
+                    return false;
+                }
+                acr.UpdateUsersToRoles(NUser.username, AssignRoles);
+                ICompanyService cnp = FX.Core.IoC.Resolve<ICompanyService>();
+                Company com = cnp.Getbykey(ComId);
+                com.AccountName = NUser.username;
+                this.Save(com);
+                CommitChanges();
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = ex.Message;
+                return false;
+            }
+        }
+
+        public bool UpdateAccCom(user OUser, string[] AssignRoles, int ComId, out string ErrorMessage)
+        {
+            ErrorMessage = "";
+            IRBACMembershipProvider acp = IoC.Resolve<IRBACMembershipProvider>();
+            IRBACRoleProvider acr = IoC.Resolve<IRBACRoleProvider>();
+            try
+            {
+                #region valid user
+                if (AssignRoles == null || !AssignRoles.Contains("Admin"))
+                {
+                    ErrorMessage = "Phải chọn role Admin khi tạo tài khoản cho công ty";
+                    return false;
+                }
+
+                #endregion
+                acp.UpdateUser(OUser);
+                acr.UpdateUsersToRoles(OUser.username, AssignRoles);
+                Company com = Getbykey(ComId);
+                com.AccountName = OUser.username;
+                Update(com);
+                CommitChanges();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = ex.Message;
+                return false;
+            }
+        }
+
+
+    }
+}
