@@ -9,9 +9,7 @@ using System.IO;
 using FX.Data;
 using FX.Utils;
 using FX.Core;
-using FX.Context;
 using System.Xml.Linq;
-using EInvoice.Core.Tax;
 using System.Xml.XPath;
 
 namespace EInvoice.Core.Domain

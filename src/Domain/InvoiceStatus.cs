@@ -8,6 +8,13 @@ namespace EInvoice.Core.Domain
         ReplacedInv=3,
         AdjustedInv=4,
         CanceledInv=5,
-        Null=-1
+        Null=-1,
+        PublishInv=SignedInv,
+        Replaced=ReplacedInv,
+        Adjusted=AdjustedInv,
+        Canceled=CanceledInv,
+        Deleted=6,
+        Delete=Deleted,
+        Rollbacked=7
     }
 }

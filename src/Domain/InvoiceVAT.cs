@@ -15,7 +15,6 @@ using System.Runtime.Serialization;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using FX.Data;
-using EInvoice.Core.Enum;
 namespace EInvoice.Core.Domain
 {
     /// <summary>
@@ -369,10 +368,10 @@ namespace EInvoice.Core.Domain
                 this.Total = Convert.ToDecimal(invoice.Element("Total").Value);
             if (invoice.Element("Extra") != null)
                 this.Extra = invoice.Element("Extra").Value;
-            // The integer is cast straight to Enum.Payment; a number with no matching member is
+            // The integer is cast straight to Payment; a number with no matching member is
             // still stored as that numeric value.
             if (invoice.Element("PaymentStatus") != null && !string.IsNullOrWhiteSpace(invoice.Element("PaymentStatus").Value))
-                this.PaymentStatus = (Enum.Payment)Convert.ToInt32(invoice.Element("PaymentStatus").Value);
+                this.PaymentStatus = (Payment)Convert.ToInt32(invoice.Element("PaymentStatus").Value);
             // With no usable ArisingDate, today is formatted and parsed back with the same
             // pattern, which yields today's date at midnight with the time of day removed.
             if (invoice.Element("ArisingDate") != null && !string.IsNullOrWhiteSpace(invoice.Element("ArisingDate").Value))

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using EInvoice.Core.Domain;
-using EInvoice.Core.IRepository;
 using NHibernate.Criterion;
-using FX.Context;
 using FX.Data;
 using System.Data.SqlClient;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Dynamic;
 using EInvoice.Core.Domain;
 using FX.Utils;
-using FX.Data.Debug;
 using log4net;
 namespace EInvoice.Core.IService
 {

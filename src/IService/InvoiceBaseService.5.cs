@@ -1,5 +1,4 @@
 using EInvoice.Core.Domain;
-using EInvoice.Core.IRepository;
 using FX.Data;
 using System;
 using System.Collections.Generic;

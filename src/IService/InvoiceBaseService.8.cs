@@ -4,16 +4,13 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Xml.XPath;
 using EInvoice.Core.Domain;
-using EInvoice.Core.IRepository;
 using EInvoice.Core.Launching;
-using EInvoice.Core.Publishing;
 using FX.Core;
 using FX.Data;
 using FX.Utils;
 using EInvoice.Core.Viewer;
 using System.Data;
 using log4net;
-using EInvoice.Core.Base;
 
 namespace EInvoice.Core.IService
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using FX.Data;
-using FX.Utils.Data;
 using EInvoice.Core.Domain;
 using log4net;
 using System.Data;

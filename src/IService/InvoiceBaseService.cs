@@ -4,7 +4,6 @@ using EInvoice.Core.Domain;
 using FX.Data;
 using System.Linq.Expressions;
 using System;
-using EInvoice.Core.Utility;
 
 
 namespace EInvoice.Core.IService
@@ -127,6 +126,26 @@ namespace EInvoice.Core.IService
                     i => (i.ComID == ComId && i.Pattern == Pattern && i.Serial==Serial && i.No == InvNo)).Select(
                     i => i as IInvoice).FirstOrDefault();
             return inv;
+        }
+
+        public virtual IList<IInvoice> GetByNo(int ComId, string Pattern, string Serial, decimal[] InvNo)
+        {
+            return Query.Where(i => i.ComID == ComId && i.Pattern == Pattern && i.Serial == Serial && InvNo.Contains(i.No)).Select(i => i as IInvoice).ToList();
+        }
+
+        public virtual IInvoice GetByID(int comId, string pattern, int id)
+        {
+            return Query.Where(i => i.ComID == comId && i.Pattern == pattern && i.id == id).Select(i => i as IInvoice).FirstOrDefault();
+        }
+
+        public virtual IInvoice GetByFkey(int ComID, string Fkey)
+        {
+            return Query.Where(i => i.ComID == ComID && i.Fkey == Fkey).Select(i => i as IInvoice).FirstOrDefault();
+        }
+
+        public virtual IList<IInvoice> GetByFkey(int ComID, string[] Fkey)
+        {
+            return Query.Where(i => i.ComID == ComID && Fkey.Contains(i.Fkey)).Select(i => i as IInvoice).ToList();
         }
         #endregion
        

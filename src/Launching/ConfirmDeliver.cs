@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
-using EInvoice.Core.Mail;
 using FX.Core;
 using FX.Utils.EmailService;
 using log4net;

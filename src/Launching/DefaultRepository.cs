@@ -7,7 +7,6 @@ using log4net;
 using System;
 using FX.Utils;
 using FX.Core;
-using EInvoice.Core.Util;
 using System.Dynamic;
 using System.Linq.Expressions;
 namespace EInvoice.Core.Launching

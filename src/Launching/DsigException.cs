@@ -7,9 +7,7 @@ using System.Net.Mail;
 using System.Xml.Schema;
 using System.Security.Cryptography.X509Certificates;
 using log4net;
-using EInvoice.Core.Common;
 using EInvoice.Core.Domain;
-using EInvoice.Core.Helper;
 using EInvoice.Core.IService;
 using FX.Core;
 

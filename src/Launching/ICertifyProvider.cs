@@ -1,7 +1,5 @@
 using EInvoice.Core.Domain;
-using EInvoice.Core.Generator;
 using EInvoice.Core.IService;
-using FX.Context;
 using log4net;
 using SignPdfUtil;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using EInvoice.Core.Delivers;
 using EInvoice.Core.Domain;
 
 namespace EInvoice.Core.Launching

@@ -1,6 +1,4 @@
 using EInvoice.Core.Domain;
-using EInvoice.Core.Generator;
-using FX.Context;
 using log4net;
 using System;
 using System.Security.Cryptography.X509Certificates;

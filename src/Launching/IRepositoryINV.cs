@@ -1,6 +1,4 @@
 using EInvoice.Core.Domain;
-using EInvoice.Core.Local;
-using FX.Context;
 using log4net;
 using System;
 

@@ -16,6 +16,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Numerics;
 using System.Xml.Schema;
 using RestSharp;
+using QRCoder;
 
 namespace EInvoice.Core.Launching;
 

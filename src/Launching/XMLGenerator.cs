@@ -14,12 +14,10 @@ using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using System.Security.Cryptography.X509Certificates;
-using EInvoice.Core.Helper;
 using EInvoice.Core.Domain;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using log4net;
-using EInvoice.Core.Common;
 using EInvoice.Core.IService;
 using FX.Core;
 

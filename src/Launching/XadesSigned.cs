@@ -11,9 +11,7 @@ using System.Security;
 using System.Collections;
 using Microsoft.Xades;
 using Microsoft.SqlServer.Server;
-using EInvoice.Core.Mockup;
 using EInvoice.Core.IService;
-using EInvoice.Core.Extension;
 using EInvoice.Core.tsa;
 using System.Xml.Serialization;
 using EInvoice.Core.Domain;
@@ -22,11 +20,11 @@ namespace EInvoice.Core.Launching
 {
     class XadesSigned
     {
-        private static X509Certificate2 Certificate;
-        private static X509Chain Chain;
-        private static XmlDocument envelopedSignatureXmlDocument;
-        private static XadesSignedXml xadesSignedXml;
-        private static int documentDataObjectCounter;
+        [ThreadStatic] private static X509Certificate2 Certificate;
+        [ThreadStatic] private static X509Chain Chain;
+        [ThreadStatic] private static XmlDocument envelopedSignatureXmlDocument;
+        [ThreadStatic] private static XadesSignedXml xadesSignedXml;
+        [ThreadStatic] private static int documentDataObjectCounter;
 
         private static readonly Company _currentCompany;
 
@@ -241,7 +239,7 @@ namespace EInvoice.Core.Launching
                     }
                     try
                     {
-                        tsaHttpClient.SendTsaWebRequest("http://203.0.113.21:80", hashValue);
+                        tsaHttpClient.SendTsaWebRequest(System.Configuration.ConfigurationManager.AppSettings["TSA_URL"], hashValue);
                     }
                     catch
                     {
@@ -346,7 +344,8 @@ namespace EInvoice.Core.Launching
                 }
                 catch
                 {
-                    throw new Exception("Lỗi lấy private key!");
+                    // no key container for the key (a PFX opened under Mono): sign with the certificate's own key
+                    rsaKey = Certificate.PrivateKey as RSACryptoServiceProvider ?? throw new Exception("Lỗi lấy private key!");
                 }
                 xadesSignedXml.SigningKey = rsaKey;     //Signing key 
                 // Add key info

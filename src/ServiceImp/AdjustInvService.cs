@@ -5,20 +5,15 @@ using FX.Data;
 using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
 using FX.Core;
-using Utils;
 using Dapper;
 using System.Data;
 using System.Configuration;
-using EInvoice.Core.Sign_Service;
 using System.Net.NetworkInformation;
-using FX.Services;
 using FX.Utils.EmailService;
-using EInvoice.Core.Common;
 using System.Security.Authentication;
 using IdentityManagement.IService;
 using IdentityManagement.Domain;
 using log4net;
-using EInvoice.Core.Convert;
 
 namespace EInvoice.Core.ServiceImp
 {
@@ -151,6 +146,44 @@ namespace EInvoice.Core.ServiceImp
                 return null;
             }
         }
+        /// <summary>
+        /// The rows of GetAdjustInv, newest first, one page of them, each with the numbers of the
+        /// original invoice (InvId) and of the one that replaces or adjusts it (AdjustInvId).
+        /// </summary>
+        public IList<AjustSearchModel> SearchAdjust(int ComId, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, decimal InvNo,
+            ProcessingStatus Status, string CusName, string CusCode, string CusTaxCode,
+            int pageIndex, int pageSize, out int totalRecords)
+        {
+            IList<AdjustInv> all = GetAdjustInv(ComId, Pattern, Serial, FromDate, ToDate, InvNo, Status, CusName, CusCode, CusTaxCode) ?? new List<AdjustInv>();
+            totalRecords = all.Count;
+            IEnumerable<AdjustInv> page = all.OrderByDescending(a => a.ProcessDate);
+            if (pageSize > 0)
+                page = page.Skip(pageIndex * pageSize).Take(pageSize);
+            var invService = InvServiceFactory.GetService(Pattern, ComId);
+            IList<AjustSearchModel> result = new List<AjustSearchModel>();
+            foreach (AdjustInv a in page)
+            {
+                var item = new AjustSearchModel
+                {
+                    id = a.id, InvId = a.InvId, AdjustInvId = a.AdjustInvId, ComID = a.ComID, Pattern = a.Pattern,
+                    Status = a.Status, Description = a.Description, Attachefile = a.Attachefile, ProcessDate = a.ProcessDate
+                };
+                IInvoice oInv = invService.GetQuery<IInvoice>().FirstOrDefault(i => i.id == a.InvId);
+                if (oInv != null)
+                {
+                    item.OldPattern = oInv.Pattern; item.OldSerial = oInv.Serial; item.OldNo = oInv.No; item.OldNote = oInv.Note;
+                    item.OldCuscode = oInv.CusCode; item.OldCusName = oInv.CusName; item.OldCusTax = oInv.CusTaxCode;
+                }
+                IInvoice nInv = invService.GetQuery<IInvoice>().FirstOrDefault(i => i.id == a.AdjustInvId);
+                if (nInv != null)
+                {
+                    item.NewPattern = nInv.Pattern; item.NewSerial = nInv.Serial; item.NewNo = nInv.No; item.NewNote = nInv.Note;
+                }
+                result.Add(item);
+            }
+            return result;
+        }
+
         private bool ProcessingSendmail(IInvoice oInv, IInvoice newInv, int processingType, string pattern)
         {
             try

@@ -52,6 +52,11 @@ namespace EInvoice.Core.ServiceImp
             return new List<InvStatement>();
 
         }
+
+        public override IList<InvStatement> GetReportDetailQuarter(int comId, string parttern, int year, int quarter)
+        {
+            return new List<InvStatement>();
+        }
         /// <summary>
         /// Tìm hóa đơn theo khách hàng gửi mail -- WEB
         /// </summary>

@@ -124,6 +124,27 @@ namespace EInvoice.Core.ServiceImp
                 };
             return q.ToList();
         }
+
+        public override IList<InvStatement> GetReportDetailQuarter(int comId, string parttern, int year, int quarter)
+        {
+            int fromMonth = (quarter - 1) * 3 + 1, toMonth = quarter * 3;
+            var q = from item in GetQuery<DORVOZAInvoice>()
+                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month >= fromMonth && item.ArisingDate.Month <= toMonth && item.ArisingDate.Year == year && (int)item.Status != 0
+                select new InvStatement()
+                {
+                    ID = item.id.ToString(),
+                    status = item.Status,
+                    tyle = item.Type,
+                    soHoaDon = item.No,
+                    ngayLapHD = item.ArisingDate.ToString("dd/MM/yyyy"),
+                    tenNguoiMua = item.CusName,
+                    masoThueNguoiMua = item.CusTaxCode,
+                    VATAmount = item.VATAmount,
+                    Grossvalue = item.Total,
+                    VatRate = item.VATRate
+                };
+            return q.ToList();
+        }
         #endregion
         #endregion
     }

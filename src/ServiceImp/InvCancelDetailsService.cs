@@ -11,7 +11,6 @@ using System.Linq.Expressions;
 using FX.Data;
 using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
-using EInvoice.Core.Helper;
 using FX.Core;
 using NHibernate.Criterion;
 

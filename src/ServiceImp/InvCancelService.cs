@@ -12,8 +12,6 @@ using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
 using FX.Data;
 using FX.Core;
-using FX.Utils.Encryption;
-using FX.Core.AuthorizePermission;
 
 namespace EInvoice.Core.ServiceImp
 {

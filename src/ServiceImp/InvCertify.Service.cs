@@ -20,7 +20,7 @@ namespace EInvoice.Core.ServiceImp
         {
             using (ISession s = this.GetSessionFactory().OpenSession())
             {
-                IQueryOver<InvCertify, InvCertify> query = s.QueryOver<InvCertify>().Where(p => p.ComID == comid);
+                IQueryOver<InvCertify, InvCertify> query = s.QueryOver<InvCertify>().Where(p => p.ComId == comid);
                 if (!string.IsNullOrEmpty(pattern))
                     query = query.Where(Expression.Eq("Pattern", pattern));
                 if (status != -1)

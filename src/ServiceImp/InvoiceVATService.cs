@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using FX.Utils.Linq;
 using EInvoice.Core.Domain;
 using FX.Data;
 using System.Security.Cryptography.X509Certificates;
@@ -44,6 +43,30 @@ namespace EInvoice.Core.ServiceImp
                        VatRate = item.VATRate
                    };
             return data.ToList();
+        }
+
+        public override IList<InvStatement> GetReportDetailQuarter(int comId, string parttern, int year, int quarter)
+        {
+            int fromMonth = (quarter - 1) * 3 + 1, toMonth = quarter * 3;
+            return (from item in GetQuery<InvoiceVAT>()
+                    where item.ComID == comId
+                    && item.Pattern == parttern
+                    && item.ArisingDate.Month >= fromMonth && item.ArisingDate.Month <= toMonth
+                    && item.ArisingDate.Year == year
+                    && (int)item.Status != (int)InvoiceStatus.Canceled
+                    select new InvStatement()
+                    {
+                        ID = item.id.ToString(),
+                        status = item.Status,
+                        tyle = item.Type,
+                        soHoaDon = item.No,
+                        ngayLapHD = item.ArisingDate.ToString("dd/MM/yyyy"),
+                        tenNguoiMua = string.IsNullOrEmpty(item.CusName) ? item.Buyer : item.CusName,
+                        masoThueNguoiMua = item.CusTaxCode,
+                        VATAmount = item.VATAmount,
+                        Grossvalue = item.Total,
+                        VatRate = item.VATRate
+                    }).ToList();
         }
     }
 }

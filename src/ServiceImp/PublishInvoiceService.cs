@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FX.Data;
 using EInvoice.Core.Domain;
-using EInvoice.Core.EM;
 using EInvoice.Core.IService;
 using System.Linq.Expressions;
 

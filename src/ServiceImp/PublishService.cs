@@ -31,7 +31,7 @@ namespace EInvoice.Core.ServiceImp
         public IList<Publish> SearchByDate(int ComID, DateTime fromdate, DateTime todate, int status, int pageIndex, int pageSize, out int totalRecords)
         {
             var pstatus = (PublishStatus)status;
-            var query = from invc in Query
+            IQueryable<Publish> query = from invc in Query
                         where (invc.ComID == ComID)
                         orderby invc.id descending
                         select invc;

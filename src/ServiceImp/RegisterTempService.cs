@@ -10,7 +10,6 @@ using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
 using FX.Data;
 using FX.Core;
-using EInvoice.Core.Helper;
 using FX.Utils.MvcPaging;
 
 namespace EInvoice.Core.ServiceImp

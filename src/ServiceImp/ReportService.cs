@@ -956,7 +956,7 @@ namespace EInvoice.Core.ServiceImp
             var query = service.IQuery<InvSearch>()
                                .Where(inv => inv.Pattern == Pattern
                                           && inv.ComID == comId
-                                          && inv.Status != InvoiceStatus.NewInvoice)
+                                          && inv.Status != InvoiceStatus.NewInv)
                                .Select(inv => new InvSearch
                                {
                                    id = inv.id,
@@ -1107,7 +1107,7 @@ namespace EInvoice.Core.ServiceImp
             var query = service.IQuery<InvSearch>()
                                .Where(inv => inv.Pattern == Pattern
                                           && inv.ComID == comId
-                                          && inv.Status != InvoiceStatus.NewInvoice)
+                                          && inv.Status != InvoiceStatus.NewInv)
                                .Select(inv => new InvSearch
                                {
                                    id = inv.id,

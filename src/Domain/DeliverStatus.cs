@@ -1,0 +1,10 @@
+namespace EInvoice.Core.Domain
+{
+    /// <summary>
+    /// InvDeliver.isDelivery of a delivery record not yet used.
+    /// </summary>
+    public enum DeliverStatus
+    {
+        NEW = 0
+    }
+}
