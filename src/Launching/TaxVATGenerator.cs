@@ -6,6 +6,7 @@ using System.Security.Cryptography.Pkcs;
 
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
+using System.Linq;
 namespace EInvoice.Core.Launching
 {
     public class TaxVATGenerator : IGeneratorINV
@@ -15,7 +16,7 @@ namespace EInvoice.Core.Launching
             XmlDocument doc = new XmlDocument{PreserveWhitespace=true};
             doc.LoadXml(INVData);
             XmlDeclaration newXmlDeclaration = doc.CreateXmlDeclaration("1.0", null, null); newXmlDeclaration.Encoding = "UTF-8"; newXmlDeclaration.Standalone = "yes";
-            SignedXml signedXml = new SignedXml(doc);// Đối tượng chữ ký
+            SignedXml signedXml = new IdSignedXml(doc);// Đối tượng chữ ký
             KeyInfo keyInfo = new KeyInfo();// Bổ sung thông tin chữ ký
             keyInfo.AddClause(new KeyInfoX509Data(cert));
             signedXml.KeyInfo = keyInfo;
@@ -41,7 +42,7 @@ namespace EInvoice.Core.Launching
             var xmldoc = new XmlDocument { PreserveWhitespace = true };
 
             xmldoc.LoadXml(Encoding.UTF8.GetString(invdata));
-            SignedXml objSignedXml = new SignedXml(xmldoc);
+            SignedXml objSignedXml = new IdSignedXml(xmldoc);
             XmlNodeList Signnode = xmldoc.GetElementsByTagName("ds:Signature");
             if (Signnode.Count == 0)
             {
@@ -58,7 +59,7 @@ namespace EInvoice.Core.Launching
                 {
                     objSignedXml.LoadXml((XmlElement)Signnode[1]);
                     bool dc = objSignedXml.CheckSignature();
-                    objSignedXml = new SignedXml(xmldoc);
+                    objSignedXml = new IdSignedXml(xmldoc);
 
                     objSignedXml.LoadXml((XmlElement)Signnode[0]);
                     bool nb = objSignedXml.CheckSignature();
@@ -80,7 +81,7 @@ namespace EInvoice.Core.Launching
             {
                 objSignedXml.LoadXml((XmlElement)Signnode[1]);
                 bool dc = objSignedXml.CheckSignature();
-                objSignedXml = new SignedXml(xmldoc);
+                objSignedXml = new IdSignedXml(xmldoc);
 
                 objSignedXml.LoadXml((XmlElement)Signnode[0]);
                 bool nb = objSignedXml.CheckSignature();
@@ -107,6 +108,17 @@ namespace EInvoice.Core.Launching
             throw new Exception("Not implement");
         }
 
+        // invoiceData's id is the numeric invoice id, not an XML name, which SignedXml's own lookup refuses:
+        // find the one element with that id attribute.
+        class IdSignedXml : SignedXml
+        {
+            public IdSignedXml(XmlDocument doc) : base(doc) { }
 
+            public override XmlElement GetIdElement(XmlDocument doc, string idValue)
+            {
+                var found = doc.GetElementsByTagName("*").OfType<XmlElement>().Where(e => e.GetAttribute("id") == idValue || e.GetAttribute("Id") == idValue || e.GetAttribute("ID") == idValue).Take(2).ToList();
+                return found.Count == 1 ? found[0] : null;
+            }
+        }
     }
 }
