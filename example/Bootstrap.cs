@@ -35,6 +35,7 @@ namespace EInvoice.Example
                 Component.For<IRBACRoleProvider>().ImplementedBy<RBACRoleProvider>().DependsOn(cfg, app).LifestyleTransient(),
                 Component.For<FXContext>().ImplementedBy<EInvoiceContext>().LifestyleTransient(),
                 Component.For<IRepositoryINV>().ImplementedBy<DefaultRepository>().LifestyleTransient(),
+                Component.For<IGetInvData>().ImplementedBy<GetInvData>().LifestyleTransient(),
                 Component.For<IGeneratorINV>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
                 Component.For<IDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
                 Component.For<ICertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
