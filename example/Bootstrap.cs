@@ -36,8 +36,8 @@ namespace EInvoice.Example
                 Component.For<FXContext>().ImplementedBy<EInvoiceContext>().LifestyleTransient(),
                 Component.For<IRepositoryINV>().ImplementedBy<DefaultRepository>().LifestyleTransient(),
                 Component.For<IGetInvData>().ImplementedBy<GetInvData>().LifestyleTransient(),
-                Component.For<IGeneratorINV>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
-                Component.For<IDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
+                Component.For<IGeneratorINV, XMLGenerator>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
+                Component.For<IDeliver, DefaultDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
                 Component.For<ICertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
                 Component.For<IEmailTemplateEngine>().ImplementedBy<EmailTempGetFromDBEngine>().LifestyleTransient(),
                 // the mail service is internal to EInvoice.Core: the web app names it by type, as here

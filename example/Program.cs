@@ -21,7 +21,7 @@ namespace EInvoice.Example
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: EInvoice.Example.exe setup | publish FILE...");
+                Console.WriteLine("usage: EInvoice.Example.exe setup [LAST_NO] | publish FILE...");
                 return 2;
             }
             Bootstrap.Register(Config);
@@ -32,7 +32,7 @@ namespace EInvoice.Example
                     case "setup":
                         Bootstrap.CreateSchema(Config);
                         Console.WriteLine("schema created");
-                        var com = Setup.CreateCompany();
+                        var com = Setup.CreateCompany(null, args.Length > 1 ? decimal.Parse(args[1]) : 50);
                         Console.WriteLine("company " + com.id + " " + com.TaxCode + ": patterns " + Setup.Pattern + " " + Setup.Serial + ", " + Setup.XadesPattern + " " + Setup.XadesSerial);
                         return 0;
                     case "publish":

@@ -72,8 +72,8 @@ namespace EInvoice.Core.Launching
             {
                 // This branch runs only after the current range is used up. Reaching the end of
                 // the list throws ExceedNoException.
+                if (LstPubInvoice.Count <= CurrentPubIndex + 1) { CurrentTemp--; throw new ExceedNoException("can't get next invoice No because not enough No in Publish Invoice"); }
                 CurrentPubIndex++;
-                if (LstPubInvoice.Count <= CurrentPubIndex) throw new ExceedNoException("can't get next invoice No because not enough No in Publish Invoice");
 
                 // InvSerial already reads the new index here, or the fixed serial if one was
                 // given. When the serials match, a next range whose ToNo is below the overflow

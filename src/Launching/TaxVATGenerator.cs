@@ -15,7 +15,7 @@ namespace EInvoice.Core.Launching
             XmlDocument doc = new XmlDocument{PreserveWhitespace=true};
             doc.LoadXml(INVData);
             XmlDeclaration newXmlDeclaration = doc.CreateXmlDeclaration("1.0", null, null); newXmlDeclaration.Encoding = "UTF-8"; newXmlDeclaration.Standalone = "yes";
-            SignedXml signedXml = new SignedXml(doc);// Đối tượng chữ ký
+            SignedXml signedXml = new IdSignedXml(doc);// Đối tượng chữ ký
             KeyInfo keyInfo = new KeyInfo();// Bổ sung thông tin chữ ký
             keyInfo.AddClause(new KeyInfoX509Data(cert));
             signedXml.KeyInfo = keyInfo;
@@ -41,7 +41,7 @@ namespace EInvoice.Core.Launching
             var xmldoc = new XmlDocument { PreserveWhitespace = true };
 
             xmldoc.LoadXml(Encoding.UTF8.GetString(invdata));
-            SignedXml objSignedXml = new SignedXml(xmldoc);
+            SignedXml objSignedXml = new IdSignedXml(xmldoc);
             XmlNodeList Signnode = xmldoc.GetElementsByTagName("ds:Signature");
             if (Signnode.Count == 0)
             {
@@ -58,7 +58,7 @@ namespace EInvoice.Core.Launching
                 {
                     objSignedXml.LoadXml((XmlElement)Signnode[1]);
                     bool dc = objSignedXml.CheckSignature();
-                    objSignedXml = new SignedXml(xmldoc);
+                    objSignedXml = new IdSignedXml(xmldoc);
 
                     objSignedXml.LoadXml((XmlElement)Signnode[0]);
                     bool nb = objSignedXml.CheckSignature();
@@ -80,7 +80,7 @@ namespace EInvoice.Core.Launching
             {
                 objSignedXml.LoadXml((XmlElement)Signnode[1]);
                 bool dc = objSignedXml.CheckSignature();
-                objSignedXml = new SignedXml(xmldoc);
+                objSignedXml = new IdSignedXml(xmldoc);
 
                 objSignedXml.LoadXml((XmlElement)Signnode[0]);
                 bool nb = objSignedXml.CheckSignature();
@@ -108,5 +108,16 @@ namespace EInvoice.Core.Launching
         }
 
 
+        // SignedXml that finds the signed element by its id attribute although the value (the invoice id) is a
+        // number: the framework's own lookup takes only XML names.
+        class IdSignedXml : SignedXml
+        {
+            public IdSignedXml(XmlDocument document) : base(document) { }
+
+            public override XmlElement GetIdElement(XmlDocument document, string idValue)
+            {
+                return base.GetIdElement(document, idValue) ?? document.SelectSingleNode("//*[@id='" + idValue + "' or @Id='" + idValue + "' or @ID='" + idValue + "']") as XmlElement;
+            }
+        }
     }
 }
