@@ -6,7 +6,6 @@ using System.Security.Cryptography.Pkcs;
 
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
-using System.Linq;
 namespace EInvoice.Core.Launching
 {
     public class TaxVATGenerator : IGeneratorINV
@@ -108,16 +107,16 @@ namespace EInvoice.Core.Launching
             throw new Exception("Not implement");
         }
 
-        // invoiceData's id is the numeric invoice id, not an XML name, which SignedXml's own lookup refuses:
-        // find the one element with that id attribute.
+
+        // SignedXml that finds the signed element by its id attribute although the value (the invoice id) is a
+        // number: the framework's own lookup takes only XML names.
         class IdSignedXml : SignedXml
         {
-            public IdSignedXml(XmlDocument doc) : base(doc) { }
+            public IdSignedXml(XmlDocument document) : base(document) { }
 
-            public override XmlElement GetIdElement(XmlDocument doc, string idValue)
+            public override XmlElement GetIdElement(XmlDocument document, string idValue)
             {
-                var found = doc.GetElementsByTagName("*").OfType<XmlElement>().Where(e => e.GetAttribute("id") == idValue || e.GetAttribute("Id") == idValue || e.GetAttribute("ID") == idValue).Take(2).ToList();
-                return found.Count == 1 ? found[0] : null;
+                return base.GetIdElement(document, idValue) ?? document.SelectSingleNode("//*[@id='" + idValue + "' or @Id='" + idValue + "' or @ID='" + idValue + "']") as XmlElement;
             }
         }
     }
