@@ -23,6 +23,8 @@ namespace EInvoice.Core.Tests
                 Config = "hibernate." + db + ".cfg.xml";
                 File.WriteAllText(Path.Combine(dir, Config), File.ReadAllText(Path.Combine(dir, "hibernate.cfg.xml")).Replace("Database=einvoice_test;", "Database=" + db + ";"));
             }
+            // before anything starts System.Web, which on Mono would hide this domain's appSettings (see WebRequest)
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(WebRequest).TypeHandle);
             Bootstrap.Register(Config);
             Bootstrap.CreateSchema(Config);
         }
