@@ -38,7 +38,7 @@ namespace EInvoice.Example
                 Component.For<IGetInvData>().ImplementedBy<GetInvData>().LifestyleTransient(),
                 Component.For<IGeneratorINV, XMLGenerator>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
                 Component.For<IDeliver, DefaultDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
-                Component.For<ICertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
+                Component.For<ICertifyProvider, TaxCertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
                 Component.For<IEmailTemplateEngine>().ImplementedBy<EmailTempGetFromDBEngine>().LifestyleTransient(),
                 // the mail service is internal to EInvoice.Core: the web app names it by type, as here
                 Component.For<IEmailService>().ImplementedBy(System.Type.GetType("EInvoice.Core.SendEmailDBService, EInvoice.Core", true)).LifestyleTransient());

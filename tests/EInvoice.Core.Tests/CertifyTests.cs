@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
 using EInvoice.Core.Launching;
 using EInvoice.Example;
 using FX.Core;
@@ -20,10 +21,9 @@ namespace EInvoice.Core.Tests
     {
         static string Sample(string name) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", name);
 
-        static IInvoice[] Publish(Company com, int count, string lastBuyerTaxCode = null)
+        static IInvoice[] Publish(Company com, int count)
         {
             var invs = Program.Read(com, new[] { Sample("invoice1.xml"), Sample("invoice2.xml") }.Take(count).ToArray());
-            if (lastBuyerTaxCode != null) invs.Last().CusTaxCode = lastBuyerTaxCode;
             Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs);
             return invs;
         }
@@ -56,14 +56,21 @@ namespace EInvoice.Core.Tests
         }
 
         [Fact]
-        public void AnInvoiceTheAuthorityRejectsStaysUncertified()
+        public void AnInvoiceTheAuthorityRejectsStaysUncertifiedWhenLaunchCertifies()
         {
             var com = Setup.CreateCompany();
-            var invs = Publish(com, 2, "01099");
+            var regSrv = IoC.Resolve<IRegisterTempService>();
+            var reg = regSrv.Query.Single(r => r.ComId == com.id && r.InvPattern == Setup.Pattern);
+            reg.IsCertify = true;
+            regSrv.Update(reg);
+            regSrv.CommitChanges();
+            var invs = Program.Read(com, new[] { Sample("invoice1.xml"), Sample("invoice2.xml") });
             var bad = invs[1];
+            bad.CusTaxCode = "01099";
 
-            Assert.Equal("Phát hành thành công 2 hóa đơn. Xác thực: chưa xác thực được hóa đơn.", IoC.Resolve<ICertifyProvider>().Certify(Setup.Pattern, invs, com));
+            Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs, out int col, out string message);
 
+            Assert.Equal("Phát hành thành công 2 hóa đơn. Xác thực: chưa xác thực được hóa đơn.", message);
             Assert.True(Reload(invs[0]).Certified);
             Assert.False(Reload(bad).Certified);
             Assert.Equal("", Reload(bad).CertifiedID);
