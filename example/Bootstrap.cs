@@ -36,7 +36,12 @@ namespace EInvoice.Example
                 Component.For<FXContext>().ImplementedBy<EInvoiceContext>().LifestyleTransient(),
                 Component.For<IRepositoryINV>().ImplementedBy<DefaultRepository>().LifestyleTransient(),
                 Component.For<IGeneratorINV>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
-                Component.For<IDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
+                Component.For<IDeliver, DefaultDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
+                // the other delivers, resolved by the type name in Config IDeliver (InvServiceFactory.GetDeliver)
+                Component.For<SimpleDeliver>().DependsOn(Dependency.OnValue("TemplateDir", "MailTemplates")).LifestyleTransient(),
+                Component.For<MergeEmailDeliver>().LifestyleTransient(),
+                Component.For<ConfirmDeliver>().LifestyleTransient(),
+                Component.For(System.Type.GetType("EInvoice.Core.Launching.PaymentDeliver, EInvoice.Core", true)).LifestyleTransient(),
                 Component.For<ICertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
                 Component.For<IEmailTemplateEngine>().ImplementedBy<EmailTempGetFromDBEngine>().LifestyleTransient(),
                 // the mail service is internal to EInvoice.Core: the web app names it by type, as here

@@ -71,6 +71,7 @@ namespace EInvoice.Core.Launching {
             var invLink = linksElement.Element("inv").Value;
             var pdfLink = linksElement.Element("pdf").Value;
 
+            var http = HttpContext.Current;
             Parallel.ForEach(invoices, inv => {
                 try {
                     StringBuilder sbContent = new StringBuilder();
@@ -81,7 +82,7 @@ namespace EInvoice.Core.Launching {
                     if (!string.IsNullOrWhiteSpace(cus.Email) && !cus.Email.Equals("NULL")) {
                         // The link token is the encrypted pattern, serial and number, URL-encoded;
                         // unlike the delivery token, it has no company id.
-                        var token = HttpContext.Current.Server.UrlEncode(Utils.Encrypt(inv.Pattern + ";" + inv.Serial + ";" + inv.No.ToString()));
+                        var token = http.Server.UrlEncode(Utils.Encrypt(inv.Pattern + ";" + inv.Serial + ";" + inv.No.ToString()));
                         var fkey = inv.Fkey;
                         var view = viewLink.Replace("@token", token).Replace("@fkey", fkey);
                         var inf = invLink.Replace("@token", token).Replace("@fkey", fkey);

@@ -1,0 +1,120 @@
+using System;
+using System.Configuration;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Web;
+using EInvoice.Core;
+using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
+using EInvoice.Core.Launching;
+using FX.Core;
+using FX.Data;
+
+namespace EInvoice.Example
+{
+    /// <summary>
+    /// The mail side of the web app: the template the delivers name ("MessagerMail"), kept where
+    /// EmailTempGetFromDBEngine reads it (a Config row of the company; SimpleDeliver reads
+    /// MailTemplates/MessagerMail.txt instead), the link settings, and the hand-over of published
+    /// invoices to the company's deliver inside a request to the site.
+    /// </summary>
+    public static class Mail
+    {
+        public const string TemplateName = "MessagerMail";
+
+        /// <summary>One message an invoice, with the fields every deliver fills in.</summary>
+        public const string Template = "[subject]$site[/subject][body]<p>$company: hóa đơn điện tử mẫu $pattern, ký hiệu $serial, số $invNumber.</p>"
+            + "<p><a href=\"$invoiceUrl\">Xem hóa đơn</a> - <a href=\"$fileUrl\">Tải hóa đơn</a> - <a href=\"$pdfUrl\">Tải PDF</a></p>[/body]";
+
+        /// <summary>MergeEmailDeliver: one message an address, $content holding every invoice.</summary>
+        public const string MergedTemplate = "[subject]$site[/subject][body]<p>$company kính gửi $NameCustomer ($CusCode):</p>$content[/body]";
+
+        /// <summary>
+        /// Writes the company's mail settings that are missing: the template, LinkEmail (the view,
+        /// download and PDF links under PublishDomain as the delivers parse it; PaymentDeliver takes
+        /// it as the portal address), LabelMail (the sender) and IDeliver when a deliver is named.
+        /// </summary>
+        public static void Configure(Company com, string deliverType = null)
+        {
+            var svc = IoC.Resolve<IConfigService>();
+            IoC.Resolve<ICompanyService>().UnbindSession(com);
+            string domain = (com.Config.ContainsKey("PublishDomain") ? com.Config["PublishDomain"] : ConfigurationManager.AppSettings["PublishDomain"]).TrimEnd('/');
+            string type = deliverType ?? (com.Config.ContainsKey("IDeliver") ? com.Config["IDeliver"] : "");
+            Action<string, string> set = (code, value) =>
+            {
+                if (com.Config.ContainsKey(code)) return;
+                svc.CreateNew(new Config { ComID = com.id, Code = code, Value = value });
+                com.Config[code] = value;
+            };
+            if (deliverType != null) set("IDeliver", deliverType);
+            set(TemplateName, type.Contains("MergeEmailDeliver") ? MergedTemplate : Template);
+            set("LinkEmail", type.Contains("PaymentDeliver") ? domain
+                : "<LinkEmail><view>" + domain + "/Email/EmailInvoiceView?token=@token</view><inv>" + domain
+                  + "/Email/InvoiceDownload?token=@token</inv><pdf>" + domain + "/Email/PdfDownload?token=@token</pdf></LinkEmail>");
+            set("LabelMail", string.IsNullOrEmpty(com.Email) ? "hoadon@mail.example" : com.Email);
+            svc.CommitChanges();
+        }
+
+        /// <summary>
+        /// The company's deliver as Launcher picks it (Config IDeliver, else the registered one).
+        /// </summary>
+        public static IDeliver DeliverOf(Company com)
+        {
+            return com.Config.ContainsKey("IDeliver") ? InvServiceFactory.GetDeliver(com.Config["IDeliver"]) : IoC.Resolve<IDeliver>();
+        }
+
+        /// <summary>What the web app does once invoices are published (Launcher has run PrepareDeliver): Deliver.</summary>
+        public static void Deliver(Company com, IInvoice[] invoices)
+        {
+            DeliverOf(com).Deliver(invoices, com);
+        }
+    }
+
+    /// <summary>
+    /// A request to the company's site as the web host makes one: HttpContext.Current (the delivers
+    /// call Server.UrlEncode) holding the EInvoiceContext of the company and user and the request's
+    /// NHibernate session; Dispose ends it as the host does, writing the session's changes.
+    /// </summary>
+    public sealed class WebRequest : IDisposable
+    {
+        private readonly string config;
+
+        /// <summary>
+        /// Mono's HttpRuntime, on starting, hands ConfigurationManager over to web.config files,
+        /// which outside a hosted application fails on every AppSettings read; the example keeps
+        /// reading its own .config file, as a web host reads its Web.config.
+        /// </summary>
+        static WebRequest()
+        {
+            RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
+            var cm = typeof(ConfigurationManager);
+            var field = cm.GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            if (field != null && Type.GetType("Mono.Runtime") != null)
+                field.SetValue(null, Activator.CreateInstance(cm.Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
+        }
+
+        public WebRequest(string sessionFactoryConfigPath, Company com, object user)
+        {
+            config = sessionFactoryConfigPath;
+            string site = com.Config.ContainsKey("PublishDomain") ? com.Config["PublishDomain"] : ConfigurationManager.AppSettings["PublishDomain"];
+            HttpContext.Current = new HttpContext(new HttpRequest("", site, ""), new HttpResponse(TextWriter.Null));
+            var ctx = (EInvoiceContext)FXContext.Current;
+            ctx.SetCurrentCompany(com);
+            ctx.CurrentUser = user;
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                NHibernateSessionManager.Instance.GetSessionFrom(config).Flush();
+            }
+            finally
+            {
+                NHibernateSessionManager.Instance.CloseSessionOn(config);
+                HttpContext.Current = null;
+            }
+        }
+    }
+}
