@@ -35,7 +35,8 @@ namespace EInvoice.Example
                 Component.For<IRBACRoleProvider>().ImplementedBy<RBACRoleProvider>().DependsOn(cfg, app).LifestyleTransient(),
                 Component.For<FXContext>().ImplementedBy<EInvoiceContext>().LifestyleTransient(),
                 Component.For<IRepositoryINV>().ImplementedBy<DefaultRepository>().LifestyleTransient(),
-                Component.For<IGeneratorINV>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
+                Component.For<IGetInvData>().ImplementedBy<GetInvData>().LifestyleTransient(),
+                Component.For<IGeneratorINV, XMLGenerator>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
                 Component.For<IDeliver, DefaultDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
                 // the other delivers, resolved by the type name in Config IDeliver (InvServiceFactory.GetDeliver)
                 Component.For<SimpleDeliver>().DependsOn(Dependency.OnValue("TemplateDir", "MailTemplates")).LifestyleTransient(),
