@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Web;
@@ -31,28 +32,29 @@ namespace EInvoice.Example
         public const string MergedTemplate = "[subject]$site[/subject][body]<p>$company kính gửi $NameCustomer ($CusCode):</p>$content[/body]";
 
         /// <summary>
-        /// Writes the company's mail settings that are missing: the template, LinkEmail (the view,
-        /// download and PDF links under PublishDomain as the delivers parse it; PaymentDeliver takes
-        /// it as the portal address), LabelMail (the sender) and IDeliver when a deliver is named.
+        /// Makes the company deliver by the deliver named (DefaultDeliver, SimpleDeliver, ...): Config
+        /// IDeliver, the template it reads (one message an address for MergeEmailDeliver), LinkEmail
+        /// as it reads it (the view, download and PDF links under PublishDomain; PaymentDeliver takes
+        /// the portal address itself) and LabelMail, the sender, when missing.
         /// </summary>
-        public static void Configure(Company com, string deliverType = null)
+        public static void Configure(Company com, string deliver)
         {
             var svc = IoC.Resolve<IConfigService>();
             IoC.Resolve<ICompanyService>().UnbindSession(com);
             string domain = (com.Config.ContainsKey("PublishDomain") ? com.Config["PublishDomain"] : ConfigurationManager.AppSettings["PublishDomain"]).TrimEnd('/');
-            string type = deliverType ?? (com.Config.ContainsKey("IDeliver") ? com.Config["IDeliver"] : "");
             Action<string, string> set = (code, value) =>
             {
-                if (com.Config.ContainsKey(code)) return;
-                svc.CreateNew(new Config { ComID = com.id, Code = code, Value = value });
+                var row = svc.Query.FirstOrDefault(c => c.ComID == com.id && c.Code == code);
+                if (row == null) svc.CreateNew(new Config { ComID = com.id, Code = code, Value = value });
+                else { row.Value = value; svc.Update(row); }
                 com.Config[code] = value;
             };
-            if (deliverType != null) set("IDeliver", deliverType);
-            set(TemplateName, type.Contains("MergeEmailDeliver") ? MergedTemplate : Template);
-            set("LinkEmail", type.Contains("PaymentDeliver") ? domain
+            set("IDeliver", "EInvoice.Core.Launching." + deliver + ", EInvoice.Core");
+            set(TemplateName, deliver == "MergeEmailDeliver" ? MergedTemplate : Template);
+            set("LinkEmail", deliver == "PaymentDeliver" ? domain
                 : "<LinkEmail><view>" + domain + "/Email/EmailInvoiceView?token=@token</view><inv>" + domain
                   + "/Email/InvoiceDownload?token=@token</inv><pdf>" + domain + "/Email/PdfDownload?token=@token</pdf></LinkEmail>");
-            set("LabelMail", string.IsNullOrEmpty(com.Email) ? "hoadon@mail.example" : com.Email);
+            if (!com.Config.ContainsKey("LabelMail")) set("LabelMail", string.IsNullOrEmpty(com.Email) ? "hoadon@mail.example" : com.Email);
             svc.CommitChanges();
         }
 
@@ -68,6 +70,42 @@ namespace EInvoice.Example
         public static void Deliver(Company com, IInvoice[] invoices)
         {
             DeliverOf(com).Deliver(invoices, com);
+        }
+
+        /// <summary>
+        /// The invoices in the files published (Launcher runs the deliver's PrepareDeliver) and
+        /// delivered in one request to the site, as the web app does.
+        /// </summary>
+        public static IInvoice[] PublishAndDeliver(string sessionFactoryConfigPath, Company com, string[] files)
+        {
+            var invoices = Program.Read(com, files);
+            using (new WebRequest(sessionFactoryConfigPath, com, FXContext.Current.CurrentUser))
+                foreach (var g in invoices.GroupBy(i => new { i.Pattern, i.Serial }))
+                {
+                    var invs = g.ToArray();
+                    int col; string msg;
+                    Launcher.Instance.Launch(g.Key.Pattern, g.Key.Serial, invs, out col, out msg);
+                    if (!string.IsNullOrEmpty(msg)) Console.WriteLine("error: " + msg);
+                    Deliver(com, invs.Where(i => i.Status == InvoiceStatus.SignedInv).ToArray());
+                }
+            return invoices;
+        }
+
+        /// <summary>The deliver command: the last company delivers by the deliver named, publishes the files and lists its queued mails.</summary>
+        public static int Run(string sessionFactoryConfigPath, Company com, string deliver, string[] files)
+        {
+            Configure(com, deliver);
+            PublishAndDeliver(sessionFactoryConfigPath, com, files);
+            foreach (var m in Queued(com))
+                Console.WriteLine("mail to " + m.Email + ": " + m.Subject + " | " + m.Body);
+            return 0;
+        }
+
+        /// <summary>The company's mails waiting to be sent.</summary>
+        public static SendMail[] Queued(Company com)
+        {
+            string group = com.id.ToString();
+            return IoC.Resolve<ISendEmailService>().Query.Where(m => m.GroupName == group && m.Status == 0).OrderBy(m => m.Email).ToArray();
         }
     }
 
@@ -108,12 +146,26 @@ namespace EInvoice.Example
         {
             try
             {
+                End();
+            }
+            finally
+            {
+                HttpContext.Current = null;
+                // the parallel loops of the delivers run on this thread too without HttpContext.Current
+                // (Mono does not carry it into them): the thread's own session ends with the request
+                End();
+            }
+        }
+
+        private void End()
+        {
+            try
+            {
                 NHibernateSessionManager.Instance.GetSessionFrom(config).Flush();
             }
             finally
             {
                 NHibernateSessionManager.Instance.CloseSessionOn(config);
-                HttpContext.Current = null;
             }
         }
     }

@@ -35,6 +35,8 @@ namespace EInvoice.Example
                         var com = Setup.CreateCompany(null, args.Length > 1 ? decimal.Parse(args[1]) : 50);
                         Console.WriteLine("company " + com.id + " " + com.TaxCode + ": patterns " + Setup.Pattern + " " + Setup.Serial + ", " + Setup.XadesPattern + " " + Setup.XadesSerial);
                         return 0;
+                    case "deliver": // deliver DELIVER FILE...: DefaultDeliver, SimpleDeliver, MergeEmailDeliver, ConfirmDeliver or PaymentDeliver
+                        return Mail.Run(Config, UseLastCompany(), args[1], args.Skip(2).ToArray());
                     case "publish":
                         return Publish(UseLastCompany(), args.Skip(1).ToArray());
                     default:
