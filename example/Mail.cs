@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Security.Principal;
 using System.Web;
+using System.Web.Hosting;
 using EInvoice.Core;
 using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
@@ -125,6 +127,8 @@ namespace EInvoice.Example
         /// </summary>
         static WebRequest()
         {
+            // the application's virtual path, which the host sets in the domain it runs the site in (Server.MapPath needs it)
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
             RuntimeHelpers.RunClassConstructor(typeof(HttpRuntime).TypeHandle);
             var cm = typeof(ConfigurationManager);
             var field = cm.GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
@@ -136,10 +140,23 @@ namespace EInvoice.Example
         {
             config = sessionFactoryConfigPath;
             string site = com.Config.ContainsKey("PublishDomain") ? com.Config["PublishDomain"] : ConfigurationManager.AppSettings["PublishDomain"];
-            HttpContext.Current = new HttpContext(new HttpRequest("", site, ""), new HttpResponse(TextWriter.Null));
+            HttpContext.Current = new HttpContext(new SiteWorkerRequest(new Uri(site).Host));
+            HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(((IdentityManagement.Domain.user)user).username), new string[0]);
             var ctx = (EInvoiceContext)FXContext.Current;
             ctx.SetCurrentCompany(com);
             ctx.CurrentUser = user;
+        }
+
+        /// <summary>The host's request: the site's name, and its virtual paths (~/...) in the application folder.</summary>
+        private class SiteWorkerRequest : SimpleWorkerRequest
+        {
+            private readonly string host;
+
+            public SiteWorkerRequest(string host) : base("/", AppDomain.CurrentDomain.BaseDirectory, "", "", TextWriter.Null) { this.host = host; }
+
+            public override string GetServerName() { return host; }
+
+            public override string MapPath(string virtualPath) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, virtualPath.TrimStart('/')); }
         }
 
         public void Dispose()

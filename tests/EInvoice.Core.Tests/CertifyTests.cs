@@ -83,11 +83,16 @@ namespace EInvoice.Core.Tests
             var inv = Publish(com, 1)[0];
             var provider = IoC.Resolve<ICertifyProvider>();
             provider.Certify(inv, com);
-            inv = Reload(inv);
-            string original = inv.CertifiedID;
-            Launcher.Instance.Cancel(new[] { inv });
+            string original = Reload(inv).CertifiedID;
+            string message;
+            using (new WebRequest(DatabaseFixture.Config, com, FXContext.Current.CurrentUser))
+            {
+                inv = Reload(inv);
+                Launcher.Instance.Cancel(new[] { inv });
+                message = provider.CertifyCancel(inv, com);
+            }
 
-            Assert.Null(WebRequest.Run(DatabaseFixture.Config, () => provider.CertifyCancel(inv, com)));
+            Assert.Null(message);
 
             var cancelled = Reload(inv);
             Assert.True(cancelled.Certified);
@@ -110,13 +115,12 @@ namespace EInvoice.Core.Tests
             provider.Certify(ori, com);
             var inv = (InvoiceBase)Program.Read(com, new[] { Sample("invoice2.xml") })[0];
             inv.Type = InvoiceType.ForAdjustAccrete;
-            WebRequest.Run(DatabaseFixture.Config, () =>
+            using (new WebRequest(DatabaseFixture.Config, com, FXContext.Current.CurrentUser))
             {
                 ori = Reload(ori);
                 if (replace) Launcher.Instance.PublishReplace(ori, null, inv);
                 else Launcher.Instance.PublishAdjust(ori, null, inv);
-                return 0;
-            });
+            }
 
             Assert.Null(replace ? provider.CertifyReplace(inv, com) : provider.CertifyAdjust(inv, com));
 
