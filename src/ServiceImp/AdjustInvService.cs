@@ -146,41 +146,118 @@ namespace EInvoice.Core.ServiceImp
                 return null;
             }
         }
-        /// <summary>
-        /// The rows of GetAdjustInv, newest first, one page of them, each with the numbers of the
-        /// original invoice (InvId) and of the one that replaces or adjusts it (AdjustInvId).
-        /// </summary>
+        // Moved from AdjustInv.Service.cs, mended to this schema: serial, number, date and customer are
+        // the original invoice's (InvId) and the one that replaces or adjusts it is AdjustInvId.
+        public IQueryable<AdjustInv> _Query(int ComId, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, decimal InvNo,
+            ProcessingStatus Status, string CusName, string CusCode, string CusTaxCode)
+        {
+            var Query = this.Query.Where(p => p.ComID == ComId && p.Status != ProcessingStatus.Null);
+            var Invs = InvServiceFactory.GetService(Pattern, ComId).GetQuery<IInvoice>();
+
+            if (!string.IsNullOrEmpty(Pattern))
+                Query = Query.Where(p => p.Pattern == Pattern);
+
+            if (!string.IsNullOrEmpty(Serial))
+                Query = Query.Where(p => Invs.Any(i => i.id == p.InvId && i.Serial == Serial));
+
+            if (FromDate != null) 
+            {
+                String tem = String.Format("{0:yyyy}", FromDate);
+                if (tem != "1753")
+                {
+                Query = Query.Where(p => Invs.Any(i => i.id == p.InvId && i.ArisingDate.Date >= FromDate.Value));
+                }
+            }
+            if (ToDate != null) 
+            {
+                Query = Query.Where(p => Invs.Any(i => i.id == p.InvId && i.ArisingDate.Date <= ToDate.Value));
+            }
+            if (InvNo != 0)
+                Query = Query.Where(p => Invs.Any(i => i.id == p.InvId && i.No == InvNo));
+
+            if (Status != ProcessingStatus.Null)
+                Query = Query.Where(p => p.Status == Status);
+
+            if (!string.IsNullOrEmpty(CusName))
+                Query = Query.Where(p => Invs.Any(i => i.id == p.InvId && i.CusName == CusName));
+
+            if (!string.IsNullOrEmpty(CusCode))
+                Query = Query.Where(p => Invs.Any(i => i.id == p.InvId && i.CusCode == CusCode));
+
+            if (!string.IsNullOrEmpty(CusTaxCode))
+                Query = Query.Where(p => Invs.Any(i => i.id == p.InvId && i.CusTaxCode == CusTaxCode));
+
+            return Query;
+        }
+
         public IList<AjustSearchModel> SearchAdjust(int ComId, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, decimal InvNo,
-            ProcessingStatus Status, string CusName, string CusCode, string CusTaxCode,
+            ProcessingStatus Status, string CusName, string CusCode, string CusTaxCode, 
             int pageIndex, int pageSize, out int totalRecords)
         {
-            IList<AdjustInv> all = GetAdjustInv(ComId, Pattern, Serial, FromDate, ToDate, InvNo, Status, CusName, CusCode, CusTaxCode) ?? new List<AdjustInv>();
-            totalRecords = all.Count;
-            IEnumerable<AdjustInv> page = all.OrderByDescending(a => a.ProcessDate);
+            IQueryable<AdjustInv> query = this._Query(ComId, Pattern, Serial, FromDate, ToDate, InvNo, Status, CusName, CusCode, CusTaxCode);
+            totalRecords = query.Count();
+            var Invs = InvServiceFactory.GetService(Pattern, ComId).GetQuery<IInvoice>();
+            var joined = query.Join(Invs, p => p.InvId, o => o.id, (p, o) => new { p, o })
+                .Join(Invs, a => a.p.AdjustInvId, n => n.id, (a, n) => new { a.p, a.o, n });
+
+            IList<AjustSearchModel> result = null;
             if (pageSize > 0)
-                page = page.Skip(pageIndex * pageSize).Take(pageSize);
-            var invService = InvServiceFactory.GetService(Pattern, ComId);
-            IList<AjustSearchModel> result = new List<AjustSearchModel>();
-            foreach (AdjustInv a in page)
             {
-                var item = new AjustSearchModel
-                {
-                    id = a.id, InvId = a.InvId, AdjustInvId = a.AdjustInvId, ComID = a.ComID, Pattern = a.Pattern,
-                    Status = a.Status, Description = a.Description, Attachefile = a.Attachefile, ProcessDate = a.ProcessDate
-                };
-                IInvoice oInv = invService.GetQuery<IInvoice>().FirstOrDefault(i => i.id == a.InvId);
-                if (oInv != null)
-                {
-                    item.OldPattern = oInv.Pattern; item.OldSerial = oInv.Serial; item.OldNo = oInv.No; item.OldNote = oInv.Note;
-                    item.OldCuscode = oInv.CusCode; item.OldCusName = oInv.CusName; item.OldCusTax = oInv.CusTaxCode;
-                }
-                IInvoice nInv = invService.GetQuery<IInvoice>().FirstOrDefault(i => i.id == a.AdjustInvId);
-                if (nInv != null)
-                {
-                    item.NewPattern = nInv.Pattern; item.NewSerial = nInv.Serial; item.NewNo = nInv.No; item.NewNote = nInv.Note;
-                }
-                result.Add(item);
+                result = joined.OrderByDescending(a => a.p.ProcessDate).Skip(pageIndex * pageSize).Take(pageSize)
+                    .Select(a => new AjustSearchModel() 
+                    { 
+                        id = a.p.id,
+                        InvId = a.p.InvId,
+                        AdjustInvId = a.p.AdjustInvId,
+                        ComID = a.p.ComID,
+                        Pattern = a.p.Pattern,
+                        Status = a.p.Status,
+                        Description = a.p.Description,
+                        Attachefile = a.p.Attachefile,
+                        ProcessDate = a.p.ProcessDate,
+                        OldPattern = a.o.Pattern,
+                        OldSerial = a.o.Serial,
+                        OldNo = a.o.No,
+                        OldNote = a.o.Note,
+                        OldCuscode = a.o.CusCode,
+                        OldCusName = a.o.CusName,
+                        OldCusTax = a.o.CusTaxCode,
+                        NewPattern = a.n.Pattern,
+                        NewSerial = a.n.Serial,
+                        NewNo = a.n.No,
+                        NewNote = a.n.Note
+                    })
+                    .ToList();
             }
+            else
+            {
+                result = joined.OrderByDescending(a => a.p.ProcessDate)
+                    .Select(a => new AjustSearchModel() 
+                    { 
+                        id = a.p.id,
+                        InvId = a.p.InvId,
+                        AdjustInvId = a.p.AdjustInvId,
+                        ComID = a.p.ComID,
+                        Pattern = a.p.Pattern,
+                        Status = a.p.Status,
+                        Description = a.p.Description,
+                        Attachefile = a.p.Attachefile,
+                        ProcessDate = a.p.ProcessDate,
+                        OldPattern = a.o.Pattern,
+                        OldSerial = a.o.Serial,
+                        OldNo = a.o.No,
+                        OldNote = a.o.Note,
+                        OldCuscode = a.o.CusCode,
+                        OldCusName = a.o.CusName,
+                        OldCusTax = a.o.CusTaxCode,
+                        NewPattern = a.n.Pattern,
+                        NewSerial = a.n.Serial,
+                        NewNo = a.n.No,
+                        NewNote = a.n.Note
+                    })
+                    .ToList();
+            }
+
             return result;
         }
 
