@@ -17,37 +17,37 @@ namespace EInvoice.Example
     /// </summary>
     public static class Amend
     {
-        public static IInvoice Cancel(Company com, string pattern, string serial, decimal no)
+        public static IInvoice Cancel(string sessionFactoryConfigPath, Company com, string pattern, string serial, decimal no)
         {
-            return InRequest(com, () =>
+            return InRequest(sessionFactoryConfigPath, com, () =>
             {
                 var inv = Find(com, pattern, serial, no);
                 var old = inv.Status;
                 Launcher.Instance.Cancel(new[] { inv });
                 Console.WriteLine(string.Format("cancel {0} {1} {2:0000000}: {3} -> {4}", inv.Pattern, inv.Serial, inv.No, old, inv.Status));
-                Certify(p => p.CertifyCancel(inv, com));
+                Certify(inv, p => p.CertifyCancel(inv, com));
                 return inv;
             });
         }
 
-        public static IInvoice Replace(Company com, string pattern, string serial, decimal no, string file)
+        public static IInvoice Replace(string sessionFactoryConfigPath, Company com, string pattern, string serial, decimal no, string file)
         {
-            return InRequest(com, () =>
+            return InRequest(sessionFactoryConfigPath, com, () =>
             {
                 var ori = Find(com, pattern, serial, no);
                 var old = ori.Status;
                 var inv = (InvoiceBase)Program.Read(com, new[] { file })[0];
                 Launcher.Instance.PublishReplace(ori, inv.Products.Cast<ProductInv>().ToList(), inv, Path.GetFileName(file));
                 Print("replace", ori, old, inv);
-                Certify(p => p.CertifyReplace(inv, com));
+                Certify(inv, p => p.CertifyReplace(inv, com));
                 return inv;
             });
         }
 
         /// <summary>The kind of adjustment is chosen on the page; here it follows the totals.</summary>
-        public static IInvoice Adjust(Company com, string pattern, string serial, decimal no, string file)
+        public static IInvoice Adjust(string sessionFactoryConfigPath, Company com, string pattern, string serial, decimal no, string file)
         {
-            return InRequest(com, () =>
+            return InRequest(sessionFactoryConfigPath, com, () =>
             {
                 var ori = Find(com, pattern, serial, no);
                 var old = ori.Status;
@@ -55,7 +55,7 @@ namespace EInvoice.Example
                 inv.Type = inv.Total > ori.Total ? InvoiceType.ForAdjustAccrete : inv.Total < ori.Total ? InvoiceType.ForAdjustReduce : InvoiceType.ForAdjustInfo;
                 Launcher.Instance.PublishAdjust(ori, inv.Products.Cast<ProductInv>().ToList(), inv, Path.GetFileName(file));
                 Print("adjust", ori, old, inv);
-                Certify(p => p.CertifyAdjust(inv, com));
+                Certify(inv, p => p.CertifyAdjust(inv, com));
                 return inv;
             });
         }
@@ -74,12 +74,14 @@ namespace EInvoice.Example
         }
 
         /// <summary>The job is done and stored by now: a failed certification is reported, as the page would.</summary>
-        static void Certify(Func<ICertifyProvider, string> call)
+        static void Certify(IInvoice inv, Func<ICertifyProvider, string> call)
         {
             try
             {
+                var before = inv.CertifiedID;
                 var message = call(IoC.Resolve<ICertifyProvider>());
                 if (!string.IsNullOrEmpty(message)) Console.WriteLine("certify: " + message);
+                else if (inv.Certified && inv.CertifiedID != before) Console.WriteLine(string.Format("certified {0} {1:0000000}: {2}", inv.Serial, inv.No, inv.CertifiedID));
             }
             catch (Exception ex)
             {
@@ -88,33 +90,16 @@ namespace EInvoice.Example
         }
 
         /// <summary>
-        /// Runs the job as one web request: an HttpContext whose user is the current one, with the
-        /// current company and user as its FX context (and its own NHibernate session).
+        /// Runs the job in one request to the site (WebRequest) signed in as the current user, whose
+        /// name the page's HttpContext carries.
         /// </summary>
-        public static T InRequest<T>(Company com, Func<T> job)
+        public static T InRequest<T>(string sessionFactoryConfigPath, Company com, Func<T> job)
         {
             var user = (IdentityManagement.Domain.user)FXContext.Current.CurrentUser;
-            // what ASP.NET hosting gives the app domain: without it System.Web cannot read the configuration
-            var d = AppDomain.CurrentDomain;
-            if (d.GetData(".appVPath") == null)
+            using (new WebRequest(sessionFactoryConfigPath, com, user))
             {
-                d.SetData(".appVPath", "/");
-                d.SetData(".appPath", d.BaseDirectory);
-                d.SetData(".appId", "EInvoice.Example");
-                d.SetData(".hostingVirtualPath", "/");
-                d.SetData(".hostingInstallDir", Path.GetDirectoryName(typeof(object).Assembly.Location));
-            }
-            var ctx = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
-            ctx.User = new GenericPrincipal(new GenericIdentity(user.username), new string[0]);
-            HttpContext.Current = ctx;
-            try
-            {
-                Setup.Use(com, user);
+                HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(user.username), new string[0]);
                 return job();
-            }
-            finally
-            {
-                HttpContext.Current = null;
             }
         }
     }

@@ -40,11 +40,11 @@ namespace EInvoice.Example
                     case "publish":
                         return Publish(UseLastCompany(), args.Skip(1).ToArray());
                     case "cancel":
-                        Amend.Cancel(UseLastCompany(), args[1], args[2], decimal.Parse(args[3])); return 0;
+                        Amend.Cancel(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3])); return 0;
                     case "replace":
-                        Amend.Replace(UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
+                        Amend.Replace(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
                     case "adjust":
-                        Amend.Adjust(UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
+                        Amend.Adjust(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
                     default:
                         Console.WriteLine("unknown command " + args[0]);
                         return 2;

@@ -14,14 +14,11 @@ namespace EInvoice.Core.Tests
     [Collection("db")]
     public class AmendTests
     {
-        const string P = Setup.XadesPattern, S = Setup.XadesSerial;
+        const string P = Setup.Pattern, S = Setup.Serial;
 
-        /// <summary>The example's sample invoice file, moved to pattern P and serial S.</summary>
         static string Sample(string name = "invoice1.xml")
         {
-            var f = Path.GetTempFileName();
-            File.WriteAllText(f, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", name)).Replace(Setup.Pattern, P).Replace(Setup.Serial, S));
-            return f;
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", name);
         }
 
         static IInvoice[] Publish(Company com, int count)
@@ -36,7 +33,7 @@ namespace EInvoice.Core.Tests
         /// <summary>The invoice as stored, read in a request of its own (a fresh session).</summary>
         static IInvoice Stored(Company com, decimal no)
         {
-            return Amend.InRequest(com, () => InvServiceFactory.GetService(P, com.id).GetByNo(com.id, P, S, no));
+            return Amend.InRequest(DatabaseFixture.Config, com, () => InvServiceFactory.GetService(P, com.id).GetByNo(com.id, P, S, no));
         }
 
         [Fact]
@@ -44,7 +41,7 @@ namespace EInvoice.Core.Tests
         {
             var com = Setup.CreateCompany();
             var inv = Publish(com, 1)[0];
-            Amend.Cancel(com, P, S, inv.No);
+            Amend.Cancel(DatabaseFixture.Config, com, P, S, inv.No);
             Assert.Equal(InvoiceStatus.CanceledInv, Stored(com, inv.No).Status);
         }
 
@@ -53,7 +50,7 @@ namespace EInvoice.Core.Tests
         {
             var com = Setup.CreateCompany();
             var ori = Publish(com, 1)[0];
-            var inv = Amend.Replace(com, P, S, ori.No, Sample());
+            var inv = Amend.Replace(DatabaseFixture.Config, com, P, S, ori.No, Sample());
 
             var old = Stored(com, ori.No);
             Assert.Equal(InvoiceStatus.ReplacedInv, old.Status);
@@ -72,7 +69,7 @@ namespace EInvoice.Core.Tests
         {
             var com = Setup.CreateCompany();
             var ori = Publish(com, 1)[0];
-            var inv = Amend.Adjust(com, P, S, ori.No, Sample("adjust.xml"));
+            var inv = Amend.Adjust(DatabaseFixture.Config, com, P, S, ori.No, Sample("adjust.xml"));
 
             Assert.Equal(InvoiceStatus.AdjustedInv, Stored(com, ori.No).Status);
             var nw = Stored(com, inv.No);
@@ -88,7 +85,7 @@ namespace EInvoice.Core.Tests
         {
             var com = Setup.CreateCompany();
             var ori = Publish(com, 1)[0];
-            var ex = Assert.Throws<NoPublishInvException>(() => Amend.Replace(com, P, S, ori.No, Sample("other-serial.xml")));
+            var ex = Assert.Throws<NoPublishInvException>(() => Amend.Replace(DatabaseFixture.Config, com, P, S, ori.No, Sample("other-serial.xml")));
             Assert.Equal("No publishInvoice for Notransaction.", ex.Message);
             Assert.Equal(InvoiceStatus.SignedInv, Stored(com, ori.No).Status);
         }
@@ -98,8 +95,8 @@ namespace EInvoice.Core.Tests
         {
             var com = Setup.CreateCompany();
             var invs = Publish(com, 2);
-            var rep = Amend.Replace(com, P, S, invs[0].No, Sample());
-            var adj = Amend.Adjust(com, P, S, invs[1].No, Sample("adjust.xml"));
+            var rep = Amend.Replace(DatabaseFixture.Config, com, P, S, invs[0].No, Sample());
+            var adj = Amend.Adjust(DatabaseFixture.Config, com, P, S, invs[1].No, Sample("adjust.xml"));
             var srv = IoC.Resolve<IAdjustInvService>();
             int total;
 
