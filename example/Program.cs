@@ -21,7 +21,7 @@ namespace EInvoice.Example
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: EInvoice.Example.exe setup [LAST_NO] | publish FILE...");
+                Console.WriteLine("usage: EInvoice.Example.exe setup [LAST_NO] | publish FILE... | remote FILE... | relaunch PATTERN FKEY FILE | create FILE");
                 return 2;
             }
             Bootstrap.Register(Config);
@@ -33,10 +33,19 @@ namespace EInvoice.Example
                         Bootstrap.CreateSchema(Config);
                         Console.WriteLine("schema created");
                         var com = Setup.CreateCompany(null, args.Length > 1 ? decimal.Parse(args[1]) : 50);
-                        Console.WriteLine("company " + com.id + " " + com.TaxCode + ": patterns " + Setup.Pattern + " " + Setup.Serial + ", " + Setup.XadesPattern + " " + Setup.XadesSerial);
+                        Console.WriteLine("company " + com.id + " " + com.TaxCode + ": patterns " + Setup.Pattern + " " + Setup.Serial + ", " + Setup.XadesPattern + " " + Setup.XadesSerial + ", " + Setup.DsigPattern + " " + Setup.DsigSerial);
                         return 0;
                     case "publish":
                         return Publish(UseLastCompany(), args.Skip(1).ToArray());
+                    case "remote":
+                        var com1 = UseLastCompany();
+                        return RemoteSign(com1, Read(com1, args.Skip(1).ToArray()));
+                    case "relaunch":
+                        var com2 = UseLastCompany();
+                        return ReLaunch(com2, args[1], args[2], Read(com2, new[] { args[3] })[0]);
+                    case "create":
+                        var com3 = UseLastCompany();
+                        return CreateAndLaunch(com3, Read(com3, new[] { args[1] })[0]);
                     default:
                         Console.WriteLine("unknown command " + args[0]);
                         return 2;
@@ -44,7 +53,7 @@ namespace EInvoice.Example
             }
             catch (Exception ex)
             {
-                Console.WriteLine("error: " + ex.Message);
+                Console.WriteLine("error: " + ex.Message); if (Environment.GetEnvironmentVariable("EXAMPLE_TRACE") != null) Console.WriteLine(ex);
                 return 1;
             }
         }
@@ -59,13 +68,15 @@ namespace EInvoice.Example
         /// <summary>Invoices read from XML files, each as the type its pattern's template names.</summary>
         public static IInvoice[] Read(Company com, string[] files)
         {
-            return files.Select(f =>
-            {
-                var xml = File.ReadAllText(f);
-                var inv = InvServiceFactory.NewInstance(XElement.Parse(xml).Element("Pattern").Value, com.id);
-                inv.DeserializeFromXML(xml);
-                return inv;
-            }).ToArray();
+            return files.Select(f => Parse(com, File.ReadAllText(f))).ToArray();
+        }
+
+        /// <summary>One invoice from its XML, as the type its pattern's template names.</summary>
+        public static IInvoice Parse(Company com, string xml)
+        {
+            var inv = InvServiceFactory.NewInstance(XElement.Parse(xml).Element("Pattern").Value, com.id);
+            inv.DeserializeFromXML(xml);
+            return inv;
         }
 
         /// <summary>Publishes the invoices of each pattern and serial with Launcher, then asks the tax authority to certify them.</summary>
@@ -79,14 +90,68 @@ namespace EInvoice.Example
                 Launcher.Instance.Launch(g.Key.Pattern, g.Key.Serial, invs, out col, out msg);
                 var signed = invs.Where(i => i.Status == InvoiceStatus.SignedInv).ToArray();
                 if (!string.IsNullOrEmpty(msg)) { Console.WriteLine("error: " + msg); rc = 1; }
-                if (signed.Length > 0)
-                {
-                    var certified = IoC.Resolve<ICertifyProvider>().Certify(g.Key.Pattern, signed, com);
-                    if (!string.IsNullOrEmpty(certified)) Console.WriteLine("certify: " + certified);
-                }
+                Certify(com, g.Key.Pattern, signed);
                 Print(signed);
             }
             return rc;
+        }
+
+        /// <summary>As the web app does after publishing: the tax authority certifies the invoices of a pattern registered for it.</summary>
+        static void Certify(Company com, string pattern, IInvoice[] signed)
+        {
+            if (signed.Length == 0 || string.IsNullOrEmpty(InvServiceFactory.GetRegister(pattern, com.id).ICertifyProvider)) return;
+            var certified = IoC.Resolve<ICertifyProvider>().Certify(pattern, signed, com);
+            if (!string.IsNullOrEmpty(certified)) Console.WriteLine("certify: " + certified);
+        }
+
+        /// <summary>
+        /// Remote sign: the invoices are stored, Launcher gives the digest of each one's signature, the remote
+        /// signer (here the key store's key) signs it, and Launcher puts the signature in and publishes.
+        /// </summary>
+        public static int RemoteSign(Company com, IInvoice[] invoices)
+        {
+            foreach (var g in invoices.GroupBy(i => new { i.Pattern, i.Serial }))
+            {
+                var invs = g.ToArray();
+                var srv = InvServiceFactory.GetService(g.Key.Pattern, com.id);
+                foreach (var i in invs) srv.CreateNew(i);
+                srv.CommitChanges();
+                var digests = Launcher.Instance.GetDigestForRemote(g.Key.Pattern, g.Key.Serial, invs);
+                var ks = KeyStoresManagement.GetKeyStore(com.id);
+                var key = (System.Security.Cryptography.RSA)ks.OpenSession().PrivateKey;
+                var signs = invs.ToDictionary(i => i, i => key.SignHash(Convert.FromBase64String(digests[i.id.ToString()]),
+                    System.Security.Cryptography.HashAlgorithmName.SHA1, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
+                ks.CloseSession();
+                Launcher.Instance.RemoteLaunch(g.Key.Pattern, g.Key.Serial, signs);
+                Certify(com, g.Key.Pattern, invs);
+                Print(invs);
+            }
+            return 0;
+        }
+
+        /// <summary>Publishes a stored, not yet published invoice (its key and number kept) with the data of FILE.</summary>
+        public static int ReLaunch(Company com, string pattern, string fkey, IInvoice inv)
+        {
+            var old = InvServiceFactory.GetService(pattern, com.id).GetByFkey(com.id, fkey);
+            if (old == null) { Console.WriteLine("error: no invoice with key " + fkey); return 1; }
+            inv.Fkey = old.Fkey;
+            inv.Serial = old.Serial;
+            int col; string msg;
+            Launcher.Instance.ReLaunch(old.Pattern, old.Serial, new[] { old }, new[] { inv }, out col, out msg);
+            if (!string.IsNullOrEmpty(msg)) { Console.WriteLine("error: " + msg); return 1; }
+            Certify(com, inv.Pattern, new[] { inv });
+            Print(new[] { inv });
+            return 0;
+        }
+
+        /// <summary>Creates and publishes one invoice.</summary>
+        public static int CreateAndLaunch(Company com, IInvoice inv)
+        {
+            Launcher.Instance.CreateAndLaunch(inv);
+            if (inv.Status != InvoiceStatus.SignedInv) { Console.WriteLine("error: not published"); return 1; }
+            Certify(com, inv.Pattern, new[] { inv });
+            Print(new[] { inv });
+            return 0;
         }
 
         /// <summary>Pattern, serial, number and the check of the stored signature of each invoice.</summary>

@@ -36,6 +36,9 @@ namespace EInvoice.Example
         /// <summary>InvoiceVAT signed with XAdES by XMLGenerator (the generator of the remote sign job).</summary>
         public const string XadesPattern = "01GTKT0/002";
         public const string XadesSerial = "AB/24E";
+        /// <summary>InvoiceVAT signed with plain XML-DSig by DsigGenerator, whose digest a remote signer can sign (remote sign job).</summary>
+        public const string DsigPattern = "01GTKT0/003";
+        public const string DsigSerial = "AC/24E";
         public const string CustomerCode = "KH001";
         public const string CertPassword = "example";
         public const string Core = ", EInvoice.Core";
@@ -82,8 +85,9 @@ namespace EInvoice.Example
             var publish = new Publish { ComID = com.id, Status = PublishStatus.InUse };
             pubSrv.CreateNew(publish);
             pubSrv.CommitChanges();
-            Register(com, publish, Pattern, Serial, "VATInvoice", "EInvoice.Core.ServiceImp.VATInvoiceService", "EInvoice.Core.Launching.TaxVATGenerator", "EInvoice.Core.Domain.VATInvoice", toNo);
-            Register(com, publish, XadesPattern, XadesSerial, "InvoiceVAT", "EInvoice.Core.ServiceImp.InvoiceVATService", "EInvoice.Core.Launching.XMLGenerator", "EInvoice.Core.Domain.InvoiceVAT", toNo);
+            Register(com, publish, Pattern, Serial, "VATInvoice", "EInvoice.Core.ServiceImp.VATInvoiceService", "EInvoice.Core.Launching.TaxVATGenerator", "EInvoice.Core.Domain.VATInvoice", toNo, true);
+            Register(com, publish, XadesPattern, XadesSerial, "InvoiceVAT", "EInvoice.Core.ServiceImp.InvoiceVATService", "EInvoice.Core.Launching.XMLGenerator", "EInvoice.Core.Domain.InvoiceVAT", toNo, false);
+            Register(com, publish, DsigPattern, DsigSerial, "InvoiceVATDsig", "EInvoice.Core.ServiceImp.InvoiceVATService", "EInvoice.Core.Launching.DsigGenerator", "EInvoice.Core.Domain.InvoiceVAT", toNo, false);
 
             var cusSrv = IoC.Resolve<ICustomerService>();
             cusSrv.CreateNew(new Customer { ComID = com.id, Code = CustomerCode, Name = "Khách hàng Ví Dụ", TaxCode = "0109999999", Email = "buyer@customer.example", AccountName = CustomerCode });
@@ -120,8 +124,8 @@ namespace EInvoice.Example
             return com;
         }
 
-        /// <summary>The template (shared by name), the company's registration of the pattern and its number range.</summary>
-        private static void Register(Company com, Publish publish, string pattern, string serial, string tempName, string service, string generator, string invoiceType, decimal toNo)
+        /// <summary>The template (shared by name), the company's registration of the pattern (certified by the tax authority when in its format) and its number range.</summary>
+        private static void Register(Company com, Publish publish, string pattern, string serial, string tempName, string service, string generator, string invoiceType, decimal toNo, bool taxFormat)
         {
             var tSrv = IoC.Resolve<IInvTemplateService>();
             var temp = tSrv.Query.FirstOrDefault(t => t.TemplateName == tempName);
@@ -140,7 +144,7 @@ namespace EInvoice.Example
             var reg = new RegisterTemp
             {
                 ComId = com.id, InvCateID = 1, InvPattern = pattern, Name = tempName, NameInvoice = "HÓA ĐƠN GIÁ TRỊ GIA TĂNG",
-                InvoiceTemp = temp, ICertifyProvider = "EInvoice.Core.Launching.TaxCertifyProvider" + Core
+                InvoiceTemp = temp, ICertifyProvider = taxFormat ? "EInvoice.Core.Launching.TaxCertifyProvider" + Core : null
             };
             rSrv.CreateNew(reg);
             rSrv.CommitChanges();

@@ -507,7 +507,7 @@ namespace EInvoice.Core.Launching
                         inv.No = Notran.GetNextNo();
                         String data = inv.GetXMLData();
                         byte[] Data;
-                        var digest = IoC.Resolve<IGeneratorINV>().GetDigestForRemote(Encoding.UTF8.GetBytes(data), out Data, cert);
+                        var digest = InvServiceFactory.GetGenerator(pattern, _currentCompany.id).GetDigestForRemote(Encoding.UTF8.GetBytes(data), out Data, cert);
                         string key = inv.Pattern + ";" + inv.Serial + ";" + inv.No;
                         HttpRuntime.Cache.Insert(key + "_" + _currentCompany.id, Data, null, DateTime.Now.AddMinutes(5), System.Web.Caching.Cache.NoSlidingExpiration);
                         re.Add(Convert.ToString(inv.id), Convert.ToBase64String(digest));
