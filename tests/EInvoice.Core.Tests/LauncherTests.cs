@@ -1,0 +1,109 @@
+using System.IO;
+using System.Linq;
+using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
+using EInvoice.Core.Launching;
+using EInvoice.Example;
+using FX.Core;
+using Xunit;
+
+namespace EInvoice.Core.Tests
+{
+    /// <summary>The Launcher jobs on a company made by the example's setup, with its sample invoices.</summary>
+    [Collection("db")]
+    public class LauncherTests
+    {
+        static string Sample(int n, string pattern = Setup.Pattern, string serial = Setup.Serial)
+        {
+            var xml = File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "samples", "invoice" + n + ".xml"));
+            return xml.Replace(Setup.Pattern, pattern).Replace(Setup.Serial, serial);
+        }
+
+        static IInvoice[] Invoices(Company com, string pattern, string serial, int count)
+        {
+            return Enumerable.Range(1, count).Select(n => Program.Parse(com, Sample(2 - n % 2, pattern, serial))).ToArray();
+        }
+
+        static int Verify(IInvoice inv)
+        {
+            return InvServiceFactory.GetGenerator(inv.Pattern, inv.ComID).VerifyInvoice(IoC.Resolve<IRepositoryINV>().GetData(inv));
+        }
+
+        static PublishInvoice Range(Company com, string pattern)
+        {
+            return IoC.Resolve<IPublishInvoiceService>().GetbyPattern(com.id, pattern, 1, 2, 3).Single();
+        }
+
+        [Fact]
+        public void Launch_GivesConsecutiveNumbers_SignsAndStores()
+        {
+            var com = Setup.CreateCompany();
+            var invs = Invoices(com, Setup.Pattern, Setup.Serial, 2);
+            int col; string msg;
+            Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs, out col, out msg);
+            Assert.Equal("", msg);
+            Assert.Equal(new decimal[] { 1, 2 }, invs.Select(i => i.No).ToArray());
+            Assert.All(invs, i => Assert.Equal(InvoiceStatus.SignedInv, i.Status));
+            Assert.All(invs, i => Assert.Equal(1, Verify(i)));
+            Assert.Equal(2, Range(com, Setup.Pattern).CurrentNo);
+            Assert.NotNull(InvServiceFactory.GetService(Setup.Pattern, com.id).GetByNo(com.id, Setup.Pattern, Setup.Serial, 2));
+        }
+
+        [Fact]
+        public void Launch_PastTheEndOfTheRange_IsRefusedWithExceedNo_AndTheRangeStaysWhole()
+        {
+            var com = Setup.CreateCompany(toNo: 1);
+            var invs = Invoices(com, Setup.Pattern, Setup.Serial, 2);
+            int col; string msg;
+            Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs, out col, out msg);
+            Assert.Equal(new ExceedNoException("can't get next invoice No because not enough No in Publish Invoice").Message, msg);
+            Assert.Equal(1, col);
+            Assert.Equal(InvoiceStatus.SignedInv, invs[0].Status);
+            Assert.Equal(InvoiceStatus.NewInv, invs[1].Status);
+            var range = Range(com, Setup.Pattern);
+            Assert.Equal(1, range.CurrentNo);
+            Assert.Equal(3, range.Status);
+        }
+
+        [Fact]
+        public void RemoteSign_SignsTheDigestsOutside_ThenPublishesWithTheSameNumbers()
+        {
+            var com = Setup.CreateCompany();
+            var invs = Invoices(com, Setup.DsigPattern, Setup.DsigSerial, 2);
+            Program.RemoteSign(com, invs);
+            Assert.Equal(new decimal[] { 1, 2 }, invs.Select(i => i.No).ToArray());
+            Assert.All(invs, i => Assert.Equal(InvoiceStatus.SignedInv, i.Status));
+            Assert.All(invs, i => Assert.Equal(1, Verify(i)));
+            Assert.Equal(2, Range(com, Setup.DsigPattern).CurrentNo);
+        }
+
+        [Fact]
+        public void ReLaunch_ReplacesAStoredInvoice_KeepingItsKeyAndNumber()
+        {
+            var com = Setup.CreateCompany();
+            var srv = InvServiceFactory.GetService(Setup.XadesPattern, com.id);
+            var old = Invoices(com, Setup.XadesPattern, Setup.XadesSerial, 1)[0];
+            old.No = 7;
+            old.Fkey = "FK-" + com.id;
+            srv.CreateNew(old);
+            srv.CommitChanges();
+            var inv = Program.Parse(com, Sample(2, Setup.XadesPattern, Setup.XadesSerial));
+            Assert.Equal(0, Program.ReLaunch(com, Setup.XadesPattern, old.Fkey, inv));
+            var stored = srv.GetByFkey(com.id, old.Fkey);
+            Assert.Equal(InvoiceStatus.SignedInv, stored.Status);
+            Assert.Equal(7, stored.No);
+            Assert.Equal(inv.id, stored.id);
+            Assert.Equal(1, Verify(stored));
+        }
+
+        [Fact]
+        public void CreateAndLaunch_PublishesOneInvoice()
+        {
+            var com = Setup.CreateCompany();
+            var inv = Program.Parse(com, Sample(1, Setup.XadesPattern, Setup.XadesSerial));
+            Assert.Equal(0, Program.CreateAndLaunch(com, inv));
+            Assert.Equal(1, inv.No);
+            Assert.Equal(1, Verify(inv));
+        }
+    }
+}
