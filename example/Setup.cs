@@ -157,13 +157,19 @@ namespace EInvoice.Example
             piSrv.CommitChanges();
         }
 
+        // one RSA key per process (making one is slow); each company gets its own certificate for it
+        private static AsymmetricCipherKeyPair keys;
+
         /// <summary>An RSA key and a self-signed certificate, written as a PKCS#12 file (3DES, readable by Mono) and stored as KeyStores and Certificate rows.</summary>
         private static void CreateKeyStore(Company com, DateTime notAfter)
         {
             var random = new SecureRandom();
-            var kpg = new RsaKeyPairGenerator();
-            kpg.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair keys = kpg.GenerateKeyPair();
+            if (keys == null)
+            {
+                var kpg = new RsaKeyPairGenerator();
+                kpg.Init(new KeyGenerationParameters(random, 2048));
+                keys = kpg.GenerateKeyPair();
+            }
             var name = new X509Name("CN=" + com.Name + ", O=" + com.TaxCode + ", C=VN");
             var gen = new BcX509.X509V3CertificateGenerator();
             gen.SetSerialNumber(BigInteger.ProbablePrime(120, random));
