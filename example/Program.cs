@@ -100,8 +100,12 @@ namespace EInvoice.Example
         static void Certify(Company com, string pattern, IInvoice[] signed)
         {
             if (signed.Length == 0 || string.IsNullOrEmpty(InvServiceFactory.GetRegister(pattern, com.id).ICertifyProvider)) return;
-            var certified = IoC.Resolve<ICertifyProvider>().Certify(pattern, signed, com);
-            if (!string.IsNullOrEmpty(certified)) Console.WriteLine("certify: " + certified);
+            try
+            {
+                var certified = IoC.Resolve<ICertifyProvider>().Certify(pattern, signed, com);
+                if (!string.IsNullOrEmpty(certified)) Console.WriteLine("certify: " + certified);
+            }
+            catch (Exception ex) { Console.WriteLine("certify: error: " + ex.Message); }
         }
 
         /// <summary>
