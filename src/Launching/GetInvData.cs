@@ -18,8 +18,11 @@ namespace EInvoice.Core.Launching
         {
             XmlDocument doc = new XmlDocument();
             doc.PreserveWhitespace = true;
-            if (data.StartsWith("File:"))
-                doc.Load(data.Substring(5).Replace('\\', Path.DirectorySeparatorChar));
+            string path = data.StartsWith("File:") ? data.Substring(5) : null;
+            if (path != null && !File.Exists(path))
+                path = path.Replace('\\', Path.DirectorySeparatorChar);
+            if (path != null)
+                using (var file = File.OpenRead(path)) doc.Load(file);
             else
                 doc.LoadXml(data);
             ICertificateService certSrv = IoC.Resolve<ICertificateService>();

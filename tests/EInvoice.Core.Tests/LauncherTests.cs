@@ -105,5 +105,39 @@ namespace EInvoice.Core.Tests
             Assert.Equal(1, inv.No);
             Assert.Equal(1, Verify(inv));
         }
+            [Fact]
+        public void Launch_MovesOnToTheNextRangeOfTheSerial()
+        {
+            var com = Setup.CreateCompany(toNo: 1);
+            var first = Range(com, Setup.Pattern);
+            var psrv = IoC.Resolve<IPublishInvoiceService>();
+            psrv.CreateNew(new PublishInvoice { PublishID = first.PublishID, RegisterID = first.RegisterID, FromNo = 2, ToNo = 5, CurrentNo = 1, InvSerial = Setup.Serial, Status = 1, StartDate = first.StartDate });
+            psrv.CommitChanges();
+            var invs = Invoices(com, Setup.Pattern, Setup.Serial, 3);
+            Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs);
+            Assert.Equal(new decimal[] { 1, 2, 3 }, invs.Select(i => i.No).ToArray());
+        }
+
+        [Fact]
+        public void Launch_WithAnExpiredCertificate_IsRefused()
+        {
+            var com = Setup.CreateCompany(notAfter: System.DateTime.Today.AddDays(-1));
+            var invs = Invoices(com, Setup.Pattern, Setup.Serial, 1);
+            Assert.Throws<ExpiredDateException>(() => Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs));
+            InvServiceFactory.GetService(Setup.Pattern, com.id).RolbackTran(); // Launch leaves its transaction open when it refuses
+            Assert.Equal(0, Range(com, Setup.Pattern).CurrentNo);
+        }
+
+        [Fact]
+        public void StoredInFile_TheInvoiceIsReadBackWithItsCertificate()
+        {
+            var com = Setup.CreateCompany();
+            var inv = Program.Parse(com, Sample(1, Setup.XadesPattern, Setup.XadesSerial));
+            Launcher.Instance.CreateAndLaunch(inv);
+            var signed = IoC.Resolve<IRepositoryINV>().GetData(inv);
+            inv.Data = new StoreRepository().Store(signed, inv);
+            Assert.StartsWith("File:", inv.Data);
+            Assert.Equal(signed, IoC.Resolve<IGetInvData>().GetData(inv.Data));
+        }
     }
 }
