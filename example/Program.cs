@@ -55,7 +55,7 @@ namespace EInvoice.Example
             }
             catch (Exception ex)
             {
-                Console.WriteLine("error: " + ex.Message); if (Environment.GetEnvironmentVariable("EXAMPLE_TRACE") != null) Console.WriteLine(ex);
+                Console.WriteLine("error: " + ex.Message);
                 return 1;
             }
         }
