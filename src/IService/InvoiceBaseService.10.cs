@@ -330,7 +330,7 @@ namespace EInvoice.Core.IService
         /// </summary>
         public virtual bool UpdatePayment(int[] ids, Payment _status)
         {
-            string SQLQuery = "Update VatInvoice set PAYMENTSTATUS=" + (int)_status + "  where id in (" + string.Join(",", ids) + ")";
+            string SQLQuery = "Update " + typeof(I).Name + " set PAYMENTSTATUS=" + (int)_status + "  where id in (" + string.Join(",", ids) + ")";
             ExcuteNonQuery(SQLQuery);
             return true;
         }
@@ -339,7 +339,7 @@ namespace EInvoice.Core.IService
         /// </summary>
         internal virtual bool UpdateStatus(int[] ids, InvoiceStatus _status)
         {
-            string SQLQuery = "Update VATInvoice set STATUS=" + (int)_status + "  where id in (" + string.Join(",", ids) + ")";
+            string SQLQuery = "Update " + typeof(I).Name + " set STATUS=" + (int)_status + "  where id in (" + string.Join(",", ids) + ")";
             ExcuteNonQuery(SQLQuery);
             return true;
         }
@@ -348,7 +348,7 @@ namespace EInvoice.Core.IService
         /// </summary>
         public virtual bool UpdatePayment(int[] ids, Payment _status, string note)
         {
-            string SQLQuery = "Update VATInvoice set PAYMENTSTATUS=" + (int)_status + " , Note = Note || :note where id in (" + string.Join(",", ids) + ")";
+            string SQLQuery = "Update " + typeof(I).Name + " set PAYMENTSTATUS=" + (int)_status + " , Note = Note || :note where id in (" + string.Join(",", ids) + ")";
             base.ExcuteNonQuery(SQLQuery, true, new SQLParam[] { new SQLParam("note", note) });
             return true;
         }

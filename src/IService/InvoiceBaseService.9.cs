@@ -202,11 +202,11 @@ namespace EInvoice.Core.IService
                         for (Int32 j = 0; j < MaxSecsion; j++)
                             lstKey += ",'" + fkeys[i + j] + "'";
                         lstKey = lstKey.TrimStart(',');
-                        String sql = "Update InvoiceVAT set PAYMENTSTATUS=:_paymentstatus, Note= Note || :_note  where fkey in (:_fkeys)";
+                        String sql = "Update " + typeof(I).Name + " set PAYMENTSTATUS=:_paymentstatus, Note= Note || :_note  where fkey in (:_fkeys)";
                         ExcuteNonQuery(sql, true,
                             new SQLParam("_paymentstatus", (Int32)Payment.Paid),
                             new SQLParam("_note", noteappends),
-                            new SQLParam("_fkeys", lstKey));
+                            new SQLParam("_fkeys", fkeys.Skip(i).Take(MaxSecsion).ToArray()));
 
                         i += MaxSecsion;
                     }

@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Web;
+using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
+using FX.Core;
+using Xunit;
+
+namespace EInvoice.Core.Tests
+{
+    /// <summary>
+    /// The four invoice services, reached through InvServiceFactory.GetService(pattern, comId) as the
+    /// web app does, on a company whose template and pattern are registered through the services.
+    /// </summary>
+    [Collection("db")]
+    public class InvoiceServiceTests
+    {
+        private static int seq;
+
+        /// <summary>A new company with the pattern registered on a template that names the service and invoice types.</summary>
+        internal static Company NewCompany(string serviceType, string invoiceType, string pattern)
+        {
+            var n = System.Threading.Interlocked.Increment(ref seq) + "_" + DateTime.Now.Ticks;
+            var comSvc = IoC.Resolve<ICompanyService>();
+            var com = new Company { Name = "Co " + n, TaxCode = "01" + n.GetHashCode() };
+            comSvc.CreateNew(com);
+            var tempSvc = IoC.Resolve<IInvTemplateService>();
+            var temp = new InvTemplate
+            {
+                TemplateName = "T" + n,
+                ServiceType = "EInvoice.Core.ServiceImp." + serviceType + ", EInvoice.Core",
+                InvoiceType = "EInvoice.Core.Domain." + invoiceType + ", EInvoice.Core"
+            };
+            tempSvc.CreateNew(temp);
+            var regSvc = IoC.Resolve<IRegisterTempService>();
+            regSvc.CreateNew(new RegisterTemp { ComId = com.id, InvPattern = pattern, Name = pattern, NameInvoice = "Invoice", PatternOrder = 1, InvoiceTemp = temp });
+            regSvc.CommitChanges();
+            return com;
+        }
+
+        /// <summary>Runs the action inside a web request of a signed-in user, as the web app calls the services.</summary>
+        internal static void AsWebUser(Action action)
+        {
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null))
+            {
+                User = new GenericPrincipal(new GenericIdentity("tester"), new string[0])
+            };
+            try { action(); }
+            finally
+            {
+                FX.Data.NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
+                HttpContext.Current = null;
+            }
+        }
+
+        private static List<ProductInv> Lines(params decimal[] totals)
+        {
+            return totals.Select((t, i) => new ProductInv { Code = "P" + i, Name = "Item " + i, Quantity = 1, Price = t, Amount = t, Total = t }).ToList();
+        }
+
+        [Theory]
+        [InlineData("InvoiceVATService", "InvoiceVAT")]
+        [InlineData("VATInvoiceService", "VATInvoice")]
+        [InlineData("DORVOZAInvoiceService", "DORVOZAInvoice")]
+        public void DraftInvoicesAreCreatedSearchedPaidAndDeleted(string serviceType, string invoiceType)
+        {
+            const string pattern = "01GTKT0/001";
+            var com = NewCompany(serviceType, invoiceType, pattern);
+            var svc = InvServiceFactory.GetService(pattern, com.id);
+            Assert.Equal(serviceType, svc.GetType().Name);
+            var day = new DateTime(2024, 5, 10);
+            List<IInvoice> invs = null;
+            IList<IInvoice> paid = null;
+            int total;
+            string msg;
+            AsWebUser(() =>
+            {
+                invs = new[] { "A", "B" }.Select((c, i) =>
+                {
+                    var inv = InvServiceFactory.NewInstance(pattern, com.id);
+                    inv.ComID = com.id; inv.Pattern = pattern; inv.Serial = "AA/24E"; inv.No = i + 1;
+                    inv.CusName = "Customer " + c; inv.CusCode = "C" + c; inv.Fkey = com.id + "-" + c;
+                    inv.CreateDate = inv.ArisingDate = inv.PublishDate = day.AddDays(i); inv.Note = i == 0 ? null : "n;";
+                    string err;
+                    Assert.True(svc.CreateInvoice(Lines(100, 200), inv, out err), err);
+                    return inv;
+                }).ToList();
+                Assert.True(svc.UpdateInvoice(Lines(50), invs[0], out msg), msg);
+            });
+            AsWebUser(() =>
+            {
+                Assert.Equal(new[] { 50m }, svc.Getbykey<IInvoice>(invs[0].id).Products.Select(p => p.Total).ToArray());
+                var found = svc.SearchByCustomer(com.id, pattern, null, day, day, InvoiceStatus.NewInv, "customer a", null, null, null, InvoiceType.Nomal, 0, 10, out total);
+                Assert.Equal(invs[0].id, Assert.Single(found).id);
+                Assert.Empty(svc.SearchByCustomer(com.id, pattern, null, null, null, InvoiceStatus.Null, "Nobody", null, null, null, InvoiceType.Nomal, 0, 10, out total));
+                Assert.Equal(2, svc.SearchInvoice(com.id, pattern, "AA/24E", day, day.AddDays(1), 0, 10, out total, InvoiceStatus.NewInv).Count);
+                Assert.Equal(invs[1].id, svc.GetByNo(com.id, pattern, "AA/24E", 2m).id);
+                Assert.Equal(2, svc.GetByNo(com.id, pattern, "AA/24E", new[] { 1m, 2m }).Count);
+                Assert.Equal(2, svc.GetByFkey(com.id, new[] { invs[0].Fkey, invs[1].Fkey }).Count);
+                if (serviceType != "DORVOZAInvoiceService") // its GetByFkey finds signed invoices by a key in brackets
+                    Assert.Equal(invs[0].id, svc.GetByFkey(com.id, invs[0].Fkey).id);
+                Assert.Equal(invs[1].id, svc.GetByID(com.id, pattern, invs[1].id).id);
+
+                // payment on both by fkey, none on an fkey that does not exist
+                Assert.True(svc.ConfirmPayment(new[] { invs[0].Fkey, invs[1].Fkey }, "paid;"));
+                Assert.True(svc.ConfirmPayment(new[] { "no-such-fkey" }, "x"));
+                paid = svc.SearchPayment(com.id, pattern, null, null, null, null, null, null, 0, 0, out total, Payment.Paid);
+            });
+            AsWebUser(() =>
+            {
+                Assert.Equal(new[] { "n;paid;", "paid;" }, paid.Select(i => svc.Getbykey<IInvoice>(i.id).Note).OrderBy(n => n).ToArray());
+                Assert.True(svc.UnConfirmPayment(new List<IInvoice> { invs[1] }, "unpaid;"));
+                Assert.Equal(invs[1].id, Assert.Single(svc.SearchPayment(com.id, pattern, null, null, null, null, null, null, 0, 0, out total, Payment.Unpaid)).id);
+
+                // the statement holds published invoices; a published one is not deleted, a draft is
+                var signed = svc.Getbykey<IInvoice>(invs[1].id);
+                signed.Status = InvoiceStatus.SignedInv;
+                svc.Update(signed);
+                svc.CommitChanges();
+                // InvoiceVAT's statement leaves out only cancelled invoices; VATInvoice has no quarterly one
+                var inStatement = serviceType == "InvoiceVATService" ? new[] { 1m, 2m } : new[] { 2m };
+                Assert.Equal(inStatement, svc.GetReportDetail(com.id, pattern, 2024, 5).Select(s => s.soHoaDon).OrderBy(n => n).ToArray());
+                Assert.Empty(svc.GetReportDetail(com.id, pattern, 2024, 6));
+                if (serviceType != "VATInvoiceService")
+                    Assert.Equal(inStatement, svc.GetReportDetailQuarter(com.id, pattern, 2024, 2).Select(s => s.soHoaDon).OrderBy(n => n).ToArray());
+                Assert.False(svc.DeleteInvoice(signed, out msg));
+                Assert.True(svc.DeleteInvoice(svc.Getbykey<IInvoice>(invs[0].id), out msg), msg);
+                Assert.Null(svc.GetByNo(com.id, pattern, "AA/24E", 1m));
+            });
+        }
+    }
+}
