@@ -131,5 +131,41 @@ namespace EInvoice.Core.Tests
                 Assert.Null(svc.GetByNo(com.id, pattern, "AA/24E", 1m));
             });
         }
+
+        [Fact]
+        public void CouponsAreCreatedSearchedAndDeleted()
+        {
+            const string pattern = "01BLP0/001";
+            var com = NewCompany("CouponService", "Coupon", pattern);
+            var svc = InvServiceFactory.GetService(pattern, com.id);
+            var day = new DateTime(2024, 7, 1);
+            var coupons = new[] { "Ann", "Bob" }.Select((c, i) =>
+            {
+                var inv = InvServiceFactory.NewInstance(pattern, com.id);
+                inv.ComID = com.id; inv.Pattern = pattern; inv.Serial = "BL/24E"; inv.No = i + 1;
+                inv.CusName = c; inv.Fkey = com.id + c; inv.CreateDate = inv.ArisingDate = day;
+                return inv;
+            }).ToList();
+            string msg;
+            int total;
+            AsWebUser(() =>
+            {
+                Assert.True(svc.CreateInvoice(coupons, out msg), msg);
+                coupons[1].Buyer = "Buyer Bob";
+                svc.Update(coupons[1]);
+                svc.CommitChanges();
+            });
+            AsWebUser(() =>
+            {
+                Assert.Equal(2, svc.SearchByCustomer(com.id, pattern, "BL/24E", day, day, InvoiceStatus.Null, null, null, null, null, InvoiceType.Nomal, 0, 10, out total).Count);
+                Assert.Equal(coupons[1].id, Assert.Single(svc.SearchByCustomer(com.id, pattern, null, null, null, InvoiceStatus.Null, null, "Buyer", null, null, InvoiceType.Nomal, 0, 10, out total)).id);
+                Assert.Empty(svc.SearchByCustomer(com.id, pattern, null, day.AddDays(1), null, InvoiceStatus.Null, null, null, null, null, InvoiceType.Nomal, 0, 10, out total));
+                Assert.Equal(coupons[0].id, svc.GetByNo(com.id, pattern, null, 1m).id);
+                Assert.Equal(coupons[1].id, svc.GetByFkey(com.id, coupons[1].Fkey).id);
+                Assert.True(svc.DeleteInvoice(new[] { coupons[0].id }, out msg), msg);
+                svc.CommitChanges();
+                Assert.Empty(svc.GetListByNo(com.id, pattern, null, 1m));
+            });
+        }
     }
 }
