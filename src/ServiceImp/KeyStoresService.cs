@@ -31,7 +31,7 @@ namespace EInvoice.Core.ServiceImp
             // filter is applied only when the caller enumerates.
             if (ComId != null && ComId.Trim().ToString() != string.Empty)
             {
-                return Query.Where(c => c.ComID.Equals(ComId));
+                return Query.Where(c => c.ComID.Equals(int.Parse(ComId)));
             }
             return Query;
         }

@@ -109,5 +109,136 @@ namespace EInvoice.Core.Tests
                 FXContext.Current = null;
             }
         }
+
+        private static PublishInvoice Range(RegisterTemp reg, string prefix, decimal from, decimal to)
+        {
+            return new PublishInvoice
+            {
+                RegisterID = reg.Id, RegisterName = reg.Name, InvSerialPrefix = prefix, InvSerialSuffix = "24", FromNo = from, ToNo = to,
+                Quantity = to - from + 1, StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddYears(1),
+                PubTemp = new List<PublishTemp> { new PublishTemp { ComName = "Seller", ComTaxCode = "0100000009" } }
+            };
+        }
+
+        [Fact]
+        public void TemplatesRegistrationsDecisionsAndPublishedRanges()
+        {
+            var u = Unique();
+            var cat = int.Parse(u.Substring(u.Length - 6));
+            var com = NewCompany("Publisher " + u);
+            var temps = IoC.Resolve<IInvTemplateService>();
+            var t1 = new InvTemplate { TemplateName = "VAT" + u, InvCateID = cat };
+            var t2 = new InvTemplate { TemplateName = "Sale" + u, InvCateID = cat };
+            temps.CreateNew(t1);
+            temps.CreateNew(t2);
+            var regs = IoC.Resolve<IRegisterTempService>();
+            var r1 = new RegisterTemp { ComId = com.id, InvCateID = cat, PatternOrder = 1, InvPattern = "01GTKT0/001", Name = "VAT", NameInvoice = "VAT INVOICE", InvoiceTemp = t1 };
+            var r2 = new RegisterTemp { ComId = com.id, InvCateID = cat, PatternOrder = 2, InvPattern = "02GTTT0/001", Name = "Sale", NameInvoice = "SALE INVOICE", InvoiceTemp = t2 };
+            regs.CreateNew(r1);
+            regs.CreateNew(r2);
+            regs.CommitChanges();
+            var decisions = IoC.Resolve<IDecisionService>();
+            var d1 = new Decision { ComID = com.id };
+            var d2 = new Decision { ComID = com.id };
+            decisions.CreateNew(d1);
+            decisions.CreateNew(d2);
+            string err;
+            Assert.True(decisions.SendDecision(d1, out err), err);
+            Assert.True(decisions.ApproveDecision(d2, out err), err);
+            NewRequest();
+
+            int total;
+            Assert.Equal(t1.Id, temps.GetByName("vat" + u).Id);
+            Assert.Equal(t2.Id, Assert.Single(temps.SearchInvTemp("sale" + u, cat, 0, 10, out total)).Id);
+            Assert.Equal(2, temps.GetTempOfCate(cat).Count);
+            Assert.Equal(2, temps.GetAllInvTemp(0, 2, out total).Count);
+            Assert.Equal(t2.Id, temps.GetByPattern("02GTTT0/001", com.id).Id);
+            Assert.Null(temps.GetByPattern("03XKNB0/001", com.id));
+            Assert.Equal("SALE INVOICE", regs.SeachNameInv("02GTTT0/001", com.id));
+            Assert.Equal(r1.Id, Assert.Single(regs.GetRegOfInvTemp("VAT" + u)).Id);
+            Assert.Equal(2m, regs.GetMaxPatternOrder(cat, com.id));
+            Assert.Equal(r1.Id, regs.GetReg(com.id, 1, "01GTKT0").Id);
+            Assert.Null(regs.GetReg(com.id, 2, "01GTKT0"));
+            Assert.Equal(new[] { r2.Id, r1.Id }, regs.GetRegPageList(com.id, 10, 0).Select(r => r.Id).ToArray());
+            Assert.Equal(r2.Id, regs.GetbyPattern("02GTTT0/001", com.id).Id);
+            Assert.Equal(new[] { d2.id, d1.id }, decisions.SearhByName(com.id, -1, 0, 10, out total).Select(d => d.id).ToArray());
+            Assert.Equal(d1.id, Assert.Single(decisions.SearhByName(com.id, 1, 0, 10, out total)).id);
+            Assert.Empty(decisions.SearhByName(com.id, 0, 0, 10, out total));
+
+            // a notice with two ranges is sent, approved under the current company, and then kept
+            var pubs = IoC.Resolve<IPublishService>();
+            var ranges = IoC.Resolve<IPublishInvoiceService>();
+            var pub = new Publish { ComID = com.id };
+            Assert.False(pubs.CreateNew(pub, new List<PublishInvoice>(), out err));
+            NewRequest();
+            Assert.True(pubs.CreateNew(pub, new List<PublishInvoice> { Range(r1, "AA", 1, 50), Range(r2, "AB", 1, 20) }, out err), err);
+            Assert.True(pubs.SendforApprove(pub, out err), err);
+            var later = new Publish { ComID = com.id };
+            Assert.True(pubs.CreateNew(later, new List<PublishInvoice> { Range(r1, "AA", 101, 150), Range(r1, "AA", 51, 100) }, out err), err);
+            NewRequest();
+            var ctx = new EInvoiceContext();
+            ctx.SetCurrentCompany(com);
+            FXContext.Current = ctx;
+            try
+            {
+                Assert.True(pubs.Approve(pubs.Getbykey(pub.id), out err), err);
+                // a range may not be approved while one of the same serial starts lower
+                Assert.False(pubs.Approve(pubs.Getbykey(later.id), out err));
+            }
+            finally { FXContext.Current = null; }
+            NewRequest();
+            Assert.Equal(PublishStatus.InUse, Assert.Single(pubs.SearchByDate(com.id, DateTime.Today, DateTime.MaxValue, 2, 0, 10, out total)).Status);
+            Assert.Equal(2, pubs.SearchByDate(com.id, DateTime.MinValue, DateTime.MaxValue, -1, 0, 0, out total).Count);
+            Assert.False(pubs.DeletePub(pub.id, out err));
+            Assert.True(pubs.DeletePub(later.id, out err), err);
+            NewRequest();
+            Assert.Null(pubs.Getbykey(later.id));
+            Assert.Equal(2, IoC.Resolve<IPublishTempService>().Query.Count(t => t.ComName == "Seller" && ranges.Query.Any(r => r.PublishID == pub.id && r.PubTemp.Contains(t))));
+
+            Assert.Equal(new[] { "AA/24E" }, ranges.GetSerialByPatter("01GTKT0/001", com.id).ToArray());
+            var aa = ranges.CurrentPubInv(com.id, "01GTKT0/001", "AA/24E");
+            Assert.Equal(new[] { 0m, 50m }, new[] { aa.CurrentNo, aa.ToNo });
+            Assert.Equal(aa.id, ranges.CurrentPubInv(com.id, "01GTKT0/001", "AA/24E", 1).id);
+            Assert.Equal(r2.Id, ranges.GetCurrentRegTemp(com.id, "02GTTT0/001", "AB/24E").Id);
+            Assert.Equal("VAT INVOICE", ranges.GetInvName(com.id, "01GTKT0/001", null));
+            Assert.Equal(2, ranges.LstByPattern(com.id, 1).Count);
+            Assert.Equal(new[] { "AB/24E" }, ranges.LstBySerial(com.id, "02GTTT0/001", 0).ToArray());
+            Assert.Equal(aa.id, Assert.Single(ranges.GetPubOfReg(r1.Id, com.id)).id);
+            Assert.Equal(2, ranges.GetPublishedPub(cat, com.id).Count);
+            Assert.Equal(aa.id, ranges.GetPub(com.id, "01GTKT0/001", 1, 50, "AA/24E").id);
+            Assert.Null(ranges.GetPub(com.id, "01GTKT0/001", 51, 100, "AA/24E"));
+            Assert.Equal(aa.id, Assert.Single(ranges.GetbyPattern(com.id, "01GTKT0/001", 1, 2)).id);
+            Assert.Equal(aa.id, Assert.Single(ranges.PublishByPattern(com.id, "01GTKT0/001", 1)).id);
+            Assert.Equal(2, ranges.SeachPubInvInfo(null, null, DateTime.Today.AddDays(-1), DateTime.Today, com.id, 0, 10, out total).Count);
+        }
+
+        [Fact]
+        public void CertificatesAndKeyStores()
+        {
+            var u = Unique();
+            var a = NewCompany("Keys A " + u);
+            var b = NewCompany("Keys B " + u);
+            var certs = IoC.Resolve<ICertificateService>();
+            var keys = IoC.Resolve<IKeyStoresService>();
+            string err;
+            Assert.True(keys.CreateKeyStore(new KeyStores { ComID = a.id, Type = 1, SerialCert = "5A" + u, Password = "p" },
+                new Certificate { ComID = a.id, SerialCert = "5A" + u, OwnCA = "Alpha CA", ValidFrom = DateTime.Today, ValidTo = DateTime.Today.AddYears(1) }, out err), err);
+            Assert.True(keys.CreateKeyStore(new KeyStores { ComID = b.id, Type = 1, SerialCert = "5B" + u }, new Certificate(), out err), err);
+            Assert.False(keys.CreateKeyStore(new KeyStores { ComID = a.id }, new Certificate(), out err));
+            NewRequest();
+            var ka = Assert.Single(keys.GetKeyStoreByComID(a.id));
+            ka.Type = 2;
+            Assert.True(keys.UpdateKeyStore(ka, new Certificate { ComID = a.id, SerialCert = "6A" + u, Cert = "MIIB", OwnCA = "Other CA", ValidFrom = DateTime.Today, ValidTo = DateTime.Today.AddYears(1) }, out err), err);
+            NewRequest();
+
+            Assert.Equal(2, Assert.Single(keys.SearhByComLq(a.id.ToString()).ToList()).Type);
+            Assert.Equal("5B" + u, Assert.Single(keys.GetKeyStoreByComID(b.id)).SerialCert);
+            int total;
+            Assert.Equal(new[] { "6A" + u, "5A" + u }, certs.LstCer(null, a.id, 0, 10, out total).Select(c => c.SerialCert).ToArray());
+            Assert.Equal("6A" + u, Assert.Single(certs.LstCer("other", a.id, 0, 10, out total)).SerialCert);
+            Assert.Empty(certs.LstCer(null, b.id, 0, 10, out total));
+            Assert.Equal(a.id, certs.GetCertFromSerial("5a" + u).ComID);
+            Assert.Null(certs.GetCertFromSerial("FFFF" + u));
+        }
     }
 }
