@@ -28,6 +28,7 @@ namespace EInvoice.Example
                 Classes.FromAssemblyContaining<InvServiceFactory>()
                     .Where(t => t.Namespace == "EInvoice.Core.ServiceImp" && !t.IsAbstract && t.GetInterfaces().Any(i => i.Namespace == "EInvoice.Core.IService"))
                     .WithServiceSelf().WithServiceAllInterfaces().Configure(c => c.DependsOn(cfg)).LifestyleTransient(),
+                Component.For<EInvoice.Core.ServiceImp.CustomQueryServices>().DependsOn(cfg).LifestyleTransient(),
                 Classes.FromAssemblyContaining<IdentityManagement.Service.userService>()
                     .Where(t => t.Namespace == "IdentityManagement.Service" && t.Name.EndsWith("Service"))
                     .WithServiceSelf().WithServiceAllInterfaces().Configure(c => c.DependsOn(cfg)).LifestyleTransient(),

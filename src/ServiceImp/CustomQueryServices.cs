@@ -36,7 +36,7 @@ namespace EInvoice.Core.ServiceImp
            
             if(!sessionFactoryConfigPath.Contains(AppDomain.CurrentDomain.BaseDirectory))
             {
-                SessionFactoryConfigPath = AppDomain.CurrentDomain.BaseDirectory + sessionFactoryConfigPath;
+                SessionFactoryConfigPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sessionFactoryConfigPath);
             }
             else
             { SessionFactoryConfigPath = sessionFactoryConfigPath; }

@@ -240,5 +240,189 @@ namespace EInvoice.Core.Tests
             Assert.Equal(a.id, certs.GetCertFromSerial("5a" + u).ComID);
             Assert.Null(certs.GetCertFromSerial("FFFF" + u));
         }
+
+        [Fact]
+        public void ProductsCategoriesMenusLinksTaxAuthoritiesAndStaff()
+        {
+            var u = Unique();
+            var com = NewCompany("Catalogue " + u);
+            var products = IoC.Resolve<IProductsService>();
+            products.CreateNew(new Products { ComID = com.id, Code = "PEN", NameProduct = "Blue pen", Price = 5000, Unit = "pc" });
+            products.CreateNew(new Products { ComID = com.id, Code = "INK", NameProduct = "Black ink", Price = 20000, Unit = "box" });
+            var cats = IoC.Resolve<IInvCategoryService>();
+            cats.CreateNew(new InvCategory { Name = "VAT " + u, InvPattern = "01GTKT" });
+            cats.CreateNew(new InvCategory { Name = "Sale " + u, InvPattern = "02GTTT" });
+            var menus = IoC.Resolve<IMenusService>();
+            var root = new Menu { ComID = com.id, Name = "Invoices", Priority = 1 };
+            menus.CreateNew(root);
+            menus.CommitChanges();
+            menus.CreateNew(new Menu { ComID = com.id, ParentId = root.Id, Name = "Create", Priority = 2 });
+            menus.CreateNew(new Menu { ComID = com.id, ParentId = root.Id, Name = "Search", Priority = 1 });
+            var links = IoC.Resolve<INavigateLinkService>();
+            links.CreateNew(new NavigateLink { Name = "Home " + u, NavigateUrl = "/" });
+            links.CreateNew(new NavigateLink { Name = "Help " + u, NavigateUrl = "/help" });
+            var taxes = IoC.Resolve<ITaxAuthorityService>();
+            taxes.CreateNew(new TaxAuthority { Code = "A" + u, Name = "Tax office North " + u, Visible = true });
+            taxes.CreateNew(new TaxAuthority { Code = "B" + u, Name = "Tax office South " + u, Visible = true });
+            taxes.CommitChanges();
+            var staff = IoC.Resolve<IStaffService>();
+            string err;
+            Assert.True(staff.CreateStaff(new Staff { FullName = "Nguyen Van A", Division = "Sales", AccountName = "a" + u }, com.id, out err), err);
+            Assert.True(staff.CreateStaff(new Staff { FullName = "Tran Thi B", Division = "Accounts", AccountName = "b" + u }, com.id, out err), err);
+            Assert.False(staff.CreateStaff(new Staff { FullName = "Other", AccountName = "a" + u }, com.id, out err));
+            NewRequest();
+
+            int total;
+            Assert.Equal(new[] { "INK", "PEN" }, products.GetAllProduct(com.id, 0, 10, out total).Select(p => p.Code).ToArray());
+            Assert.Equal("PEN", Assert.Single(products.SearchByNameCode("blue", null, com.id, 0, 10, out total)).Code);
+            Assert.Empty(products.SearchByNameCode(null, "XYZ", com.id, 0, 0, out total));
+            Assert.Equal(2, cats.Query.Count(c => c.Name.EndsWith(" " + u)));
+            Assert.Equal(new[] { "Search", "Create" }, menus.GetbyCompany(com.id, root.Id, 0, 10, out total).Select(m => m.Name).ToArray());
+            Assert.Equal(3, menus.GetbyCompany(com.id, root.Id, 0, 0, out total, true).Count);
+            Assert.Equal(root.Id, Assert.Single(menus.GetParent(com.id)).Id);
+            Assert.Equal(2, menus.Getbykey(root.Id).ChildMenus.Count);
+            Assert.Equal(new[] { "Help " + u, "Home " + u }, links.GetbyName(u, 0, 10, out total).Select(l => l.Name).ToArray());
+            Assert.Empty(links.GetbyName("Nowhere " + u, 0, 10, out total));
+            Assert.Equal("A" + u, Assert.Single(taxes.SearchByName("north " + u, 0, 10, out total)).Code);
+            Assert.Equal(2, taxes.SearchByName(u, -1, 0, out total).Count);
+            Assert.Equal("Accounts", staff.SearchByAccountName("b" + u, com.id).Division);
+            var sales = Assert.Single(staff.SearchByName(null, "sales", null, com.id, 0, 10, out total));
+            Assert.Equal(2, staff.SearchByName("N", null, null, com.id, 0, 0, out total).Count);
+            Assert.Empty(staff.SearchByName("Le", null, null, com.id, 0, 10, out total));
+
+            Assert.True(staff.DeleteStaff(sales.ID, out err), err);
+            Assert.True(menus.Delete(com.id));
+            NewRequest();
+            Assert.Null(staff.SearchByAccountName("a" + u, com.id));
+            Assert.Empty(menus.GetbyCompany(com.id, 0, 0, 0, out total));
+        }
+
+        [Fact]
+        public void TransactionsPaymentTransactionsAndCustomQueries()
+        {
+            var u = Unique();
+            var com = NewCompany("Uploads " + u);
+            var trans = IoC.Resolve<ITransactionService>();
+            var pays = IoC.Resolve<IPaymentTransactionService>();
+            string err;
+            var t1 = trans.CreateNew(com.id, "01GTKT0/001", "AA/24E", "clerk" + u, new byte[] { 1, 2 }, out err);
+            var t2 = trans.CreateNew(com.id, "01GTKT0/001", "AA/24E", "clerk" + u, new byte[] { 3 }, out err);
+            var p1 = pays.CreateNew(com.id, "clerk" + u, new byte[] { 4 }, out err);
+            var p2 = pays.CreateNew(com.id, "other" + u, new byte[] { 5 }, out err);
+            t1.Status = TranSactionStatus.Completed; t1.Messages = "2 invoices"; t1.CompleteResult = new byte[] { 9 }; t1.NoRange = "1-2"; t1.TranLock = 1;
+            trans.updateResult(t1);
+            p2.Status = PaymentTransactionStatus.Failed; p2.Messages = "bad file";
+            pays.updateResult(p2);
+            NewRequest();
+
+            int total;
+            Assert.Equal(2, trans.GetByFilter(Guid.Empty, com.id, TranSactionStatus.Null, -1, 0, 10, out total).Count);
+            var done = Assert.Single(trans.GetByFilter(Guid.Empty, com.id, TranSactionStatus.Completed, -1, 0, 10, out total));
+            Assert.Equal(new object[] { t1.id, "1-2", 1 }, new object[] { done.id, done.NoRange, done.TranLock });
+            Assert.Equal(t2.id, Assert.Single(trans.GetByFilter(t2.id, com.id, TranSactionStatus.Null, -1, 0, 10, out total)).id);
+            Assert.Empty(trans.GetByFilter(Guid.NewGuid(), com.id, TranSactionStatus.Null, -1, 0, 10, out total));
+            Assert.Contains(trans.GetByStatus(TranSactionStatus.NewUpload), t => t.id == t2.id);
+            Assert.Equal(new byte[] { 9 }, trans.Getbykey(t1.id).CompleteResult);
+            Assert.Equal(p1.id, Assert.Single(pays.GetByFilter(Guid.Empty, com.id, PaymentTransactionStatus.Null, "clerk" + u, DateTime.Today, DateTime.Today, 0, 10, out total)).id);
+            var failed = Assert.Single(pays.GetByFilter(Guid.Empty, com.id, PaymentTransactionStatus.Failed, null, null, null, 0, 10, out total));
+            Assert.Equal("bad file", failed.Messages);
+            Assert.Contains(pays.GetByStatus(PaymentTransactionStatus.NewUpload), p => p.id == p1.id);
+            Assert.Empty(pays.GetByFilter(Guid.Empty, com.id, PaymentTransactionStatus.Completed, null, null, null, 0, 10, out total));
+
+            // the plain SQL helper, in and out of a transaction
+            var custom = IoC.Resolve<EInvoice.Core.ServiceImp.CustomQueryServices>();
+            custom.BeginTran();
+            Assert.Equal(2, custom.ExcuteNonQuery("update Transactiondata set reason = :r where comid = :c", false, new SQLParam("r", "checked"), new SQLParam("c", com.id)));
+            custom.CommitTran();
+            Assert.Equal(2L, Convert.ToInt64(custom.GetbySQLQuery("select count(*) from Transactiondata where comid = :c and reason = :r", new SQLParam("c", com.id), new SQLParam("r", "checked")).UniqueResult()));
+            Assert.Equal(0, custom.ExcuteNonQuery("delete from Transactiondata where comid = -1"));
+        }
+
+        [Fact]
+        public void BusinessLogAndLogFiles()
+        {
+            var u = Unique();
+            var com = NewCompany("Logs " + u);
+            var logs = IoC.Resolve<ILogSystemService>();
+            var invs = new List<IInvoice>
+            {
+                new InvoiceVAT { No = 7, CusName = "Buyer A", PublishDate = DateTime.Today, Amount = 100 },
+                new InvoiceVAT { No = 8, Buyer = "Buyer B", PublishDate = DateTime.Today, Amount = 200 }
+            };
+            logs.WriteLogCancel(com.id, "clerk" + u, "01GTKT0/001", "AA/24E", invs);
+            logs.WriteLogReplaceAdjust(com.id, "01GTKT0/001", "AA/24E", 7, DateTime.Today, 100, "01GTKT0/001", "AA/24E", 9, DateTime.Today, 150, "Buyer A", "", "", "", "boss" + u, BusinessLogType.Adjust);
+            logs.WriteLogReplaceAdjust(com.id, "01GTKT0/001", "AA/24E", 8, DateTime.Today, 200, "01GTKT0/001", "AA/24E", 10, DateTime.Today, 200, "Buyer B", "", "", "", "boss" + u, BusinessLogType.Cancel);
+            logs.CommitChanges();
+            NewRequest();
+
+            var cancels = logs.getByDate(com.id, "clerk", DateTime.Today.AddDays(-1), DateTime.Today, BusinessLogType.Cancel);
+            Assert.Equal(2, cancels.Count);
+            Assert.Contains("<CusName><![CDATA[Buyer B]]></CusName>", cancels[0].Data);
+            Assert.Contains("<NewNo>9</NewNo>", Assert.Single(logs.getByDate(com.id, null, null, null, BusinessLogType.Adjust)).Data);
+            Assert.Single(logs.getByDate(com.id, "boss", null, null, BusinessLogType.Unknow));
+            Assert.Empty(logs.getByDate(com.id, null, null, null, BusinessLogType.Replace));
+
+            var dir = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "einvoice-logs-" + u)).FullName;
+            System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "today.log"), "x");
+            var old = System.IO.Path.Combine(dir, "old.log");
+            System.IO.File.WriteAllText(old, "x");
+            System.IO.File.SetLastWriteTime(old, DateTime.Today.AddDays(-3).AddHours(10));
+            Assert.Equal("today.log", Assert.Single(logs.GetbyDateNow(dir)).Name);
+            Assert.Equal("old.log", Assert.Single(logs.GetbyDateMod(DateTime.Today.AddDays(-3), dir)).Name);
+            Assert.Empty(logs.GetbyDateMod(DateTime.Today.AddDays(-1), dir));
+            System.IO.Directory.Delete(dir, true);
+
+            var ctx = new EInvoiceContext();
+            ctx.SetCurrentCompany(com);
+            Assert.Equal("[CONTENT:published]", EInvoiceLogger.LogContent(null, ctx, "published"));
+        }
+
+        [Fact]
+        public void CertifyDeliverAndExportRows()
+        {
+            var u = Unique();
+            var com = InvoiceServiceTests.NewCompany("InvExportService", "InvExport", "06HDXK0/001");
+            var certify = IoC.Resolve<IInvCertifyService>();
+            certify.CreateNew(new InvCertify { ComId = com.id, InvId = 1, Pattern = "01GTKT0/001", Serial = "AA/24E", No = 1, Status = 1, Type = 0 });
+            certify.CreateNew(new InvCertify { ComId = com.id, InvId = 2, Pattern = "01GTKT0/001", Serial = "AA/24E", No = 2, Status = 0, Type = 0 });
+            var deliver = IoC.Resolve<IInvDeliverService>();
+            deliver.CreateNew(new InvDeliver { InvToken = "tok1" + u, EmailDeliver = "a@buyer.example", isDelivery = 1 });
+            deliver.CreateNew(new InvDeliver { InvToken = "tok2" + u, SMSDeliver = "0900000000" });
+            deliver.CommitChanges();
+            var export = InvServiceFactory.GetService("06HDXK0/001", com.id);
+            InvoiceServiceTests.AsWebUser(() =>
+            {
+                foreach (var c in new[] { "X", "Y" })
+                {
+                    var inv = InvServiceFactory.NewInstance("06HDXK0/001", com.id);
+                    inv.ComID = com.id; inv.Pattern = "06HDXK0/001"; inv.Serial = "XK/24E"; inv.CusName = "Store " + c; inv.Fkey = u + c;
+                    inv.CreateDate = inv.ArisingDate = DateTime.Today;
+                    string err;
+                    Assert.True(export.CreateInvoice(new List<ProductInv> { new ProductInv { Name = "Goods", Quantity = 2, Price = 10, Total = 20 } }, inv, out err), err);
+                }
+            });
+            NewRequest();
+
+            int total;
+            Assert.Equal(2, certify.GetCertify(com.id, "01GTKT0/001", -1, 0, 0, 10, out total).Count);
+            Assert.Equal(1, certify.GetCertify(com.id, null, 1, -1, 0, 10, out total).Single().InvId);
+            Assert.Empty(certify.GetCertify(com.id, "02GTTT0/001", -1, -1, 0, 10, out total));
+            Assert.Equal("a@buyer.example", deliver.searchByTokenString("tok1" + u).EmailDeliver);
+            Assert.Null(deliver.searchByTokenString("none" + u));
+            Assert.Equal(2, export.SearchInvoice(com.id, "06HDXK0/001", "XK/24E", DateTime.Today, DateTime.Today, 0, 10, out total).Count);
+            Assert.Equal("Store Y", export.GetByFkey(com.id, u + "Y").CusName);
+            Assert.Equal(20m, export.GetByFkey(com.id, u + "X").Products.Single().Total);
+        }
+
+        [Fact]
+        public void BootstrapResolvesEveryService()
+        {
+            var types = typeof(InvServiceFactory).Assembly.GetTypes()
+                .Where(t => t.Namespace == "EInvoice.Core.ServiceImp" && t.IsPublic && !t.IsAbstract && (t.Name.EndsWith("Service") || t.Name.EndsWith("Services")))
+                .ToList();
+            Assert.Contains(typeof(EInvoice.Core.ServiceImp.StaffService), types);
+            Assert.Contains(typeof(EInvoice.Core.ServiceImp.CustomQueryServices), types);
+            Assert.All(types, t => Assert.IsType(t, IoC.Resolve(t)));
+        }
     }
 }
