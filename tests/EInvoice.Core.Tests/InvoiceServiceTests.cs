@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Web;
@@ -41,18 +40,13 @@ namespace EInvoice.Core.Tests
             return com;
         }
 
-        /// <summary>Runs the action inside a web request of a signed-in user, as the web app calls the services.</summary>
-        internal static void AsWebUser(Action action)
+        /// <summary>Runs the action inside a web request of the company's signed-in user, as the web app calls the services.</summary>
+        internal static void AsWebUser(Company com, Action action)
         {
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null))
+            using (new EInvoice.Example.WebRequest(DatabaseFixture.Config, com, null))
             {
-                User = new GenericPrincipal(new GenericIdentity("tester"), new string[0])
-            };
-            try { action(); }
-            finally
-            {
-                FX.Data.NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
-                HttpContext.Current = null;
+                HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("tester"), new string[0]);
+                action();
             }
         }
 
@@ -76,7 +70,7 @@ namespace EInvoice.Core.Tests
             IList<IInvoice> paid = null;
             int total;
             string msg;
-            AsWebUser(() =>
+            AsWebUser(com, () =>
             {
                 invs = new[] { "A", "B" }.Select((c, i) =>
                 {
@@ -90,7 +84,7 @@ namespace EInvoice.Core.Tests
                 }).ToList();
                 Assert.True(svc.UpdateInvoice(Lines(50), invs[0], out msg), msg);
             });
-            AsWebUser(() =>
+            AsWebUser(com, () =>
             {
                 Assert.Equal(new[] { 50m }, svc.Getbykey<IInvoice>(invs[0].id).Products.Select(p => p.Total).ToArray());
                 var found = svc.SearchByCustomer(com.id, pattern, null, day, day, InvoiceStatus.NewInv, "customer a", null, null, null, InvoiceType.Nomal, 0, 10, out total);
@@ -109,7 +103,7 @@ namespace EInvoice.Core.Tests
                 Assert.True(svc.ConfirmPayment(new[] { "no-such-fkey" }, "x"));
                 paid = svc.SearchPayment(com.id, pattern, null, null, null, null, null, null, 0, 0, out total, Payment.Paid);
             });
-            AsWebUser(() =>
+            AsWebUser(com, () =>
             {
                 Assert.Equal(new[] { "n;paid;", "paid;" }, paid.Select(i => svc.Getbykey<IInvoice>(i.id).Note).OrderBy(n => n).ToArray());
                 Assert.True(svc.UnConfirmPayment(new List<IInvoice> { invs[1] }, "unpaid;"));
@@ -148,14 +142,14 @@ namespace EInvoice.Core.Tests
             }).ToList();
             string msg;
             int total;
-            AsWebUser(() =>
+            AsWebUser(com, () =>
             {
                 Assert.True(svc.CreateInvoice(coupons, out msg), msg);
                 coupons[1].Buyer = "Buyer Bob";
                 svc.Update(coupons[1]);
                 svc.CommitChanges();
             });
-            AsWebUser(() =>
+            AsWebUser(com, () =>
             {
                 Assert.Equal(2, svc.SearchByCustomer(com.id, pattern, "BL/24E", day, day, InvoiceStatus.Null, null, null, null, null, InvoiceType.Nomal, 0, 10, out total).Count);
                 Assert.Equal(coupons[1].id, Assert.Single(svc.SearchByCustomer(com.id, pattern, null, null, null, InvoiceStatus.Null, null, "Buyer", null, null, InvoiceType.Nomal, 0, 10, out total)).id);

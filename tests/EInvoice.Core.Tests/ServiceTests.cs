@@ -390,7 +390,7 @@ namespace EInvoice.Core.Tests
             deliver.CreateNew(new InvDeliver { InvToken = "tok2" + u, SMSDeliver = "0900000000" });
             deliver.CommitChanges();
             var export = InvServiceFactory.GetService("06HDXK0/001", com.id);
-            InvoiceServiceTests.AsWebUser(() =>
+            InvoiceServiceTests.AsWebUser(com, () =>
             {
                 foreach (var c in new[] { "X", "Y" })
                 {
