@@ -27,7 +27,7 @@ namespace EInvoice.Core.ServiceImp
                     query = query.Where(Expression.Eq("Status", status));
                 if (type != -1)
                     query = query.Where(Expression.Eq("Type", type));
-                ICriteria rowCountCriteria = query.UnderlyingCriteria;
+                ICriteria rowCountCriteria = query.ToRowCountQuery().UnderlyingCriteria;
                 IList<InvCertify> result = query.Skip(pageIndex * pageSize).Take(pageSize).List();
                 total = rowCountCriteria.SetProjection(Projections.RowCount()).UniqueResult<int>(); ;
                 return result;

@@ -406,6 +406,8 @@ namespace EInvoice.Core.Tests
             int total;
             Assert.Equal(2, certify.GetCertify(com.id, "01GTKT0/001", -1, 0, 0, 10, out total).Count);
             Assert.Equal(1, certify.GetCertify(com.id, null, 1, -1, 0, 10, out total).Single().InvId);
+            Assert.Single(certify.GetCertify(com.id, null, -1, 0, 1, 1, out total));
+            Assert.Equal(2, total);
             Assert.Empty(certify.GetCertify(com.id, "02GTTT0/001", -1, -1, 0, 10, out total));
             Assert.Equal("a@buyer.example", deliver.searchByTokenString("tok1" + u).EmailDeliver);
             Assert.Null(deliver.searchByTokenString("none" + u));
