@@ -39,6 +39,12 @@ namespace EInvoice.Example
                         return Mail.Run(Config, UseLastCompany(), args[1], args.Skip(2).ToArray());
                     case "publish":
                         return Publish(UseLastCompany(), args.Skip(1).ToArray());
+                    case "cancel":
+                        Amend.Cancel(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3])); return 0;
+                    case "replace":
+                        Amend.Replace(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
+                    case "adjust":
+                        Amend.Adjust(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
                     default:
                         Console.WriteLine("unknown command " + args[0]);
                         return 2;
