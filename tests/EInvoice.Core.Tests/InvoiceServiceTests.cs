@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Principal;
-using System.Web;
 using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
 using FX.Core;
@@ -43,11 +41,8 @@ namespace EInvoice.Core.Tests
         /// <summary>Runs the action inside a web request of the company's signed-in user, as the web app calls the services.</summary>
         internal static void AsWebUser(Company com, Action action)
         {
-            using (new EInvoice.Example.WebRequest(DatabaseFixture.Config, com, null))
-            {
-                HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("tester"), new string[0]);
+            using (new EInvoice.Example.WebRequest(DatabaseFixture.Config, com, new IdentityManagement.Domain.user { username = "tester" }))
                 action();
-            }
         }
 
         private static List<ProductInv> Lines(params decimal[] totals)
