@@ -25,6 +25,10 @@ namespace EInvoice.Example
                         Bootstrap.CreateSchema(Config);
                         Console.WriteLine("schema created");
                         return 0;
+                    case "report":
+                        return Reports.Run(args, true);
+                    case "report-month":
+                        return Reports.Run(args, false);
                     default:
                         Console.WriteLine("unknown command " + args[0]);
                         return 2;

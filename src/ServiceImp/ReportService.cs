@@ -379,7 +379,7 @@ namespace EInvoice.Core.ServiceImp
                 {
                     doc.Load(pathfile);
                     string ngayBCao = doc.GetElementsByTagName("ngayBCao")[0].InnerText;
-                    DateTime dt = DateTime.ParseExact(ngayBCao, "dd/MM/yyyy", null);
+                    DateTime dt = DateTime.ParseExact(ngayBCao, "yyyy-MM-dd", null);
                     if (dt > LastDate)
                     {
                         return doc.OuterXml;
@@ -933,6 +933,7 @@ namespace EInvoice.Core.ServiceImp
             {
                 var service = InvServiceFactory.GetService(pub, comId);
                 var lstReportDetail = service.GetReportDetailQuarter(comId, pub, year, quarter);
+                if (lstReportDetail == null) continue; // VATInvoiceService has no quarterly rows
                 var lstInv0 = lstReportDetail.Where(item => item.VatRate < 0);
                 if (lstInv0 != null && lstInv0.Count() > 0)
                     invVAT0.AddRange(lstInv0);
@@ -953,7 +954,7 @@ namespace EInvoice.Core.ServiceImp
         {
             var service = InvServiceFactory.GetService(Pattern, comId);
             IList<IInvoice> lstInv = new List<IInvoice>();
-            var query = service.IQuery<InvSearch>()
+            var query = service.IQuery<IInvoice>()
                                .Where(inv => inv.Pattern == Pattern
                                           && inv.ComID == comId
                                           && inv.Status != InvoiceStatus.NewInv)
@@ -1104,7 +1105,7 @@ namespace EInvoice.Core.ServiceImp
         {
             var service = InvServiceFactory.GetService(Pattern, comId);
             IList<IInvoice> lstInv = new List<IInvoice>();
-            var query = service.IQuery<InvSearch>()
+            var query = service.IQuery<IInvoice>()
                                .Where(inv => inv.Pattern == Pattern
                                           && inv.ComID == comId
                                           && inv.Status != InvoiceStatus.NewInv)

@@ -34,7 +34,8 @@ namespace EInvoice.Core.ServiceImp
                         tenNguoiMua = string.IsNullOrEmpty(item.CusName) ? item.Buyer : item.CusName,
                         masoThueNguoiMua = item.CusTaxCode,
                         VATAmount = item.VATAmount,
-                        Grossvalue = item.Total
+                        Grossvalue = item.Total,
+                        VatRate = item.VATRate
                     }).ToList<InvStatement>();
         }
 
