@@ -122,7 +122,8 @@ namespace EInvoice.Example
 
         private static IReportService Service()
         {
-            foreach (var f in Folders) Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Report", f));
+            // the service joins its paths to BaseDirectory as they come (a test host gives it without the closing slash)
+            foreach (var f in Folders) Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "Report/" + f);
             return IoC.Resolve<IReportService>();
         }
 

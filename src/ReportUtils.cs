@@ -350,7 +350,7 @@ namespace EInvoice.Core
             {
                 IInvoice i = Inv;
                 dt = TinhInvAmount(i);                
-                thue = i.VatAmount5;              
+                thue = Math.Sign(dt) * i.VatAmount5; // the tax goes with the amount: less for a reduction, none when cancelled              
                 TDT5 += dt;
                 TThue5 += thue;
                 XmlNode xmlInv = document.CreateElement("Item");
@@ -409,7 +409,7 @@ namespace EInvoice.Core
             {
                 IInvoice i = Inv;
                 dt = TinhInvAmount(i);                
-                thue = i.VatAmount10;               
+                thue = Math.Sign(dt) * i.VatAmount10; // the tax goes with the amount: less for a reduction, none when cancelled               
                 TDT10 += dt;
                 TThue10 += thue;                
                 XmlNode xmlInv = document.CreateElement("Item");

@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using EInvoice.Core.Domain;
+using EInvoice.Core.Launching;
+using EInvoice.Example;
+using FX.Data;
+using Xunit;
+
+namespace EInvoice.Core.Tests
+{
+    [Collection("db")]
+    public class ReportTests
+    {
+        static ReportTests()
+        {
+            // report files of earlier runs name companies by ids that the new schema hands out again
+            var dir = AppDomain.CurrentDomain.BaseDirectory + "Report";
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// Publishes five invoices on the XAdES pattern at no VAT, 0, 5, 10 and 10 % (totals 1000..5000 before VAT),
+        /// cancels the fifth and adjusts the fourth down by 1000 (+100 VAT) with a sixth; then a new request.
+        /// </summary>
+        static Company PublishCancelAdjust()
+        {
+            var com = Setup.CreateCompany();
+            float[] rates = { -1, 0, 5, 10, 10 };
+            var invs = rates.Select((r, i) => NewInvoice(com, r, 1000 * (i + 1))).ToArray();
+            int col; string msg;
+            Launcher.Instance.Launch(Setup.XadesPattern, Setup.XadesSerial, invs, out col, out msg);
+            Assert.True(invs.All(i => i.Status == InvoiceStatus.SignedInv), msg);
+            Launcher.Instance.Cancel(new[] { invs[4] });
+            var adjust = NewInvoice(com, 10, 1000);
+            adjust.Type = InvoiceType.ForAdjustReduce;
+            Launcher.Instance.Launch(Setup.XadesPattern, Setup.XadesSerial, new[] { adjust }, out col, out msg);
+            Assert.Equal(InvoiceStatus.SignedInv, adjust.Status);
+            var srv = InvServiceFactory.GetService(Setup.XadesPattern, com.id);
+            invs[3].Status = InvoiceStatus.AdjustedInv;
+            srv.Update(invs[3]);
+            srv.CommitChanges();
+            NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
+            return com;
+        }
+
+        static InvoiceBase NewInvoice(Company com, float rate, decimal total)
+        {
+            var inv = (InvoiceVAT)InvServiceFactory.NewInstance(Setup.XadesPattern, com.id);
+            decimal vat = rate > 0 ? total * (decimal)rate / 100 : 0;
+            inv.Pattern = Setup.XadesPattern; inv.Serial = Setup.XadesSerial; inv.ComID = com.id; inv.ArisingDate = DateTime.Now;
+            inv.CusCode = Setup.CustomerCode; inv.CusName = "Khách hàng Ví Dụ"; inv.CusTaxCode = "0109999999";
+            inv.VATRate = rate; inv.Total = total; inv.VATAmount = vat; inv.Amount = total + vat;
+            if (rate == 5) { inv.GrossValue5 = total; inv.VatAmount5 = vat; }
+            if (rate == 10) { inv.GrossValue10 = total; inv.VatAmount10 = vat; }
+            inv.Products = new List<IProductInv> { new ProductInv { Name = "Dịch vụ", Unit = "Giờ", Quantity = 1, Price = total, Amount = total, Total = total, VATRate = rate, VATAmount = vat } };
+            return inv;
+        }
+
+        static int Quarter => (DateTime.Now.Month + 2) / 3;
+
+        /// <summary>Revenue and VAT per rate that the published, cancelled and adjusted invoices make.</summary>
+        static void AssertSalesTotals(string salesFile)
+        {
+            var t = Reports.SalesTotals(salesFile);
+            Assert.Equal(new[] { 1000m, 0m }, t["no VAT"]);
+            Assert.Equal(new[] { 2000m, 0m }, t["VAT 0%"]);
+            Assert.Equal(new[] { 3000m, 150m }, t["VAT 5%"]);
+            Assert.Equal(new[] { 3000m, 300m }, t["VAT 10%"]);
+        }
+
+        static void AssertUsage(string usage)
+        {
+            var u = Reports.ReadUsage(usage).Single(r => r.kHieuMauHDon == Setup.XadesPattern);
+            Assert.Equal(6, u.tongSoSuDung_cong);
+            Assert.Equal(1, u.xoaBo_soLuong);
+            Assert.Equal("0000005", u.xoaBo_so);
+            Assert.Equal(5, u.soDaSDung);
+            Assert.Equal(44, u.tonCuoiKy_soLuong);
+        }
+
+        [Fact]
+        public void QuarterReportCountsUsedCancelledAdjustedNumbersAndTotalsPerRate()
+        {
+            var com = PublishCancelAdjust();
+            var r = Reports.Quarter(com.id, Quarter, DateTime.Now.Year);
+
+            AssertUsage(r.Usage);
+            AssertUsage(r.UsageByArisingDate);
+            AssertSalesTotals(r.SalesFile);
+            var printed = XDocument.Parse(r.Printed).Descendants("Item").Single(i => (string)i.Element("Mau") == Setup.XadesPattern);
+            Assert.Equal("6", (string)printed.Element("DaDung").Element("Tong").Attribute("Tong"));
+            Assert.Equal("1", (string)printed.Descendants("Xoa").Single().Attribute("SoLuong"));
+            var states = XDocument.Parse(r.Details[Setup.XadesPattern]).Descendants("Item").Select(i => (string)i.Element("TT")).ToList();
+            Assert.Equal(6, states.Count);
+            Assert.Equal(1, states.Count(s => s == "Hóa đơn điều chỉnh"));
+            Assert.Equal(1, states.Count(s => s == "Hóa đơn xóa bỏ"));
+            Assert.Equal(6, XDocument.Parse(r.Launches[Setup.XadesPattern]).Descendants("Item").Count());
+        }
+
+        [Fact]
+        public void MonthReportCountsNumbersAndTotalsPerRateInTheSalesDetailAndList()
+        {
+            var com = PublishCancelAdjust();
+            var r = Reports.Month(com.id, DateTime.Now.Month, DateTime.Now.Year);
+
+            AssertUsage(r.Usage);
+            AssertSalesTotals(r.SalesFile);
+            var list = XDocument.Parse(r.Printed).Root;
+            Func<string, string[]> totals = n => new[] { (string)list.Element(n).Attribute("TongDT"), (string)list.Element(n).Attribute("TongThue") };
+            Assert.Equal(new[] { "1000", "0" }, totals("HD0VAT"));
+            Assert.Equal(new[] { "2.000", "0" }, totals("VAT0"));
+            Assert.Equal(new[] { "3.000", "150" }, totals("VAT5"));
+            Assert.Equal(new[] { "3.000", "300" }, totals("VAT10"));
+            Assert.Equal(5, list.Descendants("Item").Count());
+        }
+
+        [Fact]
+        public void QuarterWithoutInvoicesGivesEmptyReports()
+        {
+            var com = Setup.CreateCompany();
+            NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
+            var r = Reports.Quarter(com.id, 1, DateTime.Now.Year - 1);
+
+            Assert.Empty(Reports.ReadUsage(r.Usage));
+            Assert.All(Reports.SalesTotals(r.SalesFile).Values, v => Assert.Equal(new[] { 0m, 0m }, v));
+            Assert.Empty(XDocument.Parse(r.Printed).Descendants("Item"));
+            Assert.All(r.Details.Values, d => Assert.Empty(XDocument.Parse(d).Descendants("Item")));
+        }
+
+        [Fact]
+        public void UsageOfAnOldMonthIsReadBackFromItsFile()
+        {
+            var com = Setup.CreateCompany();
+            NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
+            var first = Reports.Month(com.id, 1, DateTime.Now.Year - 1).Usage;
+            var again = Reports.Month(com.id, 1, DateTime.Now.Year - 1).Usage;
+
+            Assert.Equal(XDocument.Parse(first).ToString(), XDocument.Parse(again).ToString());
+        }
+    }
+}
