@@ -44,7 +44,7 @@ namespace EInvoice.Example
             foreach (var d in r.Details) File.WriteAllText("reports/detail-" + d.Key.Replace("/", "") + "-" + name + ".xml", d.Value);
             foreach (var d in r.Launches) File.WriteAllText("reports/launch-" + d.Key.Replace("/", "") + "-" + name + ".xml", d.Value);
             foreach (var u in ReadUsage(r.Usage))
-                Console.WriteLine("{0} {1}: used {2}, cancelled {3} ({4}), left {5}", u.kHieuMauHDon, u.kHieuHDon, u.tongSoSuDung_cong, u.xoaBo_soLuong, u.xoaBo_so, u.tonCuoiKy_soLuong);
+                Console.WriteLine("{0} {1}: used {2:0}, cancelled invoices {3:0} ({4}), cancelled numbers {5:0} ({6}), left {7:0}", u.kHieuMauHDon, u.kHieuHDon, u.tongSoSuDung_cong, u.xoaBo_soLuong, u.xoaBo_so, u.huy_soLuong, u.huy_so, u.tonCuoiKy_soLuong);
             var sales = SalesTotals(r.SalesFile);
             foreach (var t in sales)
                 Console.WriteLine("{0}: revenue {1:0}, VAT {2:0}", t.Key, t.Value[0], t.Value[1]);

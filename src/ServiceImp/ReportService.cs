@@ -526,7 +526,7 @@ namespace EInvoice.Core.ServiceImp
                         report.mtonCuoiKy_denSo = 0;
                         report.tonCuoiKy_soLuong = 0;
                         var cancelService = FX.Core.IoC.Resolve<IInvCancelDetailsService>();
-                        var cancelInv = cancelService.GetCancelByPatternSerial(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo);
+                        var cancelInv = cancelService.GetCancelByPatternSerialComID(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo, comId);
                         if (cancelInv != null)
                         {
                             report.huy_soLuong = (decimal)cancelInv.Quantity;

@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
 using EInvoice.Core.Launching;
 using EInvoice.Example;
+using FX.Core;
 using FX.Data;
 using Xunit;
 
@@ -42,8 +44,25 @@ namespace EInvoice.Core.Tests
             invs[3].Status = InvoiceStatus.AdjustedInv;
             srv.Update(invs[3]);
             srv.CommitChanges();
-            NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
+            NewRequest();
             return com;
+        }
+
+        /// <summary>Cancels the numbers of the XAdES range that are still unused: the range stops.</summary>
+        static void CancelUnusedNumbers(Company com)
+        {
+            var pub = IoC.Resolve<IPublishInvoiceService>().Query.Single(p => p.RegisterTemplate.ComId == com.id && p.InvSerial == Setup.XadesSerial);
+            var cancel = new InvCancel { ComID = com.id };
+            cancel.InvCancels.Add(new InvCancelDetails { InvPattern = Setup.XadesPattern, InvSerial = Setup.XadesSerial, FromNo = pub.CurrentNo + 1, ToNo = pub.ToNo, Quantity = (int)(pub.ToNo - pub.CurrentNo) });
+            string err;
+            Assert.True(IoC.Resolve<IInvCancelService>().CancelInv(cancel, out err), err);
+            NewRequest();
+        }
+
+        /// <summary>The report pages run in a request of their own, on a new session.</summary>
+        static void NewRequest()
+        {
+            NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
         }
 
         static InvoiceBase NewInvoice(Company com, float rate, decimal total)
@@ -71,14 +90,15 @@ namespace EInvoice.Core.Tests
             Assert.Equal(new[] { 3000m, 300m }, t["VAT 10%"]);
         }
 
-        static void AssertUsage(string usage)
+        static void AssertUsage(string usage, int used, int cancelledNumbers, int left)
         {
             var u = Reports.ReadUsage(usage).Single(r => r.kHieuMauHDon == Setup.XadesPattern);
-            Assert.Equal(6, u.tongSoSuDung_cong);
+            Assert.Equal(used, u.tongSoSuDung_cong);
             Assert.Equal(1, u.xoaBo_soLuong);
             Assert.Equal("0000005", u.xoaBo_so);
+            Assert.Equal(cancelledNumbers, u.huy_soLuong);
             Assert.Equal(5, u.soDaSDung);
-            Assert.Equal(44, u.tonCuoiKy_soLuong);
+            Assert.Equal(left, u.tonCuoiKy_soLuong);
         }
 
         [Fact]
@@ -87,8 +107,8 @@ namespace EInvoice.Core.Tests
             var com = PublishCancelAdjust();
             var r = Reports.Quarter(com.id, Quarter, DateTime.Now.Year);
 
-            AssertUsage(r.Usage);
-            AssertUsage(r.UsageByArisingDate);
+            AssertUsage(r.Usage, 6, 0, 44);
+            AssertUsage(r.UsageByArisingDate, 6, 0, 44);
             AssertSalesTotals(r.SalesFile);
             var printed = XDocument.Parse(r.Printed).Descendants("Item").Single(i => (string)i.Element("Mau") == Setup.XadesPattern);
             Assert.Equal("6", (string)printed.Element("DaDung").Element("Tong").Attribute("Tong"));
@@ -101,12 +121,15 @@ namespace EInvoice.Core.Tests
         }
 
         [Fact]
-        public void MonthReportCountsNumbersAndTotalsPerRateInTheSalesDetailAndList()
+        public void MonthReportCountsNumbersOfAStoppedRangeAndTotalsPerRate()
         {
             var com = PublishCancelAdjust();
+            CancelUnusedNumbers(com);
+            CancelUnusedNumbers(Setup.CreateCompany()); // another company's range of the same pattern and serial
             var r = Reports.Month(com.id, DateTime.Now.Month, DateTime.Now.Year);
 
-            AssertUsage(r.Usage);
+            AssertUsage(r.Usage, 50, 44, 0);
+            Assert.Equal("0000007 - 0000050", Reports.ReadUsage(r.Usage).Single(u => u.kHieuHDon == Setup.XadesSerial).huy_so);
             AssertSalesTotals(r.SalesFile);
             var list = XDocument.Parse(r.Printed).Root;
             Func<string, string[]> totals = n => new[] { (string)list.Element(n).Attribute("TongDT"), (string)list.Element(n).Attribute("TongThue") };
@@ -121,7 +144,7 @@ namespace EInvoice.Core.Tests
         public void QuarterWithoutInvoicesGivesEmptyReports()
         {
             var com = Setup.CreateCompany();
-            NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
+            NewRequest();
             var r = Reports.Quarter(com.id, 1, DateTime.Now.Year - 1);
 
             Assert.Empty(Reports.ReadUsage(r.Usage));
@@ -134,7 +157,7 @@ namespace EInvoice.Core.Tests
         public void UsageOfAnOldMonthIsReadBackFromItsFile()
         {
             var com = Setup.CreateCompany();
-            NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
+            NewRequest();
             var first = Reports.Month(com.id, 1, DateTime.Now.Year - 1).Usage;
             var again = Reports.Month(com.id, 1, DateTime.Now.Year - 1).Usage;
 
