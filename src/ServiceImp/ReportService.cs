@@ -171,7 +171,7 @@ namespace EInvoice.Core.ServiceImp
                 if (((report.mSoTonDauKy_tuSo != (item.CurrentNo + 1)) || item.Status == EInvoiceStatus.StoppedPub)
                     && (item.Status != EInvoiceStatus.CreatedStock))
                 {
-                    if (!(item.EndDate >= FirstDate && item.EndDate <= LastDate))
+                    if (!(item.EndDate >= FirstDate && item.EndDate < LastDate.AddDays(1)))
                     {
                         report.huy_soLuong = 0;
                         report.huy_so = "";
@@ -479,7 +479,7 @@ namespace EInvoice.Core.ServiceImp
                 if (((report.mSoTonDauKy_tuSo != (item.CurrentNo + 1)) || item.Status == EInvoiceStatus.StoppedPub)
                     && (item.Status != EInvoiceStatus.CreatedStock))
                 {
-                    if (!(item.EndDate >= FirstDate && item.EndDate <= LastDate))
+                    if (!(item.EndDate >= FirstDate && item.EndDate < LastDate.AddDays(1)))
                     {
                         report.huy_soLuong = 0;
                         report.huy_so = "";
@@ -1497,7 +1497,7 @@ namespace EInvoice.Core.ServiceImp
                 if (((report.mSoTonDauKy_tuSo != (item.CurrentNo + 1)) || item.Status == EInvoiceStatus.StoppedPub)
                     && (item.Status != EInvoiceStatus.CreatedStock))
                 {
-                    if (!(item.EndDate >= FirstDate && item.EndDate <= LastDate))
+                    if (!(item.EndDate >= FirstDate && item.EndDate < LastDate.AddDays(1)))
                     {
                         report.huy_soLuong = 0;
                         report.huy_so = "";
