@@ -65,11 +65,12 @@ namespace EInvoice.Core.Tests
             NHibernateSessionManager.Instance.CloseSessionOn(DatabaseFixture.Config);
         }
 
-        static InvoiceBase NewInvoice(Company com, float rate, decimal total)
+        /// <summary>An invoice of the pattern (InvoiceVAT or VATInvoice) at one VAT rate; Total is before VAT, Amount after.</summary>
+        static InvoiceBase NewInvoice(Company com, float rate, decimal total, string pattern = Setup.XadesPattern)
         {
-            var inv = (InvoiceVAT)InvServiceFactory.NewInstance(Setup.XadesPattern, com.id);
+            dynamic inv = InvServiceFactory.NewInstance(pattern, com.id);
             decimal vat = rate > 0 ? total * (decimal)rate / 100 : 0;
-            inv.Pattern = Setup.XadesPattern; inv.Serial = Setup.XadesSerial; inv.ComID = com.id; inv.ArisingDate = DateTime.Now;
+            inv.Pattern = pattern; inv.ComID = com.id; inv.ArisingDate = DateTime.Now;
             inv.CusCode = Setup.CustomerCode; inv.CusName = "Khách hàng Ví Dụ"; inv.CusTaxCode = "0109999999";
             inv.VATRate = rate; inv.Total = total; inv.VATAmount = vat; inv.Amount = total + vat;
             if (rate == 5) { inv.GrossValue5 = total; inv.VatAmount5 = vat; }
@@ -81,12 +82,12 @@ namespace EInvoice.Core.Tests
         static int Quarter => (DateTime.Now.Month + 2) / 3;
 
         /// <summary>Revenue and VAT per rate that the published, cancelled and adjusted invoices make.</summary>
-        static void AssertSalesTotals(string salesFile)
+        static void AssertSalesTotals(string salesFile, decimal vat5 = 3000)
         {
             var t = Reports.SalesTotals(salesFile);
             Assert.Equal(new[] { 1000m, 0m }, t["no VAT"]);
             Assert.Equal(new[] { 2000m, 0m }, t["VAT 0%"]);
-            Assert.Equal(new[] { 3000m, 150m }, t["VAT 5%"]);
+            Assert.Equal(new[] { vat5, vat5 / 20 }, t["VAT 5%"]);
             Assert.Equal(new[] { 3000m, 300m }, t["VAT 10%"]);
         }
 
@@ -124,20 +125,25 @@ namespace EInvoice.Core.Tests
         public void MonthReportCountsNumbersOfAStoppedRangeAndTotalsPerRate()
         {
             var com = PublishCancelAdjust();
+            var other = NewInvoice(com, 5, 1000, Setup.Pattern);
+            int col; string msg;
+            Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, new[] { other }, out col, out msg);
+            Assert.True(other.Status == InvoiceStatus.SignedInv, msg);
+            NewRequest();
             CancelUnusedNumbers(com);
             CancelUnusedNumbers(Setup.CreateCompany()); // another company's range of the same pattern and serial
             var r = Reports.Month(com.id, DateTime.Now.Month, DateTime.Now.Year);
 
             AssertUsage(r.Usage, 50, 44, 0);
             Assert.Equal("0000007 - 0000050", Reports.ReadUsage(r.Usage).Single(u => u.kHieuHDon == Setup.XadesSerial).huy_so);
-            AssertSalesTotals(r.SalesFile);
+            AssertSalesTotals(r.SalesFile, 4000); // with the VATInvoice at 5 %
             var list = XDocument.Parse(r.Printed).Root;
             Func<string, string[]> totals = n => new[] { (string)list.Element(n).Attribute("TongDT"), (string)list.Element(n).Attribute("TongThue") };
             Assert.Equal(new[] { "1000", "0" }, totals("HD0VAT"));
             Assert.Equal(new[] { "2.000", "0" }, totals("VAT0"));
-            Assert.Equal(new[] { "3.000", "150" }, totals("VAT5"));
+            Assert.Equal(new[] { "4.000", "200" }, totals("VAT5"));
             Assert.Equal(new[] { "3.000", "300" }, totals("VAT10"));
-            Assert.Equal(5, list.Descendants("Item").Count());
+            Assert.Equal(6, list.Descendants("Item").Count());
         }
 
         [Fact]
