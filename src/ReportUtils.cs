@@ -12,7 +12,7 @@ namespace EInvoice.Core
         {
             amount = Math.Round(amount);
             String result = "";
-            while (amount > 1000 || amount < -1000)
+            while (amount >= 1000 || amount <= -1000)
             {
                 Decimal remaining = amount % 1000;
                 String add = (Math.Abs(remaining)).ToString("000");

@@ -139,7 +139,7 @@ namespace EInvoice.Core.Tests
             AssertSalesTotals(r.SalesFile, 4000); // with the VATInvoice at 5 %
             var list = XDocument.Parse(r.Printed).Root;
             Func<string, string[]> totals = n => new[] { (string)list.Element(n).Attribute("TongDT"), (string)list.Element(n).Attribute("TongThue") };
-            Assert.Equal(new[] { "1000", "0" }, totals("HD0VAT"));
+            Assert.Equal(new[] { "1.000", "0" }, totals("HD0VAT"));
             Assert.Equal(new[] { "2.000", "0" }, totals("VAT0"));
             Assert.Equal(new[] { "4.000", "200" }, totals("VAT5"));
             Assert.Equal(new[] { "3.000", "300" }, totals("VAT10"));
