@@ -43,7 +43,7 @@ namespace EInvoice.Example
                 Component.For<MergeEmailDeliver>().LifestyleTransient(),
                 Component.For<ConfirmDeliver>().LifestyleTransient(),
                 Component.For(System.Type.GetType("EInvoice.Core.Launching.PaymentDeliver, EInvoice.Core", true)).LifestyleTransient(),
-                Component.For<ICertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
+                Component.For<ICertifyProvider, TaxCertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
                 Component.For<IEmailTemplateEngine>().ImplementedBy<EmailTempGetFromDBEngine>().LifestyleTransient(),
                 // the mail service is internal to EInvoice.Core: the web app names it by type, as here
                 Component.For<IEmailService>().ImplementedBy(System.Type.GetType("EInvoice.Core.SendEmailDBService, EInvoice.Core", true)).LifestyleTransient());
