@@ -25,7 +25,7 @@ namespace EInvoice.Core.Tests
 
         /// <summary>
         /// Publishes five invoices on the XAdES pattern at no VAT, 0, 5, 10 and 10 % (totals 1000..5000 before VAT),
-        /// cancels the fifth and adjusts the fourth down by 1000 (+100 VAT) with a sixth; then a new request.
+        /// cancels the fifth and adjusts the fourth down by 1000 (+100 VAT) with a sixth, as the example's pages do.
         /// </summary>
         static Company PublishCancelAdjust()
         {
@@ -35,15 +35,16 @@ namespace EInvoice.Core.Tests
             int col; string msg;
             Launcher.Instance.Launch(Setup.XadesPattern, Setup.XadesSerial, invs, out col, out msg);
             Assert.True(invs.All(i => i.Status == InvoiceStatus.SignedInv), msg);
-            Launcher.Instance.Cancel(new[] { invs[4] });
+            Amend.Cancel(DatabaseFixture.Config, com, Setup.XadesPattern, Setup.XadesSerial, 5);
             var adjust = NewInvoice(com, 10, 1000);
             adjust.Type = InvoiceType.ForAdjustReduce;
-            Launcher.Instance.Launch(Setup.XadesPattern, Setup.XadesSerial, new[] { adjust }, out col, out msg);
+            Amend.InRequest(DatabaseFixture.Config, com, () =>
+            {
+                var ori = InvServiceFactory.GetService(Setup.XadesPattern, com.id).GetByNo(com.id, Setup.XadesPattern, Setup.XadesSerial, 4);
+                Launcher.Instance.PublishAdjust(ori, adjust.Products.Cast<ProductInv>().ToList(), adjust);
+                return ori;
+            });
             Assert.Equal(InvoiceStatus.SignedInv, adjust.Status);
-            var srv = InvServiceFactory.GetService(Setup.XadesPattern, com.id);
-            invs[3].Status = InvoiceStatus.AdjustedInv;
-            srv.Update(invs[3]);
-            srv.CommitChanges();
             NewRequest();
             return com;
         }
