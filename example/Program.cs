@@ -54,6 +54,10 @@ namespace EInvoice.Example
                     case "create":
                         var com3 = UseLastCompany();
                         return CreateAndLaunch(com3, Read(com3, new[] { args[1] })[0]);
+                    case "report":
+                        return Reports.Run(args, true);
+                    case "report-month":
+                        return Reports.Run(args, false);
                     default:
                         Console.WriteLine("unknown command " + args[0]);
                         return 2;
