@@ -33,6 +33,7 @@ namespace EInvoice.Example
                     .WithServiceSelf().WithServiceAllInterfaces().Configure(c => c.DependsOn(cfg)).LifestyleTransient(),
                 Component.For<IRBACMembershipProvider>().ImplementedBy<RBACMembershipProvider>().DependsOn(cfg, app).LifestyleTransient(),
                 Component.For<IRBACRoleProvider>().ImplementedBy<RBACRoleProvider>().DependsOn(cfg, app).LifestyleTransient(),
+                Component.For<IdentityManagement.Authorization.CaldarelAuthenticationBase>().ImplementedBy<IdentityManagement.Authorization.EInvoiceAuthentication>().LifestyleTransient(),
                 Component.For<FXContext>().ImplementedBy<EInvoiceContext>().LifestyleTransient(),
                 Component.For<IRepositoryINV>().ImplementedBy<DefaultRepository>().LifestyleTransient(),
                 Component.For<IGeneratorINV>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
