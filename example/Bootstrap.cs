@@ -36,6 +36,7 @@ namespace EInvoice.Example
                 Component.For<IdentityManagement.Authorization.CaldarelAuthenticationBase>().ImplementedBy<IdentityManagement.Authorization.EInvoiceAuthentication>().LifestyleTransient(),
                 Component.For<FXContext>().ImplementedBy<EInvoiceContext>().LifestyleTransient(),
                 Component.For<IRepositoryINV>().ImplementedBy<DefaultRepository>().LifestyleTransient(),
+                Component.For<IGetInvData>().ImplementedBy<GetInvData>().LifestyleTransient(),
                 Component.For<IGeneratorINV>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
                 Component.For<IDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
                 Component.For<ICertifyProvider>().ImplementedBy<TaxCertifyProvider>().LifestyleTransient(),
