@@ -37,6 +37,8 @@ namespace EInvoice.Example
                         return 0;
                     case "publish":
                         return Publish(UseLastCompany(), args.Skip(1).ToArray());
+                    case "account":
+                        return Accounts.Run(UseLastCompany(), args[1], args[2]);
                     default:
                         Console.WriteLine("unknown command " + args[0]);
                         return 2;
