@@ -37,6 +37,8 @@ namespace EInvoice.Example
                         return 0;
                     case "publish":
                         return Publish(UseLastCompany(), args.Skip(1).ToArray());
+                    case "sign-pdf":
+                        return Signing.SignPdf(UseLastCompany(), args[1]);
                     case "account":
                         return Accounts.Run(UseLastCompany(), args[1], args[2]);
                     default:

@@ -1,0 +1,148 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using EInvoice.Core.Domain;
+using EInvoice.Core.IService;
+using EInvoice.Core.Launching;
+using EInvoice.Core.tsa;
+using EInvoice.Example;
+using Microsoft.Xades;
+using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Tsp;
+using Xunit;
+
+namespace EInvoice.Core.Tests
+{
+    [Collection("db")]
+    public class SigningTests
+    {
+        /// <summary>The invoice of a sample file as the pattern's invoice type writes it for signing.</summary>
+        private static string InvoiceXml(Company com, string pattern, string sample, int no)
+        {
+            var serial = pattern == Setup.Pattern ? Setup.Serial : Setup.XadesSerial;
+            var xml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", sample));
+            var inv = InvServiceFactory.NewInstance(pattern, com.id);
+            inv.DeserializeFromXML(xml.Replace(Setup.Pattern, pattern).Replace(Setup.Serial, serial));
+            inv.ComID = com.id;
+            inv.No = no;
+            return inv.GetXMLData();
+        }
+
+        /// <summary>The company's key store, opened as the callers open it.</summary>
+        private static X509Certificate2 OpenKeyStore(Company com)
+        {
+            return KeyStoresManagement.GetKeyStore(com.id).OpenSession();
+        }
+
+        private static IGeneratorINV Generator(string name)
+        {
+            return (IGeneratorINV)Activator.CreateInstance(typeof(XMLGenerator).Assembly.GetType("EInvoice.Core.Launching." + name, true));
+        }
+
+        private static byte[] ChangeOneByte(byte[] signed, string from, string to)
+        {
+            var text = Encoding.UTF8.GetString(signed);
+            int i = text.IndexOf(from, StringComparison.Ordinal);
+            Assert.True(i >= 0);
+            return Encoding.UTF8.GetBytes(text.Substring(0, i) + to + text.Substring(i + from.Length));
+        }
+
+        [Theory]
+        [InlineData("XMLGenerator", Setup.XadesPattern)]
+        [InlineData("TaxVATGenerator", Setup.Pattern)]
+        [InlineData("DsigGenerator", Setup.XadesPattern)]
+        public void CreateInvoiceSignsTwoInvoicesThatVerifyUntilAByteChanges(string generator, string pattern)
+        {
+            var com = Setup.CreateCompany();
+            var gen = Generator(generator);
+            var cert = OpenKeyStore(com);
+            int no = 1;
+            foreach (var sample in new[] { "invoice1.xml", "invoice2.xml" })
+            {
+                var signed = gen.CreateInvoice(InvoiceXml(com, pattern, sample, no++), cert);
+                Assert.Equal(1, gen.VerifyInvoice(signed));
+                Assert.Equal(3, gen.VerifyInvoice(ChangeOneByte(signed, "1000000", "1000001")));
+            }
+        }
+
+        [Theory]
+        [InlineData("XMLGenerator")]
+        [InlineData("DsigGenerator")]
+        public void WrapCustomerSignKeepsOnlyTheCustomersOwnSignatureOfTheDigest(string generator)
+        {
+            var seller = Setup.CreateCompany();
+            var sellerCert = OpenKeyStore(seller);
+            var signed = Generator(generator).CreateInvoice(InvoiceXml(seller, Setup.XadesPattern, "invoice1.xml", 1), sellerCert);
+            var customerCert = OpenKeyStore(Setup.CreateCompany());
+
+            byte[] withCus;
+            var digest = Generator(generator).GetDigestForCus(signed, out withCus, customerCert);
+            var wrapped = Generator(generator).WrapCustomerSign(withCus, customerCert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            Assert.Equal(0, Generator(generator).VerifyInvoice(wrapped));
+
+            var notTheCustomers = sellerCert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+            Assert.Equal("wrap error: 2", Assert.Throws<Exception>(() => Generator(generator).WrapCustomerSign(withCus, notTheCustomers)).Message);
+        }
+
+        [Fact]
+        public void XmlRemoteSignatureOfTheDigestIsWrappedIntoAValidInvoice()
+        {
+            var com = Setup.CreateCompany();
+            var ks = KeyStoresManagement.GetKeyStore(com.id);
+            var cert = ks.OpenSession();
+            var gen = new XMLGenerator();
+            var xml = Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1));
+            gen.CreateInvoice(Encoding.UTF8.GetString(xml), cert); // warms the signing code up
+            // WrapCustomerPublishSign builds the signature again with a new SigningTime (whole seconds):
+            // the remote value fits it only when both are made in the same second.
+            Thread.Sleep(1000 - DateTime.UtcNow.Millisecond);
+
+            byte[] withCus;
+            var signedInfo = gen.GetDigestForRemote(xml, out withCus, Signing.StoredCertificate(com));
+            var remote = Convert.ToBase64String(cert.GetRSAPrivateKey().SignData(signedInfo, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            var wrapped = gen.WrapCustomerPublishSign(xml, Encoding.UTF8.GetBytes(remote), ks.SerialCert);
+            Assert.NotNull(wrapped);
+            Assert.Equal(1, gen.VerifyInvoice(wrapped));
+        }
+
+        [Fact]
+        public void DsigRemoteSignatureOfTheDigestIsWrappedIntoAValidInvoice()
+        {
+            var com = Setup.CreateCompany();
+            var ks = KeyStoresManagement.GetKeyStore(com.id);
+            var cert = ks.OpenSession();
+            var gen = new DsigGenerator();
+            byte[] withCus;
+            var digest = gen.GetDigestForRemote(Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1)), out withCus, Signing.StoredCertificate(com));
+            var remote = cert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+            Assert.Equal(1, gen.VerifyInvoice(gen.WrapCustomerPublishSign(withCus, remote, ks.SerialCert)));
+            var other = OpenKeyStore(Setup.CreateCompany()).GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+            Assert.Equal("wrap error: 3", Assert.Throws<Exception>(() => gen.WrapCustomerPublishSign(withCus, other, ks.SerialCert)).Message);
+        }
+
+        [Fact]
+        public void TimeStampFromTheTsaCoversTheSignatureValue()
+        {
+            var com = Setup.CreateCompany();
+            var doc = new XmlDocument { PreserveWhitespace = true };
+            doc.LoadXml(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1));
+            var xades = typeof(XMLGenerator).Assembly.GetType("EInvoice.Core.Launching.XadesSigned", true);
+            const BindingFlags any = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+            xades.GetMethod("GenSignature", any).Invoke(null, new object[] { doc, OpenKeyStore(com), "SigningData", false });
+            xades.GetMethod("addTimeStamp", any).Invoke(null, null);
+            var signature = ((XadesSignedXml)xades.GetField("xadesSignedXml", any).GetValue(null)).GetXml();
+
+            var ts = (XmlElement)signature.GetElementsByTagName("SignatureTimeStamp", "http://uri.etsi.org/01903/v1.2.2#")[0];
+            Assert.Equal("#serSigVal", ((XmlElement)ts.GetElementsByTagName("HashDataInfo", "http://uri.etsi.org/01903/v1.2.2#")[0]).GetAttribute("uri"));
+            var token = new TimeStampToken(new CmsSignedData(Convert.FromBase64String(ts.GetElementsByTagName("EncapsulatedTimeStamp", "http://uri.etsi.org/01903/v1.2.2#")[0].InnerText)));
+            var ids = new ArrayList();
+            Assert.Equal(new HttpTsaClient().ComputeHashValueOfElementList(signature, new ArrayList { "ds:SignatureValue" }, ref ids), token.TimeStampInfo.GetMessageImprintDigest());
+        }
+    }
+}
