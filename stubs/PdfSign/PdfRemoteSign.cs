@@ -1,10 +1,12 @@
 /*
  * Stand-in for SignPdfUtil.PdfRemoteSign, outside code that cannot be had. Signs PDFs with a
- * detached PKCS#7 (adbe.pkcs7.detached, SHA-256, RSA) through iTextSharp.LGPLv2.Core, in one
+ * detached PKCS#7 (adbe.pkcs7.detached, SHA-256, RSA) through iTextSharp.LGPLv2.Core (the PKCS#7 built with its BouncyCastle), in one
  * call (SignServer) or in three steps: getdigest keeps a space for the signature and returns
  * the SHA-256 digest of the signed byte range, SignDataPdf signs that digest (as the signed
  * attributes that hold it) with the certificate's private key, and WrapSign builds the PKCS#7
- * from the digest, that signature and the certificate and writes it into the PDF.
+ * from the digest, that signature and the certificate and writes it into the PDF. The signed
+ * attributes are the content type and the digest only, so both steps build the same bytes
+ * however long apart they run; the signing time is the /M entry of the signature dictionary.
  */
 using System;
 using System.IO;
@@ -12,7 +14,10 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.security;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Cms;
+using Org.BouncyCastle.Asn1.Nist;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 using Appearance = VnptItext.text.pdf.PdfSignatureAppearance;
 
@@ -20,7 +25,6 @@ namespace SignPdfUtil
 {
     public static class PdfRemoteSign
     {
-        private const string HashName = "SHA-256";
         // Bytes kept in /Contents for the PKCS#7 (one certificate, RSA up to 8192 bits).
         private const int ContentsSize = 16384;
 
@@ -60,7 +64,7 @@ namespace SignPdfUtil
         {
             if (hash == null || hash.Length != 32) throw new ArgumentException("A SHA-256 digest is expected.", nameof(hash));
             if (cert == null) throw new ArgumentNullException(nameof(cert));
-            var attributes = NewPkcs7(cert).GetAuthenticatedAttributeBytes(hash, null, null, CryptoStandard.Cms);
+            var attributes = SignedAttributes(hash).GetEncoded(Asn1Encodable.Der);
             var rsa = PrivateKey(cert, password);
             return rsa.SignData(attributes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
@@ -73,9 +77,13 @@ namespace SignPdfUtil
             if (signedByte == null || signedByte.Length == 0) throw new ArgumentException("No signature.", nameof(signedByte));
             if (cert == null) throw new ArgumentNullException(nameof(cert));
 
-            var pkcs7 = NewPkcs7(cert);
-            pkcs7.SetExternalDigest(signedByte, null, "RSA");
-            var encoded = pkcs7.GetEncodedPkcs7(hash, null, null, null, CryptoStandard.Cms);
+            var bc = new X509CertificateParser().ReadCertificate(cert.RawData);
+            var sha256 = new AlgorithmIdentifier(NistObjectIdentifiers.IdSha256, DerNull.Instance);
+            var signer = new SignerInfo(new SignerIdentifier(new IssuerAndSerialNumber(bc.IssuerDN, bc.SerialNumber)), sha256,
+                SignedAttributes(hash), new AlgorithmIdentifier(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.RsaEncryption, DerNull.Instance), new DerOctetString(signedByte), null);
+            var signedData = new SignedData(new DerSet(sha256), new ContentInfo(CmsObjectIdentifiers.Data, null),
+                new DerSet(bc.CertificateStructure), null, new DerSet(signer));
+            var encoded = new ContentInfo(CmsObjectIdentifiers.SignedData, signedData).GetEncoded(Asn1Encodable.Der);
             if (encoded.Length > sap.ContentsSize) throw new InvalidOperationException("The signature does not fit in the space kept for it.");
             var contents = new byte[sap.ContentsSize];
             Array.Copy(encoded, contents, encoded.Length);
@@ -88,10 +96,11 @@ namespace SignPdfUtil
             return sap.Output.ToArray();
         }
 
-        private static PdfPkcs7 NewPkcs7(X509Certificate2 cert)
+        private static Asn1Set SignedAttributes(byte[] hash)
         {
-            var bc = new X509CertificateParser().ReadCertificate(cert.RawData);
-            return new PdfPkcs7(new[] { bc }, HashName, false);
+            return new DerSet(
+                new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.ContentType, new DerSet(Org.BouncyCastle.Asn1.Pkcs.PkcsObjectIdentifiers.Data)),
+                new Org.BouncyCastle.Asn1.Cms.Attribute(CmsAttributes.MessageDigest, new DerSet(new DerOctetString(hash))));
         }
 
         // The key as the certificate holds it; a key container that wants its password (key

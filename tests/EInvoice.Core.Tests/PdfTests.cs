@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
 using EInvoice.Example;
@@ -34,11 +35,16 @@ namespace EInvoice.Core.Tests
         }
 
         [Fact]
-        public void ThreeStepSigningGivesAPdfSignedWithTheCompanyKeyStore()
+        public void ThreeStepSigningGivesAPdfSignedWithTheCompanyKeyStoreThoughTheStepsAreApart()
         {
             var com = Setup.CreateCompany();
-            var signed = Signing.SignRemote(com, NewPdf());
-            Assert.True(Signing.Check(signed, Signing.StoredCertificate(com)));
+            var svc = IoC.Resolve<IRecordsInvService>();
+            VnptItext.text.pdf.PdfSignatureAppearance sap;
+            var hash = svc.Hash(NewPdf(), out sap);
+            var signature = svc.SignPdf(hash, com.id);
+            Thread.Sleep(1100);
+            var cert = Signing.StoredCertificate(com);
+            Assert.True(Signing.Check(svc.WrapPDF(hash, signature, cert, sap), cert));
         }
 
         [Fact]
