@@ -98,13 +98,14 @@ namespace EInvoice.Core.Tests
             var cert = ks.OpenSession();
             var gen = new XMLGenerator();
             var xml = Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1));
+            var stored = Signing.StoredCertificate(com);
             gen.CreateInvoice(Encoding.UTF8.GetString(xml), cert); // warms the signing code up
-            // WrapCustomerPublishSign builds the signature again with a new SigningTime (whole seconds):
-            // the remote value fits it only when both are made in the same second.
+            // WrapCustomerPublishSign builds the signature again from the invoice with a new SigningTime
+            // (whole seconds): the remote value fits it only when both are made in the same second.
             Thread.Sleep(1000 - DateTime.UtcNow.Millisecond);
 
             byte[] withCus;
-            var signedInfo = gen.GetDigestForRemote(xml, out withCus, Signing.StoredCertificate(com));
+            var signedInfo = gen.GetDigestForRemote(xml, out withCus, stored);
             var remote = Convert.ToBase64String(cert.GetRSAPrivateKey().SignData(signedInfo, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
             var wrapped = gen.WrapCustomerPublishSign(xml, Encoding.UTF8.GetBytes(remote), ks.SerialCert);
             Assert.NotNull(wrapped);
