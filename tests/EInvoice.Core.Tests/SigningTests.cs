@@ -86,7 +86,7 @@ namespace EInvoice.Core.Tests
             var wrapped = Generator(generator).WrapCustomerSign(withCus, customerCert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
             Assert.Equal(0, Generator(generator).VerifyInvoice(wrapped));
 
-            var notTheCustomers = sellerCert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+            var notTheCustomers = new RSACryptoServiceProvider(2048).SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
             Assert.Equal("wrap error: 2", Assert.Throws<Exception>(() => Generator(generator).WrapCustomerSign(withCus, notTheCustomers)).Message);
         }
 
@@ -123,7 +123,7 @@ namespace EInvoice.Core.Tests
             var digest = gen.GetDigestForRemote(Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1)), out withCus, Signing.StoredCertificate(com));
             var remote = cert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
             Assert.Equal(1, gen.VerifyInvoice(gen.WrapCustomerPublishSign(withCus, remote, ks.SerialCert)));
-            var other = OpenKeyStore(Setup.CreateCompany()).GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+            var other = new RSACryptoServiceProvider(2048).SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
             Assert.Equal("wrap error: 3", Assert.Throws<Exception>(() => gen.WrapCustomerPublishSign(withCus, other, ks.SerialCert)).Message);
         }
 
