@@ -53,6 +53,21 @@ namespace EInvoice.Core.Tests
             return Encoding.UTF8.GetBytes(text.Substring(0, i) + to + text.Substring(i + from.Length));
         }
 
+        [Fact]
+        public void KeyStoreGivesOneCertificateUntilTheLastCloseAndRefusesAWrongPassword()
+        {
+            var ks = KeyStoresManagement.GetKeyStore(Setup.CreateCompany().id);
+            var first = ks.OpenSession();
+            Assert.True(first.HasPrivateKey);
+            Assert.Same(first, ks.OpenSession());
+            ks.CloseSession();
+            Assert.Same(first, ks.OpenSession());
+            ks.CloseSession();
+            ks.CloseSession();
+            Assert.NotSame(first, ks.OpenSession());
+            Assert.ThrowsAny<CryptographicException>(() => new KeyStores { Path = ks.Path, Password = "wrong" }.OpenSession());
+        }
+
         [Theory]
         [InlineData("XMLGenerator", Setup.XadesPattern)]
         [InlineData("TaxVATGenerator", Setup.Pattern)]
@@ -62,6 +77,7 @@ namespace EInvoice.Core.Tests
             var com = Setup.CreateCompany();
             var gen = Generator(generator);
             var cert = OpenKeyStore(com);
+            Assert.Throws<CryptographicException>(() => gen.VerifyInvoice(Encoding.UTF8.GetBytes(InvoiceXml(com, pattern, "invoice1.xml", 9))));
             int no = 1;
             foreach (var sample in new[] { "invoice1.xml", "invoice2.xml" })
             {
