@@ -25,7 +25,7 @@ namespace EInvoice.Core.Tests
         /// <summary>The invoice of a sample file as the pattern's invoice type writes it for signing.</summary>
         private static string InvoiceXml(Company com, string pattern, string sample, int no)
         {
-            var serial = pattern == Setup.Pattern ? Setup.Serial : Setup.XadesSerial;
+            var serial = pattern == Setup.Pattern ? Setup.Serial : pattern == Setup.XadesPattern ? Setup.XadesSerial : Setup.DsigSerial;
             var xml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "samples", sample));
             var inv = InvServiceFactory.NewInstance(pattern, com.id);
             inv.DeserializeFromXML(xml.Replace(Setup.Pattern, pattern).Replace(Setup.Serial, serial));
@@ -38,11 +38,6 @@ namespace EInvoice.Core.Tests
         private static X509Certificate2 OpenKeyStore(Company com)
         {
             return KeyStoresManagement.GetKeyStore(com.id).OpenSession();
-        }
-
-        private static IGeneratorINV Generator(string name)
-        {
-            return (IGeneratorINV)Activator.CreateInstance(typeof(XMLGenerator).Assembly.GetType("EInvoice.Core.Launching." + name, true));
         }
 
         private static byte[] ChangeOneByte(byte[] signed, string from, string to)
@@ -69,13 +64,13 @@ namespace EInvoice.Core.Tests
         }
 
         [Theory]
-        [InlineData("XMLGenerator", Setup.XadesPattern)]
-        [InlineData("TaxVATGenerator", Setup.Pattern)]
-        [InlineData("DsigGenerator", Setup.XadesPattern)]
-        public void CreateInvoiceSignsTwoInvoicesThatVerifyUntilAByteChanges(string generator, string pattern)
+        [InlineData(Setup.XadesPattern)] // XMLGenerator
+        [InlineData(Setup.Pattern)] // TaxVATGenerator
+        [InlineData(Setup.DsigPattern)] // DsigGenerator
+        public void CreateInvoiceSignsTwoInvoicesThatVerifyUntilAByteChanges(string pattern)
         {
             var com = Setup.CreateCompany();
-            var gen = Generator(generator);
+            var gen = InvServiceFactory.GetGenerator(pattern, com.id);
             var cert = OpenKeyStore(com);
             Assert.Throws<CryptographicException>(() => gen.VerifyInvoice(Encoding.UTF8.GetBytes(InvoiceXml(com, pattern, "invoice1.xml", 9))));
             int no = 1;
@@ -88,22 +83,22 @@ namespace EInvoice.Core.Tests
         }
 
         [Theory]
-        [InlineData("XMLGenerator")]
-        [InlineData("DsigGenerator")]
-        public void WrapCustomerSignKeepsOnlyTheCustomersOwnSignatureOfTheDigest(string generator)
+        [InlineData(Setup.XadesPattern)]
+        [InlineData(Setup.DsigPattern)]
+        public void WrapCustomerSignKeepsOnlyTheCustomersOwnSignatureOfTheDigest(string pattern)
         {
             var seller = Setup.CreateCompany();
-            var sellerCert = OpenKeyStore(seller);
-            var signed = Generator(generator).CreateInvoice(InvoiceXml(seller, Setup.XadesPattern, "invoice1.xml", 1), sellerCert);
+            var gen = InvServiceFactory.GetGenerator(pattern, seller.id);
+            var signed = gen.CreateInvoice(InvoiceXml(seller, pattern, "invoice1.xml", 1), OpenKeyStore(seller));
             var customerCert = OpenKeyStore(Setup.CreateCompany());
 
             byte[] withCus;
-            var digest = Generator(generator).GetDigestForCus(signed, out withCus, customerCert);
-            var wrapped = Generator(generator).WrapCustomerSign(withCus, customerCert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
-            Assert.Equal(0, Generator(generator).VerifyInvoice(wrapped));
+            var digest = gen.GetDigestForCus(signed, out withCus, customerCert);
+            var wrapped = gen.WrapCustomerSign(withCus, customerCert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            Assert.Equal(0, gen.VerifyInvoice(wrapped));
 
             var notTheCustomers = new RSACryptoServiceProvider(2048).SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
-            Assert.Equal("wrap error: 2", Assert.Throws<Exception>(() => Generator(generator).WrapCustomerSign(withCus, notTheCustomers)).Message);
+            Assert.Equal("wrap error: 2", Assert.Throws<Exception>(() => gen.WrapCustomerSign(withCus, notTheCustomers)).Message);
         }
 
         [Fact]
@@ -112,7 +107,7 @@ namespace EInvoice.Core.Tests
             var com = Setup.CreateCompany();
             var ks = KeyStoresManagement.GetKeyStore(com.id);
             var cert = ks.OpenSession();
-            var gen = new XMLGenerator();
+            var gen = InvServiceFactory.GetGenerator(Setup.XadesPattern, com.id);
             var xml = Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1));
             var stored = Signing.StoredCertificate(com);
             gen.CreateInvoice(Encoding.UTF8.GetString(xml), cert); // warms the signing code up
@@ -134,9 +129,9 @@ namespace EInvoice.Core.Tests
             var com = Setup.CreateCompany();
             var ks = KeyStoresManagement.GetKeyStore(com.id);
             var cert = ks.OpenSession();
-            var gen = new DsigGenerator();
+            var gen = InvServiceFactory.GetGenerator(Setup.DsigPattern, com.id);
             byte[] withCus;
-            var digest = gen.GetDigestForRemote(Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1)), out withCus, Signing.StoredCertificate(com));
+            var digest = gen.GetDigestForRemote(Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.DsigPattern, "invoice1.xml", 1)), out withCus, Signing.StoredCertificate(com));
             var remote = cert.GetRSAPrivateKey().SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
             Assert.Equal(1, gen.VerifyInvoice(gen.WrapCustomerPublishSign(withCus, remote, ks.SerialCert)));
             var other = new RSACryptoServiceProvider(2048).SignHash(digest, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
