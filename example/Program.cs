@@ -52,6 +52,12 @@ namespace EInvoice.Example
                     case "create":
                         var com3 = UseLastCompany();
                         return CreateAndLaunch(com3, Read(com3, new[] { args[1] })[0]);
+                    case "cancel":
+                        Amend.Cancel(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3])); return 0;
+                    case "replace":
+                        Amend.Replace(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
+                    case "adjust":
+                        Amend.Adjust(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
                     default:
                         Console.WriteLine("unknown command " + args[0]);
                         return 2;
