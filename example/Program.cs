@@ -21,7 +21,7 @@ namespace EInvoice.Example
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: EInvoice.Example.exe setup [LAST_NO] | publish FILE... | remote FILE... | relaunch PATTERN FKEY FILE | create FILE | deliver DELIVER FILE... | cancel PATTERN SERIAL NO | replace PATTERN SERIAL NO FILE | adjust PATTERN SERIAL NO FILE");
+                Console.WriteLine("usage: EInvoice.Example.exe setup [LAST_NO] | publish FILE... | remote FILE... | relaunch PATTERN FKEY FILE | create FILE | deliver DELIVER FILE... | cancel PATTERN SERIAL NO | replace PATTERN SERIAL NO FILE | adjust PATTERN SERIAL NO FILE | report QUARTER YEAR | report-month MONTH YEAR | sign-pdf FILE | account USER PASSWORD");
                 return 2;
             }
             Bootstrap.Register(Config);
@@ -45,6 +45,10 @@ namespace EInvoice.Example
                         Amend.Replace(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
                     case "adjust":
                         Amend.Adjust(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
+                    case "sign-pdf":
+                        return Signing.SignPdf(UseLastCompany(), args[1]);
+                    case "account":
+                        return Accounts.Run(UseLastCompany(), args[1], args[2]);
                     case "remote":
                         var com1 = UseLastCompany();
                         return RemoteSign(com1, Read(com1, args.Skip(1).ToArray()));
