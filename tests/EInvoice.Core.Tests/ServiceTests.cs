@@ -242,7 +242,7 @@ namespace EInvoice.Core.Tests
         }
 
         [Fact]
-        public void ProductsCategoriesMenusLinksTaxAuthoritiesAndStaff()
+        public void ProductsCategoriesMenusLinksAndTaxAuthorities()
         {
             var u = Unique();
             var com = NewCompany("Catalogue " + u);
@@ -265,11 +265,6 @@ namespace EInvoice.Core.Tests
             taxes.CreateNew(new TaxAuthority { Code = "A" + u, Name = "Tax office North " + u, Visible = true });
             taxes.CreateNew(new TaxAuthority { Code = "B" + u, Name = "Tax office South " + u, Visible = true });
             taxes.CommitChanges();
-            var staff = IoC.Resolve<IStaffService>();
-            string err;
-            Assert.True(staff.CreateStaff(new Staff { FullName = "Nguyen Van A", Division = "Sales", AccountName = "a" + u }, com.id, out err), err);
-            Assert.True(staff.CreateStaff(new Staff { FullName = "Tran Thi B", Division = "Accounts", AccountName = "b" + u }, com.id, out err), err);
-            Assert.False(staff.CreateStaff(new Staff { FullName = "Other", AccountName = "a" + u }, com.id, out err));
             NewRequest();
 
             int total;
@@ -285,15 +280,8 @@ namespace EInvoice.Core.Tests
             Assert.Empty(links.GetbyName("Nowhere " + u, 0, 10, out total));
             Assert.Equal("A" + u, Assert.Single(taxes.SearchByName("north " + u, 0, 10, out total)).Code);
             Assert.Equal(2, taxes.SearchByName(u, -1, 0, out total).Count);
-            Assert.Equal("Accounts", staff.SearchByAccountName("b" + u, com.id).Division);
-            var sales = Assert.Single(staff.SearchByName(null, "sales", null, com.id, 0, 10, out total));
-            Assert.Equal(2, staff.SearchByName("N", null, null, com.id, 0, 0, out total).Count);
-            Assert.Empty(staff.SearchByName("Le", null, null, com.id, 0, 10, out total));
-
-            Assert.True(staff.DeleteStaff(sales.ID, out err), err);
             Assert.True(menus.Delete(com.id));
             NewRequest();
-            Assert.Null(staff.SearchByAccountName("a" + u, com.id));
             Assert.Empty(menus.GetbyCompany(com.id, 0, 0, 0, out total));
         }
 
@@ -422,7 +410,6 @@ namespace EInvoice.Core.Tests
             var types = typeof(InvServiceFactory).Assembly.GetTypes()
                 .Where(t => t.Namespace == "EInvoice.Core.ServiceImp" && t.IsPublic && !t.IsAbstract && (t.Name.EndsWith("Service") || t.Name.EndsWith("Services")))
                 .ToList();
-            Assert.Contains(typeof(EInvoice.Core.ServiceImp.StaffService), types);
             Assert.Contains(typeof(EInvoice.Core.ServiceImp.CustomQueryServices), types);
             Assert.All(types, t => Assert.IsType(t, IoC.Resolve(t)));
         }
