@@ -99,6 +99,7 @@ namespace EInvoice.Example
         static int Publish(Company com, string[] files)
         {
             int rc = 0;
+            using (new WebRequest(Config, com, FXContext.Current.CurrentUser)) // a request to the site, as the web app publishes
             foreach (var g in Read(com, files).GroupBy(i => new { i.Pattern, i.Serial }))
             {
                 var invs = g.ToArray();
