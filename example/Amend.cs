@@ -60,7 +60,7 @@ namespace EInvoice.Example
             });
         }
 
-        static IInvoice Find(Company com, string pattern, string serial, decimal no)
+        public static IInvoice Find(Company com, string pattern, string serial, decimal no)
         {
             var inv = InvServiceFactory.GetService(pattern, com.id).GetByNo(com.id, pattern, serial, no);
             if (inv == null) throw new ArgumentException(string.Format("no invoice {0} {1} {2:0000000}", pattern, serial, no));

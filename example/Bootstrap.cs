@@ -2,6 +2,7 @@ using System.Linq;
 using Castle.MicroKernel.Registration;
 using EInvoice.Core;
 using EInvoice.Core.Launching;
+using EInvoice.Core.Viewer;
 using FX.Core;
 using FX.Data;
 using FX.Utils.EmailService;
@@ -39,6 +40,8 @@ namespace EInvoice.Example
                 Component.For<IRepositoryINV>().ImplementedBy<DefaultRepository>().LifestyleTransient(),
                 Component.For<IGetInvData>().ImplementedBy<GetInvData>().LifestyleTransient(),
                 Component.For<IGeneratorINV, XMLGenerator>().ImplementedBy<XMLGenerator>().LifestyleTransient(),
+                // the viewer that templates name (InvTemplate.IViewer), and the default one (InvServiceFactory.GetViewer)
+                Component.For<IViewer, DefaultViewer>().ImplementedBy<DefaultViewer>().LifestyleTransient(),
                 Component.For<IDeliver, DefaultDeliver>().ImplementedBy<DefaultDeliver>().LifestyleTransient(),
                 // the other delivers, resolved by the type name in Config IDeliver (InvServiceFactory.GetDeliver)
                 Component.For<SimpleDeliver>().DependsOn(Dependency.OnValue("TemplateDir", "MailTemplates")).LifestyleTransient(),

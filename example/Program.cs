@@ -21,7 +21,7 @@ namespace EInvoice.Example
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: EInvoice.Example.exe setup [LAST_NO] | publish FILE... | remote FILE... | relaunch PATTERN FKEY FILE | create FILE | deliver DELIVER FILE... | cancel PATTERN SERIAL NO | replace PATTERN SERIAL NO FILE | adjust PATTERN SERIAL NO FILE | report QUARTER YEAR | report-month MONTH YEAR | sign-pdf FILE | account USER PASSWORD");
+                Console.WriteLine("usage: EInvoice.Example.exe setup [LAST_NO] | publish FILE... | remote FILE... | relaunch PATTERN FKEY FILE | create FILE | deliver DELIVER FILE... | cancel PATTERN SERIAL NO | replace PATTERN SERIAL NO FILE | adjust PATTERN SERIAL NO FILE | convert PATTERN SERIAL NO [store] | report QUARTER YEAR | report-month MONTH YEAR | sign-pdf FILE | account USER PASSWORD");
                 return 2;
             }
             Bootstrap.Register(Config);
@@ -45,6 +45,8 @@ namespace EInvoice.Example
                         Amend.Replace(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
                     case "adjust":
                         Amend.Adjust(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args[4]); return 0;
+                    case "convert": // convert PATTERN SERIAL NO [store]
+                        return Paper.Convert(Config, UseLastCompany(), args[1], args[2], decimal.Parse(args[3]), args.Length > 4 && args[4] == "store") == null ? 1 : 0;
                     case "sign-pdf":
                         return Signing.SignPdf(UseLastCompany(), args[1]);
                     case "account":
@@ -153,26 +155,32 @@ namespace EInvoice.Example
         /// <summary>Publishes a stored, not yet published invoice (its key and number kept) with the data of FILE.</summary>
         public static int ReLaunch(Company com, string pattern, string fkey, IInvoice inv)
         {
-            var old = InvServiceFactory.GetService(pattern, com.id).GetByFkey(com.id, fkey);
-            if (old == null) { Console.WriteLine("error: no invoice with key " + fkey); return 1; }
-            inv.Fkey = old.Fkey;
-            inv.Serial = old.Serial;
-            int col; string msg;
-            Launcher.Instance.ReLaunch(old.Pattern, old.Serial, new[] { old }, new[] { inv }, out col, out msg);
-            if (!string.IsNullOrEmpty(msg)) { Console.WriteLine("error: " + msg); return 1; }
-            Certify(com, inv.Pattern, new[] { inv });
-            Print(new[] { inv });
-            return 0;
+            using (new WebRequest(Config, com, FXContext.Current.CurrentUser)) // a request to the site, as the web app publishes
+            {
+                var old = InvServiceFactory.GetService(pattern, com.id).GetByFkey(com.id, fkey);
+                if (old == null) { Console.WriteLine("error: no invoice with key " + fkey); return 1; }
+                inv.Fkey = old.Fkey;
+                inv.Serial = old.Serial;
+                int col; string msg;
+                Launcher.Instance.ReLaunch(old.Pattern, old.Serial, new[] { old }, new[] { inv }, out col, out msg);
+                if (!string.IsNullOrEmpty(msg)) { Console.WriteLine("error: " + msg); return 1; }
+                Certify(com, inv.Pattern, new[] { inv });
+                Print(new[] { inv });
+                return 0;
+            }
         }
 
         /// <summary>Creates and publishes one invoice.</summary>
         public static int CreateAndLaunch(Company com, IInvoice inv)
         {
-            Launcher.Instance.CreateAndLaunch(inv);
-            if (inv.Status != InvoiceStatus.SignedInv) { Console.WriteLine("error: not published"); return 1; }
-            Certify(com, inv.Pattern, new[] { inv });
-            Print(new[] { inv });
-            return 0;
+            using (new WebRequest(Config, com, FXContext.Current.CurrentUser)) // a request to the site, as the web app publishes
+            {
+                Launcher.Instance.CreateAndLaunch(inv);
+                if (inv.Status != InvoiceStatus.SignedInv) { Console.WriteLine("error: not published"); return 1; }
+                Certify(com, inv.Pattern, new[] { inv });
+                Print(new[] { inv });
+                return 0;
+            }
         }
 
         /// <summary>Pattern, serial, number and the check of the stored signature of each invoice.</summary>

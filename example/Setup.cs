@@ -23,7 +23,7 @@ namespace EInvoice.Example
 {
     /// <summary>
     /// The rows a company needs to publish, as the web app's administration pages would make them:
-    /// the company and its Config, the invoice templates and their registration for a pattern,
+    /// the company and its Config, the invoice templates (with the XSLT of their paper form) and their registration for a pattern,
     /// a publish notice with its number range, a key store with a self-signed certificate (PFX
     /// written under the site data folder) and its Certificate row, a customer and a user. It then
     /// sets the FX/EInvoice context (company, user) for this logical call.
@@ -135,7 +135,8 @@ namespace EInvoice.Example
                 {
                     TemplateName = tempName, InvCateID = 1, InvCateName = "Hóa đơn giá trị gia tăng", IsPub = true,
                     ServiceType = service + Core, IGenerator = generator + Core, InvoiceType = invoiceType + Core,
-                    XsltFile = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"/>"
+                    IViewer = "EInvoice.Core.Viewer.DefaultViewer" + Core, // its paper form, by the XSLT of the invoice's format
+                    XsltFile = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InvoiceTemplates", (taxFormat ? "VATInvoice" : "InvoiceVAT") + ".xslt"))
                 };
                 tSrv.CreateNew(temp);
                 tSrv.CommitChanges();

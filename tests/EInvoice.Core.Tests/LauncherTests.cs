@@ -13,7 +13,7 @@ namespace EInvoice.Core.Tests
     [Collection("db")]
     public class LauncherTests
     {
-        static string Sample(int n, string pattern = Setup.Pattern, string serial = Setup.Serial)
+        internal static string Sample(int n, string pattern = Setup.Pattern, string serial = Setup.Serial)
         {
             var xml = File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "samples", "invoice" + n + ".xml"));
             return xml.Replace(Setup.Pattern, pattern).Replace(Setup.Serial, serial);
@@ -32,6 +32,14 @@ namespace EInvoice.Core.Tests
         static PublishInvoice Range(Company com, string pattern)
         {
             return IoC.Resolve<IPublishInvoiceService>().GetbyPattern(com.id, pattern, 1, 2, 3).Single();
+        }
+
+        /// <summary>The company's deliver (Launcher's PrepareDeliver) queued one mail, to the invoice's customer, with its number.</summary>
+        static void AssertMailQueued(Company com, IInvoice inv)
+        {
+            var mail = Assert.Single(Mail.Queued(com));
+            Assert.Equal("buyer@customer.example", mail.Email);
+            Assert.Contains("số " + inv.No.ToString("0000000"), mail.Body);
         }
 
         [Fact]
@@ -94,6 +102,7 @@ namespace EInvoice.Core.Tests
             Assert.Equal(7, stored.No);
             Assert.Equal(inv.id, stored.id);
             Assert.Equal(1, Verify(stored));
+            AssertMailQueued(com, stored);
         }
 
         [Fact]
@@ -104,6 +113,7 @@ namespace EInvoice.Core.Tests
             Assert.Equal(0, Program.CreateAndLaunch(com, inv));
             Assert.Equal(1, inv.No);
             Assert.Equal(1, Verify(inv));
+            AssertMailQueued(com, inv);
         }
             [Fact]
         public void Launch_MovesOnToTheNextRangeOfTheSerial()
