@@ -121,7 +121,7 @@ namespace EInvoice.Core.ServiceImp
                 report.maHoaDon = item.RegisterTemplate.InvPattern.Remove(item.RegisterTemplate.InvPattern.Length - 4, 4);
                 var preReport = preReports.Where(r => r.kHieuMauHDon == item.RegisterTemplate.InvPattern
                                                      && r.kHieuHDon == item.InvSerial
-                                                     && r.tonCuoiKy_denSo == item.ToNo.ToString()).SingleOrDefault();
+                                                     && r.mtonCuoiKy_denSo == item.ToNo).SingleOrDefault();
                 if (item.StartDate >= FirstDate && item.StartDate < LastDate.AddDays(1))
                 {
                     report.mSoTonDauKy_tuSo = 0;
@@ -244,8 +244,8 @@ namespace EInvoice.Core.ServiceImp
                 }
                 else // chưa sử dụng
                 {
-                    report.mtonCuoiKy_tuSo = report.mSoTonDauKy_tuSo == 0 ? report.mmuaTrongKy_tuSo : report.mmuaTrongKy_tuSo;
-                    report.mtonCuoiKy_denSo = report.mSoTonDauKy_denSo == 0 ? report.mmuaTrongKy_denSo : report.mmuaTrongKy_denSo;
+                    report.mtonCuoiKy_tuSo = report.mSoTonDauKy_tuSo == 0 ? report.mmuaTrongKy_tuSo : report.mSoTonDauKy_tuSo;
+                    report.mtonCuoiKy_denSo = report.mSoTonDauKy_denSo == 0 ? report.mmuaTrongKy_denSo : report.mSoTonDauKy_denSo;
                     report.tonCuoiKy_soLuong = report.soTonMuaTrKy_tongSo;
                     report.mtongSoSuDung_tuSo = 0;
                     report.mtongSoSuDung_denSo = 0;
@@ -349,7 +349,7 @@ namespace EInvoice.Core.ServiceImp
         {
             IList<Report> lstReport = new List<Report>();
             XElement rest = XElement.Parse(XML);
-            XElement CTieuTKhaiChinh = rest.Element("HSoKhaiThue").Element("CTieuTKhaiChinh");
+            XElement CTieuTKhaiChinh = rest; // SerializeReport writes CTieuTKhaiChinh as the root
             XElement HoaDons = CTieuTKhaiChinh.Element("HoaDon");
             var tempHoaDon = HoaDons.Elements("ChiTiet").Select(c => c).ToList();
             foreach (var hoadon in tempHoaDon)
@@ -431,7 +431,8 @@ namespace EInvoice.Core.ServiceImp
                 report.kHieuHDon = item.InvSerial;
                 report.maHoaDon = item.RegisterTemplate.InvPattern.Remove(item.RegisterTemplate.InvPattern.Length - 4, 4);
                 var preReport = preReports.Where(r => r.kHieuMauHDon == item.RegisterTemplate.InvPattern
-                                                     && r.kHieuHDon == item.InvSerial).SingleOrDefault();
+                                                     && r.kHieuHDon == item.InvSerial
+                                                     && r.mtonCuoiKy_denSo == item.ToNo).SingleOrDefault();
                 if (item.StartDate >= FirstDate && item.StartDate < LastDate.AddDays(1))
                 {
                     report.mSoTonDauKy_tuSo = 0;
@@ -451,7 +452,9 @@ namespace EInvoice.Core.ServiceImp
                                         .Where(inv => inv.ComID == comId
                                                     && inv.Pattern == item.RegisterTemplate.InvPattern
                                                     && inv.Serial == item.InvSerial
-                                                    && inv.PublishDate < FirstDate)
+                                                    && inv.PublishDate < FirstDate
+                                                    && inv.No <= item.ToNo
+                                                    && inv.No >= item.FromNo)
                                         .Select(inv => inv.No);
                         try
                         {
@@ -492,7 +495,9 @@ namespace EInvoice.Core.ServiceImp
                                                     && inv.Pattern == item.RegisterTemplate.InvPattern
                                                     && inv.Serial == item.InvSerial
                                                     && inv.PublishDate >= FirstDate
-                                                    && inv.PublishDate < LastDate.AddDays(1))
+                                                    && inv.PublishDate < LastDate.AddDays(1)
+                                                    && inv.No >= item.FromNo
+                                                    && inv.No <= item.ToNo)
                                         .Select(inv => inv.No);
                             try
                             {
@@ -1411,7 +1416,7 @@ namespace EInvoice.Core.ServiceImp
             if (quarter > 1)
                 preFileConfig = string.Format("Report/THSD_ARI/{0}_{1}_{2}.xml", quarter - 1, year, comId);
             else
-                preFileConfig = string.Format("Report/THSD/{0}_{1}_{2}.xml", 4, year - 1, comId);
+                preFileConfig = string.Format("Report/THSD_ARI/{0}_{1}_{2}.xml", 4, year - 1, comId);
             preFileConfig = AppDomain.CurrentDomain.BaseDirectory + preFileConfig;
             IList<Report> preReports = new List<Report>();
             try
@@ -1447,7 +1452,7 @@ namespace EInvoice.Core.ServiceImp
                 report.maHoaDon = item.RegisterTemplate.InvPattern.Remove(item.RegisterTemplate.InvPattern.Length - 4, 4);
                 var preReport = preReports.Where(r => r.kHieuMauHDon == item.RegisterTemplate.InvPattern
                                                      && r.kHieuHDon == item.InvSerial
-                                                     && r.tonCuoiKy_denSo == item.ToNo.ToString()).SingleOrDefault();
+                                                     && r.mtonCuoiKy_denSo == item.ToNo).SingleOrDefault();
                 if (item.StartDate >= FirstDate && item.StartDate < LastDate.AddDays(1))
                 {
                     report.mSoTonDauKy_tuSo = 0;
@@ -1570,8 +1575,8 @@ namespace EInvoice.Core.ServiceImp
                 }
                 else // chưa sử dụng
                 {
-                    report.mtonCuoiKy_tuSo = report.mSoTonDauKy_tuSo == 0 ? report.mmuaTrongKy_tuSo : report.mmuaTrongKy_tuSo;
-                    report.mtonCuoiKy_denSo = report.mSoTonDauKy_denSo == 0 ? report.mmuaTrongKy_denSo : report.mmuaTrongKy_denSo;
+                    report.mtonCuoiKy_tuSo = report.mSoTonDauKy_tuSo == 0 ? report.mmuaTrongKy_tuSo : report.mSoTonDauKy_tuSo;
+                    report.mtonCuoiKy_denSo = report.mSoTonDauKy_denSo == 0 ? report.mmuaTrongKy_denSo : report.mSoTonDauKy_denSo;
                     report.tonCuoiKy_soLuong = report.soTonMuaTrKy_tongSo;
                     report.mtongSoSuDung_tuSo = 0;
                     report.mtongSoSuDung_denSo = 0;

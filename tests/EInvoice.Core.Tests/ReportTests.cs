@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using EInvoice.Core.Domain;
 using EInvoice.Core.IService;
 using EInvoice.Core.Launching;
+using EInvoice.Core.ServiceImp;
 using EInvoice.Example;
 using FX.Core;
 using FX.Data;
@@ -57,6 +59,19 @@ namespace EInvoice.Core.Tests
             cancel.InvCancels.Add(new InvCancelDetails { InvPattern = Setup.XadesPattern, InvSerial = Setup.XadesSerial, FromNo = pub.CurrentNo + 1, ToNo = pub.ToNo, Quantity = (int)(pub.ToNo - pub.CurrentNo) });
             string err;
             Assert.True(IoC.Resolve<IInvCancelService>().CancelInv(cancel, out err), err);
+            NewRequest();
+        }
+
+        /// <summary>Moves the company's XAdES ranges back by the days given, as if registered in an earlier period.</summary>
+        static void MoveRangesBack(Company com, int days)
+        {
+            var srv = IoC.Resolve<IPublishInvoiceService>();
+            foreach (var pub in srv.Query.Where(p => p.RegisterTemplate.ComId == com.id && p.InvSerial == Setup.XadesSerial).ToList())
+            {
+                pub.StartDate = DateTime.Now.AddDays(-days);
+                srv.Update(pub);
+            }
+            srv.CommitChanges();
             NewRequest();
         }
 
@@ -145,6 +160,57 @@ namespace EInvoice.Core.Tests
             Assert.Equal(new[] { "4.000", "200" }, totals("VAT5"));
             Assert.Equal(new[] { "3.000", "300" }, totals("VAT10"));
             Assert.Equal(6, list.Descendants("Item").Count());
+        }
+
+        [Fact]
+        public void UnusedRangeOfAnEarlierQuarterIsCarriedOverWhole()
+        {
+            var com = Setup.CreateCompany();
+            MoveRangesBack(com, 400);
+            var r = Reports.Quarter(com.id, Quarter, DateTime.Now.Year);
+
+            foreach (var usage in new[] { r.Usage, r.UsageByArisingDate })
+            {
+                var u = Reports.ReadUsage(usage).Single(x => x.kHieuMauHDon == Setup.XadesPattern);
+                Assert.Equal(new[] { "0000001", "0000050" }, new[] { u.soTonDauKy_tuSo, u.soTonDauKy_denSo });
+                Assert.Equal(new[] { "0000001", "0000050" }, new[] { u.tonCuoiKy_tuSo, u.tonCuoiKy_denSo });
+                Assert.Equal(50, u.tonCuoiKy_soLuong);
+            }
+            // the next quarter reads this file back for its opening numbers
+            var read = (IList<ServiceImp.Report>)typeof(ReportService).GetMethod("DeserializeReport", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new ReportService(), new object[] { r.Usage });
+            Assert.Equal(Reports.ReadUsage(r.Usage).Select(u => u.tonCuoiKy_tuSo + "-" + u.tonCuoiKy_denSo), read.Select(u => u.tonCuoiKy_tuSo + "-" + u.tonCuoiKy_denSo));
+        }
+
+        [Fact]
+        public void MonthReportOpensASecondRangeOfASerialAtItsOwnNumbers()
+        {
+            var com = Setup.CreateCompany();
+            var invs = new[] { NewInvoice(com, 10, 1000), NewInvoice(com, 10, 2000) };
+            int col; string msg;
+            Launcher.Instance.Launch(Setup.XadesPattern, Setup.XadesSerial, invs, out col, out msg);
+            Assert.True(invs.All(i => i.Status == InvoiceStatus.SignedInv), msg);
+            var svc = InvServiceFactory.GetService(Setup.XadesPattern, com.id);
+            foreach (var inv in invs)
+            {
+                inv.PublishDate = inv.ArisingDate = DateTime.Now.AddDays(-40); // last month
+                svc.Update(inv);
+            }
+            svc.CommitChanges();
+            var srv = IoC.Resolve<IPublishInvoiceService>();
+            var first = srv.Query.Single(p => p.RegisterTemplate.ComId == com.id && p.InvSerial == Setup.XadesSerial);
+            srv.CreateNew(new PublishInvoice
+            {
+                PublishID = first.PublishID, RegisterID = first.RegisterID, RegisterName = first.RegisterName, FromNo = 51, ToNo = 100, Quantity = 50,
+                CurrentNo = 50, InvSerial = Setup.XadesSerial, Status = 1, StartDate = DateTime.Now, PubTemp = new List<PublishTemp>()
+            });
+            srv.CommitChanges();
+            MoveRangesBack(com, 60);
+            var rows = Reports.ReadUsage(Reports.Month(com.id, DateTime.Now.Month, DateTime.Now.Year).Usage).Where(u => u.kHieuHDon == Setup.XadesSerial).ToList();
+
+            Assert.Equal(new[] { "0000003-0000050", "0000051-0000100" }, rows.Select(u => u.soTonDauKy_tuSo + "-" + u.soTonDauKy_denSo));
+            Assert.All(rows, u => Assert.Equal(0, u.tongSoSuDung_cong));
+            Assert.Equal(new[] { "0000003-0000050", "0000051-0000100" }, rows.Select(u => u.tonCuoiKy_tuSo + "-" + u.tonCuoiKy_denSo));
         }
 
         [Fact]
