@@ -1338,7 +1338,7 @@ namespace EInvoice.Core.ServiceImp
         {
             amount = Math.Round(amount);
             var returnAmount = "";
-            while (amount > 1000 || amount < -1000)
+            while (amount >= 1000 || amount <= -1000)
             {
                 decimal mod = amount % 1000;
                 string sMod = Math.Abs(mod).ToString("000");
