@@ -78,7 +78,7 @@ namespace EInvoice.Core.Domain
                 XmlNode xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlNode sSignedXML = null;
+                XmlNode sSignedXML = xmlDoc.CreateElement("Invoice");
                 if (sSignedXML != null)
                     xmlDoc.AppendChild(sSignedXML);
 
@@ -89,20 +89,20 @@ namespace EInvoice.Core.Domain
                 ComAddress.InnerText = this.ComAddress;
                 sSignedXML.AppendChild(ComAddress);
                 XmlNode Debit = xmlDoc.CreateElement("Debit");
-                key.InnerText = this.Debit;
+                Debit.InnerText = this.Debit;
                 sSignedXML.AppendChild(Debit);
                 XmlNode Credit = xmlDoc.CreateElement("Credit");
-                key.InnerText = this.Credit;
+                Credit.InnerText = this.Credit;
                 sSignedXML.AppendChild(Credit);
                 XmlNode AttachNo = xmlDoc.CreateElement("AttachNo");
-                key.InnerText = this.AttachNo.ToString();
+                AttachNo.InnerText = this.AttachNo.ToString();
                 sSignedXML.AppendChild(AttachNo);
 
                 XmlNode RecDate = xmlDoc.CreateElement("Reasons");
-                key.InnerText = this.Note;
+                RecDate.InnerText = this.Note;
                 sSignedXML.AppendChild(RecDate);
                 XmlNode RecBy = xmlDoc.CreateElement("Received");
-                key.InnerText = this.Received;
+                RecBy.InnerText = this.Received;
                 sSignedXML.AppendChild(RecBy);
 
                 XmlNode RecCusCode = xmlDoc.CreateElement("CusCode");
