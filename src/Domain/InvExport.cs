@@ -215,7 +215,7 @@ namespace EInvoice.Core.Domain
             emptyNamepsaces.Add("", "");
 
             var writer = XmlWriter.Create(builder, defaultSettings);
-            var serializer = new XmlSerializer(typeof(InvoiceVAT));
+            var serializer = new XmlSerializer(typeof(InvExport));
             serializer.Serialize(writer, this, emptyNamepsaces);
             return builder.ToString();
         }
@@ -270,7 +270,7 @@ namespace EInvoice.Core.Domain
                 this.PublishDate = DateTime.Parse(elements.Element("PublishDate").Value);
 
             if (elements.Element("Amount") != null)
-                this.Amount = (decimal)Convert.ToInt32(elements.Element("Amount").Value);
+                this.Amount = Convert.ToDecimal(elements.Element("Amount").Value);
 
             this.ComID = com.id;
             if (ComName == null)
@@ -300,17 +300,17 @@ namespace EInvoice.Core.Domain
                     if (p.Element("Name") != null)
                         pInv.Name = p.Element("Name").Value;
                     if (p.Element("Price") != null)
-                        pInv.Price = (decimal)Convert.ToInt32(p.Element("Price").Value);
+                        pInv.Price = Convert.ToDecimal(p.Element("Price").Value);
                     if (p.Element("Quantity") != null)
-                        pInv.Quantity = (decimal)Convert.ToInt32(p.Element("Quantity").Value);
+                        pInv.Quantity = Convert.ToDecimal(p.Element("Quantity").Value);
                     if (p.Element("Unit") != null)
                         pInv.Unit = p.Element("Unit").Value;
                     if (p.Element("Amount") != null)
-                        pInv.Amount = (decimal)Convert.ToInt32(p.Element("Amount").Value);
+                        pInv.Amount = Convert.ToDecimal(p.Element("Amount").Value);
                     if (p.Element("Discount") != null)
                         pInv.Discount = Convert.ToInt32(p.Element("Discount").Value);
                     if (p.Element("DiscountAmount") != null)
-                        pInv.DiscountAmount = (decimal)Convert.ToInt32(p.Element("DiscountAmount").Value);
+                        pInv.DiscountAmount = Convert.ToDecimal(p.Element("DiscountAmount").Value);
                     this.Products.Add(pInv);
                 }
             }
@@ -325,17 +325,17 @@ namespace EInvoice.Core.Domain
                         if (p.Element("Name") != null)
                             pInv.Name = p.Element("Name").Value;
                         if (p.Element("Price") != null)
-                            pInv.Price = (decimal)Convert.ToInt32(p.Element("Price").Value);
+                            pInv.Price = Convert.ToDecimal(p.Element("Price").Value);
                         if (p.Element("Quantity") != null)
-                            pInv.Quantity = (decimal)Convert.ToInt32(p.Element("Quantity").Value);
+                            pInv.Quantity = Convert.ToDecimal(p.Element("Quantity").Value);
                         if (p.Element("Unit") != null)
                             pInv.Unit = p.Element("Unit").Value;
                         if (p.Element("Amount") != null)
-                            pInv.Amount = (decimal)Convert.ToInt32(p.Element("Amount").Value);
+                            pInv.Amount = Convert.ToDecimal(p.Element("Amount").Value);
                         if (p.Element("Discount") != null)
                             pInv.Discount = Convert.ToInt32(p.Element("Discount").Value);
                         if (p.Element("DiscountAmount") != null)
-                            pInv.DiscountAmount = (decimal)Convert.ToInt32(p.Element("DiscountAmount").Value);
+                            pInv.DiscountAmount = Convert.ToDecimal(p.Element("DiscountAmount").Value);
                         this.Products.Add(pInv);
                     }
                     else
@@ -345,21 +345,21 @@ namespace EInvoice.Core.Domain
                             var prodInv = (ProductInv)pp;
                             this.Products.Remove(prodInv);
                         }
-                        foreach (IProductInv pp in update)
+                        foreach (IProductInv pp in update.Where(u => u.id.ToString() == p.Element("id").Value))
                         {
                             var prodInv = (ProductInv)pp;
                             if (p.Element("Name") != null)
                                 prodInv.Name = p.Element("Name").Value;
                             if (p.Element("Price") != null)
-                                prodInv.Price = (decimal)Convert.ToInt32(p.Element("Price").Value);
+                                prodInv.Price = Convert.ToDecimal(p.Element("Price").Value);
                             if (p.Element("Quantity") != null)
-                                prodInv.Quantity = (decimal)Convert.ToInt32(p.Element("Quantity").Value);
+                                prodInv.Quantity = Convert.ToDecimal(p.Element("Quantity").Value);
                             if (p.Element("Unit") != null)
                                 prodInv.Unit = p.Element("Unit").Value;
                             if (p.Element("Amount") != null)
-                                prodInv.Amount = (decimal)Convert.ToInt32(p.Element("Amount").Value);
+                                prodInv.Amount = Convert.ToDecimal(p.Element("Amount").Value);
                             if (p.Element("DiscountAmount") != null)
-                                prodInv.DiscountAmount = (decimal)Convert.ToInt32(p.Element("DiscountAmount").Value);
+                                prodInv.DiscountAmount = Convert.ToDecimal(p.Element("DiscountAmount").Value);
                         }
                     }
                 }
