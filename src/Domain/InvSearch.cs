@@ -367,6 +367,7 @@ namespace EInvoice.Core.Domain {
 	    get { return _masoThueNguoiMua; }
 	    set { _masoThueNguoiMua = value; }
 	}
+	[System.Xml.Serialization.XmlIgnore]
 	public decimal Grossvalue {
 	    get { return _Grossvalue; }
 	    set { _Grossvalue = value; }
@@ -381,8 +382,10 @@ namespace EInvoice.Core.Domain {
 		    return Grossvalue;
 		}
 	    }
+	    set { }
 	}
 
+	[System.Xml.Serialization.XmlIgnore]
 	public decimal VATAmount {
 	    get { return _VATAmount; }
 	    set { _VATAmount = value; }
@@ -397,6 +400,7 @@ namespace EInvoice.Core.Domain {
 		    return VATAmount;
 		}
 	    }
+	    set { }
 	}
 	[System.Xml.Serialization.XmlElement("ghiChu")]
 	public string ghiChu {
@@ -412,6 +416,7 @@ namespace EInvoice.Core.Domain {
 		} else
 		    return "";
 	    }
+	    set { }
 	}
 	[System.Xml.Serialization.XmlIgnore]
 	public float VatRate {

@@ -170,5 +170,15 @@ namespace EInvoice.Core.Tests
 
             Assert.Equal(XDocument.Parse(first).ToString(), XDocument.Parse(again).ToString());
         }
+
+        [Fact]
+        public void StatementEntryWritesSignedRevenueTaxAndNote()
+        {
+            var xml = new StringWriter();
+            new System.Xml.Serialization.XmlSerializer(typeof(InvStatement)).Serialize(xml, new InvStatement { tyle = InvoiceType.ForAdjustReduce, Grossvalue = 1000, VATAmount = 100 });
+            var e = XElement.Parse(xml.ToString());
+            Assert.Equal(new[] { "-1000", "-100", "Điều chỉnh sai sót giảm" }, new[] { "doanhThuChuaThueGTGT", "thueGTGT", "ghiChu" }.Select(n => (string)e.Element(n)).ToArray());
+            Assert.Null(e.Element("Grossvalue"));
+        }
     }
 }
