@@ -25,10 +25,10 @@ namespace EInvoice.Core
                 }
                 firstTicket.Name = string.Format(" {0}, mã vé: ({1})", firstTicket.Name, string.Join(",", code));
                 firstTicket.Amount = group.Sum(pp => pp.Amount);
-                firstTicket.Price = group.Sum(pp => firstTicket.Price);
+                firstTicket.Price = group.Sum(pp => pp.Price);
                 firstTicket.Quantity = group.Sum(pp => pp.Quantity);
                 firstTicket.Unit = "Vé";
-                firstTicket.VATAmount = group.Sum(pp => firstTicket.VATAmount);
+                firstTicket.VATAmount = group.Sum(pp => pp.VATAmount);
                 listGross.Add(firstTicket);
             }
 
@@ -37,10 +37,10 @@ namespace EInvoice.Core
 
         static IEnumerable<List<ProductInv>> setListProduct(List<ProductInv> pList)
         {
-            IList<decimal> vat = pList.Select(p => p.Amount).Distinct().ToList();
+            IList<float> vat = pList.Select(p => p.VATRate).Distinct().ToList();
             foreach (var v in vat)
             {
-                var listProInv = pList.Where(p => p.Amount == v).ToList();
+                var listProInv = pList.Where(p => p.VATRate == v).ToList();
                 yield return listProInv;
             }
         }

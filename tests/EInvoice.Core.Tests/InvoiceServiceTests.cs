@@ -156,5 +156,32 @@ namespace EInvoice.Core.Tests
                 Assert.Empty(svc.GetListByNo(com.id, pattern, null, 1m));
             });
         }
+
+        [Fact]
+        public void CouponAndExportInvoiceConvertToAndFromXml()
+        {
+            var coupon = System.Xml.Linq.XElement.Parse(new Coupon { Fkey = "K1", Debit = "131", Credit = "511", AttachNo = 2, Note = "Refund", Received = "Ann" }.SerializeToXML());
+            Assert.Equal(new[] { "K1", "131", "511", "2", "Refund", "Ann" }, new[] { "key", "Debit", "Credit", "AttachNo", "Reasons", "Received" }.Select(n => (string)coupon.Element(n)).ToArray());
+
+            var com = NewCompany("InvExportService", "InvExport", "06HDXK0/001");
+            var ids = new[] { Guid.NewGuid(), Guid.NewGuid() };
+            var export = new InvExport { Name = "Export", Products = ids.Select(id => (IProductInv)new ProductInv { id = id, Name = "Old" }).ToList() };
+            Assert.Equal("Export", (string)System.Xml.Linq.XElement.Parse(export.SerializeToXML()).Element("Name"));
+            var products = string.Concat(ids.Select((id, i) => "<Product><id>" + id + "</id><Name>Goods " + i + "</Name><Price>1.5</Price><Quantity>" + (i + 1) + "</Quantity></Product>"));
+            AsWebUser(com, () => export.DeserializeFromXML("<Invoice><id>1</id><Amount>4.5</Amount><Products>" + products + "</Products></Invoice>"));
+            Assert.Equal(4.5m, export.Amount);
+            Assert.Equal(new[] { "Goods 0 1.5x1", "Goods 1 1.5x2" }, export.Products.Select(p => p.Name + " " + p.Price + "x" + p.Quantity).ToArray());
+        }
+
+        [Fact]
+        public void TicketsMergeByVatRateSummingPricesAndVat()
+        {
+            var tickets = new[] { 100m, 200m, 300m }.Select((p, i) => new ProductInv { Code = "V" + i, Name = "Ticket", Quantity = 1, Price = p, Amount = p, VATRate = i < 2 ? 10 : 5, VATAmount = p / 10 }).ToList();
+            var merged = ProductInvUtils.GrossProduct(tickets);
+            Assert.Equal(new[] { 10f, 5f }, merged.Select(m => m.VATRate).ToArray());
+            Assert.Equal(new[] { 300m, 300m }, merged.Select(m => m.Price).ToArray());
+            Assert.Equal(new[] { 30m, 30m }, merged.Select(m => m.VATAmount).ToArray());
+            Assert.Equal(new[] { 2m, 1m }, merged.Select(m => m.Quantity).ToArray());
+        }
     }
 }
