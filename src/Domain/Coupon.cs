@@ -213,7 +213,7 @@ namespace EInvoice.Core.Domain
                 this.PublishDate = DateTime.Parse(inv.Element("PublishDate").Value);
 
             if (inv.Element("Amount") != null && !string.IsNullOrWhiteSpace(inv.Element("Amount").Value))
-                this.Amount = Convert.ToInt64(inv.Element("Amount").Value);
+                this.Amount = Convert.ToDecimal(inv.Element("Amount").Value);
 
             if (inv.Element("ArisingDate") != null && !string.IsNullOrWhiteSpace(inv.Element("ArisingDate").Value))
                 this.ArisingDate = DateTime.ParseExact(inv.Element("ArisingDate").Value, "dd/MM/yyyy", new System.Globalization.CultureInfo("en-US"));

@@ -168,8 +168,13 @@ namespace EInvoice.Core.Tests
             var export = new InvExport { Name = "Export", Products = ids.Select(id => (IProductInv)new ProductInv { id = id, Name = "Old" }).ToList() };
             Assert.Equal("Export", (string)System.Xml.Linq.XElement.Parse(export.SerializeToXML()).Element("Name"));
             var products = string.Concat(ids.Select((id, i) => "<Product><id>" + id + "</id><Name>Goods " + i + "</Name><Price>1.5</Price><Quantity>" + (i + 1) + "</Quantity></Product>"));
-            AsWebUser(com, () => export.DeserializeFromXML("<Invoice><id>1</id><Amount>4.5</Amount><Products>" + products + "</Products></Invoice>"));
-            Assert.Equal(4.5m, export.Amount);
+            var read = new Coupon();
+            AsWebUser(com, () =>
+            {
+                read.DeserializeFromXML("<Invoice><Amount>2.5</Amount></Invoice>");
+                export.DeserializeFromXML("<Invoice><id>1</id><Amount>4.5</Amount><Products>" + products + "</Products></Invoice>");
+            });
+            Assert.Equal(new[] { 2.5m, 4.5m }, new[] { read.Amount, export.Amount });
             Assert.Equal(new[] { "Goods 0 1.5x1", "Goods 1 1.5x2" }, export.Products.Select(p => p.Name + " " + p.Price + "x" + p.Quantity).ToArray());
         }
 
