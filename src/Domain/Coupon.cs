@@ -78,7 +78,7 @@ namespace EInvoice.Core.Domain
                 XmlNode xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlNode sSignedXML = null;
+                XmlNode sSignedXML = xmlDoc.CreateElement("Invoice");
                 if (sSignedXML != null)
                     xmlDoc.AppendChild(sSignedXML);
 
@@ -89,20 +89,20 @@ namespace EInvoice.Core.Domain
                 ComAddress.InnerText = this.ComAddress;
                 sSignedXML.AppendChild(ComAddress);
                 XmlNode Debit = xmlDoc.CreateElement("Debit");
-                key.InnerText = this.Debit;
+                Debit.InnerText = this.Debit;
                 sSignedXML.AppendChild(Debit);
                 XmlNode Credit = xmlDoc.CreateElement("Credit");
-                key.InnerText = this.Credit;
+                Credit.InnerText = this.Credit;
                 sSignedXML.AppendChild(Credit);
                 XmlNode AttachNo = xmlDoc.CreateElement("AttachNo");
-                key.InnerText = this.AttachNo.ToString();
+                AttachNo.InnerText = this.AttachNo.ToString();
                 sSignedXML.AppendChild(AttachNo);
 
                 XmlNode RecDate = xmlDoc.CreateElement("Reasons");
-                key.InnerText = this.Note;
+                RecDate.InnerText = this.Note;
                 sSignedXML.AppendChild(RecDate);
                 XmlNode RecBy = xmlDoc.CreateElement("Received");
-                key.InnerText = this.Received;
+                RecBy.InnerText = this.Received;
                 sSignedXML.AppendChild(RecBy);
 
                 XmlNode RecCusCode = xmlDoc.CreateElement("CusCode");
@@ -213,7 +213,7 @@ namespace EInvoice.Core.Domain
                 this.PublishDate = DateTime.Parse(inv.Element("PublishDate").Value);
 
             if (inv.Element("Amount") != null && !string.IsNullOrWhiteSpace(inv.Element("Amount").Value))
-                this.Amount = Convert.ToInt64(inv.Element("Amount").Value);
+                this.Amount = Convert.ToDecimal(inv.Element("Amount").Value);
 
             if (inv.Element("ArisingDate") != null && !string.IsNullOrWhiteSpace(inv.Element("ArisingDate").Value))
                 this.ArisingDate = DateTime.ParseExact(inv.Element("ArisingDate").Value, "dd/MM/yyyy", new System.Globalization.CultureInfo("en-US"));
