@@ -16,7 +16,7 @@ namespace EInvoice.Core.Launching
 {
     public class NoFactory
     {
-        private static NoFactory _instance = null;
+        private static NoFactory _instance = new NoFactory();
         /// <summary>
         /// Thrown by OpenTran when the pattern and company pair is already held.
         /// </summary>
@@ -46,6 +46,8 @@ namespace EInvoice.Core.Launching
         public INoTransaction OpenTran(string Pattern, string mSerial, int ComID, IPublishInvoiceService mSrv)
         {
             // The key joins pattern and company, so pattern "P1" for company 5 becomes "P1$5".
+            lock (cache)
+            {
             if (cache.Contains(Pattern+"$"+ComID))
             {
                 throw new OpenTranException("another Notransaction with same pattern is active. you can't open two Notransaction of spectify pattern in same time.");
@@ -55,10 +57,11 @@ namespace EInvoice.Core.Launching
             // leaves no key behind.
             cache.Add(Pattern+"$"+ComID);
             return noTran;
+            }
         }
         public void Close(string Pattern, int ComID)
         {
-            cache.Remove(Pattern + "$" + ComID);      
+            lock (cache) cache.Remove(Pattern + "$" + ComID);      
         }
     }
 }
