@@ -107,7 +107,8 @@ namespace EInvoice.Core.Launching
         }
         /// <summary>
         /// Undoes one GetNextNo and returns the new last-handed-out number. For a range with FromNo
-        /// 1, stepping back to 0 restores Status 1 and moves to the previous range if there is one.
+        /// 1, stepping back to 0 restores Status 1 and moves to the previous range if there is one,
+        /// whose last number (ToNo) is then the last handed out.
         /// </summary>
         public decimal GetBackNo()
         {
@@ -115,7 +116,7 @@ namespace EInvoice.Core.Launching
             if (CurrentTemp == LstPubInvoice[CurrentPubIndex].FromNo - 1 || CurrentTemp == 0)
             {
                 if (LstPubInvoice[CurrentPubIndex].Status == 2) LstPubInvoice[CurrentPubIndex].Status = 1;
-                if (CurrentPubIndex > 0) CurrentPubIndex--;
+                if (CurrentPubIndex > 0) CurrentTemp = LstPubInvoice[--CurrentPubIndex].ToNo;
             }
             else
             {
@@ -142,10 +143,11 @@ namespace EInvoice.Core.Launching
         }
         /// <summary>
         /// This changes memory only. The first range's CurrentNo and the counter return to startNo,
-        /// and _srv is not called.
+        /// the index to the first range, and _srv is not called.
         /// </summary>
         public void RolBackTran()
         {
+            CurrentPubIndex = 0;
             CurrentTemp = LstPubInvoice[0].CurrentNo = startNo;
         }
     }
