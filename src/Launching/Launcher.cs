@@ -22,7 +22,7 @@ namespace EInvoice.Core.Launching
 
         private IRepositoryINV _Repository;
 
-        static Dictionary<string, string> invNameDic = new Dictionary<string, string>();
+        static System.Collections.Concurrent.ConcurrentDictionary<string, string> invNameDic = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
 
         private static Launcher _instance;
         public static Launcher Instance
@@ -62,7 +62,7 @@ namespace EInvoice.Core.Launching
             var _currentUser = Context == null ? FXContext.Current.CurrentUser : Context.CurrentUser;
             var _currentCompany =  (EInvoice.Core.Domain.Company)(Context == null  ? ((EInvoiceContext) FXContext.Current).CurrentCompany : Context.CurrentCompany);
             var _deliver = _currentCompany.Config.Keys.Contains("IDeliver") ? InvServiceFactory.GetDeliver(_currentCompany.Config["IDeliver"]) : IoC.Resolve<IDeliver>();
-            if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
+            lock (LockTable) if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
             {
                 var lockobj = new object();
                 LockTable.Add(pattern + "$" + _currentCompany.id, lockobj);
@@ -174,12 +174,14 @@ namespace EInvoice.Core.Launching
                                     lastStt = i;
                                     err = "Hóa đơn đã thanh toán không được thay đổi";
                                     loopState.Stop();
+                                    return;
                                 }
                                 if (!inv.Fkey.Equals(invOld.Fkey))
                                 {
                                     lastStt = i;
                                     err = "Fkey relauch không giống nhau";
                                     loopState.Stop();
+                                    return;
                                 }
                                 inv.No = invOld.No;
                                 String invoiceName = PSrv.GetInvName(_currentCompany.id, pattern, inv.Serial);
@@ -211,7 +213,7 @@ namespace EInvoice.Core.Launching
                     );
                     ErrorColumn = lastStt;
                     ErrorMessages = err;
-
+                    if (!string.IsNullOrEmpty(err)) { _InvSrv.RolbackTran(); return; }
 
                     log.Info("Save to datatabase:" + DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss"));
                     string _errormessage = "";
@@ -300,6 +302,7 @@ namespace EInvoice.Core.Launching
             String ErrorMessages = "";
             int ErrorColumn = -1;
             Launch(pattern, serial, mInvoiceList, out ErrorColumn, out ErrorMessages, Context);
+            if (ErrorColumn != -1) throw new Exception(ErrorMessages);
         }
 
         public void Launch(string pattern, string serial, IInvoice[] mInvoiceList, out int ErrorColumn, out String ErrorMessages, EInvoiceContext Context = null)
@@ -311,7 +314,7 @@ namespace EInvoice.Core.Launching
             var _currentCompany = Context == null ? ((EInvoiceContext)FXContext.Current).CurrentCompany : Context.CurrentCompany;
             var _deliver = _currentCompany.Config.ContainsKey("IDeliver") ? InvServiceFactory.GetDeliver(_currentCompany.Config["IDeliver"]) : IoC.Resolve<IDeliver>();
             RegisterTemp register = InvServiceFactory.GetRegister(pattern, _currentCompany.id);
-            if (!LockTable.Contains(String.Format("{0}${1}", pattern, _currentCompany.id)))
+            lock (LockTable) if (!LockTable.Contains(String.Format("{0}${1}", pattern, _currentCompany.id)))
             {
                 var lockobj = new object();
                 LockTable.Add(String.Format("{0}${1}", pattern, _currentCompany.id), lockobj);
@@ -328,6 +331,9 @@ namespace EInvoice.Core.Launching
                 _InvSrv.BeginTran();
 
                var cert = _currentKeystore.OpenSession();
+               INoTransaction Notran = null;
+                try
+                {
                if (_currentKeystore.Type == 0 || _currentKeystore.Type == 1 || _currentKeystore.Type == 2) 
                if (DateTime.Parse(cert.GetExpirationDateString()) < DateTime.Today)
                {
@@ -335,11 +341,8 @@ namespace EInvoice.Core.Launching
                    log.Error("Certificate is expired: " + cert.GetExpirationDateString());
                    throw new ExpiredDateException(ErrorMessages);
                }
-               var Notran = NoFactory.Instance.OpenTran(pattern, serial, _currentCompany.id, PSrv);
+               Notran = NoFactory.Instance.OpenTran(pattern, serial, _currentCompany.id, PSrv);
                log.Info("Format Data ");
-               
-                try
-                {
                     #region format data
                     List<int> lstStt = new List<int>();
                     int lastStt = -1;
@@ -419,14 +422,14 @@ namespace EInvoice.Core.Launching
                 catch (System.Exception ex)
                 {
                     log.Error("Launcher:" + ex);
-                    Notran.RolBackTran();
+                    if (Notran != null) Notran.RolBackTran();
                     _InvSrv.RolbackTran();
                     throw ex;
                 }
                 finally
                 {
                     _currentKeystore.CloseSession();
-                    NoFactory.Instance.Close(pattern, _currentCompany.id);
+                    if (Notran != null) NoFactory.Instance.Close(pattern, _currentCompany.id);
                     _InvSrv.isStateFull = false;
                 }
             }
@@ -441,7 +444,7 @@ namespace EInvoice.Core.Launching
         {
             IdentityManagement.Domain.user _currentUser = Context == null ? FXContext.Current.CurrentUser : Context.CurrentUser;
             var _currentCompany = Context == null ? ((EInvoiceContext)FXContext.Current).CurrentCompany : Context.CurrentCompany;
-            if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
+            lock (LockTable) if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
             {
                 var lockobj = new object();
                 LockTable.Add(pattern + "$" + _currentCompany.id, lockobj);
@@ -452,9 +455,10 @@ namespace EInvoice.Core.Launching
                 var _InvSrv = InvServiceFactory.GetService(pattern, _currentCompany.id);
                 KeyStores _currentKeystore = KeyStoresManagement.GetKeyStore(_currentCompany.id);
                 _InvSrv.BeginTran();
-                var Notran = NoFactory.Instance.OpenTran(pattern, serial, _currentCompany.id, PSrv);
+                INoTransaction Notran = null;
                 try
                 {
+                    Notran = NoFactory.Instance.OpenTran(pattern, serial, _currentCompany.id, PSrv);
                     foreach (var item in invoiceSigns)
                     {
                         var inv = item.Key;
@@ -467,7 +471,7 @@ namespace EInvoice.Core.Launching
                 }
                 catch (System.Exception ex)
                 {
-                    Notran.RolBackTran();
+                    if (Notran != null) Notran.RolBackTran();
                     _InvSrv.RolbackTran();
                     log.Error(ex);
                     throw ex;
@@ -475,7 +479,7 @@ namespace EInvoice.Core.Launching
                 finally
                 {
                     _currentKeystore.CloseSession();
-                    NoFactory.Instance.Close(pattern, _currentCompany.id);
+                    if (Notran != null) NoFactory.Instance.Close(pattern, _currentCompany.id);
                     
                 }
             }
@@ -486,7 +490,7 @@ namespace EInvoice.Core.Launching
             IDictionary<String, String> re = new Dictionary<string, string>();
             IdentityManagement.Domain.user _currentUser = FXContext.Current.CurrentUser;
             var _currentCompany = ((EInvoiceContext)FXContext.Current).CurrentCompany;
-            if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
+            lock (LockTable) if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
             {
                 var lockobj = new object();
                 LockTable.Add(pattern + "$" + _currentCompany.id, lockobj);
@@ -775,7 +779,7 @@ namespace EInvoice.Core.Launching
             {
                 var PSrv = IoC.Resolve<IPublishInvoiceService>();
                 var Name = PSrv.GetInvName(ComID, pattern, serial);
-                invNameDic.Add(key, Name);
+                invNameDic[key] = Name;
             }
 
             return invNameDic[key];
