@@ -5,6 +5,7 @@ using EInvoice.Core.IService;
 using EInvoice.Core.Launching;
 using EInvoice.Example;
 using FX.Core;
+using FX.Data;
 using Xunit;
 
 namespace EInvoice.Core.Tests
@@ -32,6 +33,11 @@ namespace EInvoice.Core.Tests
         static PublishInvoice Range(Company com, string pattern)
         {
             return IoC.Resolve<IPublishInvoiceService>().GetbyPattern(com.id, pattern, 1, 2, 3).Single();
+        }
+
+        static bool InTransaction()
+        {
+            return NHibernateSessionManager.Instance.GetSessionFrom(DatabaseFixture.Config).Transaction.IsActive;
         }
 
         /// <summary>The company's deliver (Launcher's PrepareDeliver) queued one mail, to the invoice's customer, with its number.</summary>
@@ -74,6 +80,15 @@ namespace EInvoice.Core.Tests
         }
 
         [Fact]
+        public void Launch_WithoutErrorOutput_PastTheEndOfTheRange_Throws()
+        {
+            var com = Setup.CreateCompany(toNo: 1);
+            var invs = Invoices(com, Setup.Pattern, Setup.Serial, 2);
+            var ex = Assert.Throws<System.Exception>(() => Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs));
+            Assert.Equal(new ExceedNoException("can't get next invoice No because not enough No in Publish Invoice").Message, ex.Message);
+        }
+
+        [Fact]
         public void RemoteSign_SignsTheDigestsOutside_ThenPublishesWithTheSameNumbers()
         {
             var com = Setup.CreateCompany();
@@ -106,6 +121,22 @@ namespace EInvoice.Core.Tests
         }
 
         [Fact]
+        public void ReLaunch_OfAPaidInvoice_IsRefused_AndKeepsTheStoredOne()
+        {
+            var com = Setup.CreateCompany();
+            var srv = InvServiceFactory.GetService(Setup.XadesPattern, com.id);
+            var old = Invoices(com, Setup.XadesPattern, Setup.XadesSerial, 1)[0];
+            old.Fkey = "FK-" + com.id;
+            old.PaymentStatus = Payment.Paid;
+            srv.CreateNew(old);
+            srv.CommitChanges();
+            var inv = Program.Parse(com, Sample(2, Setup.XadesPattern, Setup.XadesSerial));
+            Assert.Equal(1, Program.ReLaunch(com, Setup.XadesPattern, old.Fkey, inv));
+            Assert.Equal(InvoiceStatus.NewInv, inv.Status);
+            Assert.Equal(old.id, srv.GetByFkey(com.id, old.Fkey).id);
+        }
+
+        [Fact]
         public void CreateAndLaunch_PublishesOneInvoice()
         {
             var com = Setup.CreateCompany();
@@ -134,8 +165,58 @@ namespace EInvoice.Core.Tests
             var com = Setup.CreateCompany(notAfter: System.DateTime.Today.AddDays(-1));
             var invs = Invoices(com, Setup.Pattern, Setup.Serial, 1);
             Assert.Throws<ExpiredDateException>(() => Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs));
-            InvServiceFactory.GetService(Setup.Pattern, com.id).RolbackTran(); // Launch leaves its transaction open when it refuses
+            Assert.False(InTransaction());
             Assert.Equal(0, Range(com, Setup.Pattern).CurrentNo);
+        }
+
+        [Fact]
+        public void Launch_WhenTheRangeIsUsedUp_IsRefused_AndRollsBack()
+        {
+            var com = Setup.CreateCompany(toNo: 1);
+            Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, Invoices(com, Setup.Pattern, Setup.Serial, 1));
+            Assert.Throws<NoPublishInvException>(() => Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, Invoices(com, Setup.Pattern, Setup.Serial, 1)));
+            Assert.False(InTransaction());
+        }
+
+        /// <summary>A company whose range of the pattern is 1..1, with a second range 2..5 (CurrentNo 1) of SERIAL.</summary>
+        static PublishInvoice SecondRange(out Company com, string serial)
+        {
+            com = Setup.CreateCompany(toNo: 1);
+            var first = Range(com, Setup.Pattern);
+            var psrv = IoC.Resolve<IPublishInvoiceService>();
+            var next = new PublishInvoice { PublishID = first.PublishID, RegisterID = first.RegisterID, FromNo = serial == Setup.Serial ? 2 : 1, ToNo = 5, CurrentNo = serial == Setup.Serial ? 1 : 0, InvSerial = serial, Status = 1, StartDate = first.StartDate };
+            psrv.CreateNew(next);
+            psrv.CommitChanges();
+            return next;
+        }
+
+        [Fact]
+        public void NoTransaction_UndoingTheFirstNumberOfTheNextSerial_StepsBackToTheUsedRange()
+        {
+            SecondRange(out var com, "AZ/24E");
+            var tran = NoFactory.Instance.OpenTran(Setup.Pattern, null, com.id, IoC.Resolve<IPublishInvoiceService>()); // all serials: AA 1..1, AZ 1..5
+            try
+            {
+                Assert.Equal(new decimal[] { 1, 1, 1 }, new[] { tran.GetNextNo(), tran.GetNextNo(), tran.GetBackNo() });
+                Assert.Equal(1, tran.GetNextNo());
+                Assert.Equal("AZ/24E", tran.InvSerial);
+            }
+            finally { NoFactory.Instance.Close(Setup.Pattern, com.id); }
+        }
+
+        [Fact]
+        public void NoTransaction_CommitAfterRollback_LeavesTheNextRangeAlone()
+        {
+            var next = SecondRange(out var com, Setup.Serial);
+            var tran = NoFactory.Instance.OpenTran(Setup.Pattern, Setup.Serial, com.id, IoC.Resolve<IPublishInvoiceService>());
+            try
+            {
+                Assert.Equal(new decimal[] { 1, 2 }, new[] { tran.GetNextNo(), tran.GetNextNo() });
+                tran.RolBackTran();
+                tran.CommitTran();
+                Assert.Equal(1, next.CurrentNo);
+            }
+            finally { NoFactory.Instance.Close(Setup.Pattern, com.id); }
         }
 
         [Fact]
