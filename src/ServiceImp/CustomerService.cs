@@ -101,12 +101,14 @@ namespace EInvoice.Core.ServiceImp
                 if (u != null)
                 {
                     ErrorMessage = "Tài khoản có trong hệ thống";
+                    base.RolbackTran();
                     return false;
                 }
                 var cusdup = (from cus in Query where cus.Code == Cus.Code && cus.ComID == Cus.ComID select cus);
                 if (cusdup.Count() != 0)
                 {
                     ErrorMessage = "Mã khách hàng có trong hệ thống";
+                    base.RolbackTran();
                     return false;
                 }
                 u = new user();
