@@ -27,11 +27,10 @@ namespace EInvoice.Core.ServiceImp
 
             try
             {
-                // This is a case-insensitive substring match, so a partial serial can match
-                // several certificates and only the first is returned; no match gives null, and
+                // The whole serial must match, case aside; no match gives null, and
                 // query errors are rethrown unchanged.
                 Certificate cert =
-                    Query.Where(c => c.SerialCert.ToUpper().Contains(serial.ToUpper())).FirstOrDefault();
+                    Query.Where(c => c.SerialCert.ToUpper() == serial.ToUpper()).FirstOrDefault();
                 return cert;
             }
             catch (Exception)
