@@ -89,7 +89,7 @@ namespace EInvoice.Core.ServiceImp
         {
             try
             {
-                return this.Query.Where(ad => ad.InvId==InvId).Select(ad => ad.AdjustInvId).FirstOrDefault();
+                return this.Query.Where(ad => ad.InvId==InvId && ad.Pattern == pattern).Select(ad => ad.AdjustInvId).FirstOrDefault();
                
             }
             catch (Exception ex)
