@@ -113,6 +113,7 @@ namespace EInvoice.Core.Tests
             Assert.Equal(new[] { invs[0].id, invs[1].id }, srv.Search_InvId(P, com.id).Select(i => i.id).OrderBy(i => i));
             Assert.Equal(new[] { rep.id, adj.id }, srv.Search_AdjustInvId(P, com.id).Select(i => i.id).OrderBy(i => i));
             Assert.Equal(rep.id, srv.GetAdjustInvId(P, invs[0].id));
+            Assert.Equal(0, srv.GetAdjustInvId("01GTKT0/002", invs[0].id));
         }
 
         [Fact]

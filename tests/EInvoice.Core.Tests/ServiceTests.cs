@@ -82,7 +82,11 @@ namespace EInvoice.Core.Tests
                 Assert.True(cus.CreateCus(c1, new Certificate(), a.id, out err), err);
                 Assert.True(cus.CreateCus(c2, new Certificate { SerialCert = "AB" + u, OwnCA = "Test CA" }, a.id, out err), err);
                 Assert.False(cus.CreateCus(new Customer { ComID = a.id, Code = "K1" + u, AccountName = "other" + u }, new Certificate(), a.id, out err));
+                // a refused customer leaves no transaction open: the request's later changes are kept
+                cfg.CreateNew(new Config { ComID = a.id, Code = "Kept", Value = u });
+                cfg.CommitChanges();
                 NewRequest();
+                Assert.Equal(3, cfg.SearchAll(a.id, 0, 10, out total).Count);
 
                 Assert.Equal(new[] { c2.id, c1.id }, cus.SearchByNameCode("buyer", null, a.id, 0, 10, out total).Select(c => c.id).ToArray());
                 Assert.Equal(c2.id, Assert.Single(cus.SearchByNameCode(null, "k2" + u, a.id, 0, 0, out total)).id);
@@ -239,6 +243,7 @@ namespace EInvoice.Core.Tests
             Assert.Empty(certs.LstCer(null, b.id, 0, 10, out total));
             Assert.Equal(a.id, certs.GetCertFromSerial("5a" + u).ComID);
             Assert.Null(certs.GetCertFromSerial("FFFF" + u));
+            Assert.Null(certs.GetCertFromSerial("A" + u));
         }
 
         [Fact]
