@@ -111,7 +111,7 @@ namespace EInvoice.Core.ServiceImp
                 AssignRoles[0]="115";
                 error rt;
 
-                var usr = SecurityManagement.GetUsernameContext(Comid)._CreateUser(_user, AssignRoles, Cus.id, out rt);
+                var usr = SecurityManagement.GetUsernameContext(Comid)._CreateUser(_user, AssignRoles, Comid, out rt);
 
                 if (Cer.Id != 0)
                 {
@@ -120,6 +120,7 @@ namespace EInvoice.Core.ServiceImp
                 if (rt.error)
                 {
                     ErrorMessage = rt.code;
+                    tran.RollBack();
                     return false;
                 }
                 else
@@ -183,6 +184,7 @@ namespace EInvoice.Core.ServiceImp
                 if (rt.error)
                 {
                     ErrorMessage = rt.code;
+                    tran.RollBack();
                     return false;
                 }
                 else
