@@ -94,7 +94,7 @@ namespace EInvoice.Core.ServiceImp
             using (ISession s = this.GetSessionFactory().OpenSession())
             {
                 // get danh sách Hoa don goc  dã dc Adjust
-                var query = s.CreateQuery("from AdjustInv where Pattern=:pattern and Status!=:status and (Type!=0 and Type!=2) and (ComID=:ComId)");
+                var query = s.CreateQuery("from AdjustInv where Pattern=:pattern and Status!=:status and (Type=0 or Type=2) and (ComID=:ComId)");
                 query.SetString("pattern", pattern);
                 query.SetInt32("status", (int)ProcessingStatus.Null);    
                 query.SetInt32("ComId",ComId);
