@@ -177,6 +177,7 @@ public class TaxCertifyProvider : ICertifyProvider
     private string certifycancel(string pattern, IEnumerable<IInvoice> invoices, Company currentCompany, bool resend = false)
     {
         string message = null;
+        KeyStores keyStore = null;
         try
         {
             if (invoices == null || invoices.Count() == 0)
@@ -184,7 +185,7 @@ public class TaxCertifyProvider : ICertifyProvider
                 log4net.Error($"CERTIFICATE_ERROR: [PARAM|INVOICE_LIST_IS_NULL]");
                 return $"Cần có hóa đơn xác thực.";
             }
-            KeyStores keyStore = IService.KeyStoresManagement.GetKeyStore(currentCompany.id);
+            keyStore = IService.KeyStoresManagement.GetKeyStore(currentCompany.id);
             var certificate = keyStore.OpenSession();
 
             var generator = InvServiceFactory.GetGenerator(pattern, currentCompany.id);
@@ -295,12 +296,15 @@ public class TaxCertifyProvider : ICertifyProvider
                 }
             }
             service.CommitChanges();
-            keyStore.CloseSession();
         }
         catch (Exception e)
         {
             log4net.Error("Error: " + e.Message);
-            message = null;
+            message = $"Hủy thành công {invoices.Count()} hóa đơn. Xác thực: chưa xác thực được hóa đơn.";
+        }
+        finally
+        {
+            keyStore?.CloseSession();
         }
         return message;
     }

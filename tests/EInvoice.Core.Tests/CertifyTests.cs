@@ -104,6 +104,29 @@ namespace EInvoice.Core.Tests
             Assert.Equal(cancelled.CertifiedID, Text(xml, "inv:certifiedId"));
         }
 
+        [Fact]
+        public void ACancelThatCannotBeKeptIsReportedAndClosesTheKeyStore()
+        {
+            var com = Setup.CreateCompany();
+            var inv = Publish(com, 1)[0];
+            var provider = IoC.Resolve<ICertifyProvider>();
+            provider.Certify(inv, com);
+            using (new WebRequest(DatabaseFixture.Config, com, FXContext.Current.CurrentUser))
+            {
+                inv = Reload(inv);
+                Launcher.Instance.Cancel(new[] { inv });
+            }
+            var ks = KeyStoresManagement.GetKeyStore(com.id);
+
+            // outside a request there is no site folder to keep the cancel in
+            Assert.Equal("Hủy thành công 1 hóa đơn. Xác thực: chưa xác thực được hóa đơn.", provider.CertifyCancel(inv, com));
+
+            var cert = ks.OpenSession();
+            ks.CloseSession();
+            Assert.NotSame(cert, ks.OpenSession());
+            ks.CloseSession();
+        }
+
         [Theory]
         [InlineData(true, "3")]
         [InlineData(false, "5")]
