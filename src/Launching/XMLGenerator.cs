@@ -100,6 +100,7 @@ namespace EInvoice.Core.Launching
 
             var INVDataWithCus = XadesSigned.GenSignature2(xdoc, publicKey, "SigningData", true);
             XmlDocument signedXml = new XmlDocument();
+            signedXml.PreserveWhitespace = true;
             signedXml.LoadXml(INVDataWithCus);
             // The RemoteSign bytes are read as UTF-8 text and placed as-is in the first
             // SignatureValue, so they must already be Base64-encoded.

@@ -26,7 +26,7 @@ namespace EInvoice.Core.Launching
         [ThreadStatic] private static XadesSignedXml xadesSignedXml;
         [ThreadStatic] private static int documentDataObjectCounter;
 
-        private static readonly Company _currentCompany;
+        private static Company _currentCompany => ((EInvoiceContext)FX.Core.FXContext.Current).CurrentCompany;
 
         private static readonly IRegisterTempService _irtSer;
         private static readonly ICertificateService _icertSer;
@@ -38,7 +38,6 @@ namespace EInvoice.Core.Launching
             _irtSer = FX.Core.IoC.Resolve<IRegisterTempService>();
             _icertSer = FX.Core.IoC.Resolve<ICertificateService>();
             _ikeySer = FX.Core.IoC.Resolve<IKeyStoresService>();
-            _currentCompany = ((EInvoiceContext)FX.Core.FXContext.Current).CurrentCompany;
         }
 
 
@@ -196,6 +195,7 @@ namespace EInvoice.Core.Launching
                 string content = "";
                 content += xdoc.GetElementsByTagName("Content")[0].OuterXml;
                 XmlDocument invDoc = new XmlDocument();
+                invDoc.PreserveWhitespace = true;
                 invDoc.LoadXml("<Invoice>"+ content +"</Invoice>");
                 XmlNode invSignNode = invDoc.ImportNode(xdoc.GetElementsByTagName("ds:Signature")[0], true);
                 invDoc.DocumentElement.AppendChild(invSignNode);

@@ -89,7 +89,7 @@ namespace EInvoice.Core.Tests
         {
             var seller = Setup.CreateCompany();
             var gen = InvServiceFactory.GetGenerator(pattern, seller.id);
-            var signed = gen.CreateInvoice(InvoiceXml(seller, pattern, "invoice1.xml", 1), OpenKeyStore(seller));
+            var signed = gen.CreateInvoice(InvoiceXml(seller, pattern, "invoice1.xml", 1).Replace("<CusBankNo />", "<CusBankNo> </CusBankNo>"), OpenKeyStore(seller));
             var customerCert = OpenKeyStore(Setup.CreateCompany());
 
             byte[] withCus;
@@ -108,7 +108,7 @@ namespace EInvoice.Core.Tests
             var ks = KeyStoresManagement.GetKeyStore(com.id);
             var cert = ks.OpenSession();
             var gen = InvServiceFactory.GetGenerator(Setup.XadesPattern, com.id);
-            var xml = Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1));
+            var xml = Encoding.UTF8.GetBytes(InvoiceXml(com, Setup.XadesPattern, "invoice1.xml", 1).Replace("<CusBankNo />", "<CusBankNo> </CusBankNo>"));
             var stored = Signing.StoredCertificate(com);
             gen.CreateInvoice(Encoding.UTF8.GetString(xml), cert); // warms the signing code up
             // WrapCustomerPublishSign builds the signature again from the invoice with a new SigningTime
