@@ -132,7 +132,7 @@ namespace EInvoice.Core.ServiceImp
                 return Query.Where(p => p.RegisterTemplate.InvPattern == invPattern && p.RegisterTemplate.ComId == ComID && status.Contains(p.Status)
                     && p.StartDate <= DateTime.Now).OrderBy(p => p.Status).ThenBy(p => p.id).ThenBy(p => p.StartDate).ToList();
             else
-                return Query.Where(p => p.RegisterTemplate.InvPattern == invPattern && p.StartDate <= DateTime.Now).OrderBy(p => p.Status).ThenBy(p => p.StartDate).ThenBy(p => p.id).ToList();
+                return Query.Where(p => p.RegisterTemplate.InvPattern == invPattern && p.RegisterTemplate.ComId == ComID && p.StartDate <= DateTime.Now).OrderBy(p => p.Status).ThenBy(p => p.StartDate).ThenBy(p => p.id).ToList();
         }
 
         public IList<PublishInvoice> PublishByPattern(int ComID, string invPattern, params int[] status)
@@ -141,7 +141,7 @@ namespace EInvoice.Core.ServiceImp
                 return Query.Where(p => p.RegisterTemplate.InvPattern == invPattern && p.RegisterTemplate.ComId == ComID && status.Contains(p.Status)
                     && p.StartDate <= DateTime.Now).OrderBy(p => p.StartDate).ThenBy(p => p.id).ThenByDescending(p => p.Status).ToList();
             else
-                return Query.Where(p => p.RegisterTemplate.InvPattern == invPattern && p.StartDate <= DateTime.Now).OrderBy(p => p.StartDate).ThenBy(p => p.id).ThenByDescending(p => p.Status).ThenBy(p => p.id).ToList();
+                return Query.Where(p => p.RegisterTemplate.InvPattern == invPattern && p.RegisterTemplate.ComId == ComID && p.StartDate <= DateTime.Now).OrderBy(p => p.StartDate).ThenBy(p => p.id).ThenByDescending(p => p.Status).ThenBy(p => p.id).ToList();
         }
 
         /// <summary>
