@@ -1,11 +1,12 @@
 /*
  * Runs NHibernate LINQ searches over coupon invoices for one company and template pattern. Each
  * search starts from a query limited to ComID and Pattern, then adds optional substring filters on
- * customer name and buyer and a date range whose end day is included. SearchByCustomer filters on
- * CreateDate and pages with a look-ahead fetch instead of a count query. SearchPayment filters on
- * PublishDate and counts exactly. GetByNo and GetListByNo match company, pattern and invoice
- * number. The report, convert-status, publish and customer-sign overrides return empty lists with
- * a total of zero.
+ * customer name and buyer, exact filters on serial and customer code and a date range whose end day
+ * is included. SearchByCustomer also filters on status and tax code, filters on CreateDate and pages
+ * with a look-ahead fetch instead of a count query. SearchPayment also filters on payment status,
+ * filters on PublishDate and counts exactly. GetByNo and GetListByNo match company, pattern, invoice
+ * number and, when given, serial. The report, convert-status, publish and customer-sign overrides
+ * return empty lists with a total of zero.
  */
 #region
 
@@ -82,7 +83,7 @@ namespace EInvoice.Core.ServiceImp
             int i = pageIndex <= 1 ? 4 - pageIndex : 2;
             // The query lambdas read filter values from this anonymous object's properties rather
             // than from the method parameters directly.
-            var CouponModel = new { ComId = ComId, Pattern = Pattern, Serial = Serial, FromDate = FromDate, ToDate = ToDate, CusName = CusName, Buyer = Buyer };
+            var CouponModel = new { ComId = ComId, Pattern = Pattern, Serial = Serial, FromDate = FromDate, ToDate = ToDate, Status = Status, CusName = CusName, Buyer = Buyer, CusCode = CusCode, TaxCode = TaxCode };
             // Company and pattern are always required; every later step only narrows this query
             // further.
             var cus = from p in GetQuery<IInvoice>()
@@ -99,6 +100,13 @@ namespace EInvoice.Core.ServiceImp
             {
                 cus = cus.Where(p => p.Serial == CouponModel.Serial);
             }
+            // InvoiceStatus.Null (-1) adds no filter; customer code and tax code match exactly.
+            if (CouponModel.Status >= 0)
+                cus = cus.Where(p => p.Status == CouponModel.Status);
+            if (!string.IsNullOrWhiteSpace(CouponModel.CusCode))
+                cus = cus.Where(p => p.CusCode == CouponModel.CusCode);
+            if (!string.IsNullOrWhiteSpace(CouponModel.TaxCode))
+                cus = cus.Where(p => p.CusTaxCode == CouponModel.TaxCode);
             // FromDate is an inclusive lower bound on CreateDate, compared with its time part as
             // given.
             if (CouponModel.FromDate.HasValue)
@@ -149,7 +157,7 @@ namespace EInvoice.Core.ServiceImp
                                                       DateTime? FromDate, DateTime? ToDate, int pageIndex,
                                                       int pageSize, out int totalRecords, params Payment[] PaymentStatus)
         {
-            var CouponModel = new { ComId = ComId, Pattern = Pattern, CusName = CusName, Buyer = Buyer, FromDate = FromDate, ToDate = ToDate };
+            var CouponModel = new { ComId = ComId, Pattern = Pattern, Serial = Serial, CusName = CusName, Buyer = Buyer, CusCode = CusCode, FromDate = FromDate, ToDate = ToDate, PaymentStatus = PaymentStatus };
             var cus = from p in GetQuery<IInvoice>()
                       where p.ComID == CouponModel.ComId && p.Pattern == CouponModel.Pattern
                       select p;
@@ -157,6 +165,13 @@ namespace EInvoice.Core.ServiceImp
                 cus = cus.Where(p => p.CusName.Contains(CouponModel.CusName));
             if (!string.IsNullOrWhiteSpace(CouponModel.Buyer))
                 cus = cus.Where(p => p.Buyer.Contains(CouponModel.Buyer));
+            if (!string.IsNullOrWhiteSpace(CouponModel.Serial))
+                cus = cus.Where(p => p.Serial == CouponModel.Serial);
+            if (!string.IsNullOrWhiteSpace(CouponModel.CusCode))
+                cus = cus.Where(p => p.CusCode == CouponModel.CusCode);
+            // No payment status given adds no filter; a coupon's payment status is always Unpaid.
+            if (CouponModel.PaymentStatus.Length > 0)
+                cus = cus.Where(p => CouponModel.PaymentStatus.Contains(p.PaymentStatus));
             // Payment searches filter on PublishDate, not CreateDate; FromDate is inclusive and
             // ToDate covers its whole day, as in SearchByCustomer.
             if (CouponModel.FromDate.HasValue)
@@ -181,12 +196,14 @@ namespace EInvoice.Core.ServiceImp
         /// <returns></returns>
         public override IInvoice GetByNo(int ComId, string Pattern, string Serial, Decimal InvNo)
         {
-            // Captures the company, pattern and number that the lookup matches on.
-            var CouponModel = new { ComId = ComId , Pattern = Pattern , InvNo = InvNo};
+            // Captures the company, pattern, serial and number that the lookup matches on; a null or
+            // blank serial matches any serial.
+            var CouponModel = new { ComId = ComId , Pattern = Pattern , Serial = Serial , InvNo = InvNo};
             // Queries Query and casts each match to IInvoice; FirstOrDefault gives null when
             // nothing matches and an arbitrary match when several do, since no order is set.
             return (from inv in Query
                    where inv.ComID == CouponModel.ComId && inv.Pattern == CouponModel.Pattern && inv.No == CouponModel.InvNo
+                   && (string.IsNullOrWhiteSpace(CouponModel.Serial) || inv.Serial == CouponModel.Serial)
                    select inv).Select(inv => (IInvoice)inv).FirstOrDefault();
         }
 
@@ -199,10 +216,12 @@ namespace EInvoice.Core.ServiceImp
         /// <param name="invNo"></param>
         public override IList<IInvoice> GetListByNo(int ComId, string pattern, string serial, decimal invNo)
         {
-            var CouponModel = new { ComId = ComId, pattern = pattern, invNo = invNo };
-            // Same match as GetByNo, but every coupon with that number under the pattern is kept.
+            var CouponModel = new { ComId = ComId, pattern = pattern, serial = serial, invNo = invNo };
+            // Same match as GetByNo, but every coupon with that number under the pattern (and the
+            // serial, when given) is kept.
             var query = from inv in Query
                         where inv.ComID == CouponModel.ComId && inv.Pattern == CouponModel.pattern && inv.No == CouponModel.invNo
+                        && (string.IsNullOrWhiteSpace(CouponModel.serial) || inv.Serial == CouponModel.serial)
                         select inv;
             // Returns an empty list, not null, when nothing matches.
             return query.Select(inv => (IInvoice)inv).ToList();

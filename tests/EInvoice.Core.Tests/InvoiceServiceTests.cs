@@ -128,11 +128,12 @@ namespace EInvoice.Core.Tests
             var com = NewCompany("CouponService", "Coupon", pattern);
             var svc = InvServiceFactory.GetService(pattern, com.id);
             var day = new DateTime(2024, 7, 1);
-            var coupons = new[] { "Ann", "Bob" }.Select((c, i) =>
+            // Cy's coupon has Bob's number under another serial
+            var coupons = new[] { "Ann", "Bob", "Cy" }.Select((c, i) =>
             {
                 var inv = InvServiceFactory.NewInstance(pattern, com.id);
-                inv.ComID = com.id; inv.Pattern = pattern; inv.Serial = "BL/24E"; inv.No = i + 1;
-                inv.CusName = c; inv.Fkey = com.id + c; inv.CreateDate = inv.ArisingDate = day;
+                inv.ComID = com.id; inv.Pattern = pattern; inv.Serial = i < 2 ? "BL/24E" : "BM/24E"; inv.No = i < 2 ? i + 1 : 2;
+                inv.CusName = c; inv.CusCode = "C" + c; inv.Fkey = com.id + c; inv.CreateDate = inv.ArisingDate = day;
                 return inv;
             }).ToList();
             string msg;
@@ -150,6 +151,15 @@ namespace EInvoice.Core.Tests
                 Assert.Equal(coupons[1].id, Assert.Single(svc.SearchByCustomer(com.id, pattern, null, null, null, InvoiceStatus.Null, null, "Buyer", null, null, InvoiceType.Nomal, 0, 10, out total)).id);
                 Assert.Empty(svc.SearchByCustomer(com.id, pattern, null, day.AddDays(1), null, InvoiceStatus.Null, null, null, null, null, InvoiceType.Nomal, 0, 10, out total));
                 Assert.Equal(coupons[0].id, svc.GetByNo(com.id, pattern, null, 1m).id);
+                // the serial picks the coupon of a number; status, customer code, serial and payment status narrow the searches
+                Assert.Equal(coupons[1].id, svc.GetByNo(com.id, pattern, "BL/24E", 2m).id);
+                Assert.Equal(coupons[2].id, svc.GetByNo(com.id, pattern, "BM/24E", 2m).id);
+                Assert.Equal(coupons[2].id, Assert.Single(svc.GetListByNo(com.id, pattern, "BM/24E", 2m)).id);
+                Assert.Empty(svc.SearchByCustomer(com.id, pattern, null, null, null, InvoiceStatus.SignedInv, null, null, null, null, InvoiceType.Nomal, 0, 10, out total));
+                Assert.Equal(coupons[1].id, Assert.Single(svc.SearchByCustomer(com.id, pattern, null, null, null, InvoiceStatus.NewInv, null, null, "CBob", null, InvoiceType.Nomal, 0, 10, out total)).id);
+                Assert.Equal(coupons[2].id, Assert.Single(svc.SearchPayment(com.id, pattern, "BM/24E", null, null, null, null, null, 0, 0, out total, Payment.Unpaid)).id);
+                Assert.Equal(coupons[0].id, Assert.Single(svc.SearchPayment(com.id, pattern, null, null, null, "CAnn", null, null, 0, 0, out total)).id);
+                Assert.Empty(svc.SearchPayment(com.id, pattern, null, null, null, null, null, null, 0, 0, out total, Payment.Paid));
                 Assert.Equal(coupons[1].id, svc.GetByFkey(com.id, coupons[1].Fkey).id);
                 Assert.True(svc.DeleteInvoice(new[] { coupons[0].id }, out msg), msg);
                 svc.CommitChanges();
