@@ -38,9 +38,9 @@ namespace EInvoice.Core.ServiceImp
         /// </summary>
         public InvCancelDetails GetCancelByPatternSerial(string pattern, string serial, decimal ToNo)
         {
-            // SingleOrDefault returns null when nothing matches and throws when more than one
-            // record shares the same pattern, serial and ToNo.
-            return Query.Where(c => c.InvPattern == pattern && c.InvSerial == serial && c.ToNo == ToNo).SingleOrDefault();
+            // FirstOrDefault returns null when nothing matches and the first record found when
+            // several companies share the same pattern, serial and ToNo.
+            return Query.Where(c => c.InvPattern == pattern && c.InvSerial == serial && c.ToNo == ToNo).FirstOrDefault();
         }
         public InvCancelDetails GetCancelByPatternSerialComID(string pattern, string serial, decimal ToNo, int comid)
         {

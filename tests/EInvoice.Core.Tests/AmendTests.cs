@@ -138,6 +138,11 @@ namespace EInvoice.Core.Tests
             Assert.Equal(cancel.id, Assert.Single(srv.SearchInvCancel("toán", DateTime.Today, DateTime.MaxValue, 0, 10, out total, com.id)).id);
             var detail = IoC.Resolve<IInvCancelDetailsService>().GetCancelByPatternSerialComID(P, S, 5, com.id);
             Assert.Equal(cancel.InvCancels[0].id, detail.id);
+            // another company cancels a range of the same pattern, serial and end number
+            var other = new InvCancel { ComID = Setup.CreateCompany(toNo: 5).id, ComPrepared = "Kế toán" };
+            other.InvCancels.Add(new InvCancelDetails { InvPattern = P, InvSerial = S, FromNo = 1, ToNo = 5, Quantity = 5 });
+            Assert.True(srv.CancelInv(other, out err), err);
+            Assert.Equal(5m, IoC.Resolve<IInvCancelDetailsService>().GetCancelByPatternSerial(P, S, 5).ToNo);
         }
     }
 }
