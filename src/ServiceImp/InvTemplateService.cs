@@ -51,7 +51,7 @@ namespace EInvoice.Core.ServiceImp
                 else return Query.Where(it => it.TemplateName.ToUpper().Contains(temName.ToUpper().Trim())).OrderByDescending(i => i.Id); ;
             }
             else
-                return Query.Where(it => (it.TemplateName.ToUpper().Contains(temName.ToUpper().Trim()) && it.InvCateID == catID)).OrderByDescending(i => i.Id); ;
+                return Query.Where(it => (it.TemplateName.ToUpper().Contains((temName ?? "").ToUpper().Trim()) && it.InvCateID == catID)).OrderByDescending(i => i.Id); ;
         }
 
         public IList<InvTemplate> GetTempOfCate(int cateId)

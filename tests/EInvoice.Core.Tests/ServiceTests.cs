@@ -151,6 +151,7 @@ namespace EInvoice.Core.Tests
             Assert.Equal(t1.Id, temps.GetByName("vat" + u).Id);
             Assert.Equal(t2.Id, Assert.Single(temps.SearchInvTemp("sale" + u, cat, 0, 10, out total)).Id);
             Assert.Equal(2, temps.GetTempOfCate(cat).Count);
+            Assert.Equal(2, ((EInvoice.Core.ServiceImp.InvTemplateService)temps).SearchLQ(null, cat).Count());
             Assert.Equal(2, temps.GetAllInvTemp(0, 2, out total).Count);
             Assert.Equal(t2.Id, temps.GetByPattern("02GTTT0/001", com.id).Id);
             Assert.Null(temps.GetByPattern("03XKNB0/001", com.id));
@@ -209,6 +210,10 @@ namespace EInvoice.Core.Tests
             Assert.Null(ranges.GetPub(com.id, "01GTKT0/001", 51, 100, "AA/24E"));
             Assert.Equal(aa.id, Assert.Single(ranges.GetbyPattern(com.id, "01GTKT0/001", 1, 2)).id);
             Assert.Equal(aa.id, Assert.Single(ranges.PublishByPattern(com.id, "01GTKT0/001", 1)).id);
+            // without status values too, only this company's ranges, though another company has the pattern
+            EInvoice.Example.Setup.CreateCompany(toNo: 5);
+            Assert.Equal(aa.id, Assert.Single(ranges.GetbyPattern(com.id, "01GTKT0/001")).id);
+            Assert.Equal(aa.id, Assert.Single(ranges.PublishByPattern(com.id, "01GTKT0/001")).id);
             Assert.Equal(2, ranges.SeachPubInvInfo(null, null, DateTime.Today.AddDays(-1), DateTime.Today, com.id, 0, 10, out total).Count);
         }
 
