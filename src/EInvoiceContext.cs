@@ -61,8 +61,7 @@ namespace EInvoice.Core
                     {
                         var nopService = IoC.Resolve<ICompanyService>();
                         int intComId = -1;
-                        int.TryParse(CurrentUser.GroupName, out intComId);
-                        if (intComId >= 0) { 
+                        if (int.TryParse(CurrentUser.GroupName, out intComId) && intComId >= 0) { 
                         currentCompany = nopService.Getbykey(intComId);
                         var config = IoC.Resolve<IConfigService>();
                         var intCount = currentCompany.Config.Count();

@@ -72,5 +72,11 @@ namespace EInvoice.Core.Tests
             Setup.CreateCompany();
             Assert.Null(Accounts.Authenticate("acc-auth", "right"));
         }
+
+        [Fact]
+        public void CurrentCompanyIsNoneForAUserWhoseGroupIsNoCompany()
+        {
+            Assert.Null(new EInvoiceContext { CurrentUser = new user { username = "acc-nogroup", GroupName = "Admins" } }.CurrentCompany);
+        }
     }
 }
