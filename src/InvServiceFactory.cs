@@ -491,7 +491,7 @@ namespace EInvoice.Core
                 {
                     viewer = FX.Core.IoC.Resolve(Type.GetType(_Temps[tempName].IViewer)) as
                         IViewer;
-                    viewer.TempName = _PatternTemp[registerKey];
+                    viewer.TempName = tempName;
                     return viewer;
                 }
                 else

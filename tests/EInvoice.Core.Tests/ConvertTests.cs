@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using EInvoice.Core.Domain;
 using EInvoice.Example;
 using FX.Core;
@@ -19,6 +20,16 @@ namespace EInvoice.Core.Tests
             Assert.Contains("Số: 0000001", html);
             Assert.Contains("Người chuyển đổi: " + ((IdentityManagement.Domain.user)FXContext.Current.CurrentUser).username, html);
             Assert.Null(Paper.Convert(DatabaseFixture.Config, com, Setup.XadesPattern, Setup.XadesSerial, 1, false));
+        }
+
+        [Fact]
+        public void GetViewer_BeforeTheTemplatesAreLoaded_GivesTheViewerOfThePatternsTemplate()
+        {
+            var com = Setup.CreateCompany();
+            var tempName = InvServiceFactory.GetTempName(Setup.XadesPattern, com.id);
+            // as in a new process: Initial has not run yet
+            typeof(InvServiceFactory).GetField("isInitial", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            Assert.Equal(tempName, InvServiceFactory.GetViewer(Setup.XadesPattern, com.id).TempName);
         }
     }
 }
