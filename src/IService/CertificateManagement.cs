@@ -1,8 +1,9 @@
 /*
  * Caches certificates by serial in a static Hashtable. On the first request for each serial, it
- * fills the entry from the IoC-resolved ICertificateService.
+ * fills the entry from the IoC-resolved ICertificateService, one call at a time (the table is shared by all threads).
  */
 using System.Collections;
+using System.Runtime.CompilerServices;
 using FX.Core;
 using EInvoice.Core.Domain;
 
@@ -20,6 +21,7 @@ namespace EInvoice.Core.IService
 
         #region Methods
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Certificate GetCertificate(string serial)
         {
             if (certCom == null)
