@@ -166,7 +166,11 @@ namespace EInvoice.Core.IService
                             sintSec = new Int32[MaxSecsion];
                             Array.Copy(ids, nIndex, sintSec, 0, MaxSecsion);
                         }
-                        UpdatePayment(sintSec, Payment.Paid, noteappends);
+                        if (!UpdatePayment(sintSec, Payment.Paid, noteappends))
+                        {
+                            RolbackTran();
+                            return false;
+                        }
                     }
                     CommitTran();
                     return true;
