@@ -17,7 +17,7 @@ namespace EInvoice.Core.IService
         CERTIFICATETRUE = 123,
         CERTIFICATEFALSE = 124,
         CERTIFICATEINVAILD =125,
-        CERTIFICATEVAILD = 125,
+        CERTIFICATEVAILD = 126,
         WRONGPASS =5
     }
 }
