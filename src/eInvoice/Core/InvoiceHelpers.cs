@@ -76,7 +76,7 @@ public static class InvoiceHelpers
     public static bool TryParseCountry(string country, out CountryCodes countryCode, out string errorMsg)
     {
         errorMsg = null!;
-        if (Enum.TryParse(country, true, out countryCode))
+        if (Enum.TryParse(country, true, out countryCode) && Enum.IsDefined(typeof(CountryCodes), countryCode))
         {
             return true;
         }
@@ -99,7 +99,7 @@ public static class InvoiceHelpers
     public static bool TryParsePaymentMeansCode(string paymentMeansCode, out PaymentMeansTypeCodes meansCode, out string errorMsg)
     {
         errorMsg = null!;
-        if (Enum.TryParse(paymentMeansCode, true, out meansCode))
+        if (Enum.TryParse(paymentMeansCode, true, out meansCode) && Enum.IsDefined(typeof(PaymentMeansTypeCodes), meansCode))
         {
             return true;
         }
