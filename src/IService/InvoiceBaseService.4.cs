@@ -58,7 +58,7 @@ namespace EInvoice.Core.IService
                           select inv;
             if (ToDate.HasValue)
                 inv_qry = from inv in inv_qry
-                          where inv.PublishDate <= ToDate.Value.AddDays(1)
+                          where inv.PublishDate < ToDate.Value.AddDays(1)
                           select inv;
             if (Status >= 0)
                 inv_qry = from inv in inv_qry
