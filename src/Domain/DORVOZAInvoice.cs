@@ -59,7 +59,7 @@ namespace EInvoice.Core.Domain
             try
             {
                 var xmlDocument = new System.Xml.XmlDocument();
-                System.Xml.XmlNode xNodeInvoice = null;
+                System.Xml.XmlNode xNodeInvoice = xmlDocument.CreateElement("Invoice");
                 if(Type == InvoiceType.ForReplace)
                     xNodeInvoice = xmlDocument.CreateElement("ReplaceInv");
                 else if(Type == InvoiceType.ForAdjustAccrete || Type == InvoiceType.ForAdjustInfo || Type == InvoiceType.ForAdjustReduce)
@@ -309,6 +309,8 @@ namespace EInvoice.Core.Domain
                 byte[] result = sha.ComputeHash(data);
                 this.TicketCode = BitConverter.ToUInt32(result, 0).ToString();
             }
+            else
+                this.TicketCode = doc.Element("TicketCode").Value;
             if(doc.Element("TicketType") != null && !string.IsNullOrWhiteSpace(doc.Element("TicketType").Value))
                 this.TicketType = System.Convert.ToInt32(doc.Element("TicketType").Value);
             if(doc.Element("InsurranceRate") != null && !string.IsNullOrWhiteSpace(doc.Element("InsurranceRate").Value))
@@ -402,8 +404,10 @@ namespace EInvoice.Core.Domain
                             {
                                 if(p.Name.Contains("Phí dịch vụ trả vé"))
                                     Total = Total - p.Amount;
-                                if(p.Name.Contains(""))
-                                    return;
+                                if(p.Name.Contains("Phí đổi mức"))
+                                    Total = Total - p.Amount;
+                                if(p.Name.Contains("Bảo hiểm"))
+                                    Total +=  p.Amount;
                             }
                             else
                             {
@@ -424,7 +428,9 @@ namespace EInvoice.Core.Domain
                         ProductInv pro = deserializeProduct(el);
                         for(int i =0; i < olds.Count; i++)
                         {
-                            olds[i] = pro;
+                            if(olds[i].id.ToString() != el.Element("id").Value) continue;
+                            pro.id = olds[i].id;
+                            this.Products[this.Products.IndexOf(olds[i])] = pro;
                         }
                     }
                 }
@@ -450,7 +456,7 @@ namespace EInvoice.Core.Domain
             
             var xmldoc = new XmlDocument();
             xmldoc.PreserveWhitespace = true;
-            xmldoc.LoadXml(Encoding.UTF8.GetString(ms.GetBuffer()));
+            xmldoc.LoadXml(Encoding.UTF8.GetString(ms.ToArray()));
             // add link se hien thi hoa don
             InvTemplate template = InvServiceFactory.GetTemplateByPattern(Pattern, ComID);
             string uri = "type='text/xsl' href='";

@@ -1,6 +1,6 @@
 /*
- * Converts a VAT invoice between its object form and XML. SerializeToXML builds a replacement or
- * adjustment document with System.Xml. DeserializeFromXML reads incoming XML with LINQ to XML: it
+ * Converts a VAT invoice between its object form and XML. SerializeToXML builds an invoice, replacement
+ * or adjustment document with System.Xml. DeserializeFromXML reads incoming XML with LINQ to XML: it
  * first fills the seller fields from the current company, then lets any matching elements override
  * them. Each line item is parsed by deserializeProduct. Whether the root and each Product carry an
  * id element decides whether items are appended to Products, kept, or removed from it. The gross
@@ -103,9 +103,9 @@ namespace EInvoice.Core.Domain
             try
             {
                 System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-                System.Xml.XmlNode invRoot = null;
+                System.Xml.XmlNode invRoot = doc.CreateElement("Invoice");
                 // ForReplace gets the root ReplaceInv; the three adjustment kinds (accrete, info,
-                // reduce) share the root AdjustInv.
+                // reduce) share the root AdjustInv; any other invoice keeps the root Invoice.
                 if (Type == InvoiceType.ForReplace)
                 {
                     invRoot = doc.CreateElement("ReplaceInv");
@@ -429,12 +429,14 @@ namespace EInvoice.Core.Domain
                             ProductInv ProductInvd = (ProductInv)delete;
                             this.Products.Remove(ProductInvd);
                         }
-                        // The element is parsed into a fresh ProductInv; the loop below assigns it
-                        // into the entries of original.
+                        // The element is parsed into a fresh ProductInv; the loop below puts it, with the
+                        // stored id, in Products in place of the stored product with its id.
                         ProductInv ProductInvu = deserializeProduct(el);
                         for (int i = 0; i < original.Count; i++)
                         {
-                            original[i] = ProductInvu; ;
+                            if (original[i].id.ToString() != el.Element("id").Value) continue;
+                            ProductInvu.id = original[i].id;
+                            this.Products[this.Products.IndexOf(original[i])] = ProductInvu;
                         }
                     }
                 }

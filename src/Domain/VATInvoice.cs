@@ -385,7 +385,7 @@ namespace EInvoice.Core.Domain
                 xInvoice.AppendChild(isTotalAmtWithoutVatPos);
             }
             XmlElement xuserDefines = xdoc.CreateElement(ns, "userDefines", nsURI);
-            xuserDefines.InnerText = string.Format("<![CDATA[<inv:fKey>{1}</inv:fKey><inv:invoiceId>{3}</inv:invoiceId><inv:buyerCode>{0}</inv:buyerCode><inv:publishDate>{2}</inv:publishDate>]]>", CusCode, Fkey, PublishDate, id);
+            xuserDefines.AppendChild(xdoc.CreateCDataSection(string.Format("<inv:fKey>{1}</inv:fKey><inv:invoiceId>{3}</inv:invoiceId><inv:buyerCode>{0}</inv:buyerCode><inv:publishDate>{2}</inv:publishDate>", CusCode, Fkey, PublishDate, id)));
             xInvoice.AppendChild(xuserDefines);
             //signature
             XmlElement xSignature = xdoc.CreateElement(ns, "controlData", nsURI);
@@ -408,7 +408,7 @@ namespace EInvoice.Core.Domain
             try
             {
                 XmlDocument xDoc = new System.Xml.XmlDocument();
-                XmlNode root = null;
+                XmlNode root = xDoc.CreateElement("Invoice");
                 if (Type == InvoiceType.ForReplace)
                     root = xDoc.CreateElement("ReplaceInv");
                 else if (Type == InvoiceType.ForAdjustAccrete || Type == InvoiceType.ForAdjustInfo || Type == InvoiceType.ForAdjustReduce)
@@ -529,7 +529,7 @@ namespace EInvoice.Core.Domain
             if (el.Element("VATAmount") != null && !string.IsNullOrWhiteSpace(el.Element("VATAmount").Value)) prod.VATAmount = Convert.ToInt64(el.Element("VATAmount").Value);
             if (el.Element("DiscountAmount") != null && !string.IsNullOrWhiteSpace(el.Element("DiscountAmount").Value)) prod.DiscountAmount = Convert.ToInt64(el.Element("DiscountAmount").Value);
             if (el.Element("Extra1") != null && !string.IsNullOrWhiteSpace(el.Element("Extra1").Value)) prod.Extra1 = el.Element("Extra1").Value;
-            if (el.Element("Extra2") != null && !string.IsNullOrWhiteSpace(el.Element("Extra2").Value)) prod.Extra1 = el.Element("Extra2").Value;
+            if (el.Element("Extra2") != null && !string.IsNullOrWhiteSpace(el.Element("Extra2").Value)) prod.Extra2 = el.Element("Extra2").Value;
             prod.ProdType = 1;
             return prod;
         }
@@ -627,7 +627,9 @@ namespace EInvoice.Core.Domain
                         ProductInv prodNew = deserializeProduct(prodEl);
                         for (int i = 0; i < updatedProds.Count; i++)
                         {
-                            updatedProds[i] = prodNew;
+                            if (updatedProds[i].id.ToString() != prodEl.Element("id").Value) continue;
+                            prodNew.id = updatedProds[i].id;
+                            Products[Products.IndexOf(updatedProds[i])] = prodNew;
                         }
                     }
 

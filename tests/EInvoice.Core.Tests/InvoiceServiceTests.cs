@@ -121,6 +121,62 @@ namespace EInvoice.Core.Tests
             });
         }
 
+        [Theory]
+        [InlineData("InvoiceVATService", "InvoiceVAT")]
+        [InlineData("VATInvoiceService", "VATInvoice")]
+        [InlineData("DORVOZAInvoiceService", "DORVOZAInvoice")]
+        public void XmlUpdatesTheStoredProductsByIdAndANormalInvoiceIsWritten(string serviceType, string invoiceType)
+        {
+            const string pattern = "01GTKT0/001";
+            var com = NewCompany(serviceType, invoiceType, pattern);
+            AsWebUser(com, () =>
+            {
+                var inv = InvServiceFactory.NewInstance(pattern, com.id);
+                Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+                inv.Products = new List<IProductInv> { new ProductInv { id = a, Name = "A" }, new ProductInv { id = b, Name = "B" } };
+                inv.DeserializeFromXML("<Invoice><id>1</id><Products><Product><id>" + b + "</id><ProdName>B2</ProdName></Product>"
+                    + "<Product><id>" + a + "</id><ProdName>A2</ProdName></Product></Products></Invoice>");
+                Assert.Equal(new[] { a + "A2", b + "B2" }, inv.Products.Select(p => p.id + p.Name).ToArray());
+                Assert.StartsWith("<Invoice><key>", inv.SerializeToXML());
+            });
+        }
+
+        [Fact]
+        public void VATInvoiceReadsBothProductExtrasAndWritesItsUserDefinesAsCData()
+        {
+            const string pattern = "01GTKT0/001";
+            var com = NewCompany("VATInvoiceService", "VATInvoice", pattern);
+            AsWebUser(com, () =>
+            {
+                var inv = (VATInvoice)InvServiceFactory.NewInstance(pattern, com.id);
+                inv.DeserializeFromXML("<Invoice><Pattern>" + pattern + "</Pattern><Serial>AA/24E</Serial><CusCode>KH1</CusCode><Products><Product>"
+                    + "<ProdName>P</ProdName><Extra1>x1</Extra1><Extra2>x2</Extra2></Product></Products></Invoice>");
+                var p = inv.ProductList.Single();
+                Assert.Equal("x1x2", p.Extra1 + p.Extra2);
+                var userDefines = new System.Xml.XmlDocument();
+                userDefines.LoadXml(inv.GetXMLData());
+                Assert.StartsWith("<inv:fKey>", ((System.Xml.XmlCDataSection)userDefines.GetElementsByTagName("inv:userDefines")[0].FirstChild).Value);
+            });
+        }
+
+        [Fact]
+        public void DORVOZATicketKeepsItsCodeUpdatesFeesAndIsWritten()
+        {
+            const string pattern = "01GTKT0/001";
+            var com = NewCompany("DORVOZAInvoiceService", "DORVOZAInvoice", pattern);
+            AsWebUser(com, () =>
+            {
+                var inv = (DORVOZAInvoice)InvServiceFactory.NewInstance(pattern, com.id);
+                inv.DeserializeFromXML("<Invoice><id>1</id><Pattern>" + pattern + "</Pattern><Serial>AA/24E</Serial><TicketCode>T-7</TicketCode><TicketType>13</TicketType>"
+                    + "<Products><Product><ProdName>Bảo hiểm</ProdName><Amount>2000</Amount></Product></Products></Invoice>");
+                Assert.Equal("T-7", inv.TicketCode);
+                Assert.Equal("Bảo hiểm", inv.Products.Single().Name);
+                Assert.Equal(2000m, inv.Total);
+                Assert.Equal(200m, inv.VatAmount10);
+                Assert.Contains("<TicketCode>T-7</TicketCode>", inv.GetXMLData());
+            });
+        }
+
         [Fact]
         public void CouponsAreCreatedSearchedAndDeleted()
         {
