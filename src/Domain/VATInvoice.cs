@@ -519,15 +519,15 @@ namespace EInvoice.Core.Domain
             if (el.Element("ProdName") != null) prod.Name = el.Element("ProdName").Value;
             if (el.Element("Code") != null) prod.Code = el.Element("Code").Value;
             if (el.Element("Remark") != null) prod.Remark = el.Element("Remark").Value;
-            if (el.Element("Total") != null && !string.IsNullOrWhiteSpace(el.Element("Total").Value)) prod.Total = Convert.ToInt64(el.Element("Total").Value);
-            if (el.Element("ProdPrice") != null && !string.IsNullOrWhiteSpace(el.Element("ProdPrice").Value)) prod.Price = Convert.ToInt64(el.Element("ProdPrice").Value);
-            if (el.Element("ProdQuantity") != null && !string.IsNullOrWhiteSpace(el.Element("ProdQuantity").Value)) prod.Quantity = Convert.ToInt64(el.Element("ProdQuantity").Value);
+            if (el.Element("Total") != null && !string.IsNullOrWhiteSpace(el.Element("Total").Value)) prod.Total = Convert.ToDecimal(el.Element("Total").Value);
+            if (el.Element("ProdPrice") != null && !string.IsNullOrWhiteSpace(el.Element("ProdPrice").Value)) prod.Price = Convert.ToDecimal(el.Element("ProdPrice").Value);
+            if (el.Element("ProdQuantity") != null && !string.IsNullOrWhiteSpace(el.Element("ProdQuantity").Value)) prod.Quantity = Convert.ToDecimal(el.Element("ProdQuantity").Value);
             if (el.Element("ProdUnit") != null) prod.Unit = el.Element("ProdUnit").Value;
-            if (el.Element("Amount") != null && !string.IsNullOrWhiteSpace(el.Element("Amount").Value)) prod.Amount = Convert.ToInt64(el.Element("Amount").Value);
+            if (el.Element("Amount") != null && !string.IsNullOrWhiteSpace(el.Element("Amount").Value)) prod.Amount = Convert.ToDecimal(el.Element("Amount").Value);
             if (el.Element("VATRate") != null && !string.IsNullOrWhiteSpace(el.Element("VATRate").Value)) prod.VATRate = Convert.ToInt32(el.Element("VATRate").Value);
             if (el.Element("Discount") != null && !string.IsNullOrWhiteSpace(el.Element("Discount").Value)) prod.Discount = Convert.ToInt32(el.Element("Discount").Value);
-            if (el.Element("VATAmount") != null && !string.IsNullOrWhiteSpace(el.Element("VATAmount").Value)) prod.VATAmount = Convert.ToInt64(el.Element("VATAmount").Value);
-            if (el.Element("DiscountAmount") != null && !string.IsNullOrWhiteSpace(el.Element("DiscountAmount").Value)) prod.DiscountAmount = Convert.ToInt64(el.Element("DiscountAmount").Value);
+            if (el.Element("VATAmount") != null && !string.IsNullOrWhiteSpace(el.Element("VATAmount").Value)) prod.VATAmount = Convert.ToDecimal(el.Element("VATAmount").Value);
+            if (el.Element("DiscountAmount") != null && !string.IsNullOrWhiteSpace(el.Element("DiscountAmount").Value)) prod.DiscountAmount = Convert.ToDecimal(el.Element("DiscountAmount").Value);
             if (el.Element("Extra1") != null && !string.IsNullOrWhiteSpace(el.Element("Extra1").Value)) prod.Extra1 = el.Element("Extra1").Value;
             if (el.Element("Extra2") != null && !string.IsNullOrWhiteSpace(el.Element("Extra2").Value)) prod.Extra2 = el.Element("Extra2").Value;
             prod.ProdType = 1;
@@ -574,9 +574,9 @@ namespace EInvoice.Core.Domain
             if (el.Element("PublishDate") != null)
                 PublishDate = DateTime.Parse(el.Element("PublishDate").Value);
             if (el.Element("VATAmount") != null && !string.IsNullOrWhiteSpace(el.Element("VATAmount").Value))
-                VATAmount = Convert.ToInt64(el.Element("VATAmount").Value);
+                VATAmount = Convert.ToDecimal(el.Element("VATAmount").Value);
             if (el.Element("Amount") != null && !string.IsNullOrWhiteSpace(el.Element("Amount").Value))
-                Amount = Convert.ToInt64(el.Element("Amount").Value);
+                Amount = Convert.ToDecimal(el.Element("Amount").Value);
             if (el.Element("KindOfService") != null)
                 KindOfService = el.Element("KindOfService").Value;
             if (el.Element("Total") != null && !string.IsNullOrWhiteSpace(el.Element("Total").Value))

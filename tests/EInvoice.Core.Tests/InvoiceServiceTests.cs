@@ -150,9 +150,10 @@ namespace EInvoice.Core.Tests
             {
                 var inv = (VATInvoice)InvServiceFactory.NewInstance(pattern, com.id);
                 inv.DeserializeFromXML("<Invoice><Pattern>" + pattern + "</Pattern><Serial>AA/24E</Serial><CusCode>KH1</CusCode><Products><Product>"
-                    + "<ProdName>P</ProdName><Extra1>x1</Extra1><Extra2>x2</Extra2></Product></Products></Invoice>");
+                    + "<ProdName>P</ProdName><ProdQuantity>1.5</ProdQuantity><Extra1>x1</Extra1><Extra2>x2</Extra2></Product></Products></Invoice>");
                 var p = inv.ProductList.Single();
                 Assert.Equal("x1x2", p.Extra1 + p.Extra2);
+                Assert.Equal(1.5m, p.Quantity);
                 var userDefines = new System.Xml.XmlDocument();
                 userDefines.LoadXml(inv.GetXMLData());
                 Assert.StartsWith("<inv:fKey>", ((System.Xml.XmlCDataSection)userDefines.GetElementsByTagName("inv:userDefines")[0].FirstChild).Value);
