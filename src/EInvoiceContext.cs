@@ -38,10 +38,10 @@ namespace EInvoice.Core
                         {
                             string currentDomain = CurrentSiteUrl;
 
-                            var nopService = IoC.Resolve<ICompanyService>();
-                            currentCompany = nopService.GetByDomain(currentDomain);
+                            var companyService = IoC.Resolve<ICompanyService>();
+                            currentCompany = companyService.GetByDomain(currentDomain);
                             var intCount = currentCompany.Config.Count();
-                            nopService.UnbindSession(currentCompany);
+                            companyService.UnbindSession(currentCompany);
                         }
                         if (currentSession != null) HttpContext.Current.Session[companySession] = currentCompany;
                         
@@ -59,13 +59,13 @@ namespace EInvoice.Core
                     var c=(IFanxiPrincipal)CallContext.HostContext;
                     if (currentCompany == null && CurrentUser != null)
                     {
-                        var nopService = IoC.Resolve<ICompanyService>();
+                        var companyService = IoC.Resolve<ICompanyService>();
                         int intComId = -1;
                         if (int.TryParse(CurrentUser.GroupName, out intComId) && intComId >= 0) { 
-                        currentCompany = nopService.Getbykey(intComId);
+                        currentCompany = companyService.Getbykey(intComId);
                         var config = IoC.Resolve<IConfigService>();
                         var intCount = currentCompany.Config.Count();
-                        nopService.UnbindSession(currentCompany);
+                        companyService.UnbindSession(currentCompany);
                         }
                     }
                     return currentCompany;
