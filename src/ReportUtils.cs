@@ -262,9 +262,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat2 = document.CreateElement("Thue");
-                vat2.InnerText = "0";
-                xmlInv.AppendChild(vat2);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = "0";
+                xmlInv.AppendChild(Tax);
                 xmlInv.AppendChild(ghichu(Inv, document));
 
                 HD.AppendChild(xmlInv);
@@ -323,9 +323,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat3 = document.CreateElement("Thue");
-                vat3.InnerText = "0";
-                xmlInv.AppendChild(vat3);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = "0";
+                xmlInv.AppendChild(Tax);
 
                 HD02.AppendChild(xmlInv);
                 xmlInv.AppendChild(ghichu(Inv, document));
@@ -382,9 +382,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat3 = document.CreateElement("Thue");
-                vat3.InnerText = FormatAmount(thue);
-                xmlInv.AppendChild(vat3);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = FormatAmount(thue);
+                xmlInv.AppendChild(Tax);
 
                 HD5.AppendChild(xmlInv);
                 xmlInv.AppendChild(ghichu(Inv, document));
@@ -441,9 +441,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat5 = document.CreateElement("Thue");
-                vat5.InnerText = FormatAmount(thue);
-                xmlInv.AppendChild(vat5);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = FormatAmount(thue);
+                xmlInv.AppendChild(Tax);
 
                 HD10.AppendChild(xmlInv);
                 xmlInv.AppendChild(ghichu(Inv, document));
