@@ -324,8 +324,7 @@ namespace EInvoice.Core
         public static IInvoice NewInstance(string InvPattern, int comid)
         {
             var invoiceType = GetInvoiceType(InvPattern, comid);
-            var instance = (IInvoice)Activator.CreateInstance(invoiceType);
-            return instance;
+            return (IInvoice)Activator.CreateInstance(invoiceType);
         }
 
         public static Type GetInvoiceType(string InvPattern, int ComId)

@@ -20,16 +20,13 @@ namespace EInvoice.Core
             var password = keyStore.Type == 4 ? keyStore.Password : null;
             var x509 = keyStore.OpenSession();
 
-            var result = PdfRemoteSign.SignServer(data, x509, password);
-
-            return result;
+            return PdfRemoteSign.SignServer(data, x509, password);
 
         }
 
         public static byte[] HashData(byte[] data, out PdfSignatureAppearance sap)
         {
-            var hashedBytes = PdfRemoteSign.getdigest(data, out sap);
-            return hashedBytes;
+            return PdfRemoteSign.getdigest(data, out sap);
         }
         public static byte[] SignData(byte[] hash, KeyStores keyStore)
         {
@@ -39,13 +36,11 @@ namespace EInvoice.Core
             //Open pkcs12 store
             var x509 = keyStore.OpenSession();
 
-            var signedHashData = PdfRemoteSign.SignDataPdf(hash, x509, passtoken);
-            return signedHashData;
+            return PdfRemoteSign.SignDataPdf(hash, x509, passtoken);
         }
         public static byte[] WrapPdf(byte[] hash, byte[] signedByte, X509Certificate2 cert, PdfSignatureAppearance sap)
         {
-            var fileSignedBytes = PdfRemoteSign.WrapSign(hash, signedByte, cert, sap);
-            return fileSignedBytes;
+            return PdfRemoteSign.WrapSign(hash, signedByte, cert, sap);
         }
 
     }

@@ -40,8 +40,7 @@ namespace EInvoice.Core
             IList<float> vat = pList.Select(p => p.VATRate).Distinct().ToList();
             foreach (var v in vat)
             {
-                var listProInv = pList.Where(p => p.VATRate == v).ToList();
-                yield return listProInv;
+                yield return pList.Where(p => p.VATRate == v).ToList();
             }
         }
     }

@@ -176,8 +176,7 @@ namespace EInvoice.Core
             Report.AppendChild(ngay);
 
 
-            String strHdvat02GTGT = document.InnerXml;
-            return strHdvat02GTGT;
+            return document.InnerXml;
         }
 
         public static String WriteHtml(int month, int year, IList<IInvoice> Invs0VAT, IList<IInvoice> InvsVAT0, IList<IInvoice> InvsVAT5, IList<IInvoice> InvsVAT10, Company _company)
@@ -474,8 +473,7 @@ namespace EInvoice.Core
             Tong.Attributes.Append(attTongThue);
             BKHDDV.AppendChild(Tong);
 
-            String strHdvat02GTGT = document.InnerXml;
-            return strHdvat02GTGT;
+            return document.InnerXml;
             
         }
 

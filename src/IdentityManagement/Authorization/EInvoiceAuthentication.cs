@@ -41,9 +41,7 @@ namespace IdentityManagement.Authorization
 
                     string objname = per.ObjectRBAC != null ? per.ObjectRBAC.name : "";
                     string opname = per.Operation != null ? per.Operation.name : "";
-                    CaldarelPermission p = new CaldarelPermission(per.name, objname, opname);
-
-                    ps.Add(p);
+                    ps.Add(new CaldarelPermission(per.name, objname, opname));
                 }
             }
             return new UserIdentity(user.username, ps, rs.Select(r => r.name).ToArray());
