@@ -176,8 +176,7 @@ namespace EInvoice.Core
             Report.AppendChild(ngay);
 
 
-            String strHdvat02GTGT = document.InnerXml;
-            return strHdvat02GTGT;
+            return document.InnerXml;
         }
 
         public static String WriteHtml(int month, int year, IList<IInvoice> Invs0VAT, IList<IInvoice> InvsVAT0, IList<IInvoice> InvsVAT5, IList<IInvoice> InvsVAT10, Company _company)
@@ -262,9 +261,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat2 = document.CreateElement("Thue");
-                vat2.InnerText = "0";
-                xmlInv.AppendChild(vat2);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = "0";
+                xmlInv.AppendChild(Tax);
                 xmlInv.AppendChild(ghichu(Inv, document));
 
                 HD.AppendChild(xmlInv);
@@ -323,9 +322,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat3 = document.CreateElement("Thue");
-                vat3.InnerText = "0";
-                xmlInv.AppendChild(vat3);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = "0";
+                xmlInv.AppendChild(Tax);
 
                 HD02.AppendChild(xmlInv);
                 xmlInv.AppendChild(ghichu(Inv, document));
@@ -382,9 +381,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat3 = document.CreateElement("Thue");
-                vat3.InnerText = FormatAmount(thue);
-                xmlInv.AppendChild(vat3);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = FormatAmount(thue);
+                xmlInv.AppendChild(Tax);
 
                 HD5.AppendChild(xmlInv);
                 xmlInv.AppendChild(ghichu(Inv, document));
@@ -441,9 +440,9 @@ namespace EInvoice.Core
                 Goods.Attributes.Append(itPrice);
                 xmlInv.AppendChild(Goods);
 
-                XmlNode vat5 = document.CreateElement("Thue");
-                vat5.InnerText = FormatAmount(thue);
-                xmlInv.AppendChild(vat5);
+                XmlNode Tax = document.CreateElement("Thue");
+                Tax.InnerText = FormatAmount(thue);
+                xmlInv.AppendChild(Tax);
 
                 HD10.AppendChild(xmlInv);
                 xmlInv.AppendChild(ghichu(Inv, document));
@@ -474,8 +473,7 @@ namespace EInvoice.Core
             Tong.Attributes.Append(attTongThue);
             BKHDDV.AppendChild(Tong);
 
-            String strHdvat02GTGT = document.InnerXml;
-            return strHdvat02GTGT;
+            return document.InnerXml;
             
         }
 
