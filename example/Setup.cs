@@ -153,7 +153,7 @@ namespace EInvoice.Example
             piSrv.CreateNew(new PublishInvoice
             {
                 PublishID = publish.id, RegisterID = reg.Id, RegisterName = tempName, FromNo = 1, ToNo = toNo, Quantity = toNo,
-                CurrentNo = 0, InvSerial = serial, Status = 1, StartDate = DateTime.Now.AddDays(-1), PubTemp = new List<PublishTemp>()
+                CurrentNo = 0, InvSerial = serial, Status = (int)InvoiceStatusUse.UsePublished, StartDate = DateTime.Now.AddDays(-1), PubTemp = new List<PublishTemp>()
             });
             piSrv.CommitChanges();
         }

@@ -133,7 +133,7 @@ namespace EInvoice.Core.Tests
             cancel.InvCancels.Add(new InvCancelDetails { InvPattern = P, InvSerial = S, FromNo = 3, ToNo = 5, Quantity = 3 });
             Assert.True(srv.CancelInv(cancel, out err));
             var range = IoC.Resolve<IPublishInvoiceService>().Query.Single(p => p.InvSerial == S && p.RegisterTemplate.ComId == com.id);
-            Assert.Equal(3, range.Status);
+            Assert.Equal(EInvoiceStatus.StoppedPub, range.Status);
 
             int total;
             Assert.Equal(cancel.id, Assert.Single(srv.SearchInvCancel("toán", DateTime.Today, DateTime.MaxValue, 0, 10, out total, com.id)).id);

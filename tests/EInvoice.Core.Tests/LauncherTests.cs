@@ -76,7 +76,7 @@ namespace EInvoice.Core.Tests
             Assert.Equal(InvoiceStatus.NewInv, invs[1].Status);
             var range = Range(com, Setup.Pattern);
             Assert.Equal(1, range.CurrentNo);
-            Assert.Equal(3, range.Status);
+            Assert.Equal(EInvoiceStatus.StoppedPub, range.Status);
         }
 
         [Fact]
@@ -152,7 +152,7 @@ namespace EInvoice.Core.Tests
             var com = Setup.CreateCompany(toNo: 1);
             var first = Range(com, Setup.Pattern);
             var psrv = IoC.Resolve<IPublishInvoiceService>();
-            psrv.CreateNew(new PublishInvoice { PublishID = first.PublishID, RegisterID = first.RegisterID, FromNo = 2, ToNo = 5, CurrentNo = 1, InvSerial = Setup.Serial, Status = 1, StartDate = first.StartDate });
+            psrv.CreateNew(new PublishInvoice { PublishID = first.PublishID, RegisterID = first.RegisterID, FromNo = 2, ToNo = 5, CurrentNo = 1, InvSerial = Setup.Serial, Status = (int)InvoiceStatusUse.UsePublished, StartDate = first.StartDate });
             psrv.CommitChanges();
             var invs = Invoices(com, Setup.Pattern, Setup.Serial, 3);
             Launcher.Instance.Launch(Setup.Pattern, Setup.Serial, invs);
@@ -184,7 +184,7 @@ namespace EInvoice.Core.Tests
             com = Setup.CreateCompany(toNo: 1);
             var first = Range(com, Setup.Pattern);
             var psrv = IoC.Resolve<IPublishInvoiceService>();
-            var next = new PublishInvoice { PublishID = first.PublishID, RegisterID = first.RegisterID, FromNo = serial == Setup.Serial ? 2 : 1, ToNo = 5, CurrentNo = serial == Setup.Serial ? 1 : 0, InvSerial = serial, Status = 1, StartDate = first.StartDate };
+            var next = new PublishInvoice { PublishID = first.PublishID, RegisterID = first.RegisterID, FromNo = serial == Setup.Serial ? 2 : 1, ToNo = 5, CurrentNo = serial == Setup.Serial ? 1 : 0, InvSerial = serial, Status = (int)InvoiceStatusUse.UsePublished, StartDate = first.StartDate };
             psrv.CreateNew(next);
             psrv.CommitChanges();
             return next;

@@ -202,7 +202,7 @@ namespace EInvoice.Core.Tests
             srv.CreateNew(new PublishInvoice
             {
                 PublishID = first.PublishID, RegisterID = first.RegisterID, RegisterName = first.RegisterName, FromNo = 51, ToNo = 100, Quantity = 50,
-                CurrentNo = 50, InvSerial = Setup.XadesSerial, Status = 1, StartDate = DateTime.Now, PubTemp = new List<PublishTemp>()
+                CurrentNo = 50, InvSerial = Setup.XadesSerial, Status = (int)InvoiceStatusUse.UsePublished, StartDate = DateTime.Now, PubTemp = new List<PublishTemp>()
             });
             srv.CommitChanges();
             MoveRangesBack(com, 60);
