@@ -146,7 +146,8 @@ namespace EInvoice.Core.Tests
             Assert.Equal(1, Verify(inv));
             AssertMailQueued(com, inv);
         }
-            [Fact]
+
+        [Fact]
         public void Launch_MovesOnToTheNextRangeOfTheSerial()
         {
             var com = Setup.CreateCompany(toNo: 1);
