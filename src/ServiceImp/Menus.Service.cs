@@ -43,10 +43,10 @@ namespace EInvoice.Core.ServiceImp
         { 
              try
             {
-                IList<Menu> lstTransDetails = this.Query.Where(p => p.ComID == comId).ToList();
-                foreach (Menu transDetails in lstTransDetails)
+                IList<Menu> lstMenus = this.Query.Where(p => p.ComID == comId).ToList();
+                foreach (Menu menu in lstMenus)
                 {
-                    this.Delete(transDetails);
+                    this.Delete(menu);
                 }
                 this.CommitChanges();
                 return true;
