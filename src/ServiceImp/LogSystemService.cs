@@ -101,14 +101,14 @@ namespace EInvoice.Core.ServiceImp
                     // A row with a disallowed type is still saved, with Type -1, after an error is
                     // logged.
                     log.Type = -1;
-                    log4net.Error("WriteLogCancel: BusinessLogType incorrect " + log.Data);
+                    logger.Error("WriteLogCancel: BusinessLogType incorrect " + log.Data);
                 }
                 this.CreateNew(log);
             }
             catch (Exception exception)
             {
                 // The caller gets no sign that the write failed.
-                log4net.Error("WriteLogCancel: ", exception);
+                logger.Error("WriteLogCancel: ", exception);
             }
         }
 
@@ -127,7 +127,7 @@ namespace EInvoice.Core.ServiceImp
             }
             catch (Exception exception)
             {
-                log4net.Error("WriteLogCancel: ", exception);
+                logger.Error("WriteLogCancel: ", exception);
             }
         }
 
@@ -155,21 +155,17 @@ namespace EInvoice.Core.ServiceImp
                 else
                 {
                     log.Type = -1;
-                    log4net.Error("WriteLogReplaceAdjust: BusinessLogType incorrect " + log.Data);
+                    logger.Error("WriteLogReplaceAdjust: BusinessLogType incorrect " + log.Data);
                 }
                 this.CreateNew(log);
             }
             catch (Exception exception)
             {
-                log4net.Error("WriteLogReplaceAdjust: ", exception);
+                logger.Error("WriteLogReplaceAdjust: ", exception);
             }
         }
 
 
-        /// <summary>
-        /// Inside this class the name log4net refers to this field, not the namespace, which is why
-        /// the calls above compile as log4net.Error.
-        /// </summary>
-        private static readonly ILog log4net = LogManager.GetLogger("LogSystemService");
+        private static readonly ILog logger = LogManager.GetLogger("LogSystemService");
     }
 }
