@@ -1059,20 +1059,20 @@ namespace EInvoice.Core.ServiceImp
             foreach (var inv in lstInv)
             {
                 XmlNode Item = doc.CreateElement("Item");
-                XmlNode So = doc.CreateElement("Mau");
-                So.InnerText = inv.Pattern;
+                XmlNode Mauu = doc.CreateElement("Mau");
+                Mauu.InnerText = inv.Pattern;
 
                 XmlNode KH = doc.CreateElement("KyHieu");
                 KH.InnerText = inv.Serial;
 
-                XmlNode TenKH = doc.CreateElement("So");
-                TenKH.InnerText = inv.No.ToString("0000000");
+                XmlNode So = doc.CreateElement("So");
+                So.InnerText = inv.No.ToString("0000000");
 
-                XmlNode NgayPH = doc.CreateElement("TenKH");
-                NgayPH.InnerText = inv.CusName;
+                XmlNode TenKH = doc.CreateElement("TenKH");
+                TenKH.InnerText = inv.CusName;
 
-                XmlNode invTT = doc.CreateElement("NgayPH");
-                invTT.InnerText = inv.ArisingDate.ToString("dd/MM/yyyy");
+                XmlNode NgayPH = doc.CreateElement("NgayPH");
+                NgayPH.InnerText = inv.ArisingDate.ToString("dd/MM/yyyy");
 
                 XmlNode TTT = doc.CreateElement("TT");
                 if (inv.Status == InvoiceStatus.SignedInv)
@@ -1087,11 +1087,11 @@ namespace EInvoice.Core.ServiceImp
                 {
                     TTT.InnerText = "Hóa đơn điều chỉnh";
                 }
-                Item.AppendChild(So);
+                Item.AppendChild(Mauu);
                 Item.AppendChild(KH);
+                Item.AppendChild(So);
                 Item.AppendChild(TenKH);
                 Item.AppendChild(NgayPH);
-                Item.AppendChild(invTT);
                 Item.AppendChild(TTT);
                 Items.AppendChild(Item);
             }
