@@ -204,7 +204,7 @@ namespace EInvoice.Core.ServiceImp
                                 report.mtongSoSuDung_tuSo = 0;
                                 report.mtongSoSuDung_denSo = 0;
                                 report.tongSoSuDung_cong = 0;
-                                goto a;
+                                goto addReport;
                             }
                         }
                         report.tongSoSuDung_cong = report.mtongSoSuDung_denSo - report.mtongSoSuDung_tuSo + 1;
@@ -251,7 +251,7 @@ namespace EInvoice.Core.ServiceImp
                     report.mtongSoSuDung_denSo = 0;
                     report.tongSoSuDung_cong = 0;
                 }
-            a:
+            addReport:
                 Reports.Add(report);
             }
             result = SerializeReport(Reports);
@@ -515,7 +515,7 @@ namespace EInvoice.Core.ServiceImp
                                 report.mtongSoSuDung_tuSo = 0;
                                 report.mtongSoSuDung_denSo = 0;
                                 report.tongSoSuDung_cong = 0;
-                                goto a;
+                                goto addReport;
                             }
                         }
                         report.tongSoSuDung_cong = report.mtongSoSuDung_denSo - report.mtongSoSuDung_tuSo + 1;
@@ -562,7 +562,7 @@ namespace EInvoice.Core.ServiceImp
                     report.mtongSoSuDung_denSo = 0;
                     report.tongSoSuDung_cong = 0;
                 }
-            a:
+            addReport:
                 Reports.Add(report);
             }
             result = SerializeReport(Reports);
@@ -1535,7 +1535,7 @@ namespace EInvoice.Core.ServiceImp
                                 report.mtongSoSuDung_tuSo = 0;
                                 report.mtongSoSuDung_denSo = 0;
                                 report.tongSoSuDung_cong = 0;
-                                goto a;
+                                goto addReport;
                             }
                         }
                         report.tongSoSuDung_cong = report.mtongSoSuDung_denSo - report.mtongSoSuDung_tuSo + 1;
@@ -1582,7 +1582,7 @@ namespace EInvoice.Core.ServiceImp
                     report.mtongSoSuDung_denSo = 0;
                     report.tongSoSuDung_cong = 0;
                 }
-            a:
+            addReport:
                 Reports.Add(report);
             }
             result = SerializeReport(Reports);
