@@ -74,8 +74,8 @@ namespace EInvoice.Core.ServiceImp
                 var dulieu = invService.GetQuery<IInvoice>().Join(this.Query,
                             p => p.id,
                             q => q.AdjustInvId,
-                            (q, a) => new { q, a }).Where(h => h.q.ComID == Comid && h.q.Pattern == pattern)
-                            .Select(h => h.q)
+                            (p, q) => new { p, q }).Where(h => h.p.ComID == Comid && h.p.Pattern == pattern)
+                            .Select(h => h.p)
                             .ToList();
                 return dulieu;
             }
