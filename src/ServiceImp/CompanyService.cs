@@ -26,38 +26,38 @@ namespace EInvoice.Core.ServiceImp
 
         public IList<Company> SearhByName(string ComName, int pageIndex, int pageSize, out int totalRecords)
         {
-            IQueryable<Company> task;
+            IQueryable<Company> query;
             if (ComName != null && ComName.Trim() != string.Empty)
             {
-                task = Query.Where(c => c.Name.ToUpper().Contains(ComName.ToUpper()));
+                query = Query.Where(c => c.Name.ToUpper().Contains(ComName.ToUpper()));
             }
             else
             {
-                task = from c in Query
+                query = from c in Query
                        select c;
             }
-            task = task.OrderByDescending(com => com.id);
-            totalRecords = task.Count();
+            query = query.OrderByDescending(com => com.id);
+            totalRecords = query.Count();
             if (pageIndex >= 0)
             {
-                return task.Skip(pageIndex * pageSize).Take(pageSize).ToList();
+                return query.Skip(pageIndex * pageSize).Take(pageSize).ToList();
             }
 
-            return task.ToList();
+            return query.ToList();
         }
 
         public Company SearhByTaxcode(string ComTaxCode)
         {
-            IQueryable<Company> task;
+            IQueryable<Company> query;
             if (!string.IsNullOrEmpty(ComTaxCode) && ComTaxCode.Trim() != string.Empty)
             {
-                task = Query.Where(c => c.TaxCode.Equals(ComTaxCode));
+                query = Query.Where(c => c.TaxCode.Equals(ComTaxCode));
             }
             else
             {
                 return null;
             }
-            return task.FirstOrDefault(); ;
+            return query.FirstOrDefault(); ;
         }
         public Company GetByDomain(string sitedomain)
         {
@@ -86,10 +86,10 @@ namespace EInvoice.Core.ServiceImp
                     if (!acp.DeleteUser(com.AccountName, true)) ErrorMessage = "Không xóa thành công tài khoản!";
                 }
                 //Delete config
-                IMenusService nop = FX.Core.IoC.Resolve<IMenusService>();
+                IMenusService menusService = FX.Core.IoC.Resolve<IMenusService>();
                 IConfigService config = IoC.Resolve<IConfigService>();
                 config.Delete(id);
-                if (!nop.Delete(id)) ErrorMessage = "Chưa xóa được menu của công ty!";
+                if (!menusService.Delete(id)) ErrorMessage = "Chưa xóa được menu của công ty!";
                 
                 return true;
             }
