@@ -70,8 +70,8 @@ namespace EInvoice.Core.ServiceImp
 
         public InvTemplate GetByPattern(string pattern, int comid)
         {
-            IRegisterTempService batService = IoC.Resolve<IRegisterTempService>();
-            var qr = batService.Query.Where(item => item.ComId == comid && item.InvPattern == pattern);
+            IRegisterTempService registerTempService = IoC.Resolve<IRegisterTempService>();
+            var qr = registerTempService.Query.Where(item => item.ComId == comid && item.InvPattern == pattern);
 
             var ent = qr.SingleOrDefault();
 
