@@ -115,7 +115,7 @@ namespace EInvoice.Core.ServiceImp
                 #endregion
 
                 string RetMsg = "";
-                acp.CreateUser(NUser.username, NUser.password, NUser.email, NUser.PasswordQuestion, NUser.PasswordAnswer, NUser.IsApproved, (object)NUser.userid, ComId.ToString(), out RetMsg);
+                acp.CreateUser(NUser.username, NUser.password, NUser.email, NUser.PasswordQuestion, NUser.PasswordAnswer, NUser.IsApproved, NUser.userid, ComId.ToString(), out RetMsg);
                 if (RetMsg != "Success")
                 {
                     ErrorMessage = RetMsg;

@@ -28,7 +28,7 @@ namespace EInvoice.Core.ServiceImp
                    && item.Pattern == parttern
                    && item.ArisingDate.Month == month
                    && item.ArisingDate.Year == year
-                   && (int)item.Status != (int)InvoiceStatus.Canceled
+                   && item.Status != InvoiceStatus.Canceled
                    select new InvStatement()
                    {
                        ID = item.id.ToString(),
@@ -53,7 +53,7 @@ namespace EInvoice.Core.ServiceImp
                     && item.Pattern == parttern
                     && item.ArisingDate.Month >= fromMonth && item.ArisingDate.Month <= toMonth
                     && item.ArisingDate.Year == year
-                    && (int)item.Status != (int)InvoiceStatus.Canceled
+                    && item.Status != InvoiceStatus.Canceled
                     select new InvStatement()
                     {
                         ID = item.id.ToString(),

@@ -29,7 +29,7 @@ namespace EInvoice.Core.ServiceImp
         {
             // A null, empty or blank ComId returns the whole unfiltered query; otherwise the
             // filter is applied only when the caller enumerates.
-            if (ComId != null && ComId.Trim().ToString() != string.Empty)
+            if (ComId != null && ComId.Trim() != string.Empty)
             {
                 return Query.Where(c => c.ComID.Equals(int.Parse(ComId)));
             }

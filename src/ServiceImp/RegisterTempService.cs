@@ -46,7 +46,7 @@ namespace EInvoice.Core.ServiceImp
             // The count check returns 0 when the company has no registrations in the category,
             // where Max over an empty set would fail. With orders 1, 2 and 5 the result is 5.
             decimal max = Query.Where(rt => rt.InvCateID == cateId && rt.ComId == ComId)
-                               .Select(rt => rt.PatternOrder).Count() == 0 ? (decimal)0
+                               .Select(rt => rt.PatternOrder).Count() == 0 ? 0
                                : Query.Where(rt => rt.InvCateID == cateId && rt.ComId == ComId)
                                .Select(rt => rt.PatternOrder).Max();
 

@@ -223,7 +223,7 @@ namespace EInvoice.Core.ServiceImp
                         var cancelInv = cancelService.GetCancelByPatternSerialComID(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo, comId);
                         if (cancelInv != null)
                         {
-                            report.huy_soLuong = (decimal)cancelInv.Quantity;
+                            report.huy_soLuong = cancelInv.Quantity;
                             report.huy_so = cancelInv.FromNo.ToString(MAX_NO_LENGTH) + " - "
                                           + cancelInv.ToNo.ToString(MAX_NO_LENGTH);
                         }
@@ -534,7 +534,7 @@ namespace EInvoice.Core.ServiceImp
                         var cancelInv = cancelService.GetCancelByPatternSerialComID(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo, comId);
                         if (cancelInv != null)
                         {
-                            report.huy_soLuong = (decimal)cancelInv.Quantity;
+                            report.huy_soLuong = cancelInv.Quantity;
                             report.huy_so = cancelInv.FromNo.ToString(MAX_NO_LENGTH) + " - "
                                           + cancelInv.ToNo.ToString(MAX_NO_LENGTH);
                         }
@@ -760,9 +760,8 @@ namespace EInvoice.Core.ServiceImp
                 int i = 1;
                 if (Inv0VAT.Count > 0)
                 {
-                    foreach (var item in Inv0VAT)
+                    foreach (var inv in Inv0VAT)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
                                            , i,
@@ -787,9 +786,8 @@ namespace EInvoice.Core.ServiceImp
                 i = 1;
                 if (InvVAT0.Count > 0)
                 {
-                    foreach (var item in InvVAT0)
+                    foreach (var inv in InvVAT0)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         thuetemp += inv.thueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
@@ -816,9 +814,8 @@ namespace EInvoice.Core.ServiceImp
                 i = 1;
                 if (InvVAT5.Count > 0)
                 {
-                    foreach (var item in InvVAT5)
+                    foreach (var inv in InvVAT5)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         thuetemp += inv.thueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
@@ -845,9 +842,8 @@ namespace EInvoice.Core.ServiceImp
                 i = 1;
                 if (InvVAT10.Count > 0)
                 {
-                    foreach (var item in InvVAT10)
+                    foreach (var inv in InvVAT10)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         thuetemp += inv.thueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
@@ -1554,7 +1550,7 @@ namespace EInvoice.Core.ServiceImp
                         var cancelInv = cancelService.GetCancelByPatternSerialComID(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo,comId);
                         if (cancelInv != null)
                         {
-                            report.huy_soLuong = (decimal)cancelInv.Quantity;
+                            report.huy_soLuong = cancelInv.Quantity;
                             report.huy_so = cancelInv.FromNo.ToString(MAX_NO_LENGTH) + " - "
                                           + cancelInv.ToNo.ToString(MAX_NO_LENGTH);
                         }
