@@ -56,7 +56,7 @@ namespace EInvoice.Core.ServiceImp
                     }
 
                     List<SQLParam> _params = new List<SQLParam>();
-                    _params.Add(new SQLParam("_paymentstatus", (int)1));
+                    _params.Add(new SQLParam("_paymentstatus", (int)Payment.Paid));
                     _params.Add(new SQLParam("_note", noteappends));
 
                     string _strfkeys = "";
@@ -108,7 +108,7 @@ namespace EInvoice.Core.ServiceImp
         public override IList<InvStatement> GetReportDetail(int comId, string parttern,int year, int month)
         {
              var q = from item in GetQuery<DORVOZAInvoice>()
-                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month == month && item.ArisingDate.Year == year && (int)item.Status != 0
+                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month == month && item.ArisingDate.Year == year && item.Status != InvoiceStatus.NewInv
                 select new InvStatement()
                 {
                     ID = item.id.ToString(),
@@ -129,7 +129,7 @@ namespace EInvoice.Core.ServiceImp
         {
             int fromMonth = (quarter - 1) * 3 + 1, toMonth = quarter * 3;
             var q = from item in GetQuery<DORVOZAInvoice>()
-                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month >= fromMonth && item.ArisingDate.Month <= toMonth && item.ArisingDate.Year == year && (int)item.Status != 0
+                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month >= fromMonth && item.ArisingDate.Month <= toMonth && item.ArisingDate.Year == year && item.Status != InvoiceStatus.NewInv
                 select new InvStatement()
                 {
                     ID = item.id.ToString(),

@@ -98,7 +98,7 @@ namespace EInvoice.Core.ServiceImp
                     // serial. If GetPub returns null, setting Status throws and the whole
                     // cancellation rolls back.
                     PublishInvoice pu = pService.GetPub(invCancel.ComID , item.InvPattern , item.FromNo , item.ToNo , item.InvSerial);
-                    pu.Status = 3;  //Set status is deleted.
+                    pu.Status = EInvoiceStatus.StoppedPub;  //Set status is deleted.
                     pu.EndDate = DateTime.Now; // Thời gian sử dụng kết thúc khi hủy hóa đơn
                     pService.Save(pu);
                 }

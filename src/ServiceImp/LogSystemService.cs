@@ -100,7 +100,7 @@ namespace EInvoice.Core.ServiceImp
                 {
                     // A row with a disallowed type is still saved, with Type -1, after an error is
                     // logged.
-                    log.Type = -1;
+                    log.Type = (int)BusinessLogType.Unknow;
                     logger.Error("WriteLogCancel: BusinessLogType incorrect " + log.Data);
                 }
                 this.CreateNew(log);
@@ -154,7 +154,7 @@ namespace EInvoice.Core.ServiceImp
                 }
                 else
                 {
-                    log.Type = -1;
+                    log.Type = (int)BusinessLogType.Unknow;
                     logger.Error("WriteLogReplaceAdjust: BusinessLogType incorrect " + log.Data);
                 }
                 this.CreateNew(log);

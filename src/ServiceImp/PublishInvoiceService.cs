@@ -122,7 +122,7 @@ namespace EInvoice.Core.ServiceImp
 
         public PublishInvoice GetPub(int comID, string invPattern, decimal fromNo, decimal toNo, string invSerial)
         {
-            return Query.Where(p => p.RegisterTemplate.ComId == comID && p.RegisterTemplate.InvPattern == invPattern && (p.CurrentNo + 1) == fromNo && p.ToNo == toNo && p.InvSerial == invSerial && p.Status != 3).FirstOrDefault();
+            return Query.Where(p => p.RegisterTemplate.ComId == comID && p.RegisterTemplate.InvPattern == invPattern && (p.CurrentNo + 1) == fromNo && p.ToNo == toNo && p.InvSerial == invSerial && p.Status != EInvoiceStatus.StoppedPub).FirstOrDefault();
         }
 
 

@@ -24,7 +24,7 @@ namespace EInvoice.Core.ServiceImp
             // calendar month and year; invoices with Status 0 are left out. For example, month 3
             // and year 2014 match any invoice dated in March 2014.
             return (from item in this.GetQuery<VATInvoice>()
-                    where (item.ComID == comId) && (item.Pattern == parttern) && ((item.ArisingDate.Month == month) && (item.ArisingDate.Year == year)) && (item.Status != 0)
+                    where (item.ComID == comId) && (item.Pattern == parttern) && ((item.ArisingDate.Month == month) && (item.ArisingDate.Year == year)) && (item.Status != InvoiceStatus.NewInv)
                     select new InvStatement { 
                         ID = item.id.ToString(),
                         status = item.Status,
