@@ -628,8 +628,7 @@ namespace EInvoice.Core.ServiceImp
                 if (lstInv3 != null && lstInv3.Count() > 0)
                     invVAT3.AddRange(lstInv3.OrderBy(item => item.soHoaDon));
             }
-            var result2 = SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
-            return result2;
+            return SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
         }
         private string SerializeReportDetail(IList<InvStatement> Inv0VAT, IList<InvStatement> InvVAT0, IList<InvStatement> InvVAT5, IList<InvStatement> InvVAT10, string pathfile, DateTime FirstDate, DateTime LastDate, int comId)
         {
@@ -948,8 +947,7 @@ namespace EInvoice.Core.ServiceImp
                 if (lstInv3 != null && lstInv3.Count() > 0)
                     invVAT3.AddRange(lstInv3.OrderBy(item => item.soHoaDon));
             }
-            var result2 = SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
-            return result2;
+            return SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
         }
         public string ReportDetail(int comId, string Pattern, string Serial, int Status, string ImportReport, DateTime? FromDate, DateTime? ToDate, int pageIndex, int pageSize, out int totalRecords)
         {
@@ -1011,8 +1009,7 @@ namespace EInvoice.Core.ServiceImp
                 lstInv = result.ToList();
                 totalRecords = lstInv.Count;
             }
-            string xmlReportDetail = CreateXmlReportDetail(lstInv, Status, Pattern, Serial, FromDate, ToDate, pageIndex, pageSize);
-            return xmlReportDetail;
+            return CreateXmlReportDetail(lstInv, Status, Pattern, Serial, FromDate, ToDate, pageIndex, pageSize);
         }
         private string CreateXmlReportDetail(IList<IInvoice> lstInv, int Status, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, int pageIndex, int pageSize)
         {
@@ -1160,8 +1157,7 @@ namespace EInvoice.Core.ServiceImp
                 lstInv = result.ToList();
                 totalRecords = lstInv.Count;
             }
-            string xmlReportLaunch = CreateXmlReportLaunch(lstInv, Pattern, Serial, CreateBy, PublishBy, PublishDate, pageIndex, pageSize);
-            return xmlReportLaunch;
+            return CreateXmlReportLaunch(lstInv, Pattern, Serial, CreateBy, PublishBy, PublishDate, pageIndex, pageSize);
         }
         private string CreateXmlReportLaunch(IList<IInvoice> lstInv, string Pattern, string Serial, string CreateBy, string PublishBy, DateTime? PublishDate, int pageIndex, int pageSize)
         {
