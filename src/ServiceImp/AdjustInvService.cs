@@ -52,13 +52,12 @@ namespace EInvoice.Core.ServiceImp
             try
             {
                 var invService = InvServiceFactory.GetService(pattern, Comid);
-                var dulieu = invService.GetQuery<IInvoice>().Join(this.Query,
+                return invService.GetQuery<IInvoice>().Join(this.Query,
                             p => p.id,
                             q => q.InvId,
                             (p, q) => new { p, q }).Where(h => h.p.ComID == Comid && h.p.Pattern == pattern)
                             .Select(h => h.p)
                             .ToList();
-                return dulieu;
             }
             catch
             {
@@ -71,13 +70,12 @@ namespace EInvoice.Core.ServiceImp
             try
             {
                 var invService = InvServiceFactory.GetService(pattern, Comid);
-                var dulieu = invService.GetQuery<IInvoice>().Join(this.Query,
+                return invService.GetQuery<IInvoice>().Join(this.Query,
                             p => p.id,
                             q => q.AdjustInvId,
                             (p, q) => new { p, q }).Where(h => h.p.ComID == Comid && h.p.Pattern == pattern)
                             .Select(h => h.p)
                             .ToList();
-                return dulieu;
             }
             catch
             {

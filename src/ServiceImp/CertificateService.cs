@@ -29,9 +29,7 @@ namespace EInvoice.Core.ServiceImp
             {
                 // The whole serial must match, case aside; no match gives null, and
                 // query errors are rethrown unchanged.
-                Certificate cert =
-                    Query.Where(c => c.SerialCert.ToUpper() == serial.ToUpper()).FirstOrDefault();
-                return cert;
+                return Query.Where(c => c.SerialCert.ToUpper() == serial.ToUpper()).FirstOrDefault();
             }
             catch (Exception)
             {
@@ -53,9 +51,8 @@ namespace EInvoice.Core.ServiceImp
              // pageIndex 2 with pageSize 10 skips 20 rows and returns rows 21 to 30, newest id
              // first.
              totalRecord = cers.Count();
-             IList<Certificate> ncers = cers.Skip(pageIndex * pageSize)
+             return cers.Skip(pageIndex * pageSize)
             .Take(pageSize).ToList();
-            return ncers;
         }
 
     }

@@ -76,9 +76,7 @@ namespace EInvoice.Core.ServiceImp
                 hql.SetParameter(p.ParameName, p.ParamValue);
 
             }
-            int kq = hql.ExecuteUpdate();
-
-            return kq;
+            return hql.ExecuteUpdate();
         }
 
         public void CommitChanges()

@@ -52,8 +52,7 @@ namespace EInvoice.Core.ServiceImp
 
         public Customer SearchID(int id, int Comid)
         {
-            var Cs = (from cus in Query where cus.id == id && cus.ComID == Comid select cus).FirstOrDefault();
-            return Cs;
+            return (from cus in Query where cus.id == id && cus.ComID == Comid select cus).FirstOrDefault();
         }
 
         public Customer SearchUserName(string username, int ComId)
@@ -68,8 +67,7 @@ namespace EInvoice.Core.ServiceImp
         {
             try
             {
-                string email = (from cus in Query where cus.Code.Equals(codecus) select cus).FirstOrDefault().Email;
-                return email;
+                return (from cus in Query where cus.Code.Equals(codecus) select cus).FirstOrDefault().Email;
             }
             catch (Exception)
             {

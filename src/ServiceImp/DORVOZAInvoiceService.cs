@@ -32,8 +32,7 @@ namespace EInvoice.Core.ServiceImp
         public override IInvoice GetByFkey(int ComID, string Fkey)
         {
             Fkey = string.Format("({0})", Fkey);
-            IInvoice retInv = this.Query.Where(inv => inv.ComID == ComID && inv.Fkey.Contains(Fkey) && (inv.Status == InvoiceStatus.SignedInv || inv.Status == InvoiceStatus.AdjustedInv)).FirstOrDefault();
-            return retInv;
+            return this.Query.Where(inv => inv.ComID == ComID && inv.Fkey.Contains(Fkey) && (inv.Status == InvoiceStatus.SignedInv || inv.Status == InvoiceStatus.AdjustedInv)).FirstOrDefault();
         }
 
         public override bool ConfirmPayment(string[] fkeys, string noteappends = "")

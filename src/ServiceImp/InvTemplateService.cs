@@ -22,8 +22,7 @@ namespace EInvoice.Core.ServiceImp
             var pre = from it in Query
                       select it;
             totalRecords = pre.Count();
-            IList<InvTemplate> ListTemp = pre.Skip(PageIndex * PageSize).Take(PageSize).ToList();
-            return ListTemp;
+            return pre.Skip(PageIndex * PageSize).Take(PageSize).ToList();
         }
 
         public IList<InvTemplate> SearchInvTemp(string temName, int catID,int PageIndex, int PageSize, out int totalRecords)
@@ -56,9 +55,7 @@ namespace EInvoice.Core.ServiceImp
 
         public IList<InvTemplate> GetTempOfCate(int cateId)
         {
-            List<InvTemplate> entt = Query.Where(temp => temp.InvCateID == cateId).ToList();
-            
-            return entt;
+            return Query.Where(temp => temp.InvCateID == cateId).ToList();
         }
 
         public InvTemplate GetByName(string name)

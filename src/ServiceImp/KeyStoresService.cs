@@ -44,8 +44,7 @@ namespace EInvoice.Core.ServiceImp
             IList<KeyStores> keystores = null;
             try
             {
-                var w1 = Query.Where(c => c.ComID == comID);
-                keystores = w1.ToList<KeyStores>();
+                keystores = Query.Where(c => c.ComID == comID).ToList<KeyStores>();
                 return keystores;
             }
             catch

@@ -43,8 +43,7 @@ namespace EInvoice.Core.ServiceImp
             totalRecord = q.Count();
             // pageIndex is zero-based: index 2 with size 20 skips 40 rows and returns rows 41 to
             // 60.
-            IList<PaymentTransaction> list = q.Skip(pageIndex * pageSize).Take(pageSize).ToList();
-            return list;
+            return q.Skip(pageIndex * pageSize).Take(pageSize).ToList();
         }
 
         public IList<PaymentTransaction> GetByStatus(PaymentTransactionStatus status)

@@ -17,8 +17,7 @@ namespace EInvoice.Core.ServiceImp
                     orderby c.Id descending
                     select c;
             totalRecords = q.Count();
-            IList<Products> list = q.Skip(pageIndex * pageSize).Take(pageSize).ToList() ;
-            return list;
+            return q.Skip(pageIndex * pageSize).Take(pageSize).ToList() ;
         }
 
         public IList<Products> SearchByNameCode(string ProName, string code, int company, int pageIndex, int pageSize, out int totalRecord)

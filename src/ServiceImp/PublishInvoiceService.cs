@@ -16,9 +16,7 @@ namespace EInvoice.Core.ServiceImp
 
         public List<string> GetSerialByPatter(string name, int ComId)
         {
-            List<string> lst = new List<string>();
-            lst = Query.Where(c => (c.RegisterTemplate.InvPattern == name && c.RegisterTemplate.ComId == ComId && (c.Status == 2 || c.Status == 1) && c.CurrentNo != c.ToNo)).Select(c => c.InvSerial).Distinct().ToList();
-            return lst;
+            return Query.Where(c => (c.RegisterTemplate.InvPattern == name && c.RegisterTemplate.ComId == ComId && (c.Status == 2 || c.Status == 1) && c.CurrentNo != c.ToNo)).Select(c => c.InvSerial).Distinct().ToList();
         }
 
 
@@ -28,8 +26,7 @@ namespace EInvoice.Core.ServiceImp
             {
                 var temp = Query.Where(p => p.RegisterTemplate.ComId == idCom
                     && p.RegisterTemplate.InvPattern == pattern && p.InvSerial == serial && p.Status == status);
-                PublishInvoice pub = temp.OrderBy(a => a.StartDate).First();
-                return pub;
+                return temp.OrderBy(a => a.StartDate).First();
             }
             catch (Exception)
             {
@@ -174,8 +171,7 @@ namespace EInvoice.Core.ServiceImp
 
             query = query.OrderByDescending(c => c.id);
             recordItem = query.Count();
-            var res = query.Skip(pageIndex * pageSize).Take(pageSize).ToList();
-            return res;
+            return query.Skip(pageIndex * pageSize).Take(pageSize).ToList();
         }
         #endregion
     }

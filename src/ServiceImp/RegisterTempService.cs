@@ -24,11 +24,9 @@ namespace EInvoice.Core.ServiceImp
         /// </summary>
         public string SeachNameInv(string pattern, int ComId)
         {
-            string NameInvoice = Query.Where(i => i.InvPattern == pattern
+            return Query.Where(i => i.InvPattern == pattern
                                                 && i.ComId == ComId)
                                      .Select(i => i.NameInvoice).First();
-
-            return NameInvoice;
         }
 
         /// <summary>
@@ -45,12 +43,10 @@ namespace EInvoice.Core.ServiceImp
         {
             // The count check returns 0 when the company has no registrations in the category,
             // where Max over an empty set would fail. With orders 1, 2 and 5 the result is 5.
-            decimal max = Query.Where(rt => rt.InvCateID == cateId && rt.ComId == ComId)
+            return Query.Where(rt => rt.InvCateID == cateId && rt.ComId == ComId)
                                .Select(rt => rt.PatternOrder).Count() == 0 ? 0
                                : Query.Where(rt => rt.InvCateID == cateId && rt.ComId == ComId)
                                .Select(rt => rt.PatternOrder).Max();
-
-            return max;
         }
 
         public RegisterTemp GetReg(int ComId, decimal pOrder, string pattern)
@@ -61,9 +57,8 @@ namespace EInvoice.Core.ServiceImp
             if (Query.Where(r => r.ComId == ComId && r.PatternOrder == pOrder
                                 && r.InvPattern.Contains(pattern + "/")).Count() != 0)
             {
-                RegisterTemp reg = Query.Where(r => r.ComId == ComId && r.PatternOrder == pOrder
+                return Query.Where(r => r.ComId == ComId && r.PatternOrder == pOrder
                                 && r.InvPattern.Contains(pattern + "/")).FirstOrDefault();
-                return reg;
             }
             else return null;
         }
@@ -72,10 +67,9 @@ namespace EInvoice.Core.ServiceImp
         {
             // Ids are sorted in descending order, so page contents move as new registrations are
             // added.
-            IPagedList<RegisterTemp> regpage = Query.Where(rt=>rt.ComId==ComId)
+            return Query.Where(rt=>rt.ComId==ComId)
                                             .OrderByDescending(i => i.Id)
                                             .ToPagedList(currentPageIndex, pageSize);
-            return regpage;
         }
 
         public RegisterTemp GetbyPattern(string invPattern,int comId)

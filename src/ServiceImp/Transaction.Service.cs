@@ -43,8 +43,7 @@ namespace EInvoice.Core.ServiceImp
             }
             Query=Query.OrderByDescending(p=>p.CreateDate);
             totalRecord = Query.Count();
-            IList<Transaction> result = Query.Skip(pageIndex * pageSize).Take(pageSize).ToList<Transaction>();
-            return result;
+            return Query.Skip(pageIndex * pageSize).Take(pageSize).ToList<Transaction>();
         }
 
         public IList<Transaction>GetByStatus(TranSactionStatus status) 
