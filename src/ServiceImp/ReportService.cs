@@ -606,29 +606,29 @@ namespace EInvoice.Core.ServiceImp
                                                              .Select(pub => pub.RegisterTemplate.InvPattern)
                                                              .Distinct()
                                                              .ToList();
+            List<InvStatement> inv0VAT = new List<InvStatement>();
             List<InvStatement> invVAT0 = new List<InvStatement>();
-            List<InvStatement> invVAT1 = new List<InvStatement>();
-            List<InvStatement> invVAT2 = new List<InvStatement>();
-            List<InvStatement> invVAT3 = new List<InvStatement>();
+            List<InvStatement> invVAT5 = new List<InvStatement>();
+            List<InvStatement> invVAT10 = new List<InvStatement>();
             List<InvStatement> invVAT = new List<InvStatement>();
             foreach (var pub in pubInvoicePattern)
             {
                 var service = InvServiceFactory.GetService(pub, comId);
                 var lstReportDetail = service.GetReportDetail(comId, pub, year, month);
-                var lstInv0 = lstReportDetail.Where(item => item.VatRate < 0);
-                if (lstInv0 != null && lstInv0.Count() > 0)
-                    invVAT0.AddRange(lstInv0.OrderBy(item => item.soHoaDon));
-                var lstInv1 = lstReportDetail.Where(item => item.VatRate == 0);
-                if (lstInv1 != null && lstInv1.Count() > 0)
-                    invVAT1.AddRange(lstInv1.OrderBy(item => item.soHoaDon));
-                var lstInv2 = lstReportDetail.Where(item => item.VatRate == 5);
-                if (lstInv2 != null && lstInv2.Count() > 0)
-                    invVAT2.AddRange(lstInv2.OrderBy(item => item.soHoaDon));
-                var lstInv3 = lstReportDetail.Where(item => item.VatRate == 10);
-                if (lstInv3 != null && lstInv3.Count() > 0)
-                    invVAT3.AddRange(lstInv3.OrderBy(item => item.soHoaDon));
+                var lstInv0VAT = lstReportDetail.Where(item => item.VatRate < 0);
+                if (lstInv0VAT != null && lstInv0VAT.Count() > 0)
+                    inv0VAT.AddRange(lstInv0VAT.OrderBy(item => item.soHoaDon));
+                var lstInvVAT0 = lstReportDetail.Where(item => item.VatRate == 0);
+                if (lstInvVAT0 != null && lstInvVAT0.Count() > 0)
+                    invVAT0.AddRange(lstInvVAT0.OrderBy(item => item.soHoaDon));
+                var lstInvVAT5 = lstReportDetail.Where(item => item.VatRate == 5);
+                if (lstInvVAT5 != null && lstInvVAT5.Count() > 0)
+                    invVAT5.AddRange(lstInvVAT5.OrderBy(item => item.soHoaDon));
+                var lstInvVAT10 = lstReportDetail.Where(item => item.VatRate == 10);
+                if (lstInvVAT10 != null && lstInvVAT10.Count() > 0)
+                    invVAT10.AddRange(lstInvVAT10.OrderBy(item => item.soHoaDon));
             }
-            return SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
+            return SerializeReportDetail(inv0VAT, invVAT0, invVAT5, invVAT10, pathfile, FirstDate, LastDate, comId);
         }
         private string SerializeReportDetail(IList<InvStatement> Inv0VAT, IList<InvStatement> InvVAT0, IList<InvStatement> InvVAT5, IList<InvStatement> InvVAT10, string pathfile, DateTime FirstDate, DateTime LastDate, int comId)
         {
@@ -924,30 +924,30 @@ namespace EInvoice.Core.ServiceImp
                                                              .Select(pub => pub.RegisterTemplate.InvPattern)
                                                              .Distinct()
                                                              .ToList();
+            List<InvStatement> inv0VAT = new List<InvStatement>();
             List<InvStatement> invVAT0 = new List<InvStatement>();
-            List<InvStatement> invVAT1 = new List<InvStatement>();
-            List<InvStatement> invVAT2 = new List<InvStatement>();
-            List<InvStatement> invVAT3 = new List<InvStatement>();
+            List<InvStatement> invVAT5 = new List<InvStatement>();
+            List<InvStatement> invVAT10 = new List<InvStatement>();
             List<InvStatement> invVAT = new List<InvStatement>();
             foreach (var pub in pubInvoicePattern)
             {
                 var service = InvServiceFactory.GetService(pub, comId);
                 var lstReportDetail = service.GetReportDetailQuarter(comId, pub, year, quarter);
                 if (lstReportDetail == null) continue; // VATInvoiceService has no quarterly rows
-                var lstInv0 = lstReportDetail.Where(item => item.VatRate < 0);
-                if (lstInv0 != null && lstInv0.Count() > 0)
-                    invVAT0.AddRange(lstInv0);
-                var lstInv1 = lstReportDetail.Where(item => item.VatRate == 0);
-                if (lstInv1 != null && lstInv1.Count() > 0)
-                    invVAT1.AddRange(lstInv1.OrderBy(item => item.soHoaDon));
-                var lstInv2 = lstReportDetail.Where(item => item.VatRate == 5);
-                if (lstInv2 != null && lstInv2.Count() > 0)
-                    invVAT2.AddRange(lstInv2.OrderBy(item => item.soHoaDon));
-                var lstInv3 = lstReportDetail.Where(item => item.VatRate == 10);
-                if (lstInv3 != null && lstInv3.Count() > 0)
-                    invVAT3.AddRange(lstInv3.OrderBy(item => item.soHoaDon));
+                var lstInv0VAT = lstReportDetail.Where(item => item.VatRate < 0);
+                if (lstInv0VAT != null && lstInv0VAT.Count() > 0)
+                    inv0VAT.AddRange(lstInv0VAT);
+                var lstInvVAT0 = lstReportDetail.Where(item => item.VatRate == 0);
+                if (lstInvVAT0 != null && lstInvVAT0.Count() > 0)
+                    invVAT0.AddRange(lstInvVAT0.OrderBy(item => item.soHoaDon));
+                var lstInvVAT5 = lstReportDetail.Where(item => item.VatRate == 5);
+                if (lstInvVAT5 != null && lstInvVAT5.Count() > 0)
+                    invVAT5.AddRange(lstInvVAT5.OrderBy(item => item.soHoaDon));
+                var lstInvVAT10 = lstReportDetail.Where(item => item.VatRate == 10);
+                if (lstInvVAT10 != null && lstInvVAT10.Count() > 0)
+                    invVAT10.AddRange(lstInvVAT10.OrderBy(item => item.soHoaDon));
             }
-            return SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
+            return SerializeReportDetail(inv0VAT, invVAT0, invVAT5, invVAT10, pathfile, FirstDate, LastDate, comId);
         }
         public string ReportDetail(int comId, string Pattern, string Serial, int Status, string ImportReport, DateTime? FromDate, DateTime? ToDate, int pageIndex, int pageSize, out int totalRecords)
         {
