@@ -266,12 +266,12 @@ namespace EInvoice.Core.ServiceImp
             string XML = "";
             try
             {
-                decimal mSoTonDauKy_tuSo = 0; decimal tongSoSuDung_cong = 0; decimal tonCuoiKy_soLuong = 0;
+                decimal soTonMuaTrKy_tongSo = 0; decimal tongSoSuDung_cong = 0; decimal tonCuoiKy_soLuong = 0;
                 int i = 1;
                 foreach (var Report in lstReport)
                 {
                     Report.ID = string.Format("ID_{0}", i);
-                    mSoTonDauKy_tuSo = mSoTonDauKy_tuSo + Report.soTonMuaTrKy_tongSo;
+                    soTonMuaTrKy_tongSo = soTonMuaTrKy_tongSo + Report.soTonMuaTrKy_tongSo;
                     tongSoSuDung_cong = tongSoSuDung_cong + Report.tongSoSuDung_cong;
                     tonCuoiKy_soLuong = tonCuoiKy_soLuong + Report.tonCuoiKy_soLuong;
                     var itemXml = new StringBuilder();
@@ -314,7 +314,7 @@ namespace EInvoice.Core.ServiceImp
                 CtietTK.AppendChild(hoadon);
 
                 XmlNode tongCongSoTonDKy = KhaiThue.CreateElement("tongCongSoTonDKy");
-                tongCongSoTonDKy.InnerText = mSoTonDauKy_tuSo.ToString();
+                tongCongSoTonDKy.InnerText = soTonMuaTrKy_tongSo.ToString();
                 CtietTK.AppendChild(tongCongSoTonDKy);
 
                 XmlNode tongCongSDung = KhaiThue.CreateElement("tongCongSDung");
