@@ -32,8 +32,7 @@ namespace EInvoice.Core.ServiceImp
         public override IInvoice GetByFkey(int ComID, string Fkey)
         {
             Fkey = string.Format("({0})", Fkey);
-            IInvoice retInv = this.Query.Where(inv => inv.ComID == ComID && inv.Fkey.Contains(Fkey) && (inv.Status == InvoiceStatus.SignedInv || inv.Status == InvoiceStatus.AdjustedInv)).FirstOrDefault();
-            return retInv;
+            return this.Query.Where(inv => inv.ComID == ComID && inv.Fkey.Contains(Fkey) && (inv.Status == InvoiceStatus.SignedInv || inv.Status == InvoiceStatus.AdjustedInv)).FirstOrDefault();
         }
 
         public override bool ConfirmPayment(string[] fkeys, string noteappends = "")
@@ -56,7 +55,7 @@ namespace EInvoice.Core.ServiceImp
                     }
 
                     List<SQLParam> _params = new List<SQLParam>();
-                    _params.Add(new SQLParam("_paymentstatus", (int)1));
+                    _params.Add(new SQLParam("_paymentstatus", (int)Payment.Paid));
                     _params.Add(new SQLParam("_note", noteappends));
 
                     string _strfkeys = "";
@@ -108,7 +107,7 @@ namespace EInvoice.Core.ServiceImp
         public override IList<InvStatement> GetReportDetail(int comId, string parttern,int year, int month)
         {
              var q = from item in GetQuery<DORVOZAInvoice>()
-                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month == month && item.ArisingDate.Year == year && (int)item.Status != 0
+                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month == month && item.ArisingDate.Year == year && item.Status != InvoiceStatus.NewInv
                 select new InvStatement()
                 {
                     ID = item.id.ToString(),
@@ -129,7 +128,7 @@ namespace EInvoice.Core.ServiceImp
         {
             int fromMonth = (quarter - 1) * 3 + 1, toMonth = quarter * 3;
             var q = from item in GetQuery<DORVOZAInvoice>()
-                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month >= fromMonth && item.ArisingDate.Month <= toMonth && item.ArisingDate.Year == year && (int)item.Status != 0
+                where item.ComID == comId && item.Pattern == parttern && item.ArisingDate.Month >= fromMonth && item.ArisingDate.Month <= toMonth && item.ArisingDate.Year == year && item.Status != InvoiceStatus.NewInv
                 select new InvStatement()
                 {
                     ID = item.id.ToString(),

@@ -204,7 +204,7 @@ namespace EInvoice.Core.ServiceImp
                                 report.mtongSoSuDung_tuSo = 0;
                                 report.mtongSoSuDung_denSo = 0;
                                 report.tongSoSuDung_cong = 0;
-                                goto a;
+                                goto addReport;
                             }
                         }
                         report.tongSoSuDung_cong = report.mtongSoSuDung_denSo - report.mtongSoSuDung_tuSo + 1;
@@ -223,7 +223,7 @@ namespace EInvoice.Core.ServiceImp
                         var cancelInv = cancelService.GetCancelByPatternSerialComID(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo, comId);
                         if (cancelInv != null)
                         {
-                            report.huy_soLuong = (decimal)cancelInv.Quantity;
+                            report.huy_soLuong = cancelInv.Quantity;
                             report.huy_so = cancelInv.FromNo.ToString(MAX_NO_LENGTH) + " - "
                                           + cancelInv.ToNo.ToString(MAX_NO_LENGTH);
                         }
@@ -251,7 +251,7 @@ namespace EInvoice.Core.ServiceImp
                     report.mtongSoSuDung_denSo = 0;
                     report.tongSoSuDung_cong = 0;
                 }
-            a:
+            addReport:
                 Reports.Add(report);
             }
             result = SerializeReport(Reports);
@@ -266,12 +266,12 @@ namespace EInvoice.Core.ServiceImp
             string XML = "";
             try
             {
-                decimal mSoTonDauKy_tuSo = 0; decimal tongSoSuDung_cong = 0; decimal tonCuoiKy_soLuong = 0;
+                decimal soTonMuaTrKy_tongSo = 0; decimal tongSoSuDung_cong = 0; decimal tonCuoiKy_soLuong = 0;
                 int i = 1;
                 foreach (var Report in lstReport)
                 {
                     Report.ID = string.Format("ID_{0}", i);
-                    mSoTonDauKy_tuSo = mSoTonDauKy_tuSo + Report.soTonMuaTrKy_tongSo;
+                    soTonMuaTrKy_tongSo = soTonMuaTrKy_tongSo + Report.soTonMuaTrKy_tongSo;
                     tongSoSuDung_cong = tongSoSuDung_cong + Report.tongSoSuDung_cong;
                     tonCuoiKy_soLuong = tonCuoiKy_soLuong + Report.tonCuoiKy_soLuong;
                     var itemXml = new StringBuilder();
@@ -314,7 +314,7 @@ namespace EInvoice.Core.ServiceImp
                 CtietTK.AppendChild(hoadon);
 
                 XmlNode tongCongSoTonDKy = KhaiThue.CreateElement("tongCongSoTonDKy");
-                tongCongSoTonDKy.InnerText = mSoTonDauKy_tuSo.ToString();
+                tongCongSoTonDKy.InnerText = soTonMuaTrKy_tongSo.ToString();
                 CtietTK.AppendChild(tongCongSoTonDKy);
 
                 XmlNode tongCongSDung = KhaiThue.CreateElement("tongCongSDung");
@@ -515,7 +515,7 @@ namespace EInvoice.Core.ServiceImp
                                 report.mtongSoSuDung_tuSo = 0;
                                 report.mtongSoSuDung_denSo = 0;
                                 report.tongSoSuDung_cong = 0;
-                                goto a;
+                                goto addReport;
                             }
                         }
                         report.tongSoSuDung_cong = report.mtongSoSuDung_denSo - report.mtongSoSuDung_tuSo + 1;
@@ -534,7 +534,7 @@ namespace EInvoice.Core.ServiceImp
                         var cancelInv = cancelService.GetCancelByPatternSerialComID(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo, comId);
                         if (cancelInv != null)
                         {
-                            report.huy_soLuong = (decimal)cancelInv.Quantity;
+                            report.huy_soLuong = cancelInv.Quantity;
                             report.huy_so = cancelInv.FromNo.ToString(MAX_NO_LENGTH) + " - "
                                           + cancelInv.ToNo.ToString(MAX_NO_LENGTH);
                         }
@@ -562,7 +562,7 @@ namespace EInvoice.Core.ServiceImp
                     report.mtongSoSuDung_denSo = 0;
                     report.tongSoSuDung_cong = 0;
                 }
-            a:
+            addReport:
                 Reports.Add(report);
             }
             result = SerializeReport(Reports);
@@ -606,30 +606,29 @@ namespace EInvoice.Core.ServiceImp
                                                              .Select(pub => pub.RegisterTemplate.InvPattern)
                                                              .Distinct()
                                                              .ToList();
+            List<InvStatement> inv0VAT = new List<InvStatement>();
             List<InvStatement> invVAT0 = new List<InvStatement>();
-            List<InvStatement> invVAT1 = new List<InvStatement>();
-            List<InvStatement> invVAT2 = new List<InvStatement>();
-            List<InvStatement> invVAT3 = new List<InvStatement>();
+            List<InvStatement> invVAT5 = new List<InvStatement>();
+            List<InvStatement> invVAT10 = new List<InvStatement>();
             List<InvStatement> invVAT = new List<InvStatement>();
             foreach (var pub in pubInvoicePattern)
             {
                 var service = InvServiceFactory.GetService(pub, comId);
                 var lstReportDetail = service.GetReportDetail(comId, pub, year, month);
-                var lstInv0 = lstReportDetail.Where(item => item.VatRate < 0);
-                if (lstInv0 != null && lstInv0.Count() > 0)
-                    invVAT0.AddRange(lstInv0.OrderBy(item => item.soHoaDon));
-                var lstInv1 = lstReportDetail.Where(item => item.VatRate == 0);
-                if (lstInv1 != null && lstInv1.Count() > 0)
-                    invVAT1.AddRange(lstInv1.OrderBy(item => item.soHoaDon));
-                var lstInv2 = lstReportDetail.Where(item => item.VatRate == 5);
-                if (lstInv2 != null && lstInv2.Count() > 0)
-                    invVAT2.AddRange(lstInv2.OrderBy(item => item.soHoaDon));
-                var lstInv3 = lstReportDetail.Where(item => item.VatRate == 10);
-                if (lstInv3 != null && lstInv3.Count() > 0)
-                    invVAT3.AddRange(lstInv3.OrderBy(item => item.soHoaDon));
+                var lstInv0VAT = lstReportDetail.Where(item => item.VatRate < 0);
+                if (lstInv0VAT != null && lstInv0VAT.Count() > 0)
+                    inv0VAT.AddRange(lstInv0VAT.OrderBy(item => item.soHoaDon));
+                var lstInvVAT0 = lstReportDetail.Where(item => item.VatRate == 0);
+                if (lstInvVAT0 != null && lstInvVAT0.Count() > 0)
+                    invVAT0.AddRange(lstInvVAT0.OrderBy(item => item.soHoaDon));
+                var lstInvVAT5 = lstReportDetail.Where(item => item.VatRate == 5);
+                if (lstInvVAT5 != null && lstInvVAT5.Count() > 0)
+                    invVAT5.AddRange(lstInvVAT5.OrderBy(item => item.soHoaDon));
+                var lstInvVAT10 = lstReportDetail.Where(item => item.VatRate == 10);
+                if (lstInvVAT10 != null && lstInvVAT10.Count() > 0)
+                    invVAT10.AddRange(lstInvVAT10.OrderBy(item => item.soHoaDon));
             }
-            var result2 = SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
-            return result2;
+            return SerializeReportDetail(inv0VAT, invVAT0, invVAT5, invVAT10, pathfile, FirstDate, LastDate, comId);
         }
         private string SerializeReportDetail(IList<InvStatement> Inv0VAT, IList<InvStatement> InvVAT0, IList<InvStatement> InvVAT5, IList<InvStatement> InvVAT10, string pathfile, DateTime FirstDate, DateTime LastDate, int comId)
         {
@@ -760,9 +759,8 @@ namespace EInvoice.Core.ServiceImp
                 int i = 1;
                 if (Inv0VAT.Count > 0)
                 {
-                    foreach (var item in Inv0VAT)
+                    foreach (var inv in Inv0VAT)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
                                            , i,
@@ -787,9 +785,8 @@ namespace EInvoice.Core.ServiceImp
                 i = 1;
                 if (InvVAT0.Count > 0)
                 {
-                    foreach (var item in InvVAT0)
+                    foreach (var inv in InvVAT0)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         thuetemp += inv.thueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
@@ -816,9 +813,8 @@ namespace EInvoice.Core.ServiceImp
                 i = 1;
                 if (InvVAT5.Count > 0)
                 {
-                    foreach (var item in InvVAT5)
+                    foreach (var inv in InvVAT5)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         thuetemp += inv.thueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
@@ -845,9 +841,8 @@ namespace EInvoice.Core.ServiceImp
                 i = 1;
                 if (InvVAT10.Count > 0)
                 {
-                    foreach (var item in InvVAT10)
+                    foreach (var inv in InvVAT10)
                     {
-                        var inv = item as InvStatement;
                         tongtemp += inv.doanhThuChuaThueGTGT;
                         thuetemp += inv.thueGTGT;
                         tw.WriteLine("<HDonBRa id=\"ID_{0}\"><kyHieuMauHDon></kyHieuMauHDon><kyHieuHDon></kyHieuHDon><soHDon>{1}</soHDon><ngayPHanh>{2}</ngayPHanh><tenNMUA><![CDATA[{3}]]></tenNMUA><mstNMUA>{4}</mstNMUA><matHang></matHang><dsoBanChuaThue>{5}</dsoBanChuaThue><thueGTGT>{6}</thueGTGT><ghiChu><![CDATA[{7}]]></ghiChu></HDonBRa>"
@@ -929,31 +924,30 @@ namespace EInvoice.Core.ServiceImp
                                                              .Select(pub => pub.RegisterTemplate.InvPattern)
                                                              .Distinct()
                                                              .ToList();
+            List<InvStatement> inv0VAT = new List<InvStatement>();
             List<InvStatement> invVAT0 = new List<InvStatement>();
-            List<InvStatement> invVAT1 = new List<InvStatement>();
-            List<InvStatement> invVAT2 = new List<InvStatement>();
-            List<InvStatement> invVAT3 = new List<InvStatement>();
+            List<InvStatement> invVAT5 = new List<InvStatement>();
+            List<InvStatement> invVAT10 = new List<InvStatement>();
             List<InvStatement> invVAT = new List<InvStatement>();
             foreach (var pub in pubInvoicePattern)
             {
                 var service = InvServiceFactory.GetService(pub, comId);
                 var lstReportDetail = service.GetReportDetailQuarter(comId, pub, year, quarter);
                 if (lstReportDetail == null) continue; // VATInvoiceService has no quarterly rows
-                var lstInv0 = lstReportDetail.Where(item => item.VatRate < 0);
-                if (lstInv0 != null && lstInv0.Count() > 0)
-                    invVAT0.AddRange(lstInv0);
-                var lstInv1 = lstReportDetail.Where(item => item.VatRate == 0);
-                if (lstInv1 != null && lstInv1.Count() > 0)
-                    invVAT1.AddRange(lstInv1.OrderBy(item => item.soHoaDon));
-                var lstInv2 = lstReportDetail.Where(item => item.VatRate == 5);
-                if (lstInv2 != null && lstInv2.Count() > 0)
-                    invVAT2.AddRange(lstInv2.OrderBy(item => item.soHoaDon));
-                var lstInv3 = lstReportDetail.Where(item => item.VatRate == 10);
-                if (lstInv3 != null && lstInv3.Count() > 0)
-                    invVAT3.AddRange(lstInv3.OrderBy(item => item.soHoaDon));
+                var lstInv0VAT = lstReportDetail.Where(item => item.VatRate < 0);
+                if (lstInv0VAT != null && lstInv0VAT.Count() > 0)
+                    inv0VAT.AddRange(lstInv0VAT);
+                var lstInvVAT0 = lstReportDetail.Where(item => item.VatRate == 0);
+                if (lstInvVAT0 != null && lstInvVAT0.Count() > 0)
+                    invVAT0.AddRange(lstInvVAT0.OrderBy(item => item.soHoaDon));
+                var lstInvVAT5 = lstReportDetail.Where(item => item.VatRate == 5);
+                if (lstInvVAT5 != null && lstInvVAT5.Count() > 0)
+                    invVAT5.AddRange(lstInvVAT5.OrderBy(item => item.soHoaDon));
+                var lstInvVAT10 = lstReportDetail.Where(item => item.VatRate == 10);
+                if (lstInvVAT10 != null && lstInvVAT10.Count() > 0)
+                    invVAT10.AddRange(lstInvVAT10.OrderBy(item => item.soHoaDon));
             }
-            var result2 = SerializeReportDetail(invVAT0, invVAT1, invVAT2, invVAT3, pathfile, FirstDate, LastDate, comId);
-            return result2;
+            return SerializeReportDetail(inv0VAT, invVAT0, invVAT5, invVAT10, pathfile, FirstDate, LastDate, comId);
         }
         public string ReportDetail(int comId, string Pattern, string Serial, int Status, string ImportReport, DateTime? FromDate, DateTime? ToDate, int pageIndex, int pageSize, out int totalRecords)
         {
@@ -1015,8 +1009,7 @@ namespace EInvoice.Core.ServiceImp
                 lstInv = result.ToList();
                 totalRecords = lstInv.Count;
             }
-            string xmlReportDetail = CreateXmlReportDetail(lstInv, Status, Pattern, Serial, FromDate, ToDate, pageIndex, pageSize);
-            return xmlReportDetail;
+            return CreateXmlReportDetail(lstInv, Status, Pattern, Serial, FromDate, ToDate, pageIndex, pageSize);
         }
         private string CreateXmlReportDetail(IList<IInvoice> lstInv, int Status, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, int pageIndex, int pageSize)
         {
@@ -1059,20 +1052,20 @@ namespace EInvoice.Core.ServiceImp
             foreach (var inv in lstInv)
             {
                 XmlNode Item = doc.CreateElement("Item");
-                XmlNode So = doc.CreateElement("Mau");
-                So.InnerText = inv.Pattern;
+                XmlNode Mauu = doc.CreateElement("Mau");
+                Mauu.InnerText = inv.Pattern;
 
                 XmlNode KH = doc.CreateElement("KyHieu");
                 KH.InnerText = inv.Serial;
 
-                XmlNode TenKH = doc.CreateElement("So");
-                TenKH.InnerText = inv.No.ToString("0000000");
+                XmlNode So = doc.CreateElement("So");
+                So.InnerText = inv.No.ToString("0000000");
 
-                XmlNode NgayPH = doc.CreateElement("TenKH");
-                NgayPH.InnerText = inv.CusName;
+                XmlNode TenKH = doc.CreateElement("TenKH");
+                TenKH.InnerText = inv.CusName;
 
-                XmlNode invTT = doc.CreateElement("NgayPH");
-                invTT.InnerText = inv.ArisingDate.ToString("dd/MM/yyyy");
+                XmlNode NgayPH = doc.CreateElement("NgayPH");
+                NgayPH.InnerText = inv.ArisingDate.ToString("dd/MM/yyyy");
 
                 XmlNode TTT = doc.CreateElement("TT");
                 if (inv.Status == InvoiceStatus.SignedInv)
@@ -1087,11 +1080,11 @@ namespace EInvoice.Core.ServiceImp
                 {
                     TTT.InnerText = "Hóa đơn điều chỉnh";
                 }
-                Item.AppendChild(So);
+                Item.AppendChild(Mauu);
                 Item.AppendChild(KH);
+                Item.AppendChild(So);
                 Item.AppendChild(TenKH);
                 Item.AppendChild(NgayPH);
-                Item.AppendChild(invTT);
                 Item.AppendChild(TTT);
                 Items.AppendChild(Item);
             }
@@ -1164,8 +1157,7 @@ namespace EInvoice.Core.ServiceImp
                 lstInv = result.ToList();
                 totalRecords = lstInv.Count;
             }
-            string xmlReportLaunch = CreateXmlReportLaunch(lstInv, Pattern, Serial, CreateBy, PublishBy, PublishDate, pageIndex, pageSize);
-            return xmlReportLaunch;
+            return CreateXmlReportLaunch(lstInv, Pattern, Serial, CreateBy, PublishBy, PublishDate, pageIndex, pageSize);
         }
         private string CreateXmlReportLaunch(IList<IInvoice> lstInv, string Pattern, string Serial, string CreateBy, string PublishBy, DateTime? PublishDate, int pageIndex, int pageSize)
         {
@@ -1535,7 +1527,7 @@ namespace EInvoice.Core.ServiceImp
                                 report.mtongSoSuDung_tuSo = 0;
                                 report.mtongSoSuDung_denSo = 0;
                                 report.tongSoSuDung_cong = 0;
-                                goto a;
+                                goto addReport;
                             }
                         }
                         report.tongSoSuDung_cong = report.mtongSoSuDung_denSo - report.mtongSoSuDung_tuSo + 1;
@@ -1554,7 +1546,7 @@ namespace EInvoice.Core.ServiceImp
                         var cancelInv = cancelService.GetCancelByPatternSerialComID(item.RegisterTemplate.InvPattern, item.InvSerial, item.ToNo,comId);
                         if (cancelInv != null)
                         {
-                            report.huy_soLuong = (decimal)cancelInv.Quantity;
+                            report.huy_soLuong = cancelInv.Quantity;
                             report.huy_so = cancelInv.FromNo.ToString(MAX_NO_LENGTH) + " - "
                                           + cancelInv.ToNo.ToString(MAX_NO_LENGTH);
                         }
@@ -1582,7 +1574,7 @@ namespace EInvoice.Core.ServiceImp
                     report.mtongSoSuDung_denSo = 0;
                     report.tongSoSuDung_cong = 0;
                 }
-            a:
+            addReport:
                 Reports.Add(report);
             }
             result = SerializeReport(Reports);
