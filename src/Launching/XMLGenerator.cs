@@ -120,8 +120,8 @@ namespace EInvoice.Core.Launching
         {
             // Customer data is added, then signed under the ClientSigningData id with the customer
             // certificate. The result is handed back through invDataWithCus.
-            XmlDocument xxxxx = XadesSigned.AddCustomerData(invdata);
-            var signedxml = XadesSigned.GenSignature(xxxxx, CustomerCert, "ClientSigningData", true);
+            XmlDocument docWithCus = XadesSigned.AddCustomerData(invdata);
+            var signedxml = XadesSigned.GenSignature(docWithCus, CustomerCert, "ClientSigningData", true);
             invDataWithCus = System.Text.Encoding.UTF8.GetBytes(signedxml);
             // The bytes to hash come from getSignInfo. Position is reset to 0 so the whole stream
             // is read from its start.
@@ -150,8 +150,8 @@ namespace EInvoice.Core.Launching
         /// </summary>
         public byte[] GetDigestForRemote(byte[] invdata, out byte[] invDataWithCus, X509Certificate2 CustomerCert)
         {
-            var xxxxx = XadesSigned.AddCustomerData2(invdata);
-            var signedxml = XadesSigned.GenSignature2(xxxxx, CustomerCert, "SigningData", true);
+            var docWithCus = XadesSigned.AddCustomerData2(invdata);
+            var signedxml = XadesSigned.GenSignature2(docWithCus, CustomerCert, "SigningData", true);
             invDataWithCus = System.Text.Encoding.UTF8.GetBytes(signedxml);
             XmlDocument signedXml = new XmlDocument();
             signedXml.LoadXml(signedxml);
