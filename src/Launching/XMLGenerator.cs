@@ -98,7 +98,7 @@ namespace EInvoice.Core.Launching
             // whose value is overwritten below.
             X509Certificate2 publicKey = new X509Certificate2(Convert.FromBase64String(_certificateService.GetCertFromSerial(serial).Cert));
 
-            var INVDataWithCus = XadesSigned.GenSignature2(xdoc, publicKey, "SigningData", true);
+            var INVDataWithCus = XadesSigned.GenSignatureForRemote(xdoc, publicKey, "SigningData", true);
             XmlDocument signedXml = new XmlDocument();
             signedXml.PreserveWhitespace = true;
             signedXml.LoadXml(INVDataWithCus);
@@ -150,8 +150,8 @@ namespace EInvoice.Core.Launching
         /// </summary>
         public byte[] GetDigestForRemote(byte[] invdata, out byte[] invDataWithCus, X509Certificate2 CustomerCert)
         {
-            var docWithCus = XadesSigned.AddCustomerData2(invdata);
-            var signedxml = XadesSigned.GenSignature2(docWithCus, CustomerCert, "SigningData", true);
+            var docWithCus = XadesSigned.AddCustomerDataForRemote(invdata);
+            var signedxml = XadesSigned.GenSignatureForRemote(docWithCus, CustomerCert, "SigningData", true);
             invDataWithCus = System.Text.Encoding.UTF8.GetBytes(signedxml);
             XmlDocument signedXml = new XmlDocument();
             signedXml.LoadXml(signedxml);

@@ -118,7 +118,7 @@ namespace EInvoice.Core.Launching
 
         }
 
-        public static string GenSignature2(XmlDocument xdoc, X509Certificate2 cert, string dataRefId,
+        public static string GenSignatureForRemote(XmlDocument xdoc, X509Certificate2 cert, string dataRefId,
             bool isClient)
         {
             Certificate = cert;
@@ -415,7 +415,7 @@ namespace EInvoice.Core.Launching
             return null; 
         }
 
-        public static XmlDocument AddCustomerData2(byte[] invdata)
+        public static XmlDocument AddCustomerDataForRemote(byte[] invdata)
         {
             string xml = Encoding.UTF8.GetString(invdata);
             XmlDocument xdoc = new XmlDocument();
