@@ -316,17 +316,17 @@ namespace EInvoice.Core.Launching
                 try
                 {
 
-                    System.Security.Cryptography.CspKeyContainerInfo keyInfo1 =
+                    System.Security.Cryptography.CspKeyContainerInfo containerInfo =
                         ((System.Security.Cryptography.RSACryptoServiceProvider)Certificate.PrivateKey).
                         CspKeyContainerInfo;
 
                     System.Security.Cryptography.CspParameters cspParameters =
                         new System.Security.Cryptography.CspParameters();
 
-                    cspParameters.ProviderName = keyInfo1.ProviderName;
-                    cspParameters.ProviderType = keyInfo1.ProviderType;
-                    cspParameters.KeyContainerName = keyInfo1.KeyContainerName;
-                    cspParameters.KeyNumber = (int)keyInfo1.KeyNumber;
+                    cspParameters.ProviderName = containerInfo.ProviderName;
+                    cspParameters.ProviderType = containerInfo.ProviderType;
+                    cspParameters.KeyContainerName = containerInfo.KeyContainerName;
+                    cspParameters.KeyNumber = (int)containerInfo.KeyNumber;
                     cspParameters.Flags = System.Security.Cryptography.CspProviderFlags.UseExistingKey |
                      System.Security.Cryptography.CspProviderFlags.NoPrompt;
 
