@@ -77,8 +77,7 @@ namespace EInvoice.Core.Launching
         {
             string xml = envelopedSignatureXmlDocument.OuterXml;
             UTF8Encoding encoding = new UTF8Encoding();
-            byte[] bytesXml = encoding.GetBytes(xml);
-            return bytesXml;
+            return encoding.GetBytes(xml);
         }
         public static Stream getSignInfo()
         {
@@ -113,8 +112,7 @@ namespace EInvoice.Core.Launching
             envelopedSignatureXmlDocument.DocumentElement.AppendChild(
             envelopedSignatureXmlDocument.ImportNode(xadesSignedXml.GetXml(),
                 true));
-            string xml = envelopedSignatureXmlDocument.OuterXml;
-            return xml;
+            return envelopedSignatureXmlDocument.OuterXml;
 
         }
 
@@ -137,9 +135,7 @@ namespace EInvoice.Core.Launching
             envelopedSignatureXmlDocument.DocumentElement.AppendChild(
             envelopedSignatureXmlDocument.ImportNode(xadesSignedXml.GetXml(),
                 true));
-            string xml = envelopedSignatureXmlDocument.OuterXml;
-           
-            return xml;
+            return envelopedSignatureXmlDocument.OuterXml;
 
         }
         public static void sign(bool isClient, string signatureValueId)
@@ -292,11 +288,9 @@ namespace EInvoice.Core.Launching
             xadesSignedXml = new XadesSignedXml(envelopedSignatureXmlDocument);
 
             reference.Uri = "#" + uriID;
-            XmlDsigC14NTransform env = new XmlDsigC14NTransform();
-            reference.AddTransform(env);
+            reference.AddTransform(new XmlDsigC14NTransform());
 
-            XmlDsigEnvelopedSignatureTransform env2 = new XmlDsigEnvelopedSignatureTransform();
-            reference.AddTransform(env2);
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
 
             xadesSignedXml.AddReference(reference);
 
