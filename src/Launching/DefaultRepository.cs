@@ -40,8 +40,7 @@ namespace EInvoice.Core.Launching
         }
         public byte[] GetData(IInvoice inv)
         {
-            IGetInvData IGet = FX.Core.IoC.Resolve<IGetInvData>();
-            return IGet.GetData(inv.Data);
+            return FX.Core.IoC.Resolve<IGetInvData>().GetData(inv.Data);
         }
     }
 }

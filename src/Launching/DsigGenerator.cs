@@ -43,8 +43,7 @@ namespace EInvoice.Core.Launching
             XmlElement xmlDigitalSignature = signedXml.GetXml();
             doc.DocumentElement.AppendChild(doc.ImportNode(xmlDigitalSignature, true));
 
-            byte[] data = System.Text.Encoding.UTF8.GetBytes(doc.OuterXml);
-            return data;
+            return System.Text.Encoding.UTF8.GetBytes(doc.OuterXml);
         }
 
         public int VerifyInvoice(byte[] invdata)

@@ -35,8 +35,7 @@ namespace EInvoice.Core.Launching
 
         public byte[] GetData(IInvoice inv)
         {
-            IGetInvData igd = IoC.Resolve<IGetInvData>();
-            return igd.GetData(inv.Data);
+            return IoC.Resolve<IGetInvData>().GetData(inv.Data);
         }
     }
 }

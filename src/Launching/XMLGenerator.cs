@@ -141,8 +141,7 @@ namespace EInvoice.Core.Launching
             }
             SHA1Managed SHA1 = new SHA1Managed();
             // SHA-1 produces a 20-byte digest, which is what this method returns.
-            byte[] hashBytes = SHA1.ComputeHash(dataBytes);
-            return hashBytes;
+            return SHA1.ComputeHash(dataBytes);
         }
 
         /// <summary>
