@@ -60,7 +60,7 @@ namespace EInvoice.Core.Launching
                 throw new Exception("Số lượng hóa đơn relancher không bằng nhau");
             }
             var _currentUser = Context == null ? FXContext.Current.CurrentUser : Context.CurrentUser;
-            var _currentCompany =  (EInvoice.Core.Domain.Company)(Context == null  ? ((EInvoiceContext) FXContext.Current).CurrentCompany : Context.CurrentCompany);
+            var _currentCompany =  Context == null  ? ((EInvoiceContext) FXContext.Current).CurrentCompany : Context.CurrentCompany;
             var _deliver = _currentCompany.Config.Keys.Contains("IDeliver") ? InvServiceFactory.GetDeliver(_currentCompany.Config["IDeliver"]) : IoC.Resolve<IDeliver>();
             lock (LockTable) if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
             {
@@ -613,7 +613,7 @@ namespace EInvoice.Core.Launching
             log.Debug(string.Format("Replace invocie {0};{1};{2}", OriINV.Pattern, OriINV.Serial, OriINV.No));
             DateTime createddate_ori = OriINV.ArisingDate;
             AdjustInv adjustinfo = new AdjustInv();
-            adjustinfo.InvId = Convert.ToInt32(OriINV.id);
+            adjustinfo.InvId = OriINV.id;
             adjustinfo.ComID = OriINV.ComID;
             adjustinfo.Pattern = OriINV.Pattern;
             adjustinfo.Status = ProcessingStatus.ReplacedInv;
@@ -722,7 +722,7 @@ namespace EInvoice.Core.Launching
 
             log.Debug(string.Format("Adjust invocie {0};{1};{2}", OriINV.Pattern, OriINV.Serial, OriINV.No));
             AdjustInv adjustinfo = new AdjustInv();
-            adjustinfo.InvId = Convert.ToInt32(OriINV.id);
+            adjustinfo.InvId = OriINV.id;
             adjustinfo.ComID = OriINV.ComID;
             adjustinfo.Pattern = OriINV.Pattern;
             adjustinfo.Status = ProcessingStatus.AdjustedInv;

@@ -42,7 +42,7 @@ namespace EInvoice.Core.Launching
             {
                 try
                 {
-                    ISendEmailService sendemail_service = (ISendEmailService)IoC.Resolve<ISendEmailService>();
+                    ISendEmailService sendemail_service = IoC.Resolve<ISendEmailService>();
                     SendMail sm = new SendMail();
                     sm.InvToken = getInvToken(inv, _currentCompany);
                     sm.Status = -1;
