@@ -35,7 +35,7 @@ namespace EInvoice.Core.Launching
                {
                    InvDeliver ent = new InvDeliver();
                    ent.InvToken = getInvToken(inv,_currentCompany);
-                   ent.isDelivery = 0;
+                   ent.isDelivery = (int)DeliverStatus.NEW;
 
                    service.CreateNew(ent);
                    service.CommitChanges();
@@ -138,7 +138,7 @@ namespace EInvoice.Core.Launching
                 string token = getInvToken(inv,_currentCompany);
                 InvDeliver invDeliver = service.searchByTokenString(token);
 
-                if (null == invDeliver || invDeliver.isDelivery != 0) return false;
+                if (null == invDeliver || invDeliver.isDelivery != (int)DeliverStatus.NEW) return false;
 
                 return true;
             }

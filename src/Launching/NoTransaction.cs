@@ -64,7 +64,7 @@ namespace EInvoice.Core.Launching
                 {
                     LstPubInvoice[CurrentPubIndex].CurrentNo = CurrentTemp;
                     LstPubInvoice[CurrentPubIndex].EndDate = DateTime.Now;
-                    LstPubInvoice[CurrentPubIndex].Status = 3; // Status .finished
+                    LstPubInvoice[CurrentPubIndex].Status = EInvoiceStatus.StoppedPub; // Status .finished
                     _srv.Update(LstPubInvoice[CurrentPubIndex]);
                 }
             }

@@ -79,7 +79,7 @@ namespace EInvoice.Core.Launching
                         Customer cus = _custService.SearchCusCode(inv.CusCode, _currentCompany.id);
                         if (cus != null)
                         {
-                            if ((cus.DeliverMethod == 0 || cus.DeliverMethod == 2) && !string.IsNullOrEmpty(cus.Email))
+                            if ((cus.DeliverMethod == (int)DeliverMethod.Email || cus.DeliverMethod == (int)DeliverMethod.EmailSMS) && !string.IsNullOrEmpty(cus.Email))
                             {
                                 var subJectParams = new Dictionary<string, string> { { "$site", "Thông báo về việc phát hành Hóa đơn điện tử" }};
 
@@ -117,7 +117,7 @@ namespace EInvoice.Core.Launching
                                 bodyParams.Add("$invNumber", inv.No.ToString("0000000"));
                                 ProcessEmail(sm, "invoice@mailer.example", cus.Email, "MessagerMail", subJectParams, bodyParams);
                             }
-                            if ((cus.DeliverMethod == 1 || cus.DeliverMethod == 2) && !string.IsNullOrEmpty(cus.Phone))
+                            if ((cus.DeliverMethod == (int)DeliverMethod.SMS || cus.DeliverMethod == (int)DeliverMethod.EmailSMS) && !string.IsNullOrEmpty(cus.Phone))
                             {
                                 var subJectParams = new Dictionary<string, string> { { "$phone", cus.Phone }, { "$site", "[NORLENIA#]" } };
                                 var bodyParams = new Dictionary<string, string> { 
