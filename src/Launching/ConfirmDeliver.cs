@@ -85,8 +85,8 @@ namespace EInvoice.Core.Launching
 
 
                         //LinkEmail
-                        string t = _currentCompany.Config.Keys.Contains("LinkEmail") ? _currentCompany.Config["LinkEmail"] : "<LinkEmail><view></view><inv></inv><pdf></pdf></LinkEmail>";
-                        XElement doc = XElement.Parse(t);
+                        string linkEmail = _currentCompany.Config.Keys.Contains("LinkEmail") ? _currentCompany.Config["LinkEmail"] : "<LinkEmail><view></view><inv></inv><pdf></pdf></LinkEmail>";
+                        XElement doc = XElement.Parse(linkEmail);
 
                         string viewinv = doc.Element("view").Value;
                         string linkburned = doc.Element("inv").Value;

@@ -65,8 +65,8 @@ namespace EInvoice.Core.Launching {
             // Without a LinkEmail config entry, the default XML has empty view, inv and pdf
             // elements, so every link comes out empty. A configured value that lacks one of these
             // elements throws before any invoice is processed.
-            string str = _currentCompany.Config.Keys.Contains("LinkEmail") ? _currentCompany.Config["LinkEmail"] : "<LinkEmail><view></view><inv></inv><pdf></pdf></LinkEmail>";
-            XElement linksElement = XElement.Parse(str);
+            string linkEmail = _currentCompany.Config.Keys.Contains("LinkEmail") ? _currentCompany.Config["LinkEmail"] : "<LinkEmail><view></view><inv></inv><pdf></pdf></LinkEmail>";
+            XElement linksElement = XElement.Parse(linkEmail);
             var viewLink = linksElement.Element("view").Value;
             var invLink = linksElement.Element("inv").Value;
             var pdfLink = linksElement.Element("pdf").Value;
