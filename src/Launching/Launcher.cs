@@ -487,7 +487,7 @@ namespace EInvoice.Core.Launching
 
         public IDictionary<String, String> GetDigestForRemote(string pattern, string serial, IInvoice[] mInvoiceList)
         {
-            IDictionary<String, String> re = new Dictionary<string, string>();
+            IDictionary<String, String> digests = new Dictionary<string, string>();
             IdentityManagement.Domain.user _currentUser = FXContext.Current.CurrentUser;
             var _currentCompany = ((EInvoiceContext)FXContext.Current).CurrentCompany;
             lock (LockTable) if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
@@ -514,7 +514,7 @@ namespace EInvoice.Core.Launching
                         var digest = InvServiceFactory.GetGenerator(pattern, _currentCompany.id).GetDigestForRemote(Encoding.UTF8.GetBytes(data), out Data, cert);
                         string key = inv.Pattern + ";" + inv.Serial + ";" + inv.No;
                         HttpRuntime.Cache.Insert(key + "_" + _currentCompany.id, Data, null, DateTime.Now.AddMinutes(5), System.Web.Caching.Cache.NoSlidingExpiration);
-                        re.Add(Convert.ToString(inv.id), Convert.ToBase64String(digest));
+                        digests.Add(Convert.ToString(inv.id), Convert.ToBase64String(digest));
                     }
                 }
                 catch (System.Exception ex)
@@ -528,7 +528,7 @@ namespace EInvoice.Core.Launching
                     NoFactory.Instance.Close(pattern, _currentCompany.id);
                 }
             }
-            return re;
+            return digests;
         }
 
         /// <summary>
