@@ -23,7 +23,7 @@ namespace EInvoice.Core.Launching;
 public class TaxCertifyProvider : ICertifyProvider
 {
 
-    private log4net.ILog log4net = global::log4net.LogManager.GetLogger(typeof(TaxCertifyProvider));
+    private log4net.ILog log = global::log4net.LogManager.GetLogger(typeof(TaxCertifyProvider));
 
     #region ICertificatedService Members
 
@@ -46,17 +46,17 @@ public class TaxCertifyProvider : ICertifyProvider
         var message = "";
         if (invoices == null || invoices.Count() == 0)
         {
-            log4net.Error($"CERTIFICATE_ERROR: [PARAM|INVOICE_LIST_IS_NULL]");
+            log.Error($"CERTIFICATE_ERROR: [PARAM|INVOICE_LIST_IS_NULL]");
             return $"Cần có hóa đơn xác thực.";
         }
         if (!currentCompany.Config.ContainsKey("VAN_AUT_CODE"))
         {
-            log4net.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_AUT_CODE_IS_NULL]");
+            log.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_AUT_CODE_IS_NULL]");
             return $"Phát hành thành công {invoices.Count()} hóa đơn. Xác thực: Mã định danh không đúng hoặc mã cơ quan thuế không tồn tại.";
         }
         if (!currentCompany.Config.ContainsKey("VAN_TAX_OFFICE_CODE"))
         {
-            log4net.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_TAX_OFFICE_CODE_IS_NULL]");
+            log.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_TAX_OFFICE_CODE_IS_NULL]");
             return $"Phát hành thành công {invoices.Count()} hóa đơn. Xác thực: Mã định danh không đúng hoặc mã cơ quan thuế không tồn tại.";
         }
         message = null;
@@ -96,7 +96,7 @@ public class TaxCertifyProvider : ICertifyProvider
                     message = $"Phát hành thành công {invoices.Count()} hóa đơn. Xác thực: chưa xác thực được hóa đơn.";
                     foreach (var invoice in group)
                     {
-                        log4net.Error(string.Format("CERTIFICATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, error["inv:code"].InnerText, error["inv:description"].InnerText));
+                        log.Error(string.Format("CERTIFICATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, error["inv:code"].InnerText, error["inv:description"].InnerText));
                     }
                     return message;
                 }
@@ -118,7 +118,7 @@ public class TaxCertifyProvider : ICertifyProvider
                             invoice.CertifiedID = string.Empty;
                             invoice.CertifiedData = string.Empty;
 
-                            log4net.Error(string.Format("CERTIFYCATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, msgErrorNode["inv:code"].InnerText, msgErrorNode["inv:description"].InnerText));
+                            log.Error(string.Format("CERTIFYCATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, msgErrorNode["inv:code"].InnerText, msgErrorNode["inv:description"].InnerText));
 
                         }
                         else
@@ -156,7 +156,7 @@ public class TaxCertifyProvider : ICertifyProvider
                 }
                 catch (Exception e)
                 {
-                    log4net.Error("TaxCertifyProvider:" + e);
+                    log.Error("TaxCertifyProvider:" + e);
                     return $"Phát hành thành công {invoices.Count()} hóa đơn. Xác thực: chưa xác thực được hóa đơn.";
                 }
             }
@@ -182,7 +182,7 @@ public class TaxCertifyProvider : ICertifyProvider
         {
             if (invoices == null || invoices.Count() == 0)
             {
-                log4net.Error($"CERTIFICATE_ERROR: [PARAM|INVOICE_LIST_IS_NULL]");
+                log.Error($"CERTIFICATE_ERROR: [PARAM|INVOICE_LIST_IS_NULL]");
                 return $"Cần có hóa đơn xác thực.";
             }
             keyStore = IService.KeyStoresManagement.GetKeyStore(currentCompany.id);
@@ -191,12 +191,12 @@ public class TaxCertifyProvider : ICertifyProvider
             var generator = InvServiceFactory.GetGenerator(pattern, currentCompany.id);
             if (!currentCompany.Config.ContainsKey("VAN_AUT_CODE"))
             {
-                log4net.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_AUT_CODE_IS_NULL]");
+                log.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_AUT_CODE_IS_NULL]");
                 return $"Phát hành thành công {invoices.Count()} hóa đơn. Xác thực: Mã định danh không đúng hoặc mã cơ quan thuế không tồn tại.";
             }
             if (!currentCompany.Config.ContainsKey("VAN_TAX_OFFICE_CODE"))
             {
-                log4net.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_TAX_OFFICE_CODE_IS_NULL]");
+                log.Error($"CERTIFICATE_ERROR: [CONFIG|VAN_TAX_OFFICE_CODE_IS_NULL]");
                 return $"Hủy thành công {invoices.Count()} hóa đơn. Xác thực: Mã định danh không đúng hoặc mã cơ quan thuế không tồn tại.";
             }
             var service = InvServiceFactory.GetService(pattern, currentCompany.id);
@@ -243,7 +243,7 @@ public class TaxCertifyProvider : ICertifyProvider
                         message = $"Hủy thành công {invoices.Count()} hóa đơn. Xác thực: Mã định danh không đúng hoặc mã cơ quan thuế không tồn tại.";
                         foreach (var invoice in group)
                         {
-                            log4net.Error(string.Format("CERTIFICATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, error["inv:code"].InnerText, error["inv:description"].InnerText));
+                            log.Error(string.Format("CERTIFICATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, error["inv:code"].InnerText, error["inv:description"].InnerText));
                         }
                         return message;
                     }
@@ -262,7 +262,7 @@ public class TaxCertifyProvider : ICertifyProvider
                             invoice.CertifiedID = string.Empty;
                             invoice.CertifiedData = string.Empty;
 
-                            log4net.Error(string.Format("CERTIFYCATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, msgErrorNode["inv:code"].InnerText, msgErrorNode["inv:description"].InnerText));
+                            log.Error(string.Format("CERTIFYCATE_ERROR: [{0}.{1}.{2}.{3:0000000}:{4}|{5}]", invoice.ComID, invoice.Pattern, invoice.Serial, invoice.No, msgErrorNode["inv:code"].InnerText, msgErrorNode["inv:description"].InnerText));
                         }
                         else
                         {
@@ -299,7 +299,7 @@ public class TaxCertifyProvider : ICertifyProvider
         }
         catch (Exception e)
         {
-            log4net.Error("Error: " + e.Message);
+            log.Error("Error: " + e.Message);
             message = $"Hủy thành công {invoices.Count()} hóa đơn. Xác thực: chưa xác thực được hóa đơn.";
         }
         finally
