@@ -133,17 +133,17 @@ public class TaxCertifyProvider : ICertifyProvider
                             }
                             #endregion
 
-                            var inninvoice = node.InnerXml;
-                            if (inninvoice.Contains(" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\""))
-                                inninvoice = inninvoice.Replace(" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\"", string.Empty);
+                            var innerInvoice = node.InnerXml;
+                            if (innerInvoice.Contains(" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\""))
+                                innerInvoice = innerInvoice.Replace(" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\"", string.Empty);
 
-                            var ininvoice = invoice.Data;
+                            var dataBeforeInvoice = invoice.Data;
 
-                            if (ininvoice.IndexOf("<inv:invoice") >= 0)
-                                ininvoice = invoice.Data.Substring(0, invoice.Data.IndexOf("<inv:invoice"));
+                            if (dataBeforeInvoice.IndexOf("<inv:invoice") >= 0)
+                                dataBeforeInvoice = invoice.Data.Substring(0, invoice.Data.IndexOf("<inv:invoice"));
 
-                            var invoiceCerted = string.Format("<inv:invoice xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\">{0}</inv:invoice>", inninvoice);
-                            invoice.Data = string.Format("{0}{1}", ininvoice, invoiceCerted);
+                            var invoiceCerted = string.Format("<inv:invoice xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\">{0}</inv:invoice>", innerInvoice);
+                            invoice.Data = string.Format("{0}{1}", dataBeforeInvoice, invoiceCerted);
 
                             invoice.Certified = true;
                             invoice.CertifiedID = node["inv:certifiedData"]["inv:certifiedId"].InnerText;
@@ -275,15 +275,15 @@ public class TaxCertifyProvider : ICertifyProvider
                             }
                             #endregion
 
-                            var inninvoice = node.InnerXml;
-                            inninvoice = inninvoice.Replace(" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\"", string.Empty);
-                            var ininvoice = invoice.Data.Substring(0, invoice.Data.IndexOf("<inv:invoice"));
-                            var invoiceCerted = string.Format("<inv:invoice xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\">{0}</inv:invoice>", inninvoice);
+                            var innerInvoice = node.InnerXml;
+                            innerInvoice = innerInvoice.Replace(" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\"", string.Empty);
+                            var dataBeforeInvoice = invoice.Data.Substring(0, invoice.Data.IndexOf("<inv:invoice"));
+                            var invoiceCerted = string.Format("<inv:invoice xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:inv=\"http://laphoadon.gdt.gov.vn/2014/09/invoicexml/v1\">{0}</inv:invoice>", innerInvoice);
 
                             //写入xml文件
                             if (!System.IO.Directory.Exists(System.Web.HttpContext.Current.Server.MapPath("~/Cancels")))
                                 System.IO.Directory.CreateDirectory(System.Web.HttpContext.Current.Server.MapPath("~/Cancels"));
-                            System.IO.File.WriteAllText(System.Web.HttpContext.Current.Server.MapPath(string.Format("~/Cancels/CANCEL_{0}.{1}.{2}.{3:0000000}.xml", invoice.ComID, invoice.Pattern.Replace("/", ""), invoice.Serial.Replace("/", ""), invoice.No)), string.Format("{0}{1}", ininvoice, invoiceCerted));
+                            System.IO.File.WriteAllText(System.Web.HttpContext.Current.Server.MapPath(string.Format("~/Cancels/CANCEL_{0}.{1}.{2}.{3:0000000}.xml", invoice.ComID, invoice.Pattern.Replace("/", ""), invoice.Serial.Replace("/", ""), invoice.No)), string.Format("{0}{1}", dataBeforeInvoice, invoiceCerted));
 
                             invoice.Certified = true;
                             invoice.CertifiedID = node["inv:certifiedData"]["inv:certifiedId"].InnerText;
