@@ -35,7 +35,7 @@ namespace EInvoice.Core.Launching
                {
                    InvDeliver ent = new InvDeliver();
                    ent.InvToken = getInvToken(inv,_currentCompany);
-                   ent.isDelivery = 0;
+                   ent.isDelivery = (int)DeliverStatus.NEW;
 
                    service.CreateNew(ent);
                    service.CommitChanges();
@@ -85,8 +85,8 @@ namespace EInvoice.Core.Launching
 
 
                         //LinkEmail
-                        string t = _currentCompany.Config.Keys.Contains("LinkEmail") ? _currentCompany.Config["LinkEmail"] : "<LinkEmail><view></view><inv></inv><pdf></pdf></LinkEmail>";
-                        XElement doc = XElement.Parse(t);
+                        string linkEmail = _currentCompany.Config.Keys.Contains("LinkEmail") ? _currentCompany.Config["LinkEmail"] : "<LinkEmail><view></view><inv></inv><pdf></pdf></LinkEmail>";
+                        XElement doc = XElement.Parse(linkEmail);
 
                         string viewinv = doc.Element("view").Value;
                         string linkburned = doc.Element("inv").Value;
@@ -138,7 +138,7 @@ namespace EInvoice.Core.Launching
                 string token = getInvToken(inv,_currentCompany);
                 InvDeliver invDeliver = service.searchByTokenString(token);
 
-                if (null == invDeliver || invDeliver.isDelivery != 0) return false;
+                if (null == invDeliver || invDeliver.isDelivery != (int)DeliverStatus.NEW) return false;
 
                 return true;
             }

@@ -60,7 +60,7 @@ namespace EInvoice.Core.Launching
                 throw new Exception("Số lượng hóa đơn relancher không bằng nhau");
             }
             var _currentUser = Context == null ? FXContext.Current.CurrentUser : Context.CurrentUser;
-            var _currentCompany =  (EInvoice.Core.Domain.Company)(Context == null  ? ((EInvoiceContext) FXContext.Current).CurrentCompany : Context.CurrentCompany);
+            var _currentCompany =  Context == null  ? ((EInvoiceContext) FXContext.Current).CurrentCompany : Context.CurrentCompany;
             var _deliver = _currentCompany.Config.Keys.Contains("IDeliver") ? InvServiceFactory.GetDeliver(_currentCompany.Config["IDeliver"]) : IoC.Resolve<IDeliver>();
             lock (LockTable) if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
             {
@@ -487,7 +487,7 @@ namespace EInvoice.Core.Launching
 
         public IDictionary<String, String> GetDigestForRemote(string pattern, string serial, IInvoice[] mInvoiceList)
         {
-            IDictionary<String, String> re = new Dictionary<string, string>();
+            IDictionary<String, String> digests = new Dictionary<string, string>();
             IdentityManagement.Domain.user _currentUser = FXContext.Current.CurrentUser;
             var _currentCompany = ((EInvoiceContext)FXContext.Current).CurrentCompany;
             lock (LockTable) if (!LockTable.Contains(pattern + "$" + _currentCompany.id))
@@ -514,7 +514,7 @@ namespace EInvoice.Core.Launching
                         var digest = InvServiceFactory.GetGenerator(pattern, _currentCompany.id).GetDigestForRemote(Encoding.UTF8.GetBytes(data), out Data, cert);
                         string key = inv.Pattern + ";" + inv.Serial + ";" + inv.No;
                         HttpRuntime.Cache.Insert(key + "_" + _currentCompany.id, Data, null, DateTime.Now.AddMinutes(5), System.Web.Caching.Cache.NoSlidingExpiration);
-                        re.Add(Convert.ToString(inv.id), Convert.ToBase64String(digest));
+                        digests.Add(Convert.ToString(inv.id), Convert.ToBase64String(digest));
                     }
                 }
                 catch (System.Exception ex)
@@ -528,7 +528,7 @@ namespace EInvoice.Core.Launching
                     NoFactory.Instance.Close(pattern, _currentCompany.id);
                 }
             }
-            return re;
+            return digests;
         }
 
         /// <summary>
@@ -613,7 +613,7 @@ namespace EInvoice.Core.Launching
             log.Debug(string.Format("Replace invocie {0};{1};{2}", OriINV.Pattern, OriINV.Serial, OriINV.No));
             DateTime createddate_ori = OriINV.ArisingDate;
             AdjustInv adjustinfo = new AdjustInv();
-            adjustinfo.InvId = Convert.ToInt32(OriINV.id);
+            adjustinfo.InvId = OriINV.id;
             adjustinfo.ComID = OriINV.ComID;
             adjustinfo.Pattern = OriINV.Pattern;
             adjustinfo.Status = ProcessingStatus.ReplacedInv;
@@ -722,7 +722,7 @@ namespace EInvoice.Core.Launching
 
             log.Debug(string.Format("Adjust invocie {0};{1};{2}", OriINV.Pattern, OriINV.Serial, OriINV.No));
             AdjustInv adjustinfo = new AdjustInv();
-            adjustinfo.InvId = Convert.ToInt32(OriINV.id);
+            adjustinfo.InvId = OriINV.id;
             adjustinfo.ComID = OriINV.ComID;
             adjustinfo.Pattern = OriINV.Pattern;
             adjustinfo.Status = ProcessingStatus.AdjustedInv;

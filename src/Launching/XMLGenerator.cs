@@ -98,7 +98,7 @@ namespace EInvoice.Core.Launching
             // whose value is overwritten below.
             X509Certificate2 publicKey = new X509Certificate2(Convert.FromBase64String(_certificateService.GetCertFromSerial(serial).Cert));
 
-            var INVDataWithCus = XadesSigned.GenSignature2(xdoc, publicKey, "SigningData", true);
+            var INVDataWithCus = XadesSigned.GenSignatureForRemote(xdoc, publicKey, "SigningData", true);
             XmlDocument signedXml = new XmlDocument();
             signedXml.PreserveWhitespace = true;
             signedXml.LoadXml(INVDataWithCus);
@@ -120,8 +120,8 @@ namespace EInvoice.Core.Launching
         {
             // Customer data is added, then signed under the ClientSigningData id with the customer
             // certificate. The result is handed back through invDataWithCus.
-            XmlDocument xxxxx = XadesSigned.AddCustomerData(invdata);
-            var signedxml = XadesSigned.GenSignature(xxxxx, CustomerCert, "ClientSigningData", true);
+            XmlDocument docWithCus = XadesSigned.AddCustomerData(invdata);
+            var signedxml = XadesSigned.GenSignature(docWithCus, CustomerCert, "ClientSigningData", true);
             invDataWithCus = System.Text.Encoding.UTF8.GetBytes(signedxml);
             // The bytes to hash come from getSignInfo. Position is reset to 0 so the whole stream
             // is read from its start.
@@ -141,8 +141,7 @@ namespace EInvoice.Core.Launching
             }
             SHA1Managed SHA1 = new SHA1Managed();
             // SHA-1 produces a 20-byte digest, which is what this method returns.
-            byte[] hashBytes = SHA1.ComputeHash(dataBytes);
-            return hashBytes;
+            return SHA1.ComputeHash(dataBytes);
         }
 
         /// <summary>
@@ -150,8 +149,8 @@ namespace EInvoice.Core.Launching
         /// </summary>
         public byte[] GetDigestForRemote(byte[] invdata, out byte[] invDataWithCus, X509Certificate2 CustomerCert)
         {
-            var xxxxx = XadesSigned.AddCustomerData2(invdata);
-            var signedxml = XadesSigned.GenSignature2(xxxxx, CustomerCert, "SigningData", true);
+            var docWithCus = XadesSigned.AddCustomerDataForRemote(invdata);
+            var signedxml = XadesSigned.GenSignatureForRemote(docWithCus, CustomerCert, "SigningData", true);
             invDataWithCus = System.Text.Encoding.UTF8.GetBytes(signedxml);
             XmlDocument signedXml = new XmlDocument();
             signedXml.LoadXml(signedxml);

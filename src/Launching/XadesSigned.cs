@@ -77,8 +77,7 @@ namespace EInvoice.Core.Launching
         {
             string xml = envelopedSignatureXmlDocument.OuterXml;
             UTF8Encoding encoding = new UTF8Encoding();
-            byte[] bytesXml = encoding.GetBytes(xml);
-            return bytesXml;
+            return encoding.GetBytes(xml);
         }
         public static Stream getSignInfo()
         {
@@ -113,12 +112,11 @@ namespace EInvoice.Core.Launching
             envelopedSignatureXmlDocument.DocumentElement.AppendChild(
             envelopedSignatureXmlDocument.ImportNode(xadesSignedXml.GetXml(),
                 true));
-            string xml = envelopedSignatureXmlDocument.OuterXml;
-            return xml;
+            return envelopedSignatureXmlDocument.OuterXml;
 
         }
 
-        public static string GenSignature2(XmlDocument xdoc, X509Certificate2 cert, string dataRefId,
+        public static string GenSignatureForRemote(XmlDocument xdoc, X509Certificate2 cert, string dataRefId,
             bool isClient)
         {
             Certificate = cert;
@@ -137,9 +135,7 @@ namespace EInvoice.Core.Launching
             envelopedSignatureXmlDocument.DocumentElement.AppendChild(
             envelopedSignatureXmlDocument.ImportNode(xadesSignedXml.GetXml(),
                 true));
-            string xml = envelopedSignatureXmlDocument.OuterXml;
-           
-            return xml;
+            return envelopedSignatureXmlDocument.OuterXml;
 
         }
         public static void sign(bool isClient, string signatureValueId)
@@ -292,11 +288,9 @@ namespace EInvoice.Core.Launching
             xadesSignedXml = new XadesSignedXml(envelopedSignatureXmlDocument);
 
             reference.Uri = "#" + uriID;
-            XmlDsigC14NTransform env = new XmlDsigC14NTransform();
-            reference.AddTransform(env);
+            reference.AddTransform(new XmlDsigC14NTransform());
 
-            XmlDsigEnvelopedSignatureTransform env2 = new XmlDsigEnvelopedSignatureTransform();
-            reference.AddTransform(env2);
+            reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
 
             xadesSignedXml.AddReference(reference);
 
@@ -316,17 +310,17 @@ namespace EInvoice.Core.Launching
                 try
                 {
 
-                    System.Security.Cryptography.CspKeyContainerInfo keyInfo1 =
+                    System.Security.Cryptography.CspKeyContainerInfo containerInfo =
                         ((System.Security.Cryptography.RSACryptoServiceProvider)Certificate.PrivateKey).
                         CspKeyContainerInfo;
 
                     System.Security.Cryptography.CspParameters cspParameters =
                         new System.Security.Cryptography.CspParameters();
 
-                    cspParameters.ProviderName = keyInfo1.ProviderName;
-                    cspParameters.ProviderType = keyInfo1.ProviderType;
-                    cspParameters.KeyContainerName = keyInfo1.KeyContainerName;
-                    cspParameters.KeyNumber = (int)keyInfo1.KeyNumber;
+                    cspParameters.ProviderName = containerInfo.ProviderName;
+                    cspParameters.ProviderType = containerInfo.ProviderType;
+                    cspParameters.KeyContainerName = containerInfo.KeyContainerName;
+                    cspParameters.KeyNumber = (int)containerInfo.KeyNumber;
                     cspParameters.Flags = System.Security.Cryptography.CspProviderFlags.UseExistingKey |
                      System.Security.Cryptography.CspProviderFlags.NoPrompt;
 
@@ -415,7 +409,7 @@ namespace EInvoice.Core.Launching
             return null; 
         }
 
-        public static XmlDocument AddCustomerData2(byte[] invdata)
+        public static XmlDocument AddCustomerDataForRemote(byte[] invdata)
         {
             string xml = Encoding.UTF8.GetString(invdata);
             XmlDocument xdoc = new XmlDocument();
