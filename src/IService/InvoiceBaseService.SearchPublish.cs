@@ -17,34 +17,34 @@ namespace EInvoice.Core.IService
             string CusCode, string TaxCode, int pageIndex, int pageSize, out int totalRecords)
         {
             var inv_qry = from inv in Query
-                          where ((IInvoice)inv).ComID == ComId
-                          && ((IInvoice)inv).Pattern == Pattern
-                          && ((IInvoice)inv).Status != InvoiceStatus.Canceled
-                          && ((IInvoice)inv).Status != InvoiceStatus.Adjusted
-                          && ((IInvoice)inv).Status != InvoiceStatus.Replaced
+                          where inv.ComID == ComId
+                          && inv.Pattern == Pattern
+                          && inv.Status != InvoiceStatus.Canceled
+                          && inv.Status != InvoiceStatus.Adjusted
+                          && inv.Status != InvoiceStatus.Replaced
                           select new InvSearch
                           {
-                              id = ((IInvoice)inv).id,
-                              InvCateID = ((IInvoice)inv).InvCateID,
-                              Pattern = ((IInvoice)inv).Pattern,
-                              Serial = ((IInvoice)inv).Serial,
-                              CreateDate = ((IInvoice)inv).CreateDate,
-                              ComID = ((IInvoice)inv).ComID,
-                              Status = ((IInvoice)inv).Status,
-                              Type = ((IInvoice)inv).Type,
-                              CusName = ((IInvoice)inv).CusName,
-                              CusCode = ((IInvoice)inv).CusCode,
-                              CusTaxCode = ((IInvoice)inv).CusTaxCode,
-                              Fkey = ((IInvoice)inv).Fkey,
-                              No = ((IInvoice)inv).No,
-                              PublishDate = ((IInvoice)inv).PublishDate,
-                              PaymentMethod = ((IInvoice)inv).PaymentMethod,
-                              PaymentStatus = ((IInvoice)inv).PaymentStatus,
-                              Converted = ((IInvoice)inv).Converted,
-                              CusSignStatus = ((IInvoice)inv).CusSignStatus,
-                              CreateBy = ((IInvoice)inv).CreateBy,
-                              PublishBy = ((IInvoice)inv).PublishBy,
-                              Buyer = ((IInvoice)inv).Buyer
+                              id = inv.id,
+                              InvCateID = inv.InvCateID,
+                              Pattern = inv.Pattern,
+                              Serial = inv.Serial,
+                              CreateDate = inv.CreateDate,
+                              ComID = inv.ComID,
+                              Status = inv.Status,
+                              Type = inv.Type,
+                              CusName = inv.CusName,
+                              CusCode = inv.CusCode,
+                              CusTaxCode = inv.CusTaxCode,
+                              Fkey = inv.Fkey,
+                              No = inv.No,
+                              PublishDate = inv.PublishDate,
+                              PaymentMethod = inv.PaymentMethod,
+                              PaymentStatus = inv.PaymentStatus,
+                              Converted = inv.Converted,
+                              CusSignStatus = inv.CusSignStatus,
+                              CreateBy = inv.CreateBy,
+                              PublishBy = inv.PublishBy,
+                              Buyer = inv.Buyer
                           };
             if (!string.IsNullOrWhiteSpace(Serial))
             {

@@ -39,12 +39,12 @@ namespace EInvoice.Core.IService
         }
         public IInvoice Delete(int id)
         {
-            IInvoice inv = Getbykey(id) as IInvoice;
+            IInvoice inv = Getbykey(id);
             if (inv.Status != InvoiceStatus.NewInv)
             {
                 throw new Exception("Can't delete published Invoice.");
             }
-            return base.Delete(id) as IInvoice;
+            return base.Delete(id);
         }
         public IInvoice Update(IInvoice entity)
         {
