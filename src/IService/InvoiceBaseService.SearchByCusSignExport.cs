@@ -12,7 +12,7 @@ namespace EInvoice.Core.IService
         public virtual IList<IInvoice> SearchByCusSign(int ComID, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, string statusExport, int pageIndex, int pageSize, out int totalRecords, params cusSignStatus[] cusSign)
         {
             var query = from inv in this.Query
-                        where inv.ComID == ComID && inv.Pattern == Pattern && inv.Status != 0
+                        where inv.ComID == ComID && inv.Pattern == Pattern && inv.Status != InvoiceStatus.NewInv
                         select new InvSearch
                         {
                             id = inv.id,

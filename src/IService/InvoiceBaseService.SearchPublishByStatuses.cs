@@ -13,9 +13,9 @@ namespace EInvoice.Core.IService
             var qry = Query.Where(inv =>
               inv.ComID == ComId &&
               inv.Pattern == Pattern
-              && (int)inv.Status != 0
-              && (int)inv.Status != 3
-              && (int)inv.Status != 5)
+              && inv.Status != InvoiceStatus.NewInv
+              && inv.Status != InvoiceStatus.ReplacedInv
+              && inv.Status != InvoiceStatus.CanceledInv)
               .Select(IInv => new InvSearch
               {
                   id = IInv.id,
