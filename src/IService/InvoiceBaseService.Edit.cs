@@ -228,13 +228,11 @@ namespace EInvoice.Core.IService
                     var prService = IoC.Resolve<IProductInvService>();
                     foreach (ProductInv p in InvProducts)
                     {
-                        var pInv = p;
 
-                        prService.Delete(pInv);
+                        prService.Delete(p);
                     }
-                    foreach (var p in LstProductInv)
+                    foreach (var pInv in LstProductInv)
                     {
-                        var pInv = p;
                         pInv.InvID = OInvoice.id;
                         pInv.id = Guid.NewGuid();
 
@@ -266,8 +264,7 @@ namespace EInvoice.Core.IService
                 var prService = IoC.Resolve<IProductInvService>();
                 foreach (ProductInv p in InvProducts)
                 {
-                    var pInv = p;
-                    prService.Delete(pInv);
+                    prService.Delete(p);
                 }
                 Delete(OInvoice);
                 CommitChanges();
@@ -297,8 +294,7 @@ namespace EInvoice.Core.IService
                 var prService = IoC.Resolve<IProductInvService>();
                 foreach (ProductInv p in InvProducts)
                 {
-                    var pInv = p;
-                    prService.Delete(pInv);
+                    prService.Delete(p);
                 }
                 Delete(OInvoice);
             }

@@ -91,41 +91,37 @@ namespace EInvoice.Core.IService
 
         public IList<IInvoice> GetByID(int ComId, int[] InvoiceIDs)
         {
-            IList<IInvoice> entis = Query.Where(
+            return Query.Where(
                     inv => (InvoiceIDs.Contains(inv.id) && inv.ComID == ComId)).Select(
                     inv=> inv as IInvoice).ToList();
-            return entis;
         }
 
         public virtual IList<IInvoice> GetListByNo(int ComId, string pattern, string serial, decimal invNo)
         {
             if (!string.IsNullOrWhiteSpace(serial))
             {
-                IList<IInvoice> entis = Query.Where(
+                return Query.Where(
                     inv => (inv.ComID == ComId
                     && inv.Pattern == pattern
                     && inv.Serial == serial
                     && inv.No == invNo)).Select(
                     inv => inv as IInvoice).ToList();
-                return entis;
             }
             else
             {
-                IList<IInvoice> entis = Query.Where(
+                return Query.Where(
                  inv => (inv.ComID == ComId
                   && inv.Pattern == pattern
                   && inv.No == invNo)).Select(
                  inv => inv as IInvoice).ToList();
-                return entis;
             }
         }
 
         public virtual IInvoice GetByNo(int ComId, string Pattern,string Serial, decimal InvNo)
         {
-            IInvoice inv = Query.Where(
+            return Query.Where(
                     i => (i.ComID == ComId && i.Pattern == Pattern && i.Serial==Serial && i.No == InvNo)).Select(
                     i => i as IInvoice).FirstOrDefault();
-            return inv;
         }
 
         public virtual IList<IInvoice> GetByNo(int ComId, string Pattern, string Serial, decimal[] InvNo)
