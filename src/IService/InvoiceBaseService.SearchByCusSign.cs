@@ -13,7 +13,7 @@ namespace EInvoice.Core.IService
 
         public virtual IList<IInvoice> SearchByCusSign(int ComId, string Pattern, string Serial, DateTime? FromDate, DateTime? ToDate, int pageIndex, int pageSize, out int totalRecords, params cusSignStatus[] cusSign)
         {
-            var listIDs = Query.Where(inv => inv.ComID == ComId && inv.Pattern == Pattern
+            var lstSearch = Query.Where(inv => inv.ComID == ComId && inv.Pattern == Pattern
       && inv.Status != Core.Domain.InvoiceStatus.Deleted).
       Select(IInv => new Core.Domain.InvSearch
       {
@@ -43,21 +43,21 @@ namespace EInvoice.Core.IService
 
             if (!string.IsNullOrWhiteSpace(Serial))
             {
-                listIDs = listIDs.Where(inv => inv.Serial == Serial);
+                lstSearch = lstSearch.Where(inv => inv.Serial == Serial);
 
             }
             if (FromDate.HasValue)
-                listIDs = listIDs.Where(inv => inv.PublishDate >= FromDate.Value);
+                lstSearch = lstSearch.Where(inv => inv.PublishDate >= FromDate.Value);
             if (ToDate.HasValue)
-                listIDs = listIDs.Where(inv => inv.PublishDate < ToDate.Value.AddDays(1));
+                lstSearch = lstSearch.Where(inv => inv.PublishDate < ToDate.Value.AddDays(1));
             if (cusSign.Length > 0)
-                listIDs = listIDs.Where(inv => cusSign.Contains(inv.CusSignStatus));
+                lstSearch = lstSearch.Where(inv => cusSign.Contains(inv.CusSignStatus));
 
-            listIDs = listIDs.OrderBy(inv => inv.No == 0 ? 0 : 1).
+            lstSearch = lstSearch.OrderBy(inv => inv.No == 0 ? 0 : 1).
              ThenByDescending(inv => inv.No);
-            totalRecords = listIDs.Count();
+            totalRecords = lstSearch.Count();
 
-            IQueryable<IInvoice> query = listIDs;
+            IQueryable<IInvoice> query = lstSearch;
 
             if (pageSize > 0)
                 return query.Skip(pageIndex * pageSize).Take(pageSize).ToList();

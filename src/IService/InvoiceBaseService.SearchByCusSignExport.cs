@@ -65,8 +65,8 @@ namespace EInvoice.Core.IService
             //Paging Query
             if (pageSize > 0)
             {
-                var fl = (pageIndex <= 1 ? 4 - pageIndex : 2);
-                var result = q.Skip(pageIndex * pageSize).Take(pageSize * fl + 1).ToList();
+                var lookAheadPages = (pageIndex <= 1 ? 4 - pageIndex : 2);
+                var result = q.Skip(pageIndex * pageSize).Take(pageSize * lookAheadPages + 1).ToList();
                 totalRecords = pageIndex * pageSize + result.Count;
                 return result.Take(pageSize).ToList();
             }

@@ -62,13 +62,13 @@ namespace EInvoice.Core.IService
             IQueryable<IInvoice> query = lstSearch;
             if (pageSize > 0)
             {
-                int LSC = 0;
+                int lookAheadPages = 0;
                 if (pageIndex <= 1)
-                    LSC = 4 - pageIndex;
+                    lookAheadPages = 4 - pageIndex;
                 else
-                    LSC = 2;
+                    lookAheadPages = 2;
 
-                var lst = query.Skip(pageIndex * pageSize).Take((pageSize * LSC) + 1).ToList();
+                var lst = query.Skip(pageIndex * pageSize).Take((pageSize * lookAheadPages) + 1).ToList();
                 totalRecords = (pageIndex * pageSize) + lst.Count;
                 return lst.Take(pageSize).ToList();
             }

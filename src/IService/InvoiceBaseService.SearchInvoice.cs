@@ -20,7 +20,7 @@ namespace EInvoice.Core.IService
             var ParamToDate = ToDate;
             var ParamStatus = Status;
 
-            var query1 = Query.Where(inv => inv.ComID == ParamComId
+            var query = Query.Where(inv => inv.ComID == ParamComId
                                                              && inv.Pattern == ParamPattern)
                             .Select(inv => new InvSearch()
                             {
@@ -48,17 +48,17 @@ namespace EInvoice.Core.IService
                             });
 
             if (!string.IsNullOrWhiteSpace(ParamSerial))
-                query1 = query1.Where(inv => inv.Serial == ParamSerial);
+                query = query.Where(inv => inv.Serial == ParamSerial);
             if (ParamFromDate.HasValue)
-                query1 = query1.Where(inv => inv.CreateDate >= ParamFromDate.Value);
+                query = query.Where(inv => inv.CreateDate >= ParamFromDate.Value);
             if (ParamToDate.HasValue)
-                query1 = query1.Where(inv => inv.CreateDate < ParamToDate.Value.AddDays(1));
+                query = query.Where(inv => inv.CreateDate < ParamToDate.Value.AddDays(1));
             if (ParamStatus.Length > 0)
-                query1 = query1.Where(inv => ParamStatus.Contains(inv.Status));
+                query = query.Where(inv => ParamStatus.Contains(inv.Status));
 
-            totalRecords = query1.Count();
+            totalRecords = query.Count();
 
-            var resultQuery = query1.OrderBy(inv => inv.No == 0 ? 0 : 1).ThenByDescending(inv => inv.No);
+            var resultQuery = query.OrderBy(inv => inv.No == 0 ? 0 : 1).ThenByDescending(inv => inv.No);
 
             if (pageSize > 0)
                 return resultQuery.Skip(pageIndex * pageSize).Take(pageSize).ToList<IInvoice>();

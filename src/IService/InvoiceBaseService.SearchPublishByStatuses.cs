@@ -65,9 +65,9 @@ namespace EInvoice.Core.IService
             List<IInvoice> list;
             if (pageSize > 0)
             {
-                int t = pageIndex <= 1 ? 4 - pageIndex : 2;
+                int lookAheadPages = pageIndex <= 1 ? 4 - pageIndex : 2;
 
-                list = res.Skip(pageIndex * pageSize).Take(pageSize * t + 1).ToList();
+                list = res.Skip(pageIndex * pageSize).Take(pageSize * lookAheadPages + 1).ToList();
                 totalRecords = pageIndex * pageSize + list.Count;
 
                 return list.Take(pageSize).ToList();
