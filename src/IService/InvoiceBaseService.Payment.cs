@@ -99,28 +99,28 @@ namespace EInvoice.Core.IService
             {
                 Int32 SumIntVouchers = lstInvoice.Count;
                 Int32 MaxSecsion = MAX_SECTION;//chia thanh 1000 records
-                Int32 Vouchers = SumIntVouchers % MaxSecsion == 0 ? SumIntVouchers / MaxSecsion : (SumIntVouchers / MaxSecsion) + 1;
-                Int32 lMS = SumIntVouchers % MaxSecsion;
-                Int32[] lints = lstInvoice.Select(inv => inv.id).ToArray<Int32>();
+                Int32 total_Section = SumIntVouchers % MaxSecsion == 0 ? SumIntVouchers / MaxSecsion : (SumIntVouchers / MaxSecsion) + 1;
+                Int32 sectionLastNo = SumIntVouchers % MaxSecsion;
+                Int32[] ls_id = lstInvoice.Select(inv => inv.id).ToArray<Int32>();
                 //update
                 try
                 {
                     BeginTran();
-                    Int32[] sintSec;
-                    for (Int32 i = 0; i < Vouchers; i++)
+                    Int32[] sectionIds;
+                    for (Int32 i = 0; i < total_Section; i++)
                     {
                         Int32 nIndex = i * MaxSecsion;
-                        if (i == (Vouchers - 1) && lMS != 0)
+                        if (i == (total_Section - 1) && sectionLastNo != 0)
                         {
-                            sintSec = new Int32[lMS];
-                            Array.Copy(lints, nIndex, sintSec, 0, lMS);
+                            sectionIds = new Int32[sectionLastNo];
+                            Array.Copy(ls_id, nIndex, sectionIds, 0, sectionLastNo);
                         }
                         else
                         {
-                            sintSec = new Int32[MaxSecsion];
-                            Array.Copy(lints, nIndex, sintSec, 0, MaxSecsion);
+                            sectionIds = new Int32[MaxSecsion];
+                            Array.Copy(ls_id, nIndex, sectionIds, 0, MaxSecsion);
                         }
-                        if (!UpdatePayment(sintSec, Payment.Paid, noteappends))
+                        if (!UpdatePayment(sectionIds, Payment.Paid, noteappends))
                         {
                             RolbackTran();
                             return false;
@@ -146,27 +146,27 @@ namespace EInvoice.Core.IService
             {
                 Int32 SumIntVouchers = ids.Length;
                 Int32 MaxSecsion = MAX_SECTION;//chia thanh 1000 records
-                Int32 Vouchers = SumIntVouchers % MaxSecsion == 0 ? SumIntVouchers / MaxSecsion : (SumIntVouchers / MaxSecsion) + 1;
-                Int32 lMS = SumIntVouchers % MaxSecsion;
+                Int32 total_Section = SumIntVouchers % MaxSecsion == 0 ? SumIntVouchers / MaxSecsion : (SumIntVouchers / MaxSecsion) + 1;
+                Int32 sectionLastNo = SumIntVouchers % MaxSecsion;
 
                 BeginTran();
                 try
                 {
-                    Int32[] sintSec;
-                    for (Int32 i = 0; i < (Vouchers); i++)
+                    Int32[] sectionIds;
+                    for (Int32 i = 0; i < (total_Section); i++)
                     {
                         Int32 nIndex = i * MaxSecsion;
-                        if (i == (Vouchers - 1) && lMS != 0)
+                        if (i == (total_Section - 1) && sectionLastNo != 0)
                         {
-                            sintSec = new Int32[lMS];
-                            Array.Copy(ids, nIndex, sintSec, 0, lMS);
+                            sectionIds = new Int32[sectionLastNo];
+                            Array.Copy(ids, nIndex, sectionIds, 0, sectionLastNo);
                         }
                         else
                         {
-                            sintSec = new Int32[MaxSecsion];
-                            Array.Copy(ids, nIndex, sintSec, 0, MaxSecsion);
+                            sectionIds = new Int32[MaxSecsion];
+                            Array.Copy(ids, nIndex, sectionIds, 0, MaxSecsion);
                         }
-                        if (!UpdatePayment(sintSec, Payment.Paid, noteappends))
+                        if (!UpdatePayment(sectionIds, Payment.Paid, noteappends))
                         {
                             RolbackTran();
                             return false;
@@ -234,28 +234,28 @@ namespace EInvoice.Core.IService
             {
                 Int32 SumIntVouchers = lstInvoice.Count;
                 Int32 MaxSecsion = MAX_SECTION;//chia thanh 1000 records
-                Int32 Vouchers = SumIntVouchers % MaxSecsion == 0 ? SumIntVouchers / MaxSecsion : (SumIntVouchers / MaxSecsion) + 1;
-                Int32 lMS = SumIntVouchers % MaxSecsion;
-                Int32[] lints = lstInvoice.Select(inv => inv.id).ToArray<Int32>();
+                Int32 total_Section = SumIntVouchers % MaxSecsion == 0 ? SumIntVouchers / MaxSecsion : (SumIntVouchers / MaxSecsion) + 1;
+                Int32 sectionLastNo = SumIntVouchers % MaxSecsion;
+                Int32[] ls_id = lstInvoice.Select(inv => inv.id).ToArray<Int32>();
                 //update
                 try
                 {
                     BeginTran();
-                    Int32[] sintSec;
-                    for (Int32 i = 0; i < Vouchers; i++)
+                    Int32[] sectionIds;
+                    for (Int32 i = 0; i < total_Section; i++)
                     {
                         Int32 nIndex = i * MaxSecsion;
-                        if (i == (Vouchers - 1) && lMS != 0)
+                        if (i == (total_Section - 1) && sectionLastNo != 0)
                         {
-                            sintSec = new Int32[lMS];
-                            Array.Copy(lints, nIndex, sintSec, 0, lMS);
+                            sectionIds = new Int32[sectionLastNo];
+                            Array.Copy(ls_id, nIndex, sectionIds, 0, sectionLastNo);
                         }
                         else
                         {
-                            sintSec = new Int32[MaxSecsion];
-                            Array.Copy(lints, nIndex, sintSec, 0, MaxSecsion);
+                            sectionIds = new Int32[MaxSecsion];
+                            Array.Copy(ls_id, nIndex, sectionIds, 0, MaxSecsion);
                         }
-                        if (!UpdatePayment(sintSec, Payment.Unpaid, noteappends))
+                        if (!UpdatePayment(sectionIds, Payment.Unpaid, noteappends))
                         {
                             RolbackTran();
                             return false;
