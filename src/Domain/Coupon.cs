@@ -143,7 +143,7 @@ namespace EInvoice.Core.Domain
 
         public override void DeserializeFromXML(string XML)
         {
-            var com = (Core.Domain.Company)(FX.Core.FXContext.Current as EInvoiceContext).CurrentCompany;
+            var com = (FX.Core.FXContext.Current as EInvoiceContext).CurrentCompany;
 
             this.ComID = com.id;
 

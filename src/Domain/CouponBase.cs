@@ -198,7 +198,7 @@ namespace EInvoice.Core.Domain
             string attribute = "type='text/xsl' href='";
 
             // Truyền vào XSLT thông qua 1 trang tạo XSLT động
-            Company com = (Core.Domain.Company)(FX.Core.FXContext.Current as EInvoiceContext).CurrentCompany;
+            Company com = (FX.Core.FXContext.Current as EInvoiceContext).CurrentCompany;
 
             string LocalURL = ConfigurationManager.AppSettings["PublishDomain"];
 

@@ -88,7 +88,7 @@ namespace EInvoice.Core.Domain
                 // The `as` cast yields null for any entry of Products that is not a ProductInv, so
                 // such entries appear as null items rather than raising an error.
                 return (from pr in this.Products
-                        select (ProductInv)(pr as ProductInv)).ToList();
+                        select pr as ProductInv).ToList();
             }
         }
 
@@ -401,9 +401,8 @@ namespace EInvoice.Core.Domain
             // it, every Product element is appended and nothing is removed.
             if (invoice.Element("id") == null) //Create
             {
-                foreach (XElement el_product in element_products)
+                foreach (XElement el in element_products)
                 {
-                    var el = el_product as XElement;
                     ProductInv ProductInv = deserializeProduct(el);
                     this.Products.Add(ProductInv);
                 }
@@ -412,9 +411,8 @@ namespace EInvoice.Core.Domain
             {
                 // Update path: Product elements without an id are appended as new items, and those
                 // with an id trigger the removal pass and the reparse below.
-                foreach (XElement el_product in element_products)
+                foreach (XElement el in element_products)
                 {
-                    var el = el_product as XElement;
                     if (el.Element("id") == null) // new product
                     {
                         ProductInv ProductInv = deserializeProduct(el);
