@@ -339,9 +339,8 @@ namespace EInvoice.Core.Domain
             if(doc.Element("id") == null)
             {
                 //insert new Product
-                foreach(var pEl in products)
+                foreach(var el in products)
                 {
-                    var el = pEl;
                     ProductInv p = deserializeProduct(el);
 
                     if(TicketType < 7) // đối với vé vận tài/hóa đơn hàng hóa
@@ -379,9 +378,8 @@ namespace EInvoice.Core.Domain
             }
             else
             {
-                foreach(var pEl in products)
+                foreach(var el in products)
                 {
-                    var el = pEl;
                     if(el.Element("id") == null)
                     {
                         ProductInv p = deserializeProduct(el);

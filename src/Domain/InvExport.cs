@@ -286,16 +286,15 @@ namespace EInvoice.Core.Domain
 
             
             var productsElem = elements.Element("Products");
-            var procducts = productsElem.Elements("Product").Select(c =>c).ToList();
-            var ids = productsElem.Elements("Product").Elements("id").Select(c=> c).ToList();
+            var procducts = productsElem.Elements("Product").ToList();
+            var ids = productsElem.Elements("Product").Elements("id").ToList();
             var innerXml = string.Concat(ids.Nodes());
             List<IProductInv> removes = this.Products.Where(p => !innerXml.Contains(p.id.ToString())).ToList();
             List<IProductInv> update = this.Products.Where(p => innerXml.Contains(p.id.ToString())).ToList();
             if (elements.Element("id") == null)
             {
-                foreach (XElement PElem in procducts)
+                foreach (XElement p in procducts)
                 {
-                    XElement p = PElem;
                     ProductInv pInv = new ProductInv();
                     if (p.Element("Name") != null)
                         pInv.Name = p.Element("Name").Value;
@@ -316,9 +315,8 @@ namespace EInvoice.Core.Domain
             }
             else
             {
-                foreach (XElement PElem in procducts)
+                foreach (XElement p in procducts)
                 {
-                    XElement p = PElem;
                     if (p.Element("id") == null)
                     {
                         ProductInv pInv = new ProductInv();
