@@ -78,55 +78,55 @@ namespace EInvoice.Core.Domain
                 XmlNode xmldecl = xmlDoc.CreateXmlDeclaration("1.0", "UTF-8", null);
                 xmlDoc.AppendChild(xmldecl);
 
-                XmlNode sSignedXML = xmlDoc.CreateElement("Invoice");
-                if (sSignedXML != null)
-                    xmlDoc.AppendChild(sSignedXML);
+                XmlNode invRoot = xmlDoc.CreateElement("Invoice");
+                if (invRoot != null)
+                    xmlDoc.AppendChild(invRoot);
 
                 XmlNode key = xmlDoc.CreateElement("key");
                 key.InnerText = this.Fkey;
-                sSignedXML.AppendChild(key);
+                invRoot.AppendChild(key);
                 XmlNode ComAddress = xmlDoc.CreateElement("ComAddress");
                 ComAddress.InnerText = this.ComAddress;
-                sSignedXML.AppendChild(ComAddress);
+                invRoot.AppendChild(ComAddress);
                 XmlNode Debit = xmlDoc.CreateElement("Debit");
                 Debit.InnerText = this.Debit;
-                sSignedXML.AppendChild(Debit);
+                invRoot.AppendChild(Debit);
                 XmlNode Credit = xmlDoc.CreateElement("Credit");
                 Credit.InnerText = this.Credit;
-                sSignedXML.AppendChild(Credit);
+                invRoot.AppendChild(Credit);
                 XmlNode AttachNo = xmlDoc.CreateElement("AttachNo");
                 AttachNo.InnerText = this.AttachNo.ToString();
-                sSignedXML.AppendChild(AttachNo);
+                invRoot.AppendChild(AttachNo);
 
-                XmlNode RecDate = xmlDoc.CreateElement("Reasons");
-                RecDate.InnerText = this.Note;
-                sSignedXML.AppendChild(RecDate);
-                XmlNode RecBy = xmlDoc.CreateElement("Received");
-                RecBy.InnerText = this.Received;
-                sSignedXML.AppendChild(RecBy);
+                XmlNode RecReasons = xmlDoc.CreateElement("Reasons");
+                RecReasons.InnerText = this.Note;
+                invRoot.AppendChild(RecReasons);
+                XmlNode RecReceived = xmlDoc.CreateElement("Received");
+                RecReceived.InnerText = this.Received;
+                invRoot.AppendChild(RecReceived);
 
                 XmlNode RecCusCode = xmlDoc.CreateElement("CusCode");
                 RecCusCode.InnerText = this.CusCode;
-                sSignedXML.AppendChild(RecCusCode);
+                invRoot.AppendChild(RecCusCode);
                 XmlNode RecCusName = xmlDoc.CreateElement("CusName");
                 RecCusName.InnerText = this.CusName;
-                sSignedXML.AppendChild(RecCusName);
+                invRoot.AppendChild(RecCusName);
                 XmlNode RecCusAddress = xmlDoc.CreateElement("CusAddress");
                 RecCusAddress.InnerText = this.CusAddress;
-                sSignedXML.AppendChild(RecCusAddress);
-                XmlNode RecPaymentMethod = xmlDoc.CreateElement("Amount");
-                RecPaymentMethod.InnerText = this.Amount.ToString();
-                sSignedXML.AppendChild(RecPaymentMethod);
-                XmlNode RecGrossValue = xmlDoc.CreateElement("AmountInWords");
-                RecGrossValue.InnerText = this.AmountInWords;
-                sSignedXML.AppendChild(RecGrossValue);
+                invRoot.AppendChild(RecCusAddress);
+                XmlNode RecAmount = xmlDoc.CreateElement("Amount");
+                RecAmount.InnerText = this.Amount.ToString();
+                invRoot.AppendChild(RecAmount);
+                XmlNode RecAmountInWords = xmlDoc.CreateElement("AmountInWords");
+                RecAmountInWords.InnerText = this.AmountInWords;
+                invRoot.AppendChild(RecAmountInWords);
 
                 XmlNode RecType = xmlDoc.CreateElement("Type");
                 RecType.InnerText = ((int)this.Type).ToString();
-                sSignedXML.AppendChild(RecType);
-                XmlNode PerformanceDate = xmlDoc.CreateElement("ArisingDate");
-                PerformanceDate.InnerText = this.ArisingDate.ToString("dd/MM/yyyy");
-                sSignedXML.AppendChild(PerformanceDate);
+                invRoot.AppendChild(RecType);
+                XmlNode RecArisingDate = xmlDoc.CreateElement("ArisingDate");
+                RecArisingDate.InnerText = this.ArisingDate.ToString("dd/MM/yyyy");
+                invRoot.AppendChild(RecArisingDate);
 
                 XElement inv = XElement.Parse(xmlDoc.OuterXml);
 

@@ -328,13 +328,13 @@ namespace EInvoice.Core.Domain
             if(doc.Element("Note") != null)
                 Note = doc.Element("Note").Value;
             
-            var newXML = doc.Element("Products");
-            var products = newXML.Elements("Product").Select(c=>c).ToList();
-            var productI = newXML.Elements("Product").Elements("id").Select(c=>c).ToList();
+            var productsElem = doc.Element("Products");
+            var products = productsElem.Elements("Product").ToList();
+            var productI = productsElem.Elements("Product").Elements("id").ToList();
             var proId = string.Concat(productI.Nodes());
 
             var olds = this.Products.Where(p=>proId.Contains(p.id.ToString())).ToList();
-            var news = this.Products.Where(p=>!proId.Contains(p.id.ToString())).ToList();
+            var deleted = this.Products.Where(p=>!proId.Contains(p.id.ToString())).ToList();
             
             if(doc.Element("id") == null)
             {
@@ -418,7 +418,7 @@ namespace EInvoice.Core.Domain
                     }
                     else
                     {
-                        foreach(var p in news)
+                        foreach(var p in deleted)
                         {
                             ProductInv dbPro = (ProductInv)p;
                             this.Products.Remove(dbPro);
@@ -442,13 +442,13 @@ namespace EInvoice.Core.Domain
         
         public override string GetXMLData()
         {
-            List<Type> inv_list = new List<Type>();
-            inv_list.Add(typeof(ProductInv));
+            List<Type> knownTypes = new List<Type>();
+            knownTypes.Add(typeof(ProductInv));
             if(string.IsNullOrEmpty(Fkey))
             {
                 Fkey = this.ComID.ToString() + this.Pattern.Replace("/","") + this.Serial.Replace("/","") + this.No.ToString();
             }
-            var dcs = new DataContractSerializer(this.GetType(), inv_list);
+            var dcs = new DataContractSerializer(this.GetType(), knownTypes);
             MemoryStream ms = new MemoryStream();
             dcs.WriteObject(ms, this);
             

@@ -472,16 +472,16 @@ namespace EInvoice.Core.Domain
                     XmlNode xProdUnit = xDoc.CreateElement("ProdUnit");
                     xProdUnit.InnerText = item.Unit;
                     xProduct.AppendChild(xProdUnit);
-                    XmlNode xTotal = xDoc.CreateElement("Amount");
-                    xTotal.InnerText = item.Amount.ToString();
-                    xProduct.AppendChild(xTotal);
+                    XmlNode xProdAmount = xDoc.CreateElement("Amount");
+                    xProdAmount.InnerText = item.Amount.ToString();
+                    xProduct.AppendChild(xProdAmount);
                 }
-                XmlNode xTotal2 = xDoc.CreateElement("Total");
-                xTotal2.InnerText = Total.ToString();
-                root.AppendChild(xTotal2);
-                XmlNode xVAT = xDoc.CreateElement("VATRate");
-                xVAT.InnerText = VATRate.ToString();
-                root.AppendChild(xVAT);
+                XmlNode xTotal = xDoc.CreateElement("Total");
+                xTotal.InnerText = Total.ToString();
+                root.AppendChild(xTotal);
+                XmlNode xVATRate = xDoc.CreateElement("VATRate");
+                xVATRate.InnerText = VATRate.ToString();
+                root.AppendChild(xVATRate);
                 XmlNode xVATAmount = xDoc.CreateElement("VATAmount");
                 xVATAmount.InnerText = VATAmount.ToString();
                 root.AppendChild(xVATAmount);
@@ -494,9 +494,9 @@ namespace EInvoice.Core.Domain
                 XmlNode xExtra = xDoc.CreateElement("Extra");
                 xExtra.InnerText = Extra;
                 root.AppendChild(xExtra);
-                XmlNode node = xDoc.CreateElement("Type");
-                node.InnerText = ((int)Type).ToString();
-                root.AppendChild(node);
+                XmlNode xType = xDoc.CreateElement("Type");
+                xType.InnerText = ((int)Type).ToString();
+                root.AppendChild(xType);
                 XmlNode xDate = xDoc.CreateElement("ArisingDate");
                 xDate.InnerText = ArisingDate.ToString("dd/MM/yyyy");
                 root.AppendChild(xDate);
@@ -598,9 +598,8 @@ namespace EInvoice.Core.Domain
             List<IProductInv> removedProds = Products.Where(p => !productIDsStr.Contains(p.id.ToString())).ToList();
             if (el.Element("id") == null)
             {
-                foreach (var item in prods)
+                foreach (var prodEl in prods)
                 {
-                    var prodEl = item;
                     ProductInv prod = deserializeProduct(prodEl);
                     Products.Add(prod);
                 }
@@ -608,9 +607,8 @@ namespace EInvoice.Core.Domain
             else
             {
 
-                foreach (var item in prods)
+                foreach (var prodEl in prods)
                 {
-                    var prodEl = item;
                     if (prodEl.Element("id") == null)
                     {
                         ProductInv prod = deserializeProduct(prodEl);
