@@ -202,10 +202,6 @@ namespace EInvoice.Core.IService
                         {
                             MaxSecsion = SumIntVouchers - i;
                         }
-                        String lstKey = "";
-                        for (Int32 j = 0; j < MaxSecsion; j++)
-                            lstKey += ",'" + fkeys[i + j] + "'";
-                        lstKey = lstKey.TrimStart(',');
                         String sql = "Update " + typeof(I).Name + " set PAYMENTSTATUS=:_paymentstatus, Note= Note || :_note  where fkey in (:_fkeys)";
                         ExcuteNonQuery(sql, true,
                             new SQLParam("_paymentstatus", (Int32)Payment.Paid),
