@@ -16,7 +16,7 @@ namespace EInvoice.Core.Launching
 {
     public class NoFactory
     {
-        private static NoFactory _instance = new NoFactory();
+        private static readonly NoFactory _instance = new NoFactory();
         /// <summary>
         /// Thrown by OpenTran when the pattern and company pair is already held.
         /// </summary>
@@ -36,10 +36,6 @@ namespace EInvoice.Core.Launching
         {
             get
             {
-                if (_instance == null)
-                {
-                    _instance = new NoFactory();
-                }
                 return _instance;
             }
         }
