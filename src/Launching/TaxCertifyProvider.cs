@@ -23,7 +23,7 @@ namespace EInvoice.Core.Launching;
 public class TaxCertifyProvider : ICertifyProvider
 {
 
-    private log4net.ILog log = global::log4net.LogManager.GetLogger(typeof(TaxCertifyProvider));
+    private log4net.ILog log = log4net.LogManager.GetLogger(typeof(TaxCertifyProvider));
 
     #region ICertificatedService Members
 
